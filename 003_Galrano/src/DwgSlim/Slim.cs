@@ -80,7 +80,7 @@ namespace Galrano.DwgSlim {
           // A null sink means messages from this run go only to the log file.
           Process(doc.Database, o, outPath, null);
         }
-      } catch (Exception ex) { Log("失败："+ex); } finally { if(_log!=null){_log.Dispose();_log=null;} }
+      } catch (System.Exception ex) { Log("失败："+ex); } finally { if(_log!=null){_log.Dispose();_log=null;} }
     }
     static bool _done;
     /// <summary>

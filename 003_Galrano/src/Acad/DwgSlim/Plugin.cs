@@ -19,6 +19,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Galrano.DwgSlim;
+using UiFactory = Galrano.Acad.Ui;
 
 namespace Galrano.Acad.DwgSlim
 {
@@ -80,13 +81,13 @@ namespace Galrano.Acad.DwgSlim
             /// </summary>
             public void Read(IDictionary<string, string> a)
             {
-                NoCad = Args.GetBool(a, "nocad", NoCad);
-                Wells = Args.GetBool(a, "wells", Wells);
-                Join = Args.GetBool(a, "join", Join);
-                Dedupe = Args.GetBool(a, "dedupe", Dedupe);
-                MinSize = Args.GetDouble(a, "minsize", MinSize);
-                Tol = Args.GetDouble(a, "tol", Tol);
-                OutDir = Args.GetString(a, "outdir", OutDir);
+                NoCad = Args.B(a, "nocad", NoCad);
+                Wells = Args.B(a, "wells", Wells);
+                Join = Args.B(a, "join", Join);
+                Dedupe = Args.B(a, "dedupe", Dedupe);
+                MinSize = Args.D(a, "minsize", MinSize);
+                Tol = Args.D(a, "tol", Tol);
+                OutDir = Args.S(a, "outdir", OutDir);
             }
 
             /// <summary>
@@ -153,10 +154,10 @@ namespace Galrano.Acad.DwgSlim
             if (cli)
             {
                 opt.Read(args);
-                useCurrent = Args.GetBool(args, "current", false);
+                useCurrent = Args.B(args, "current", false);
                 // Paths are split on '|', trimmed and blanks dropped, so "a.dwg| |b.dwg" gives two
                 // entries.
-                files.AddRange(Args.GetString(args, "files", "").Split('|').Select(s => s.Trim()).Where(s => s.Length > 0));
+                files.AddRange(Args.S(args, "files", "").Split('|').Select(s => s.Trim()).Where(s => s.Length > 0));
             }
             else
             {
@@ -207,7 +208,7 @@ namespace Galrano.Acad.DwgSlim
                             // Both branches hand Slim.Process a separate database, never
                             // doc.Database itself.
                             using (var sd = new SideDb(src, true))
-                                Slim.Process(sd.SideDatabase, opt.ToSlim(), outP, say);
+                                Slim.Process(sd.Db, opt.ToSlim(), outP, say);
                         }
                         else
                         {
@@ -225,7 +226,7 @@ namespace Galrano.Acad.DwgSlim
                         say("瘦身：" + f);
                         // 用侧库读 DWG：不在界面里打开
                         using (var side = new SideDb(f, true))
-                            Slim.Process(side.SideDatabase, opt.ToSlim(), outP, say);
+                            Slim.Process(side.Db, opt.ToSlim(), outP, say);
                     }
                     // FileInfo.Length throws if no output file was written, which the catch below
                     // reports as a failure.
@@ -252,7 +253,7 @@ namespace Galrano.Acad.DwgSlim
         /// <summary>
         /// Bytes to megabytes with one decimal: 5,347,738 bytes gives 5.1 MB; zero prints "?".
         /// </summary>
-        static string Mb(long b) { return b > 0 ? (b / 1024.0 / 1024.0).ToString("0.0", Args.Culture) + " MB" : "?"; }
+        static string Mb(long b) { return b > 0 ? (b / 1024.0 / 1024.0).ToString("0.0", Args.IC) + " MB" : "?"; }
 
         /// <summary>
         /// Uses outDir or, when blank, the source's folder, and adds a suffix to the base name. The

@@ -1,0 +1,510 @@
+// Stand-in for the AutoCAD .NET API (Autodesk.AutoCAD.DatabaseServices): an in-memory drawing
+// database with ids, handles, owners, transactions and symbol tables, written from the plug-ins'
+// calls. Not Autodesk code. Drawings are read and saved in the stand-in's text format (DwgText.cs).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Autodesk.AutoCAD.Runtime;
+using Autodesk.AutoCAD.Geometry;
+using RtException = Autodesk.AutoCAD.Runtime.Exception;
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
+    public enum DwgVersion { Current = 0, AC1032 = 0, Newest = 0 }
+    public enum FileOpenMode { OpenForReadAndReadShare = 1, OpenForReadAndWriteNoShare = 2, OpenForReadAndAllShare = 3, OpenTryForReadShare = 4 }
+
+    public struct Handle
+    {
+        public long Value { get; }
+        public Handle(long v) { Value = v; }
+        public override string ToString() => Value.ToString("X");
+    }
+
+    public struct ObjectId : IEquatable<ObjectId>
+    {
+        internal readonly Database? Db;
+        internal readonly long H;
+        internal ObjectId(Database db, long h) { Db = db; H = h; }
+        public static readonly ObjectId Null = default;
+        public bool IsNull => Db == null || H == 0;
+        public bool IsValid => !IsNull && Db!.Find(H) != null;
+        public bool IsErased => IsNull || Db!.Find(H) is not { IsErased: false };
+        public Database Database => Db!;
+        public Handle Handle => new(H);
+        public RXClass ObjectClass => IsNull ? RXObject.GetClass(typeof(DBObject)) : RXObject.GetClass(Db!.Find(H)?.GetType() ?? typeof(DBObject));
+        public bool Equals(ObjectId o) => o.Db == Db && o.H == H;
+        public override bool Equals(object? o) => o is ObjectId i && Equals(i);
+        public override int GetHashCode() => H.GetHashCode();
+        public static bool operator ==(ObjectId a, ObjectId b) => a.Equals(b);
+        public static bool operator !=(ObjectId a, ObjectId b) => !a.Equals(b);
+        public override string ToString() => "(" + H + ")";
+    }
+
+    public sealed class ObjectIdCollection : IEnumerable
+    {
+        internal readonly List<ObjectId> Items = new();
+        public ObjectIdCollection() { }
+        public ObjectIdCollection(ObjectId[] ids) { Items.AddRange(ids); }
+        public int Count => Items.Count;
+        public ObjectId this[int i] => Items[i];
+        public int Add(ObjectId id) { Items.Add(id); return Items.Count - 1; }
+        public void Remove(ObjectId id) => Items.Remove(id);
+        public bool Contains(ObjectId id) => Items.Contains(id);
+        public IEnumerator GetEnumerator() => Items.GetEnumerator();
+    }
+
+    public static class HostApplicationServices
+    {
+        public static Database? WorkingDatabase { get; set; }
+    }
+
+    public static class SymbolUtilityServices
+    {
+        public static ObjectId GetBlockModelSpaceId(Database db) => db.Tbl<BlockTable>(db.BlockTableId).Lookup(BlockTableRecord.ModelSpace);
+    }
+
+    public sealed class Database : IDisposable
+    {
+        readonly SortedDictionary<long, DBObject> _objects = new();
+        internal long NextHandle = 16;   // 1..6 are the symbol tables
+        internal readonly Stack<Transaction> Open = new();
+        internal bool Modified;
+        ObjectId _clayer;
+
+        public Database(bool buildDefaultDrawing, bool noDocument)
+        {
+            TransactionManager = new TransactionManager(this);
+            EnsureTables();
+            if (buildDefaultDrawing) EnsureDefaults();
+        }
+
+        public string Filename { get; internal set; } = "";
+        public TransactionManager TransactionManager { get; }
+        public ObjectId BlockTableId => new(this, 1);
+        public ObjectId LayerTableId => new(this, 2);
+        public ObjectId LinetypeTableId => new(this, 3);
+        public ObjectId TextStyleTableId => new(this, 4);
+        public ObjectId DimStyleTableId => new(this, 5);
+        public ObjectId RegAppTableId => new(this, 6);
+        public ObjectId LayerZero => Tbl<LayerTable>(LayerTableId).Lookup("0");
+        public ObjectId Clayer { get => _clayer.IsErased ? LayerZero : _clayer; set => _clayer = value; }
+        public ObjectId ContinuousLinetype => Tbl<LinetypeTable>(LinetypeTableId).Lookup("Continuous");
+        public ObjectId ByLayerLinetype => Tbl<LinetypeTable>(LinetypeTableId).Lookup("ByLayer");
+        public ObjectId Textstyle => Tbl<TextStyleTable>(TextStyleTableId).Lookup("Standard");
+
+        internal DBObject? Find(long h) => _objects.TryGetValue(h, out var o) ? o : null;
+        internal IEnumerable<DBObject> All => _objects.Values;
+        internal T Tbl<T>(ObjectId id) where T : DBObject => (T)Find(id.H)!;
+
+        /// <summary>Gives a new object its handle in this database.</summary>
+        internal ObjectId Add(DBObject o, long h = 0)
+        {
+            if (o.Db != null && o.H != 0) throw new RtException(ErrorStatus.InvalidInput, "object is already in a database");
+            if (h == 0 || _objects.ContainsKey(h)) h = NextHandle;
+            NextHandle = Math.Max(NextHandle, h + 1);
+            o.Db = this; o.H = h; _objects[h] = o;
+            Modified = true;
+            return o.ObjectId;
+        }
+
+        internal void Clear() { _objects.Clear(); NextHandle = 16; EnsureTables(); }
+
+        internal void EnsureTables()
+        {
+            if (Find(1) != null) return;
+            var tables = new DBObject[] { new BlockTable(), new LayerTable(), new LinetypeTable(), new TextStyleTable(), new DimStyleTable(), new RegAppTable() };
+            for (int i = 0; i < tables.Length; i++) Add(tables[i], i + 1);
+        }
+
+        /// <summary>Creates the records every drawing has, where missing.</summary>
+        internal void EnsureDefaults()
+        {
+            bool mod = Modified;
+            void rec<T>(ObjectId table, string name, Action<T>? init = null) where T : SymbolTableRecord, new()
+            {
+                var t = Tbl<SymbolTable>(table);
+                if (!t.Lookup(name).IsNull) return;
+                var r = new T { Name = name }; init?.Invoke(r); t.Add(r);
+            }
+            rec<LinetypeTableRecord>(LinetypeTableId, "ByBlock");
+            rec<LinetypeTableRecord>(LinetypeTableId, "ByLayer");
+            rec<LinetypeTableRecord>(LinetypeTableId, "Continuous");
+            rec<LayerTableRecord>(LayerTableId, "0");
+            rec<TextStyleTableRecord>(TextStyleTableId, "Standard");
+            rec<DimStyleTableRecord>(DimStyleTableId, "Standard");
+            rec<RegAppTableRecord>(RegAppTableId, "ACAD");
+            rec<BlockTableRecord>(BlockTableId, BlockTableRecord.ModelSpace);
+            rec<BlockTableRecord>(BlockTableId, BlockTableRecord.PaperSpace);
+            Modified = mod;
+        }
+
+        /// <summary>Reads a drawing in the stand-in's text format.</summary>
+        public void ReadDwgFile(string fileName, FileShare share, bool allowCPConversion, string? password)
+        {
+            if (!File.Exists(fileName)) throw new RtException(ErrorStatus.FileNotFound, "找不到文件 " + fileName);
+            Clear();
+            Filename = Path.GetFullPath(fileName);
+            DwgText.Read(this, File.ReadAllText(fileName, Encoding.UTF8), false);
+            Modified = false;
+        }
+
+        public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string? password) =>
+            ReadDwgFile(fileName, FileShare.Read, allowCPConversion, password);
+
+        /// <summary>The whole file is read by ReadDwgFile, so there is nothing left to load.</summary>
+        public void CloseInput(bool closeFile) { }
+
+        public void SaveAs(string fileName, DwgVersion version)
+        {
+            var full = Path.GetFullPath(fileName);
+            Directory.CreateDirectory(Path.GetDirectoryName(full)!);
+            File.WriteAllText(full, DwgText.Write(this, false), new UTF8Encoding(false));
+            Filename = full;
+            Modified = false;
+        }
+
+        /// <summary>A copy of the whole drawing in a new database.</summary>
+        public Database Wblock()
+        {
+            var db = new Database(false, true);
+            DwgText.Read(db, DwgText.Write(this, true), true);
+            foreach (var o in db.All.Where(o => o.IsErased).ToList()) db._objects.Remove(o.H);
+            db.Modified = false;
+            return db;
+        }
+
+        /// <summary>A new drawing whose model space holds the entities of one block definition,
+        /// with the layers, linetypes, styles and blocks they use.</summary>
+        public Database Wblock(ObjectId blockId)
+        {
+            var db = new Database(true, true);
+            var src = (BlockTableRecord)blockId.Db!.Find(blockId.H)!;
+            new DwgText.Cloner(this, db, "").CopyEntities(src, db.Tbl<BlockTableRecord>(SymbolUtilityServices.GetBlockModelSpaceId(db)));
+            db.Modified = false;
+            return db;
+        }
+
+        /// <summary>Copies the model space of another drawing into a new block definition.</summary>
+        public ObjectId Insert(string blockName, Database dataBase, bool preserveSourceDatabase)
+        {
+            var btr = new BlockTableRecord { Name = blockName };
+            var id = Tbl<BlockTable>(BlockTableId).Add(btr);
+            new DwgText.Cloner(dataBase, this, "").CopyEntities(dataBase.Tbl<BlockTableRecord>(SymbolUtilityServices.GetBlockModelSpaceId(dataBase)), btr);
+            return id;
+        }
+
+        public ObjectId OverlayXref(string fileName, string blockName) => AttachXref(fileName, blockName, true);
+        public ObjectId AttachXref(string fileName, string blockName) => AttachXref(fileName, blockName, false);
+
+        ObjectId AttachXref(string fileName, string blockName, bool overlay)
+        {
+            var btr = new BlockTableRecord { Name = blockName, PathName = fileName, IsFromExternalReference = true, IsOverlay = overlay };
+            var id = Tbl<BlockTable>(BlockTableId).Add(btr);
+            Resolve(btr);
+            return id;
+        }
+
+        /// <summary>Reads an xref's drawing into its block: entities, and its symbols as
+        /// dependent records named "xref|name". A relative path is taken from the host's folder.</summary>
+        internal void Resolve(BlockTableRecord xref)
+        {
+            foreach (var id in xref.Ids.ToList()) _objects.Remove(id.H);
+            xref.Ids.Clear();
+            var path = xref.PathName.Replace('\\', Path.DirectorySeparatorChar);
+            if (!Path.IsPathRooted(path) && Filename.Length > 0) path = Path.Combine(Path.GetDirectoryName(Filename)!, path);
+            xref.IsResolved = File.Exists(path);
+            if (!xref.IsResolved) return;
+            using var src = new Database(false, true);
+            src.ReadDwgFile(path, FileShare.Read, true, null);
+            new DwgText.Cloner(src, this, xref.Name + "|").CopyEntities(src.Tbl<BlockTableRecord>(SymbolUtilityServices.GetBlockModelSpaceId(src)), xref);
+        }
+
+        public void ReloadXrefs(ObjectIdCollection ids)
+        {
+            foreach (ObjectId id in ids) if (Find(id.H) is BlockTableRecord { IsFromExternalReference: true } x) Resolve(x);
+        }
+
+        /// <summary>Erases the xref's block, its references and its dependent symbols.</summary>
+        public void DetachXref(ObjectId xrefId)
+        {
+            var x = Find(xrefId.H) as BlockTableRecord;
+            if (x is not { IsFromExternalReference: true }) throw new RtException(ErrorStatus.NotApplicable, "not an xref");
+            var prefix = x.Name + "|";
+            foreach (var o in All.ToList())
+                if (o is BlockReference br && br.BlockTableRecord == xrefId || o is SymbolTableRecord r && r.Name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                    o.IsErased = true;
+            x.IsErased = true;
+            Modified = true;
+        }
+
+        /// <summary>Keeps in ids only the symbol records that nothing uses and that may go.</summary>
+        public void Purge(ObjectIdCollection ids)
+        {
+            var used = new HashSet<ObjectId> { Clayer };
+            foreach (var o in All)
+            {
+                if (o.IsErased || o.Db != this) continue;
+                if (o is Entity e && Find(e.OwnerId.H) is { IsErased: true }) continue;
+                foreach (var r in o.Refs()) used.Add(r);
+            }
+            ids.Items.RemoveAll(id => used.Contains(id) || Find(id.H) is not SymbolTableRecord { IsErased: false, Purgeable: true });
+        }
+
+        public void Dispose() { }
+    }
+
+    public sealed class TransactionManager
+    {
+        readonly Database _db;
+        internal TransactionManager(Database db) { _db = db; }
+        public Transaction StartTransaction() => new(_db, true);
+        public Transaction StartOpenCloseTransaction() => new(_db, false);
+        public Transaction? TopTransaction => _db.Open.Count > 0 ? _db.Open.Peek() : null;
+    }
+
+    /// <summary>A transaction keeps a copy of the drawing when it starts: Commit keeps the
+    /// changes, Dispose without Commit puts the copy back. An open-close transaction keeps no
+    /// copy, so its changes stand either way.</summary>
+    public class Transaction : IDisposable
+    {
+        readonly Database _db;
+        readonly string? _before;
+        readonly bool _modified;
+        bool _ended;
+
+        internal Transaction(Database db, bool undoable)
+        {
+            _db = db; _modified = db.Modified;
+            if (undoable) { _before = DwgText.Write(db, true); db.Open.Push(this); }
+        }
+
+        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
+
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
+        {
+            if (id.IsNull) throw new RtException(ErrorStatus.NullObjectId);
+            var o = id.Db!.Find(id.H) ?? throw new RtException(ErrorStatus.KeyNotFound, "no object " + id);
+            if (o.IsErased && !openErased) throw new RtException(ErrorStatus.WasErased, "object " + id + " was erased");
+            if (mode == OpenMode.ForWrite) o.UpgradeOpen();
+            return o;
+        }
+
+        public void AddNewlyCreatedDBObject(DBObject obj, bool add) { }
+
+        public void Commit() => End(true);
+        public void Abort() => End(false);
+        public void Dispose() => End(false);
+
+        void End(bool keep)
+        {
+            if (_ended) return;
+            _ended = true;
+            if (_before == null) return;
+            while (_db.Open.Count > 0 && _db.Open.Pop() != this) { }
+            if (keep) return;
+            _db.Clear();
+            DwgText.Read(_db, _before, true);
+            _db.Modified = _modified;
+        }
+    }
+
+    public abstract class DBObject : RXObject, IDisposable
+    {
+        internal Database? Db;
+        internal long H;
+        public ObjectId ObjectId => Db == null || H == 0 ? ObjectId.Null : new ObjectId(Db, H);
+        public ObjectId OwnerId { get; internal set; }
+        public Database Database => Db!;
+        public Handle Handle => new(H);
+        public bool IsErased { get; internal set; }
+        public void UpgradeOpen() { if (Db != null) Db.Modified = true; }
+        public void DowngradeOpen() { }
+
+        /// <summary>Marks the object erased; records that every drawing needs refuse.</summary>
+        public void Erase()
+        {
+            if (IsErased) throw new RtException(ErrorStatus.WasErased);
+            if (!Erasable) throw new RtException(ErrorStatus.CannotBeErasedByCaller, "cannot erase " + GetType().Name);
+            IsErased = true;
+            UpgradeOpen();
+        }
+
+        internal virtual bool Erasable => true;
+        /// <summary>The symbol records this object uses (for Purge).</summary>
+        internal virtual IEnumerable<ObjectId> Refs() { yield break; }
+        /// <summary>Reads or writes the object's properties (DwgText).</summary>
+        internal virtual void Io(DwgText.Rec r) { }
+        public void Dispose() { }
+    }
+
+    public abstract class SymbolTable : DBObject, IEnumerable
+    {
+        internal readonly List<ObjectId> Ids = new();
+        internal IEnumerable<SymbolTableRecord> Records => Ids.Select(i => Db!.Find(i.H)).OfType<SymbolTableRecord>().Where(r => !r.IsErased);
+
+        internal ObjectId Lookup(string name) => Records.FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase))?.ObjectId ?? ObjectId.Null;
+        public bool Has(string name) => !Lookup(name).IsNull;
+        public bool Has(ObjectId id) => Ids.Contains(id) && !id.IsErased;
+        public ObjectId this[string name] { get { var id = Lookup(name); return id.IsNull ? throw new RtException(ErrorStatus.KeyNotFound, name) : id; } }
+
+        public ObjectId Add(SymbolTableRecord rec)
+        {
+            if (string.IsNullOrEmpty(rec.Name) || Has(rec.Name)) throw new RtException(ErrorStatus.DuplicateKey, "duplicate or empty name: " + rec.Name);
+            var id = Db!.Add(rec);
+            rec.OwnerId = ObjectId;
+            Ids.Add(id);
+            return id;
+        }
+
+        internal override bool Erasable => false;
+        public IEnumerator GetEnumerator() => Records.Select(r => r.ObjectId).ToList().GetEnumerator();
+    }
+
+    public sealed class BlockTable : SymbolTable { }
+    public sealed class LayerTable : SymbolTable { }
+    public sealed class LinetypeTable : SymbolTable { }
+    public sealed class TextStyleTable : SymbolTable { }
+    public sealed class DimStyleTable : SymbolTable { }
+    public sealed class RegAppTable : SymbolTable { }
+
+    public abstract class SymbolTableRecord : DBObject
+    {
+        public string Name { get; set; } = "";
+        /// <summary>Records that come from an xref carry its name and a bar: "xref|name".</summary>
+        public bool IsDependent => Name.Contains('|');
+        internal virtual bool Purgeable => Erasable && !IsDependent;
+        internal override void Io(DwgText.Rec r) { Name = r.S("name", Name); }
+    }
+
+    public sealed class LayerTableRecord : SymbolTableRecord
+    {
+        public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
+        public ObjectId LinetypeObjectId { get; set; }
+        public bool IsLocked { get; set; }
+        public bool IsFrozen { get; set; }
+        public bool IsOff { get; set; }
+        public bool IsPlottable { get; set; } = true;
+        public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
+        internal override bool Erasable => Name != "0" && !Name.Equals("Defpoints", StringComparison.OrdinalIgnoreCase);
+        internal override IEnumerable<ObjectId> Refs() { yield return LinetypeObjectId; }
+
+        internal override void Io(DwgText.Rec r)
+        {
+            base.Io(r);
+            Color = r.Color("color", Color, 7);
+            LinetypeObjectId = r.Ref("ltype", DwgText.Kind.Linetype, LinetypeObjectId, "Continuous", v => LinetypeObjectId = v);
+            IsLocked = r.B("locked", IsLocked); IsFrozen = r.B("frozen", IsFrozen); IsOff = r.B("off", IsOff);
+            IsPlottable = r.B("plot", IsPlottable, true);
+            LineWeight = (LineWeight)r.I("lw", (int)LineWeight, (int)LineWeight.ByLineWeightDefault);
+        }
+    }
+
+    public sealed class LinetypeTableRecord : SymbolTableRecord
+    {
+        public string AsciiDescription { get; set; } = "";
+        internal override bool Erasable => !new[] { "ByBlock", "ByLayer", "Continuous" }.Contains(Name, StringComparer.OrdinalIgnoreCase);
+        internal override void Io(DwgText.Rec r) { base.Io(r); AsciiDescription = r.S("desc", AsciiDescription); }
+    }
+
+    public sealed class TextStyleTableRecord : SymbolTableRecord
+    {
+        public string FileName { get; set; } = "txt";
+        internal override bool Erasable => !Name.Equals("Standard", StringComparison.OrdinalIgnoreCase);
+        internal override void Io(DwgText.Rec r) { base.Io(r); FileName = r.S("font", FileName, "txt"); }
+    }
+
+    public sealed class DimStyleTableRecord : SymbolTableRecord
+    {
+        internal override bool Erasable => !Name.Equals("Standard", StringComparison.OrdinalIgnoreCase);
+    }
+
+    public sealed class RegAppTableRecord : SymbolTableRecord
+    {
+        internal override bool Erasable => !Name.Equals("ACAD", StringComparison.OrdinalIgnoreCase);
+    }
+
+    public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable
+    {
+        internal const string ModelSpace = "*Model_Space", PaperSpace = "*Paper_Space";
+        internal readonly List<ObjectId> Ids = new();
+        internal ObjectId SortentsId;
+        public Point3d Origin { get; set; }
+        public string PathName { get; set; } = "";
+        public bool IsFromExternalReference { get; internal set; }
+        internal bool IsOverlay;
+        public bool IsResolved { get; internal set; }
+        public bool IsLayout => Name.Equals(ModelSpace, StringComparison.OrdinalIgnoreCase) || Name.StartsWith(PaperSpace, StringComparison.OrdinalIgnoreCase);
+        public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
+        public bool IsDynamicBlock => false;
+        internal override bool Erasable => !IsLayout;
+        internal override bool Purgeable => Erasable && !IsDependent && !IsFromExternalReference;
+
+        public ObjectId AppendEntity(Entity e)
+        {
+            if (Db == null) throw new RtException(ErrorStatus.NotApplicable, "block is not in a database");
+            var id = Db.Add(e);
+            e.OwnerId = ObjectId;
+            Ids.Add(id);
+            return id;
+        }
+
+        /// <summary>The block's draw order; made the first time it is asked for.</summary>
+        public ObjectId DrawOrderTableId
+        {
+            get
+            {
+                if (SortentsId.IsNull) { var t = new DrawOrderTable(); SortentsId = Db!.Add(t); t.OwnerId = ObjectId; }
+                return SortentsId;
+            }
+        }
+
+        internal IEnumerable<Entity> Entities => Ids.Select(i => Db!.Find(i.H)).OfType<Entity>().Where(e => !e.IsErased);
+        public IEnumerator GetEnumerator() => Entities.Select(e => e.ObjectId).ToList().GetEnumerator();
+
+        internal override void Io(DwgText.Rec r)
+        {
+            base.Io(r);
+            Origin = r.P("origin", Origin);
+            PathName = r.S("xref", PathName);
+            IsFromExternalReference = PathName.Length > 0;
+            IsOverlay = r.B("overlay", IsOverlay);
+        }
+    }
+
+    /// <summary>The draw order of one block: the entities' ids, bottom first.</summary>
+    public sealed class DrawOrderTable : DBObject
+    {
+        internal readonly List<ObjectId> Order = new();
+
+        /// <summary>Entities not yet ordered follow in the block's own order.</summary>
+        public ObjectIdCollection GetFullDrawOrder(byte honorSortentsMask)
+        {
+            var owner = (BlockTableRecord)Db!.Find(OwnerId.H)!;
+            var ids = Order.Where(i => !i.IsErased && owner.Ids.Contains(i)).ToList();
+            ids.AddRange(owner.Entities.Select(e => e.ObjectId).Where(i => !ids.Contains(i)));
+            return new ObjectIdCollection(ids.ToArray());
+        }
+
+        public void MoveToBottom(ObjectIdCollection ids)
+        {
+            var all = GetFullDrawOrder(0).Items;
+            Order.Clear();
+            Order.AddRange(ids.Items.Concat(all.Where(i => !ids.Contains(i))));
+            UpgradeOpen();
+        }
+
+        public void MoveToTop(ObjectIdCollection ids)
+        {
+            var all = GetFullDrawOrder(0).Items;
+            Order.Clear();
+            Order.AddRange(all.Where(i => !ids.Contains(i)).Concat(ids.Items));
+            UpgradeOpen();
+        }
+
+        internal override void Io(DwgText.Rec r) => r.Handles("order", Order);
+    }
+}
