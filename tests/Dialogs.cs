@@ -1,0 +1,58 @@
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Galrano.Tests
+{
+    /// <summary>Runs acad.exe inside the test process, with windows, and answers its dialogs
+    /// from a timer on the dialogs' own thread: each step gets the open form and returns true
+    /// once it has done its part. The host writes to its own standard output.</summary>
+    public static class Dialogs
+    {
+        public static void Run(Acad t, IEnumerable<Func<Form, bool>> steps, params string[] args)
+        {
+            var todo = new Queue<Func<Form, bool>>(steps);
+            var timer = new Timer { Interval = 150 };
+            timer.Tick += (_, _) =>
+            {
+                var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible);
+                if (f != null && todo.Count > 0 && todo.Peek()(f)) todo.Dequeue();
+            };
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(t.Dir, "cfg"));
+            Environment.SetEnvironmentVariable("HOME", t.Dir);
+            timer.Start();
+            try { AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "acad.exe"), args); }
+            finally { timer.Stop(); }
+            Assert.Empty(todo);
+        }
+
+        public static T Find<T>(Control c, string textStart) where T : Control =>
+            c.Controls.Cast<Control>().SelectMany(x => x is T && x.Text.StartsWith(textStart) ? new[] { x } : x.HasChildren ? new Control[] { Find<T>(x, textStart) } : new Control[0])
+             .OfType<T>().FirstOrDefault()!;
+
+        /// <summary>The text of a message box (Mono draws it, so it sits in a field).</summary>
+        public static string Message(Form f) =>
+            f.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(x => x.FieldType == typeof(string)).Select(x => (string)x.GetValue(f)).FirstOrDefault(s => s != null && s != f.Text) ?? "";
+
+        /// <summary>A step that clicks a button or radio button of the named dialog.</summary>
+        public static Func<Form, bool> Click(string dialog, string text, Action<Form>? first = null) => f =>
+        {
+            if (f.Name != dialog) return false;
+            first?.Invoke(f);
+            var c = Find<ButtonBase>(f, text);
+            // Later, outside the timer's tick: a click may open a modal box, and the timer
+            // does not tick again while its handler runs.
+            f.BeginInvoke(new Action(() => { if (c is RadioButton r) r.PerformClick(); else ((Button)c).PerformClick(); }));
+            return true;
+        };
+
+        /// <summary>A step that closes a message box captioned so, keeping its text.</summary>
+        public static Func<Form, bool> Close(string caption, List<string> said) => f =>
+        {
+            if (f.Text != caption) return false;
+            said.Add(Message(f));
+            f.Close();
+            return true;
+        };
+    }
+}
