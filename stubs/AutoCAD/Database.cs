@@ -83,6 +83,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public string Filename { get; internal set; } = "";
+        /// <summary>The drawing's base point: where it sits when inserted or attached.</summary>
+        public Point3d Insbase { get; set; }
         public TransactionManager TransactionManager { get; }
         public ObjectId BlockTableId => new(this, 1);
         public ObjectId LayerTableId => new(this, 2);
@@ -111,7 +113,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return o.ObjectId;
         }
 
-        internal void Clear() { _objects.Clear(); NextHandle = 16; EnsureTables(); }
+        internal void Clear() { _objects.Clear(); NextHandle = 16; _clayer = default; Insbase = default; EnsureTables(); }
 
         internal void EnsureTables()
         {
@@ -183,6 +185,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var db = new Database(true, true);
             var src = (BlockTableRecord)blockId.Db!.Find(blockId.H)!;
+            db.Insbase = src.Origin;
             new DwgText.Cloner(this, db, "").CopyEntities(src, db.Tbl<BlockTableRecord>(SymbolUtilityServices.GetBlockModelSpaceId(db)));
             db.Modified = false;
             return db;
@@ -191,7 +194,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Copies the model space of another drawing into a new block definition.</summary>
         public ObjectId Insert(string blockName, Database dataBase, bool preserveSourceDatabase)
         {
-            var btr = new BlockTableRecord { Name = blockName };
+            var btr = new BlockTableRecord { Name = blockName, Origin = dataBase.Insbase };
             var id = Tbl<BlockTable>(BlockTableId).Add(btr);
             new DwgText.Cloner(dataBase, this, "").CopyEntities(dataBase.Tbl<BlockTableRecord>(SymbolUtilityServices.GetBlockModelSpaceId(dataBase)), btr);
             return id;
@@ -220,6 +223,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (!xref.IsResolved) return;
             using var src = new Database(false, true);
             src.ReadDwgFile(path, FileShare.Read, true, null);
+            xref.Origin = src.Insbase;
             new DwgText.Cloner(src, this, xref.Name + "|").CopyEntities(src.Tbl<BlockTableRecord>(SymbolUtilityServices.GetBlockModelSpaceId(src)), xref);
         }
 

@@ -214,6 +214,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var sb = new StringBuilder("# acad stand-in drawing\n");
             var head = new Rec(db, null, full);
             head.Ref("clayer", Kind.Layer, db.Clayer, "0", _ => { });
+            head.P("insbase", db.Insbase);
             if (full) head.Out.Add(("next", db.NextHandle.ToString("X")));
             sb.Append("DRAWING").Append(string.Concat(head.Out.Select(kv => " " + kv.Key + "=" + Quote(kv.Value)))).Append('\n');
             bool keep(DBObject o) => full || !o.IsErased && !(o is SymbolTableRecord { IsDependent: true });
@@ -249,6 +250,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         var (_, values) = Split(line);
                         var r = new Rec(db, values, full);
                         db.Clayer = r.Ref("clayer", Kind.Layer, db.Clayer, "0", v => db.Clayer = v);
+                        db.Insbase = r.P("insbase", db.Insbase);
                         if (values.TryGetValue("next", out var nx)) db.NextHandle = long.Parse(nx, NumberStyles.HexNumber);
                         fix.AddRange(r.Fixups);
                         continue;

@@ -27,7 +27,7 @@ namespace Galrano.Acad.Underlay
         /// Returns the first entity in model-space order whose layer name contains the marker text,
         /// ignoring case, or null if none qualifies.
         /// </summary>
-        public static (Point2d, Point2d)? FindLine(Database db)
+        public static (Point2d P, Point2d Q)? FindLine(Database db)
         {
             using var tr = db.TransactionManager.StartOpenCloseTransaction();
             var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);

@@ -5,7 +5,6 @@
  * window. The plug-in names are those of their log and settings files.
  */
 using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
@@ -47,7 +46,8 @@ namespace Galrano.Acad
             switch (name.ToLowerInvariant())
             {
                 case "dwg-slim": return new DwgSlim.Plugin().Execute(doc, a);
-                default: return "THLRUN：不认识的插件「" + name + "」（可用：dwg-slim）。";
+                case "dwg-underlay": return new Underlay.Plugin().Execute(doc, a);
+                default: return "THLRUN：不认识的插件「" + name + "」（可用：dwg-slim、dwg-underlay）。";
             }
         }
     }
