@@ -12,17 +12,24 @@ namespace Galrano.Tests
         public static void Run(Acad t, IEnumerable<Func<Form, bool>> steps, params string[] args)
         {
             var todo = new Queue<Func<Form, bool>>(steps);
+            var seen = new List<Form>();
             var timer = new Timer { Interval = 150 };
             timer.Tick += (_, _) =>
             {
                 var f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Visible);
+                if (f != null && !seen.Contains(f)) seen.Add(f);
                 if (f != null && todo.Count > 0 && todo.Peek()(f)) todo.Dequeue();
             };
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(t.Dir, "cfg"));
             Environment.SetEnvironmentVariable("HOME", t.Dir);
             timer.Start();
             try { AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "acad.exe"), args); }
-            finally { timer.Stop(); }
+            finally
+            {
+                timer.Stop();
+                // Mono's finalizer fails on forms left undisposed, so they go now.
+                foreach (var f in Enumerable.Reverse(seen)) f.Dispose();
+            }
             Assert.Empty(todo);
         }
 
