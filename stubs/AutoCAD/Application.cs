@@ -38,7 +38,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static Windows.Window? MainWindow { get; internal set; }
         public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
         public static DialogResult ShowModalDialog(Form form) => form.ShowDialog();
-        public static DialogResult ShowModalDialog(IWin32Window? owner, Form form, bool persistSizeAndPosition) => owner == null ? form.ShowDialog() : form.ShowDialog(owner);
     }
 }
 
@@ -102,7 +101,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
         public void WriteMessage(string message) => Console.Write(message);
-        public void WriteMessage(string format, params object[] args) => Console.Write(format, args);
         public void Regen() { }
 
         public PromptResult GetString(PromptStringOptions o)

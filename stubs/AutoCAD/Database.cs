@@ -15,7 +15,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
     public enum DwgVersion { Current = 0, AC1032 = 0, Newest = 0 }
-    public enum FileOpenMode { OpenForReadAndReadShare = 1, OpenForReadAndWriteNoShare = 2, OpenForReadAndAllShare = 3, OpenTryForReadShare = 4 }
 
     public struct Handle
     {
@@ -31,7 +30,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal ObjectId(Database db, long h) { Db = db; H = h; }
         public static readonly ObjectId Null = default;
         public bool IsNull => Db == null || H == 0;
-        public bool IsValid => !IsNull && Db!.Find(H) != null;
         public bool IsErased => IsNull || Db!.Find(H) is not { IsErased: false };
         public Database Database => Db!;
         public Handle Handle => new(H);
@@ -52,7 +50,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Count => Items.Count;
         public ObjectId this[int i] => Items[i];
         public int Add(ObjectId id) { Items.Add(id); return Items.Count - 1; }
-        public void Remove(ObjectId id) => Items.Remove(id);
         public bool Contains(ObjectId id) => Items.Contains(id);
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
@@ -71,7 +68,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         readonly SortedDictionary<long, DBObject> _objects = new();
         internal long NextHandle = 16;   // 1..6 are the symbol tables
-        internal readonly Stack<Transaction> Open = new();
         internal bool Modified;
         ObjectId _clayer;
 
@@ -94,9 +90,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId RegAppTableId => new(this, 6);
         public ObjectId LayerZero => Tbl<LayerTable>(LayerTableId).Lookup("0");
         public ObjectId Clayer { get => _clayer.IsErased ? LayerZero : _clayer; set => _clayer = value; }
-        public ObjectId ContinuousLinetype => Tbl<LinetypeTable>(LinetypeTableId).Lookup("Continuous");
-        public ObjectId ByLayerLinetype => Tbl<LinetypeTable>(LinetypeTableId).Lookup("ByLayer");
-        public ObjectId Textstyle => Tbl<TextStyleTable>(TextStyleTableId).Lookup("Standard");
 
         internal DBObject? Find(long h) => _objects.TryGetValue(h, out var o) ? o : null;
         internal IEnumerable<DBObject> All => _objects.Values;
@@ -154,9 +147,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Modified = false;
         }
 
-        public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string? password) =>
-            ReadDwgFile(fileName, FileShare.Read, allowCPConversion, password);
-
         /// <summary>The whole file is read by ReadDwgFile, so there is nothing left to load.</summary>
         public void CloseInput(bool closeFile) { }
 
@@ -200,12 +190,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
-        public ObjectId OverlayXref(string fileName, string blockName) => AttachXref(fileName, blockName, true);
-        public ObjectId AttachXref(string fileName, string blockName) => AttachXref(fileName, blockName, false);
-
-        ObjectId AttachXref(string fileName, string blockName, bool overlay)
+        public ObjectId OverlayXref(string fileName, string blockName)
         {
-            var btr = new BlockTableRecord { Name = blockName, PathName = fileName, IsFromExternalReference = true, IsOverlay = overlay };
+            var btr = new BlockTableRecord { Name = blockName, PathName = fileName, IsFromExternalReference = true, IsOverlay = true };
             var id = Tbl<BlockTable>(BlockTableId).Add(btr);
             Resolve(btr);
             return id;
@@ -267,7 +254,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal TransactionManager(Database db) { _db = db; }
         public Transaction StartTransaction() => new(_db, true);
         public Transaction StartOpenCloseTransaction() => new(_db, false);
-        public Transaction? TopTransaction => _db.Open.Count > 0 ? _db.Open.Peek() : null;
     }
 
     /// <summary>A transaction keeps a copy of the drawing when it starts: Commit keeps the
@@ -283,7 +269,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Transaction(Database db, bool undoable)
         {
             _db = db; _modified = db.Modified;
-            if (undoable) { _before = DwgText.Write(db, true); db.Open.Push(this); }
+            if (undoable) _before = DwgText.Write(db, true);
         }
 
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
@@ -307,9 +293,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (_ended) return;
             _ended = true;
-            if (_before == null) return;
-            while (_db.Open.Count > 0 && _db.Open.Pop() != this) { }
-            if (keep) return;
+            if (_before == null || keep) return;
             _db.Clear();
             DwgText.Read(_db, _before, true);
             _db.Modified = _modified;
@@ -326,7 +310,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle => new(H);
         public bool IsErased { get; internal set; }
         public void UpgradeOpen() { if (Db != null) Db.Modified = true; }
-        public void DowngradeOpen() { }
 
         /// <summary>Marks the object erased; records that every drawing needs refuse.</summary>
         public void Erase()
@@ -389,10 +372,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
         public ObjectId LinetypeObjectId { get; set; }
         public bool IsLocked { get; set; }
-        public bool IsFrozen { get; set; }
-        public bool IsOff { get; set; }
-        public bool IsPlottable { get; set; } = true;
-        public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
         internal override bool Erasable => Name != "0" && !Name.Equals("Defpoints", StringComparison.OrdinalIgnoreCase);
         internal override IEnumerable<ObjectId> Refs() { yield return LinetypeObjectId; }
 
@@ -401,24 +380,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
             base.Io(r);
             Color = r.Color("color", Color, 7);
             LinetypeObjectId = r.Ref("ltype", DwgText.Kind.Linetype, LinetypeObjectId, "Continuous", v => LinetypeObjectId = v);
-            IsLocked = r.B("locked", IsLocked); IsFrozen = r.B("frozen", IsFrozen); IsOff = r.B("off", IsOff);
-            IsPlottable = r.B("plot", IsPlottable, true);
-            LineWeight = (LineWeight)r.I("lw", (int)LineWeight, (int)LineWeight.ByLineWeightDefault);
+            IsLocked = r.B("locked", IsLocked);
         }
     }
 
     public sealed class LinetypeTableRecord : SymbolTableRecord
     {
-        public string AsciiDescription { get; set; } = "";
         internal override bool Erasable => !new[] { "ByBlock", "ByLayer", "Continuous" }.Contains(Name, StringComparer.OrdinalIgnoreCase);
-        internal override void Io(DwgText.Rec r) { base.Io(r); AsciiDescription = r.S("desc", AsciiDescription); }
     }
 
     public sealed class TextStyleTableRecord : SymbolTableRecord
     {
-        public string FileName { get; set; } = "txt";
         internal override bool Erasable => !Name.Equals("Standard", StringComparison.OrdinalIgnoreCase);
-        internal override void Io(DwgText.Rec r) { base.Io(r); FileName = r.S("font", FileName, "txt"); }
     }
 
     public sealed class DimStyleTableRecord : SymbolTableRecord
@@ -498,14 +471,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var all = GetFullDrawOrder(0).Items;
             Order.Clear();
             Order.AddRange(ids.Items.Concat(all.Where(i => !ids.Contains(i))));
-            UpgradeOpen();
-        }
-
-        public void MoveToTop(ObjectIdCollection ids)
-        {
-            var all = GetFullDrawOrder(0).Items;
-            Order.Clear();
-            Order.AddRange(all.Where(i => !ids.Contains(i)).Concat(ids.Items));
             UpgradeOpen();
         }
 

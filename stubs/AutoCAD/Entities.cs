@@ -123,11 +123,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class Line : Curve
     {
         Point3d _s, _e;
-        public Line() { }
-        public Line(Point3d s, Point3d e) { _s = s; _e = e; }
         public override Point3d StartPoint => _s;
         public override Point3d EndPoint => _e;
-        public void SetStartPoint(Point3d p) => _s = p;
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Thickness { get; set; }
         public double Length => _s.DistanceTo(_e);
@@ -456,8 +453,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class DBPoint : Entity
     {
-        public DBPoint() { }
-        public DBPoint(Point3d p) { Position = p; }
         public Point3d Position { get; set; }
         internal override Extents3d? Box() => Box(Position);
         internal override void Io(DwgText.Rec r) { base.Io(r); Position = r.P("at", Position); }

@@ -21,7 +21,6 @@ namespace Autodesk.AutoCAD.Runtime
         readonly Type _t;
         RXClass(Type t) { _t = t; }
         internal static RXClass Of(Type t) => All.GetOrAdd(t, x => new RXClass(x));
-        public string Name => "AcDb" + _t.Name;
         public string DxfName => DwgText.DxfName(_t);
         public bool IsDerivedFrom(RXClass other) => other._t.IsAssignableFrom(_t);
     }
@@ -98,7 +97,6 @@ namespace Autodesk.AutoCAD.Colors
     {
         readonly byte _alpha; readonly TransparencyMethod _m;
         public Transparency(byte alpha) { _alpha = alpha; _m = TransparencyMethod.ByAlpha; }
-        public Transparency(TransparencyMethod m) { _alpha = 255; _m = m; }
         public byte Alpha => _alpha;
         public bool IsByLayer => _m == TransparencyMethod.ByLayer;
         public override string ToString() => _m == TransparencyMethod.ByAlpha ? "(" + _alpha + ")" : _m.ToString();
