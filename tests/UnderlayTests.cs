@@ -216,18 +216,28 @@ namespace Galrano.Tests
         public void Thlrun_WithoutArgumentsOpensTheDialogThatChecksAndRuns()
         {
             using var t = new Acad();
-            var host = Host(t); Orig(t);
+            var host = Host(t); var orig = Orig(t); var file = Underlay(t);
             var said = new List<string>();
-            // Mono closes the first dialog after its message (see README).
+            void Texts(System.Windows.Forms.Form f, string orig, string? file_ = null)
+            {
+                var boxes = f.Controls.OfType<System.Windows.Forms.TextBox>().ToList();
+                boxes[0].Text = orig;
+                if (file_ != null) { Dialogs.Find<System.Windows.Forms.RadioButton>(f, "②").PerformClick(); boxes[1].Text = file_; }
+            }
+            // Mono closes each dialog after its message (see README), so every check has its run.
             Dialogs.Run(t, new[]
             {
-                Dialogs.Click("dwg-underlay", "套图", f => Dialogs.Find<System.Windows.Forms.TextBox>(f, "").Text = ""),
+                Dialogs.Click("dwg-underlay", "套图", f => Texts(f, "")),
+                Dialogs.Close("套图", said),
+                Dialogs.Click("dwg-underlay", "套图", f => Texts(f, orig, "")),
+                Dialogs.Close("套图", said),
+                Dialogs.Click("dwg-underlay", "套图", f => Texts(f, "", file)),
                 Dialogs.Close("套图", said),
                 Dialogs.Click("dwg-underlay", "套图"),
                 Dialogs.Close("eldaria · 套图", said),
-            }, host, "THLRUN", "dwg-underlay", "THLRUN", "dwg-underlay", "QSAVE");
-            Assert.Equal("请选择瘦身前的原图。", said[0]);
-            Assert.StartsWith("套图完成（按原图位置", said[1]);
+            }, new[] { host }.Concat(Enumerable.Repeat(new[] { "THLRUN", "dwg-underlay" }, 4).SelectMany(x => x)).Concat(new[] { "QSAVE" }).ToArray());
+            Assert.Equal(new[] { "请选择瘦身前的原图。", "请选择建筑底图 DWG。", "自动对位要参照原图：请在上面选择原图。" }, said.Take(3));
+            Assert.StartsWith("套图完成（按原图位置", said[3]);
             AssertCarries(Placed(Acad.Read(host), "A-底图"), Matrix3d.Identity, X);
         }
 
