@@ -274,16 +274,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     throw new RtException(ErrorStatus.FilerError, $"line {n}: {ex.Message}");
                 }
             }
-            foreach (var (kind, name, set) in fix) set(Block(db, name, kind));
+            foreach (var (kind, name, set) in fix) set(Record(db, name, kind));
             if (full) return;
             db.EnsureDefaults();
             foreach (var b in db.All.OfType<BlockTableRecord>().Where(b => b.IsFromExternalReference && !b.IsErased).ToList()) db.Resolve(b);
         }
 
         /// <summary>The record of that name, made when missing.</summary>
-        static BlockTableRecord Block(Database db, string name) => (BlockTableRecord)db.Find(Block(db, name, Kind.Block).H)!;
+        static BlockTableRecord Block(Database db, string name) => (BlockTableRecord)db.Find(Record(db, name, Kind.Block).H)!;
 
-        static ObjectId Block(Database db, string name, Kind kind)
+        static ObjectId Record(Database db, string name, Kind kind)
         {
             var t = db.Tbl<SymbolTable>(TableOf(db, kind));
             var id = t.Lookup(name);
@@ -322,7 +322,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 var id = table.Lookup(dstName);
                 if (!id.IsNull) return id;
                 var srcId = _src.Tbl<SymbolTable>(TableOf(_src, kind)).Lookup(name);
-                if (srcId.IsNull) return Block(_dst, dstName, kind);
+                if (srcId.IsNull) return Record(_dst, dstName, kind);
                 var srcRec = (SymbolTableRecord)_src.Find(srcId.H)!;
                 var (o, rec, _) = Parse(_dst, Line(srcRec, false), false);
                 var copy = (SymbolTableRecord)o;

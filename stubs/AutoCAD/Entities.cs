@@ -72,7 +72,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Transparency = a < 0 ? default : new Transparency((byte)a);
         }
 
-        internal static Extents3d Box(params Point3d[] pts)
+        internal static Extents3d BoxOf(params Point3d[] pts)
         {
             var e = new Extents3d(pts[0], pts[0]);
             foreach (var p in pts) e.AddPoint(p);
@@ -90,7 +90,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     double t = t0 + k * Math.PI;
                     if (t > a && t < b) ts.Add(t);
                 }
-            return Box(ts.Select(t => c + u * Math.Cos(t) + v * Math.Sin(t)).ToArray());
+            return BoxOf(ts.Select(t => c + u * Math.Cos(t) + v * Math.Sin(t)).ToArray());
         }
     }
 
@@ -117,7 +117,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (t < StartParam - 1e-9 || t > EndParam + 1e-9) throw new RtException(ErrorStatus.InvalidInput, "parameter out of range");
         }
 
-        internal override Extents3d? Box() => Box(Enumerable.Range(0, 257).Select(i => GetPointAtParameter(StartParam + (EndParam - StartParam) * i / 256)).ToArray());
+        internal override Extents3d? Box() => BoxOf(Enumerable.Range(0, 257).Select(i => GetPointAtParameter(StartParam + (EndParam - StartParam) * i / 256)).ToArray());
     }
 
     public sealed class Line : Curve
@@ -131,7 +131,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override double EndParam => Length;
         public override Point3d GetPointAtParameter(double t) { Check(t); return Length == 0 ? _s : _s + (_e - _s) * (t / Length); }
         public override double GetDistanceAtParameter(double t) { Check(t); return t; }
-        internal override Extents3d? Box() => Box(_s, _e);
+        internal override Extents3d? Box() => BoxOf(_s, _e);
 
         internal override void Io(DwgText.Rec r)
         {
@@ -301,7 +301,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override Extents3d? Box()
         {
             if (_v.Count == 0) return null;
-            var e = Box(GetPoint3dAt(0));
+            var e = BoxOf(GetPoint3dAt(0));
             for (int i = 0; i < EndParam; i++)
             {
                 e.AddPoint(GetPoint3dAt((i + 1) % _v.Count));
@@ -440,7 +440,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double PatternScale { get; set; } = 1;
         public double PatternAngle { get; set; }
         public int NumberOfLoops => _loops.Count;
-        internal override Extents3d? Box() => _loops.Sum(l => l.Count) == 0 ? null : Box(_loops.SelectMany(l => l).ToArray());
+        internal override Extents3d? Box() => _loops.Sum(l => l.Count) == 0 ? null : BoxOf(_loops.SelectMany(l => l).ToArray());
 
         internal override void Io(DwgText.Rec r)
         {
@@ -454,7 +454,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class DBPoint : Entity
     {
         public Point3d Position { get; set; }
-        internal override Extents3d? Box() => Box(Position);
+        internal override Extents3d? Box() => BoxOf(Position);
         internal override void Io(DwgText.Rec r) { base.Io(r); Position = r.P("at", Position); }
     }
 }
