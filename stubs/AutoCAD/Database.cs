@@ -192,7 +192,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public ObjectId OverlayXref(string fileName, string blockName)
         {
-            var btr = new BlockTableRecord { Name = blockName, PathName = fileName, IsFromExternalReference = true, IsOverlay = true };
+            var btr = new BlockTableRecord { Name = blockName, PathName = fileName, IsFromExternalReference = true };
             var id = Tbl<BlockTable>(BlockTableId).Add(btr);
             Resolve(btr);
             return id;
@@ -206,8 +206,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             xref.Ids.Clear();
             var path = xref.PathName.Replace('\\', Path.DirectorySeparatorChar);
             if (!Path.IsPathRooted(path) && Filename.Length > 0) path = Path.Combine(Path.GetDirectoryName(Filename)!, path);
-            xref.IsResolved = File.Exists(path);
-            if (!xref.IsResolved) return;
+            if (!File.Exists(path)) return;
             using var src = new Database(false, true);
             src.ReadDwgFile(path, FileShare.Read, true, null);
             xref.Origin = src.Insbase;
@@ -412,8 +411,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Origin { get; set; }
         public string PathName { get; set; } = "";
         public bool IsFromExternalReference { get; internal set; }
-        internal bool IsOverlay;
-        public bool IsResolved { get; internal set; }
         public bool IsLayout => Name.Equals(ModelSpace, StringComparison.OrdinalIgnoreCase) || Name.StartsWith(PaperSpace, StringComparison.OrdinalIgnoreCase);
         public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
         public bool IsDynamicBlock => false;
@@ -448,7 +445,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Origin = r.P("origin", Origin);
             PathName = r.S("xref", PathName);
             IsFromExternalReference = PathName.Length > 0;
-            IsOverlay = r.B("overlay", IsOverlay);
         }
     }
 
