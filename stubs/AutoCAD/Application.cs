@@ -38,6 +38,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static Windows.Window? MainWindow { get; internal set; }
         public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
         public static DialogResult ShowModalDialog(Form form) => form.ShowDialog();
+        public static DialogResult ShowModalDialog(IWin32Window? owner, Form form, bool persist) => form.ShowDialog(owner);
     }
 }
 
@@ -82,7 +83,18 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptPointOptions(string message) : base(message) { }
         public bool UseBasePoint { get; set; }
         public Point3d BasePoint { get; set; }
+        /// <summary>An empty answer (Enter) gives PromptStatus.None instead of an error.</summary>
+        public bool AllowNone { get; set; }
     }
+
+    public sealed class PromptCornerOptions : PromptOptions
+    {
+        public PromptCornerOptions(string message, Point3d basePoint) : base(message) { BasePoint = basePoint; }
+        public Point3d BasePoint { get; }
+    }
+
+    /// <summary>Hands the drawing to the user while a dialog waits; the host has no windows to hide.</summary>
+    public sealed class EditorUserInteraction : IDisposable { public void Dispose() { } }
 
     public class PromptResult
     {
@@ -109,16 +121,26 @@ namespace Autodesk.AutoCAD.EditorInput
             return s == null ? new PromptResult(PromptStatus.Cancel, "") : new PromptResult(PromptStatus.OK, o.AllowSpaces ? s : s.Split(' ')[0]);
         }
 
-        /// <summary>A point typed as x,y or x,y,z.</summary>
-        public PromptPointResult GetPoint(PromptPointOptions o)
+        public EditorUserInteraction StartUserInteraction(IntPtr window) => new();
+
+        /// <summary>A point typed as x,y or x,y,z, or as @dx,dy from the base point when one is used.</summary>
+        public PromptPointResult GetPoint(PromptPointOptions o) => Point(o.Message, o.AllowNone, o.UseBasePoint ? o.BasePoint : null);
+
+        /// <summary>The other corner of a box from the base point, typed like a point.</summary>
+        public PromptPointResult GetCorner(PromptCornerOptions o) => Point(o.Message, false, o.BasePoint);
+
+        static PromptPointResult Point(string message, bool allowNone, Point3d? from)
         {
-            var s = CommandLine.Answer(o.Message);
+            var s = CommandLine.Answer(message);
             if (s == null) return new PromptPointResult(PromptStatus.Cancel, default);
-            var t = s.Split(',');
+            if (s.Trim().Length == 0) return new PromptPointResult(allowNone ? PromptStatus.None : PromptStatus.Error, default);
+            var rel = from is { } && s.StartsWith("@");
+            var t = (rel ? s.Substring(1) : s).Split(',');
             if (t.Length is < 2 or > 3 || !Array.TrueForAll(t, x => double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out _)))
                 return new PromptPointResult(PromptStatus.Error, default);
             var v = Array.ConvertAll(t, x => double.Parse(x, CultureInfo.InvariantCulture));
-            return new PromptPointResult(PromptStatus.OK, new Point3d(v[0], v[1], v.Length > 2 ? v[2] : 0));
+            var p = new Point3d(v[0], v[1], v.Length > 2 ? v[2] : 0);
+            return new PromptPointResult(PromptStatus.OK, rel ? from!.Value + p.GetAsVector() : p);
         }
     }
 }

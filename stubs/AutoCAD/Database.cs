@@ -1,6 +1,7 @@
-// Stand-in for the AutoCAD .NET API (Autodesk.AutoCAD.DatabaseServices): an in-memory drawing
-// database with ids, handles, owners, transactions and symbol tables, written from the plug-ins'
-// calls. Not Autodesk code. Drawings are read and saved in the stand-in's text format (DwgText.cs).
+// Stand-in for the AutoCAD .NET API (Autodesk.AutoCAD.DatabaseServices, and .GraphicsInterface's
+// font descriptor): an in-memory drawing database with ids, handles, owners, transactions and
+// symbol tables, written from the plug-ins' calls. Not Autodesk code. Drawings are read and saved
+// in the stand-in's text format (DwgText.cs).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,12 +10,15 @@ using System.Linq;
 using System.Text;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.GraphicsInterface;
 using RtException = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
-    public enum DwgVersion { Current = 0, AC1032 = 0, Newest = 0 }
+    public enum DwgVersion { Current = 0, AC1032 = 0, Newest = 0, AC1027 = -1 }
+    public enum UnitsValue { Undefined = 0, Inches = 1, Feet = 2, Millimeters = 4, Centimeters = 5, Meters = 6 }
+    public enum DuplicateRecordCloning { Ignore = 1 }
 
     public struct Handle
     {
@@ -54,6 +58,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
+    /// <summary>WblockCloneObjects's record of its copies; nothing reads it, so it keeps none.</summary>
+    public sealed class IdMapping { }
+
     public static class HostApplicationServices
     {
         public static Database? WorkingDatabase { get; set; }
@@ -67,15 +74,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class Database : IDisposable
     {
         readonly SortedDictionary<long, DBObject> _objects = new();
-        internal long NextHandle = 16;   // 1..6 are the symbol tables
+        internal long NextHandle = 16;   // 1..6 are the symbol tables, 7 to 9 the dictionaries
         internal bool Modified;
-        ObjectId _clayer;
+        ObjectId _clayer, _textstyle;
+        internal ObjectId Ctab;
 
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
             TransactionManager = new TransactionManager(this);
             EnsureTables();
-            if (buildDefaultDrawing) EnsureDefaults();
+            if (buildDefaultDrawing) { EnsureDefaults(); Insunits = UnitsValue.Millimeters; }
         }
 
         public string Filename { get; internal set; } = "";
@@ -88,12 +96,34 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId TextStyleTableId => new(this, 4);
         public ObjectId DimStyleTableId => new(this, 5);
         public ObjectId RegAppTableId => new(this, 6);
+        public ObjectId NamedObjectsDictionaryId => new(this, 7);
+        /// <summary>The layouts by name, "Model" among them.</summary>
+        public ObjectId LayoutDictionaryId => new(this, 8);
         public ObjectId LayerZero => Tbl<LayerTable>(LayerTableId).Lookup("0");
         public ObjectId Clayer { get => _clayer.IsErased ? LayerZero : _clayer; set => _clayer = value; }
+        /// <summary>The current text style, Standard unless set.</summary>
+        public ObjectId Textstyle { get => _textstyle.IsErased ? Tbl<TextStyleTable>(TextStyleTableId).Lookup("Standard") : _textstyle; set => _textstyle = value; }
+        public UnitsValue Insunits { get; set; }
+        /// <summary>Keeps the changes made to an xref's layers when it is reloaded.</summary>
+        public bool Visretain { get; set; } = true;
+        /// <summary>The stand-in saves no passwords or signatures, so there are none.</summary>
+        public object? SecurityParameters => null;
 
         internal DBObject? Find(long h) => _objects.TryGetValue(h, out var o) ? o : null;
         internal IEnumerable<DBObject> All => _objects.Values;
         internal T Tbl<T>(ObjectId id) where T : DBObject => (T)Find(id.H)!;
+        internal IEnumerable<Layout> Layouts => Tbl<DBDictionary>(LayoutDictionaryId).Objects.OfType<Layout>();
+        internal Layout? CurrentLayout => Find(Ctab.H) is Layout { IsErased: false } l ? l : Layouts.FirstOrDefault(l => l.ModelType);
+
+        /// <summary>The image dictionary (ACAD_IMAGE_DICT in the named objects), made when first needed.</summary>
+        internal DBDictionary? Images(bool make)
+        {
+            if (Find(9) is DBDictionary d) return d;
+            if (!make) return null;
+            Add(d = new DBDictionary(), 9);
+            Tbl<DBDictionary>(NamedObjectsDictionaryId).Put("ACAD_IMAGE_DICT", d.ObjectId);
+            return d;
+        }
 
         /// <summary>Gives a new object its handle in this database.</summary>
         internal ObjectId Add(DBObject o, long h = 0)
@@ -106,13 +136,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return o.ObjectId;
         }
 
-        internal void Clear() { _objects.Clear(); NextHandle = 16; _clayer = default; Insbase = default; EnsureTables(); }
+        internal void Clear() { _objects.Clear(); NextHandle = 16; _clayer = _textstyle = Ctab = default; Insbase = default; EnsureTables(); }
 
         internal void EnsureTables()
         {
             if (Find(1) != null) return;
-            var tables = new DBObject[] { new BlockTable(), new LayerTable(), new LinetypeTable(), new TextStyleTable(), new DimStyleTable(), new RegAppTable() };
+            var tables = new DBObject[] { new BlockTable(), new LayerTable(), new LinetypeTable(), new TextStyleTable(), new DimStyleTable(), new RegAppTable(), new DBDictionary(), new DBDictionary() };
             for (int i = 0; i < tables.Length; i++) Add(tables[i], i + 1);
+            Tbl<DBDictionary>(NamedObjectsDictionaryId).Put("ACAD_LAYOUT", LayoutDictionaryId);
         }
 
         /// <summary>Creates the records every drawing has, where missing.</summary>
@@ -133,7 +164,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             rec<DimStyleTableRecord>(DimStyleTableId, "Standard");
             rec<RegAppTableRecord>(RegAppTableId, "ACAD");
             rec<BlockTableRecord>(BlockTableId, BlockTableRecord.ModelSpace);
+            var bt = Tbl<BlockTable>(BlockTableId);
+            if (!Layouts.Any(l => l.ModelType)) LayoutManager.Make(this, "Model", bt.Lookup(BlockTableRecord.ModelSpace));
+            if (Layouts.Any(l => !l.ModelType)) { Modified = mod; return; }
             rec<BlockTableRecord>(BlockTableId, BlockTableRecord.PaperSpace);
+            LayoutManager.Make(this, "Layout1", bt.Lookup(BlockTableRecord.PaperSpace));
             Modified = mod;
         }
 
@@ -149,6 +184,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>The whole file is read by ReadDwgFile, so there is nothing left to load.</summary>
         public void CloseInput(bool closeFile) { }
+
+        /// <summary>Saves; with bakAndRename an existing file is kept beside it as .bak.</summary>
+        public void SaveAs(string fileName, bool bakAndRename, DwgVersion version, object? security)
+        {
+            if (bakAndRename && File.Exists(fileName)) File.Copy(fileName, Path.ChangeExtension(fileName, ".bak"), true);
+            SaveAs(fileName, version);
+        }
 
         public void SaveAs(string fileName, DwgVersion version)
         {
@@ -175,7 +217,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var db = new Database(true, true);
             var src = (BlockTableRecord)blockId.Db!.Find(blockId.H)!;
-            db.Insbase = src.Origin;
+            db.Insbase = src.Origin; db.Insunits = Insunits;
             new DwgText.Cloner(this, db, "").CopyEntities(src, db.Tbl<BlockTableRecord>(SymbolUtilityServices.GetBlockModelSpaceId(db)));
             db.Modified = false;
             return db;
@@ -190,6 +232,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
+        /// <summary>The stand-in does not nest xrefs, so attaching and overlaying differ in name only.</summary>
+        public ObjectId AttachXref(string fileName, string blockName) => OverlayXref(fileName, blockName);
+
         public ObjectId OverlayXref(string fileName, string blockName)
         {
             var btr = new BlockTableRecord { Name = blockName, PathName = fileName, IsFromExternalReference = true };
@@ -202,7 +247,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// dependent records named "xref|name". A relative path is taken from the host's folder.</summary>
         internal void Resolve(BlockTableRecord xref)
         {
-            foreach (var id in xref.Ids.ToList()) _objects.Remove(id.H);
+            foreach (var e in xref.Ids.Select(i => Find(i.H)).ToList()) { _objects.Remove(e!.H); if (e is BlockReference br) br.AttIds.ForEach(a => _objects.Remove(a.H)); }
             xref.Ids.Clear();
             var path = xref.PathName.Replace('\\', Path.DirectorySeparatorChar);
             if (!Path.IsPathRooted(path) && Filename.Length > 0) path = Path.Combine(Path.GetDirectoryName(Filename)!, path);
@@ -226,20 +271,30 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var prefix = x.Name + "|";
             foreach (var o in All.ToList())
                 if (o is BlockReference br && br.BlockTableRecord == xrefId || o is SymbolTableRecord r && r.Name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-                    o.IsErased = true;
+                    o.Kill();
             x.IsErased = true;
             Modified = true;
+        }
+
+        /// <summary>Copies entities of this drawing into a block of another (or the same) drawing, with
+        /// the records they use; records the target already has are kept as they are.</summary>
+        public void WblockCloneObjects(ObjectIdCollection ids, ObjectId owner, IdMapping map, DuplicateRecordCloning cloning, bool defer)
+        {
+            var to = owner.Db?.Find(owner.H) as BlockTableRecord ?? throw new RtException(ErrorStatus.InvalidInput, "the owner must be a block");
+            new DwgText.Cloner(this, owner.Db!, "").CopyAll(ids.Items.Select(i => Find(i.H) as Entity ?? throw new RtException(ErrorStatus.NotApplicable, "not an entity: " + i)).ToList(), to);
         }
 
         /// <summary>Keeps in ids only the symbol records that nothing uses and that may go.</summary>
         public void Purge(ObjectIdCollection ids)
         {
-            var used = new HashSet<ObjectId> { Clayer };
+            var used = new HashSet<ObjectId> { Clayer, Textstyle };
+            var apps = Tbl<SymbolTable>(RegAppTableId);
             foreach (var o in All)
             {
                 if (o.IsErased || o.Db != this) continue;
                 if (o is Entity e && Find(e.OwnerId.H) is { IsErased: true }) continue;
                 foreach (var r in o.Refs()) used.Add(r);
+                foreach (var (app, _) in ResultBuffer.Groups(o.Xd)) used.Add(apps.Lookup(app));
             }
             ids.Items.RemoveAll(id => used.Contains(id) || Find(id.H) is not SymbolTableRecord { IsErased: false, Purgeable: true });
         }
@@ -315,9 +370,37 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (IsErased) throw new RtException(ErrorStatus.WasErased);
             if (!Erasable) throw new RtException(ErrorStatus.CannotBeErasedByCaller, "cannot erase " + GetType().Name);
-            IsErased = true;
+            Kill();
             UpgradeOpen();
         }
+
+        /// <summary>Marks the object and what it owns erased.</summary>
+        internal virtual void Kill() => IsErased = true;
+
+        internal List<TypedValue>? Xd;
+
+        /// <summary>All the extended data, application by application. Setting it replaces the data
+        /// of each application it names (1001); an application named with no data loses its data.</summary>
+        public ResultBuffer? XData
+        {
+            get => Xd is { Count: > 0 } ? new ResultBuffer(Xd.ToArray()) : null;
+            set
+            {
+                var groups = ResultBuffer.Groups(Xd).ToList();
+                var db = Db ?? HostApplicationServices.WorkingDatabase;
+                foreach (var (app, items) in ResultBuffer.Groups(value?.AsArray().ToList(), true))
+                {
+                    if (db != null && !db.Tbl<SymbolTable>(db.RegAppTableId).Has(app)) throw new RtException(ErrorStatus.RegappIdNotFound, "application not registered: " + app);
+                    groups.RemoveAll(g => g.App.Equals(app, StringComparison.OrdinalIgnoreCase));
+                    if (items.Length > 1) groups.Add((app, items));
+                }
+                Xd = groups.SelectMany(g => g.Items).ToList();
+                UpgradeOpen();
+            }
+        }
+
+        public ResultBuffer? GetXDataForApplication(string appName) =>
+            ResultBuffer.Groups(Xd).Where(g => g.App.Equals(appName, StringComparison.OrdinalIgnoreCase)).Select(g => new ResultBuffer(g.Items)).FirstOrDefault();
 
         internal virtual bool Erasable => true;
         /// <summary>The symbol records this object uses (for Purge).</summary>
@@ -371,6 +454,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
         public ObjectId LinetypeObjectId { get; set; }
         public bool IsLocked { get; set; }
+        public bool IsOff { get; set; }
+        public bool IsFrozen { get; set; }
+        public bool IsPlottable { get; set; } = true;
+        public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
+        public string Description { get; set; } = "";
         internal override bool Erasable => Name != "0" && !Name.Equals("Defpoints", StringComparison.OrdinalIgnoreCase);
         internal override IEnumerable<ObjectId> Refs() { yield return LinetypeObjectId; }
 
@@ -379,7 +467,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             base.Io(r);
             Color = r.Color("color", Color, 7);
             LinetypeObjectId = r.Ref("ltype", DwgText.Kind.Linetype, LinetypeObjectId, "Continuous", v => LinetypeObjectId = v);
-            IsLocked = r.B("locked", IsLocked);
+            IsLocked = r.B("locked", IsLocked); IsOff = r.B("off", IsOff); IsFrozen = r.B("frozen", IsFrozen); IsPlottable = r.B("plot", IsPlottable, true);
+            LineWeight = (LineWeight)r.I("lw", (int)LineWeight, (int)LineWeight.ByLineWeightDefault); Description = r.S("desc", Description);
         }
     }
 
@@ -390,7 +479,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class TextStyleTableRecord : SymbolTableRecord
     {
+        /// <summary>The font file (*.shx, *.ttf); empty for a style named by its TrueType face.</summary>
+        public string FileName { get; set; } = "";
+        public string BigFontFileName { get; set; } = "";
+        public FontDescriptor Font { get; set; }
+        /// <summary>The width factor.</summary>
+        public double XScale { get; set; } = 1;
+        /// <summary>The fixed height, 0 when the text gives it.</summary>
+        public double TextSize { get; set; }
         internal override bool Erasable => !Name.Equals("Standard", StringComparison.OrdinalIgnoreCase);
+
+        internal override void Io(DwgText.Rec r)
+        {
+            base.Io(r);
+            FileName = r.S("font", FileName); BigFontFileName = r.S("bigfont", BigFontFileName); XScale = r.D("xscale", XScale, 1); TextSize = r.D("size", TextSize);
+            var f = Font;
+            Font = new FontDescriptor(r.S("face", f.TypeFace ?? ""), r.B("bold", f.Bold), r.B("italic", f.Italic), r.I("charset", f.CharacterSet, 0), r.I("pitch", f.PitchAndFamily, 0));
+        }
     }
 
     public sealed class DimStyleTableRecord : SymbolTableRecord
@@ -437,6 +542,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal IEnumerable<Entity> Entities => Ids.Select(i => Db!.Find(i.H)).OfType<Entity>().Where(e => !e.IsErased);
+        public bool HasAttributeDefinitions => Entities.Any(e => e is AttributeDefinition);
+
+        /// <summary>The references to this block, wherever they are.</summary>
+        public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity) =>
+            new(Db!.All.OfType<BlockReference>().Where(b => !b.IsErased && b.BlockTableRecord == ObjectId).Select(b => b.ObjectId).ToArray());
         public IEnumerator GetEnumerator() => Entities.Select(e => e.ObjectId).ToList().GetEnumerator();
 
         internal override void Io(DwgText.Rec r)
@@ -471,5 +581,22 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal override void Io(DwgText.Rec r) => r.Handles("order", Order);
+    }
+}
+
+namespace Autodesk.AutoCAD.GraphicsInterface
+{
+    /// <summary>A TrueType font by its face name.</summary>
+    public struct FontDescriptor
+    {
+        public FontDescriptor(string typeface, bool bold, bool italic, int characterSet, int pitchAndFamily)
+        {
+            TypeFace = typeface; Bold = bold; Italic = italic; CharacterSet = characterSet; PitchAndFamily = pitchAndFamily;
+        }
+        public string TypeFace { get; }
+        public bool Bold { get; }
+        public bool Italic { get; }
+        public int CharacterSet { get; }
+        public int PitchAndFamily { get; }
     }
 }

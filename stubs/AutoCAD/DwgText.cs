@@ -9,9 +9,11 @@
 //   INSERT block=WELL-1 at=200,300 rotation=0.5 scale=2,2,2
 //
 // Symbol records come first; entities belong to the BLOCK line above them (model space before
-// any). A missing property takes its default, a named layer, linetype or style that is not
-// declared is made, and h= (the handle, hexadecimal) may be left out. Values with spaces are
-// written in double quotes. Not Autodesk code.
+// any), ATTRIB lines to the INSERT above them. LAYOUT and IMAGEDEF lines fill the layout and image
+// dictionaries; a drawing without LAYOUT lines gets "Model" and "Layout1". Any object may carry
+// xdata="1001:APP;1000:text". A missing property takes its default, a named layer, linetype,
+// style, application or image that is not declared is made, and h= (the handle, hexadecimal) may
+// be left out. Values with spaces are written in double quotes. Not Autodesk code.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -26,7 +28,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     internal static class DwgText
     {
-        internal enum Kind { Layer, Linetype, Style, Block }
+        internal enum Kind { Layer, Linetype, Style, Block, RegApp, Image }
 
         static readonly (string Name, Type Type)[] Types =
         {
@@ -35,13 +37,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ("SORTENTS", typeof(DrawOrderTable)), ("LINE", typeof(Line)), ("LWPOLYLINE", typeof(Polyline)), ("ARC", typeof(Arc)),
             ("CIRCLE", typeof(Circle)), ("ELLIPSE", typeof(Ellipse)), ("SPLINE", typeof(Spline)), ("INSERT", typeof(BlockReference)),
             ("TEXT", typeof(DBText)), ("MTEXT", typeof(MText)), ("HATCH", typeof(Hatch)), ("POINT", typeof(DBPoint)),
+            ("ATTDEF", typeof(AttributeDefinition)), ("ATTRIB", typeof(AttributeReference)), ("VIEWPORT", typeof(Viewport)),
+            ("IMAGE", typeof(RasterImage)), ("IMAGEDEF", typeof(RasterImageDef)), ("LAYOUT", typeof(Layout)), ("DICTIONARY", typeof(DBDictionary)),
         };
 
         internal static string DxfName(Type t) => Types.FirstOrDefault(x => x.Type == t).Name ?? "";
         static ObjectId TableOf(Database db, Kind k) => k switch
         {
-            Kind.Layer => db.LayerTableId, Kind.Linetype => db.LinetypeTableId, Kind.Style => db.TextStyleTableId, _ => db.BlockTableId
+            Kind.Layer => db.LayerTableId, Kind.Linetype => db.LinetypeTableId, Kind.Style => db.TextStyleTableId, Kind.RegApp => db.RegAppTableId, _ => db.BlockTableId
         };
+        /// <summary>A symbol record's or an image definition's name.</summary>
+        static string? NameOf(ObjectId id) => id.Db?.Find(id.H) switch { SymbolTableRecord s => s.Name, RasterImageDef d => d.Name, _ => null };
         static ObjectId TableOf(Database db, Type t) =>
             t == typeof(LayerTableRecord) ? db.LayerTableId : t == typeof(LinetypeTableRecord) ? db.LinetypeTableId :
             t == typeof(TextStyleTableRecord) ? db.TextStyleTableId : t == typeof(DimStyleTableRecord) ? db.DimStyleTableId :
@@ -68,6 +74,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             readonly Dictionary<string, string> _in;
             public readonly List<(string Key, string Value)> Out = new();
             public readonly List<(Kind Kind, string Name, Action<ObjectId> Set)> Fixups = new();
+            /// <summary>References by handle, which a Cloner points at the copies.</summary>
+            public readonly List<(long Handle, Action<ObjectId> Set)> HandleFixups = new();
 
             public Rec(Database db, Dictionary<string, string>? values, bool full)
             {
@@ -129,13 +137,51 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (!Reading)
                 {
                     if (Full) Out.Add((k, "#" + cur.Handle));
-                    else { var n = cur.IsNull ? def : (cur.Db!.Find(cur.H) as SymbolTableRecord)?.Name ?? def; Put(k, n, n.Equals(def, StringComparison.OrdinalIgnoreCase)); }
+                    else { var n = NameOf(cur) ?? def; Put(k, n, n.Equals(def, StringComparison.OrdinalIgnoreCase)); }
                     return cur;
                 }
                 var v = Get(k) ?? def;
                 if (v.StartsWith("#")) return new ObjectId(_db, long.Parse(v.Substring(1), NumberStyles.HexNumber));
                 if (v.Length > 0) Fixups.Add((kind, v, set));
                 return cur;
+            }
+
+            /// <summary>Symbol records by name, "A,B" (by "#handle" in a transaction's copy).</summary>
+            public void Refs(string k, Kind kind, List<ObjectId> ids)
+            {
+                var v = S(k, string.Join(",", ids.Select(i => Full ? "#" + i.Handle : NameOf(i))));
+                if (!Reading) return;
+                ids.Clear();
+                foreach (var n in v.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                    if (n.StartsWith("#")) ids.Add(new ObjectId(_db, long.Parse(n.Substring(1), NumberStyles.HexNumber)));
+                    else Fixups.Add((kind, n, ids.Add));
+            }
+
+            /// <summary>Another object of the drawing, by its handle.</summary>
+            public ObjectId Id(string k, ObjectId cur, Action<ObjectId> set)
+            {
+                var v = S(k, cur.IsNull ? "" : cur.Handle.ToString());
+                if (!Reading) return cur;
+                if (v.Length == 0) return ObjectId.Null;
+                var h = long.Parse(v, NumberStyles.HexNumber);
+                HandleFixups.Add((h, set));
+                return new ObjectId(_db, h);
+            }
+
+            /// <summary>An enum by name (a number is read too).</summary>
+            public T E<T>(string k, T cur, T def) where T : struct
+            {
+                if (Reading) return Get(k) is { } v ? (T)Enum.Parse(typeof(T), v, true) : def;
+                Put(k, cur.ToString()!, cur.Equals(def)); return cur;
+            }
+
+            /// <summary>x0,y0,x1,y1; zero when absent.</summary>
+            public Extents2d X2(string k, Extents2d cur)
+            {
+                var v = S(k, string.Join(",", new[] { cur.MinPoint.X, cur.MinPoint.Y, cur.MaxPoint.X, cur.MaxPoint.Y }.Select(Num)), "0,0,0,0");
+                if (!Reading) return cur;
+                var t = v.Split(',').Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+                return new Extents2d(t[0], t[1], t[2], t[3]);
             }
 
             public void Handles(string k, List<ObjectId> ids)
@@ -168,6 +214,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var sb = new StringBuilder(DxfName(o.GetType())).Append(" h=").Append(o.Handle);
             if (o.IsErased) sb.Append(" erased=1");
             foreach (var (k, v) in r.Out) sb.Append(' ').Append(k).Append('=').Append(Quote(v));
+            if (o.Xd is { Count: > 0 }) sb.Append(" xdata=").Append(Quote(ResultBuffer.Format(o.Xd)));
             return sb.ToString();
         }
 
@@ -206,6 +253,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var r = new Rec(db, values, full);
             o.Io(r);
             o.IsErased = values.TryGetValue("erased", out var e) && e == "1";
+            if (values.TryGetValue("xdata", out var x))
+            {
+                o.Xd = ResultBuffer.Parse(x);
+                foreach (var (app, _) in ResultBuffer.Groups(o.Xd)) r.Fixups.Add((Kind.RegApp, app, _ => { }));
+            }
             return (o, r, values.TryGetValue("h", out var h) ? long.Parse(h, NumberStyles.HexNumber) : 0);
         }
 
@@ -213,29 +265,50 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var sb = new StringBuilder("# acad stand-in drawing\n");
             var head = new Rec(db, null, full);
-            head.Ref("clayer", Kind.Layer, db.Clayer, "0", _ => { });
-            head.P("insbase", db.Insbase);
+            Head(db, head);
             if (full) head.Out.Add(("next", db.NextHandle.ToString("X")));
             sb.Append("DRAWING").Append(string.Concat(head.Out.Select(kv => " " + kv.Key + "=" + Quote(kv.Value)))).Append('\n');
             bool keep(DBObject o) => full || !o.IsErased && !(o is SymbolTableRecord { IsDependent: true });
+            void put(DBObject o)
+            {
+                sb.Append(Line(o, full)).Append('\n');
+                if (o is BlockReference br) foreach (var a in br.AttIds.Select(i => db.Find(i.H)!).Where(keep)) sb.Append(Line(a, full)).Append('\n');
+            }
             foreach (var t in new[] { db.LinetypeTableId, db.LayerTableId, db.TextStyleTableId, db.DimStyleTableId, db.RegAppTableId, db.BlockTableId })
                 foreach (var id in db.Tbl<SymbolTable>(t).Ids)
                 {
                     var rec = db.Find(id.H)!;
                     if (!keep(rec)) continue;
-                    sb.Append(Line(rec, full)).Append('\n');
+                    put(rec);
                     if (rec is not BlockTableRecord b || b.IsFromExternalReference && !full) continue;
-                    foreach (var e in b.Ids.Select(i => db.Find(i.H)!).Where(keep)) sb.Append(Line(e, full)).Append('\n');
-                    if (db.Find(b.SortentsId.H) is { } so) sb.Append(Line(so, full)).Append('\n');
+                    foreach (var e in b.Ids.Select(i => db.Find(i.H)!).Where(keep)) put(e);
+                    if (db.Find(b.SortentsId.H) is { } so) put(so);
                 }
+            foreach (var d in new[] { db.Images(false), db.Tbl<DBDictionary>(db.LayoutDictionaryId) })
+                foreach (var o in d?.Objects ?? Enumerable.Empty<DBObject>()) put(o);
             return sb.ToString();
+        }
+
+        /// <summary>The DRAWING line: current layer, text style and layout, base point, units.</summary>
+        static string Head(Database db, Rec r)
+        {
+            db.Clayer = r.Ref("clayer", Kind.Layer, db.Clayer, "0", v => db.Clayer = v);
+            db.Textstyle = r.Ref("textstyle", Kind.Style, db.Textstyle, "Standard", v => db.Textstyle = v);
+            var ctab = r.S("ctab", db.CurrentLayout?.Name ?? "Model", "Model");
+            db.Insbase = r.P("insbase", db.Insbase);
+            db.Insunits = r.E("insunits", db.Insunits, UnitsValue.Undefined);
+            db.Visretain = r.B("visretain", db.Visretain, true);
+            return ctab;
         }
 
         /// <summary>Fills an empty database. A drawing file's names are then looked up, missing
         /// records made, the defaults added and xrefs read in.</summary>
+
         internal static void Read(Database db, string text, bool full)
         {
             BlockTableRecord? cur = null;
+            BlockReference? insert = null;
+            string ctab = "Model";
             var fix = new List<(Kind Kind, string Name, Action<ObjectId> Set)>();
             int n = 0;
             foreach (var raw in text.Split('\n'))
@@ -249,8 +322,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     {
                         var (_, values) = Split(line);
                         var r = new Rec(db, values, full);
-                        db.Clayer = r.Ref("clayer", Kind.Layer, db.Clayer, "0", v => db.Clayer = v);
-                        db.Insbase = r.P("insbase", db.Insbase);
+                        ctab = Head(db, r);
                         if (values.TryGetValue("next", out var nx)) db.NextHandle = long.Parse(nx, NumberStyles.HexNumber);
                         fix.AddRange(r.Fixups);
                         continue;
@@ -263,11 +335,25 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         if (!full && table.Has(sr.Name)) throw new FormatException("duplicate name " + sr.Name);
                         db.Add(o, h); o.OwnerId = table.ObjectId; table.Ids.Add(o.ObjectId);
                         if (o is BlockTableRecord b) cur = b;
+                        insert = null;
                         continue;
                     }
+                    if (o is Layout or RasterImageDef)
+                    {
+                        var d = o is Layout ? db.Tbl<DBDictionary>(db.LayoutDictionaryId) : db.Images(true)!;
+                        var key = o is Layout l ? l.Name : ((RasterImageDef)o).Name;
+                        if (!full && d.Contains(key)) throw new FormatException("duplicate name " + key);
+                        db.Add(o, h);
+                        if (!o.IsErased) d.Put(key, o.ObjectId);
+                        insert = null;
+                        continue;
+                    }
+                    if (o is AttributeReference a) { (insert ?? throw new FormatException("ATTRIB must follow an INSERT")).Attach(a, h); continue; }
+                    if (o is DBDictionary) throw new FormatException("dictionaries are not written: they follow from the LAYOUT and IMAGEDEF lines");
                     cur ??= Block(db, BlockTableRecord.ModelSpace);
                     db.Add(o, h); o.OwnerId = cur.ObjectId;
                     if (o is DrawOrderTable) cur.SortentsId = o.ObjectId; else cur.Ids.Add(o.ObjectId);
+                    insert = o as BlockReference;
                 }
                 catch (System.Exception ex) when (ex is not RtException)
                 {
@@ -275,8 +361,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 }
             }
             foreach (var (kind, name, set) in fix) set(Record(db, name, kind));
+            if (!full)
+            {
+                db.EnsureDefaults();
+                var tabs = db.Layouts.Where(l => !l.ModelType).OrderBy(l => l.Tab).ToList();
+                for (int i = 0; i < tabs.Count; i++) tabs[i].Tab = i + 1;
+            }
+            db.Ctab = db.Layouts.FirstOrDefault(l => l.Name.Equals(ctab, StringComparison.OrdinalIgnoreCase))?.ObjectId ?? ObjectId.Null;
             if (full) return;
-            db.EnsureDefaults();
             foreach (var b in db.All.OfType<BlockTableRecord>().Where(b => b.IsFromExternalReference && !b.IsErased).ToList()) db.Resolve(b);
         }
 
@@ -285,12 +377,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         static ObjectId Record(Database db, string name, Kind kind)
         {
+            if (kind == Kind.Image) { var d = db.Images(true)!; var have = d.Lookup(name); return have.IsNull ? d.SetAt(name, new RasterImageDef()) : have; }
             var t = db.Tbl<SymbolTable>(TableOf(db, kind));
             var id = t.Lookup(name);
             if (!id.IsNull) return id;
             SymbolTableRecord rec = kind switch
             {
-                Kind.Layer => new LayerTableRecord(), Kind.Linetype => new LinetypeTableRecord(), Kind.Style => new TextStyleTableRecord(), _ => new BlockTableRecord()
+                Kind.Layer => new LayerTableRecord(), Kind.Linetype => new LinetypeTableRecord(), Kind.Style => new TextStyleTableRecord(),
+                Kind.RegApp => new RegAppTableRecord(), _ => new BlockTableRecord()
             };
             rec.Name = name;
             return t.Add(rec);
@@ -302,24 +396,56 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             readonly Database _src, _dst;
             readonly string _prefix;
+            readonly Dictionary<long, ObjectId> _copies = new();   // the copies by their originals' handles
+            List<(long Handle, Action<ObjectId> Set)> _later = new();
             public Cloner(Database src, Database dst, string prefix) { _src = src; _dst = dst; _prefix = prefix; }
 
-            public void CopyEntities(BlockTableRecord from, BlockTableRecord to)
+            public void CopyEntities(BlockTableRecord from, BlockTableRecord to) => CopyAll(from.Entities.ToList(), to);
+
+            /// <summary>Copies the entities, a block reference with its attributes; references
+            /// between them (a viewport's clip outline) then point at the copies.</summary>
+            public void CopyAll(List<Entity> entities, BlockTableRecord to)
             {
-                foreach (var e in from.Entities.ToList())
+                var outer = _later; _later = new();
+                foreach (var e in entities)
                 {
-                    var (o, rec, _) = Parse(_dst, Line(e, false), false);
-                    foreach (var (kind, name, set) in rec.Fixups) set(Map(kind, name));
-                    to.AppendEntity((Entity)o);
+                    var copy = (Entity)Copy(e);
+                    _copies[e.H] = to.AppendEntity(copy);
+                    if (e is BlockReference br) foreach (var a in br.Attributes) _copies[a.H] = ((BlockReference)copy).AttributeCollection.AppendAttribute((AttributeReference)Copy(a));
                 }
+                foreach (var (h, set) in _later) set(_copies.TryGetValue(h, out var id) ? id : ObjectId.Null);
+                _later = outer;
+            }
+
+            DBObject Copy(DBObject e)
+            {
+                var (o, rec, _) = Parse(_dst, Line(e, false), false);
+                foreach (var (kind, name, set) in rec.Fixups) set(Map(kind, name));
+                _later.AddRange(rec.HandleFixups);
+                return o;
             }
 
             ObjectId Map(Kind kind, string name)
             {
-                bool shared = kind == Kind.Layer ? name == "0" : kind == Kind.Linetype && new[] { "ByLayer", "ByBlock", "Continuous" }.Contains(name, StringComparer.OrdinalIgnoreCase);
+                bool shared = kind == Kind.Layer ? name == "0" : kind is Kind.RegApp or Kind.Image || kind == Kind.Linetype && new[] { "ByLayer", "ByBlock", "Continuous" }.Contains(name, StringComparer.OrdinalIgnoreCase);
                 var dstName = shared ? name : _prefix + name;
+                if (kind == Kind.Image)
+                {
+                    if (_dst.Images(false)?.Lookup(name) is { IsNull: false } have) return have;
+                    var def = (RasterImageDef)_dst.Find(Record(_dst, name, kind).H)!;
+                    def.SourceFileName = (_src.Find(_src.Images(false)?.Lookup(name).H ?? 0) as RasterImageDef)?.SourceFileName ?? "";
+                    return def.ObjectId;
+                }
                 var table = _dst.Tbl<SymbolTable>(TableOf(_dst, kind));
                 var id = table.Lookup(dstName);
+                if (!id.IsNull && kind == Kind.Layer && !shared && _prefix.Length > 0 && !_dst.Visretain && _src.Tbl<SymbolTable>(_src.LayerTableId).Lookup(name) is { IsNull: false } from)
+                {
+                    // Without Visretain an xref's layers take their settings from the xref again.
+                    var r = new Rec(_dst, Split(Line(_src.Find(from.H)!, false)).Values, false);
+                    var layer = (LayerTableRecord)_dst.Find(id.H)!;
+                    layer.Io(r); layer.Name = dstName;
+                    foreach (var (k, n, set) in r.Fixups) set(Map(k, n));
+                }
                 if (!id.IsNull) return id;
                 var srcId = _src.Tbl<SymbolTable>(TableOf(_src, kind)).Lookup(name);
                 if (srcId.IsNull) return Record(_dst, dstName, kind);

@@ -1,9 +1,11 @@
-// Stand-in for the AutoCAD .NET API (Autodesk.AutoCAD.DatabaseServices): the entity types, with
-// their extents, curve parameters and block transforms, written from the plug-ins' calls. Not
-// Autodesk code.
+// Stand-in for the AutoCAD .NET API (Autodesk.AutoCAD.DatabaseServices): the entity types (with
+// attributes and images), their extents, curve parameters and block transforms, written from the
+// plug-ins' calls. Not Autodesk code.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
@@ -19,6 +21,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         LineWeight080 = 80, LineWeight090 = 90, LineWeight100 = 100, LineWeight106 = 106, LineWeight120 = 120, LineWeight140 = 140,
         LineWeight158 = 158, LineWeight200 = 200, LineWeight211 = 211
     }
+
+    public enum SegmentType { Line, Arc, Coincident, Point, Empty }
+    public enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextRight = 2, TextAlign = 3, TextMid = 4, TextFit = 5 }
+    public enum TextVerticalMode { TextBase = 0, TextBottom = 1, TextVerticalMid = 2, TextTop = 3 }
+    public enum AttachmentPoint { TopLeft = 1, TopCenter, TopRight, MiddleLeft, MiddleCenter, MiddleRight, BottomLeft, BottomCenter, BottomRight }
+    public enum HatchPatternType { PreDefined }
+    [Flags] public enum HatchLoopTypes { Outermost = 1 }
 
     public abstract class Entity : DBObject
     {
@@ -41,7 +50,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public string Layer { get => NameOf(LayerId, "0"); set => LayerId = Named(Home, Home.LayerTableId, value); }
         public string Linetype { get => NameOf(LinetypeId, "ByLayer"); set => LinetypeId = Named(Home, Home.LinetypeTableId, value); }
-        public short ColorIndex { get => Color.ColorIndex; set => Color = Color.FromColorIndex(ColorMethod.ByAci, value); }
+        public int ColorIndex { get => Color.ColorIndex; set => Color = Color.FromColorIndex(ColorMethod.ByAci, (short)value); }
 
         /// <summary>Current layer, ByLayer colour, linetype and lineweight of the database.</summary>
         public void SetDatabaseDefaults(Database db)
@@ -52,7 +61,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
             LineWeight = LineWeight.ByLayer;
             LinetypeScale = 1;
+            Defaults(db);
         }
+
+        /// <summary>The database's further settings for this kind (the text style for text).</summary>
+        internal virtual void Defaults(Database db) { }
 
         /// <summary>The world box of the geometry, or null for an entity that has none.</summary>
         internal abstract Extents3d? Box();
@@ -100,8 +113,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual double StartParam => 0;
         public abstract double EndParam { get; }
         public abstract Point3d GetPointAtParameter(double t);
-        public virtual Point3d StartPoint => GetPointAtParameter(StartParam);
-        public virtual Point3d EndPoint => GetPointAtParameter(EndParam);
+        public virtual Point3d StartPoint { get => GetPointAtParameter(StartParam); set => throw new RtException(ErrorStatus.NotApplicable, "cannot move the start of a " + GetType().Name); }
+        public virtual Point3d EndPoint { get => GetPointAtParameter(EndParam); set => throw new RtException(ErrorStatus.NotApplicable, "cannot move the end of a " + GetType().Name); }
 
         /// <summary>Arc length from the start; curves without a closed form sum 256 chords.</summary>
         public virtual double GetDistanceAtParameter(double t)
@@ -111,6 +124,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             for (int i = 1; i <= 256; i++) { var q = GetPointAtParameter(StartParam + (t - StartParam) * i / 256); d += p.DistanceTo(q); p = q; }
             return d;
         }
+
+        /// <summary>Two axes across the normal: for a normal near Z, X and Y.</summary>
+        static (Vector3d U, Vector3d V) Axes(Vector3d normal)
+        {
+            var n = normal.GetNormal();
+            var u = (Math.Abs(n.X) < 1.0 / 64 && Math.Abs(n.Y) < 1.0 / 64 ? Vector3d.YAxis.CrossProduct(n) : Vector3d.ZAxis.CrossProduct(n)).GetNormal();
+            return (u, n.CrossProduct(u));
+        }
+        internal static Point3d Round(Point3d c, Vector3d normal, double r, double t) { var (u, v) = Axes(normal); return c + u * (r * Math.Cos(t)) + v * (r * Math.Sin(t)); }
+        internal static Extents3d RoundBox(Point3d c, Vector3d normal, double r, double a, double b) { var (u, v) = Axes(normal); return ArcBox(c, u * r, v * r, a, b); }
 
         protected void Check(double t)
         {
@@ -123,8 +146,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class Line : Curve
     {
         Point3d _s, _e;
-        public override Point3d StartPoint => _s;
-        public override Point3d EndPoint => _e;
+        public Line() { }
+        public Line(Point3d start, Point3d end) { _s = start; _e = end; }
+        public override Point3d StartPoint { get => _s; set => _s = value; }
+        public override Point3d EndPoint { get => _e; set => _e = value; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Thickness { get; set; }
         public double Length => _s.DistanceTo(_e);
@@ -141,23 +166,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class Circle : Curve
+    public sealed class Circle : Curve
     {
         public Point3d Center { get; set; }
         public double Radius { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public override bool Closed => true;
         public override double EndParam => 2 * Math.PI;
-        protected (Vector3d U, Vector3d V) Axes()
-        {
-            var n = Normal.GetNormal();
-            var u = Math.Abs(n.X) < 1.0 / 64 && Math.Abs(n.Y) < 1.0 / 64 ? Vector3d.YAxis.CrossProduct(n) : Vector3d.ZAxis.CrossProduct(n);
-            u = u.GetNormal();
-            return (u, n.CrossProduct(u));
-        }
-        public override Point3d GetPointAtParameter(double t) { Check(t); var (u, v) = Axes(); return Center + u * (Radius * Math.Cos(t)) + v * (Radius * Math.Sin(t)); }
-        public override double GetDistanceAtParameter(double t) { Check(t); return Radius * (t - StartParam); }
-        internal override Extents3d? Box() { var (u, v) = Axes(); return ArcBox(Center, u * Radius, v * Radius, StartParam, EndParam); }
+        public override Point3d GetPointAtParameter(double t) { Check(t); return Round(Center, Normal, Radius, t); }
+        public override double GetDistanceAtParameter(double t) { Check(t); return Radius * t; }
+        internal override Extents3d? Box() => RoundBox(Center, Normal, Radius, 0, EndParam);
 
         internal override void Io(DwgText.Rec r)
         {
@@ -166,17 +184,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public sealed class Arc : Circle
+    public sealed class Arc : Curve
     {
+        public Point3d Center { get; set; }
+        public double Radius { get; set; }
+        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double StartAngle { get; set; }
         public double EndAngle { get; set; }
-        public override bool Closed => false;
         public override double StartParam => StartAngle;
         public override double EndParam => EndAngle > StartAngle ? EndAngle : EndAngle + 2 * Math.PI;
+        public override Point3d GetPointAtParameter(double t) { Check(t); return Round(Center, Normal, Radius, t); }
+        public override double GetDistanceAtParameter(double t) { Check(t); return Radius * (t - StartParam); }
+        internal override Extents3d? Box() => RoundBox(Center, Normal, Radius, StartParam, EndParam);
 
         internal override void Io(DwgText.Rec r)
         {
             base.Io(r);
+            Center = r.P("center", Center); Radius = r.D("r", Radius); Normal = r.V("normal", Normal, Vector3d.ZAxis);
             StartAngle = r.D("start", StartAngle); EndAngle = r.D("end", EndAngle);
         }
     }
@@ -256,6 +280,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point2d GetPoint2dAt(int i) => _v[i].P;
         public Point3d GetPoint3dAt(int i) => new(_v[i].P.X, _v[i].P.Y, Elevation);
         public double GetBulgeAt(int i) => _v[i].Bulge;
+        public double ConstantWidth { get => _v.Count > 0 ? _v[0].W0 : 0; set { for (int i = 0; i < _v.Count; i++) _v[i] = (_v[i].P, _v[i].Bulge, value, value); } }
+
+        public SegmentType GetSegmentType(int index)
+        {
+            if (_v.Count < 2) return _v.Count == 0 ? SegmentType.Empty : SegmentType.Point;
+            if (index < 0 || index >= EndParam) throw new RtException(ErrorStatus.InvalidInput, "no segment " + index);
+            return _v[index].P.GetDistanceTo(_v[(index + 1) % _v.Count].P) == 0 ? SegmentType.Coincident : _v[index].Bulge != 0 ? SegmentType.Arc : SegmentType.Line;
+        }
+
+        public LineSegment2d GetLineSegment2dAt(int index) => GetSegmentType(index) == SegmentType.Line
+            ? new LineSegment2d(_v[index].P, _v[(index + 1) % _v.Count].P) : throw new RtException(ErrorStatus.InvalidInput, "segment " + index + " is not straight");
         public override double EndParam => Closed ? _v.Count : _v.Count - 1;
 
         /// <summary>Segment i as centre, radius and angles when it bulges.</summary>
@@ -335,6 +370,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
         BlockTableRecord? Def => BlockTableRecord.IsNull ? null : BlockTableRecord.Db!.Find(BlockTableRecord.H) as BlockTableRecord;
         public string Name => Def?.Name ?? "";
 
+        /// <summary>The attributes belong to the reference, not to the block it stands in.</summary>
+        internal readonly List<ObjectId> AttIds = new();
+        internal IEnumerable<AttributeReference> Attributes => AttIds.Select(i => Db!.Find(i.H)).OfType<AttributeReference>().Where(a => !a.IsErased);
+        public AttributeCollection AttributeCollection => new(this);
+
+        internal ObjectId Attach(AttributeReference a, long h = 0)
+        {
+            if (Db == null) throw new RtException(ErrorStatus.NotApplicable, "the block reference is not in a database");
+            var id = Db.Add(a, h);
+            a.OwnerId = ObjectId; AttIds.Add(id);
+            return id;
+        }
+
+        internal override void Kill() { base.Kill(); foreach (var a in Attributes) a.Kill(); }
+
         /// <summary>Block coordinates to world: less the block's origin, scaled, rotated about
         /// Z, moved to the position.</summary>
         public Matrix3d BlockTransform
@@ -351,12 +401,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
+        /// <summary>The block's entities but its attribute definitions, and the visible attributes.</summary>
         internal override Extents3d? Box()
         {
             Extents3d? all = null;
             if (Def == null) return null;
-            foreach (var e in Def.Entities)
-                if (e.Box() is { } b) { b.TransformBy(BlockTransform); if (all is { } a) { a.AddExtents(b); all = a; } else all = b; }
+            void add(Extents3d b) { if (all is { } a) { a.AddExtents(b); all = a; } else all = b; }
+            foreach (var e in Def.Entities.Where(e => e is not AttributeDefinition))
+                if (e.Box() is { } b) { b.TransformBy(BlockTransform); add(b); }
+            foreach (var a in Attributes.Where(a => !a.Invisible)) if (a.Box() is { } b) add(b);
             return all;
         }
 
@@ -373,24 +426,64 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public sealed class DBText : Entity
+    /// <summary>One line of text. Left-baseline, aligned and fitted text is placed by Position,
+    /// any other justification by AlignmentPoint. Its box is height × width factor × characters
+    /// wide and one height tall from the baseline (no descenders: TextBottom sits on the baseline).</summary>
+    public class DBText : Entity
     {
         public Point3d Position { get; set; }
+        public Point3d AlignmentPoint { get; set; }
+        public TextHorizontalMode HorizontalMode { get; set; }
+        public TextVerticalMode VerticalMode { get; set; }
         public double Height { get; set; } = 2.5;
         public double Rotation { get; set; }
         public double WidthFactor { get; set; } = 1;
+        public double Oblique { get; set; }
         public string TextString { get; set; } = "";
         public ObjectId TextStyleId { get; set; }
+        public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
 
-        /// <summary>Height × width factor × characters wide, turned by the rotation.</summary>
+        /// <summary>Where the baseline starts: Position, or worked out from AlignmentPoint.</summary>
+        Point3d Start()
+        {
+            if (IsDefaultAlignment || HorizontalMode is TextHorizontalMode.TextAlign or TextHorizontalMode.TextFit) return Position;
+            double w = Height * WidthFactor * TextString.Length;
+            double dx = HorizontalMode switch { TextHorizontalMode.TextLeft => 0, TextHorizontalMode.TextRight => w, _ => w / 2 };
+            double dy = HorizontalMode == TextHorizontalMode.TextMid || VerticalMode == TextVerticalMode.TextVerticalMid ? Height / 2 : VerticalMode == TextVerticalMode.TextTop ? Height : 0;
+            return AlignmentPoint + new Vector3d(-dx, -dy, 0).TransformBy(Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin));
+        }
+
+        /// <summary>Puts Position where the justification places the text. Aligned text takes its
+        /// height, fitted text its width factor, and both their angle from Position to AlignmentPoint.</summary>
+        public void AdjustAlignment(Database db)
+        {
+            if (HorizontalMode is not (TextHorizontalMode.TextAlign or TextHorizontalMode.TextFit)) { Position = Start(); return; }
+            var d = AlignmentPoint - Position; int n = Math.Max(1, TextString.Length);
+            if (d.Length == 0) return;
+            Rotation = Math.Atan2(d.Y, d.X);
+            if (HorizontalMode == TextHorizontalMode.TextFit) WidthFactor = d.Length / (Height * n); else Height = d.Length / (WidthFactor * n);
+        }
+
+        // A multiline attribute: its MText is made from these and the text's own properties.
+        internal bool IsMText;
+        internal double MtWidth;
+        internal AttachmentPoint MtAttach = AttachmentPoint.TopLeft;
+        internal MText AsMText() => new() { Location = Position, TextHeight = Height, Rotation = Rotation, Contents = TextString, Width = MtWidth, Attachment = MtAttach, TextStyleId = TextStyleId, LayerId = LayerId, Color = Color };
+        internal void FromMText(MText m)
+        {
+            IsMText = true; Position = m.Location; Height = m.TextHeight; Rotation = m.Rotation; TextString = m.Contents; MtWidth = m.Width; MtAttach = m.Attachment;
+            if (!m.TextStyleId.IsNull) TextStyleId = m.TextStyleId;
+        }
+
         internal override Extents3d? Box()
         {
-            var m = Matrix3d.Displacement(Position.GetAsVector()) * Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin);
+            if (IsMText) return AsMText().Box();
             var e = new Extents3d(Point3d.Origin, new Point3d(Height * WidthFactor * TextString.Length, Height, 0));
-            e.TransformBy(m);
+            e.TransformBy(Matrix3d.Displacement(Start().GetAsVector()) * Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin));
             return e;
         }
 
+        internal override void Defaults(Database db) => TextStyleId = db.Textstyle;
         internal override IEnumerable<ObjectId> Refs() => base.Refs().Append(TextStyleId);
 
         internal override void Io(DwgText.Rec r)
@@ -398,8 +491,70 @@ namespace Autodesk.AutoCAD.DatabaseServices
             base.Io(r);
             TextStyleId = r.Ref("style", DwgText.Kind.Style, TextStyleId, "Standard", v => TextStyleId = v);
             Position = r.P("at", Position); Height = r.D("height", Height, 2.5); Rotation = r.D("rotation", Rotation);
-            WidthFactor = r.D("width", WidthFactor, 1); TextString = r.S("text", TextString);
+            WidthFactor = r.D("width", WidthFactor, 1); Oblique = r.D("oblique", Oblique); TextString = r.S("text", TextString);
+            HorizontalMode = r.E("hmode", HorizontalMode, TextHorizontalMode.TextLeft); VerticalMode = r.E("vmode", VerticalMode, TextVerticalMode.TextBase);
+            AlignmentPoint = r.P("align", AlignmentPoint);
+            IsMText = r.B("mtext", IsMText); MtWidth = r.D("mwidth", MtWidth); MtAttach = r.E("attach", MtAttach, AttachmentPoint.TopLeft);
         }
+    }
+
+    /// <summary>An attribute's definition in a block: tag, prompt and default text. References to
+    /// the block do not show it.</summary>
+    public sealed class AttributeDefinition : DBText
+    {
+        public string Tag { get; set; } = "";
+        public string Prompt { get; set; } = "";
+        public bool Constant { get; set; }
+        public bool Invisible { get; set; }
+        public bool IsMTextAttributeDefinition { get => IsMText; set => IsMText = value; }
+        /// <summary>A copy made from the definition; setting one makes the definition multiline.</summary>
+        public MText MTextAttributeDefinition { get => AsMText(); set => FromMText(value); }
+        /// <summary>The MText is made from the definition when asked for, so nothing is out of date.</summary>
+        public void UpdateMTextAttributeDefinition() { }
+
+        internal override void Io(DwgText.Rec r)
+        {
+            base.Io(r);
+            Tag = r.S("tag", Tag); Prompt = r.S("prompt", Prompt); Constant = r.B("constant", Constant); Invisible = r.B("invisible", Invisible);
+        }
+    }
+
+    /// <summary>An attribute of a block reference. It belongs to the reference: the block the
+    /// reference is in does not list it, and it is copied and erased with the reference.</summary>
+    public sealed class AttributeReference : DBText
+    {
+        public string Tag { get; set; } = "";
+        public bool Invisible { get; set; }
+        public bool IsMTextAttribute => IsMText;
+        /// <summary>A copy made from the attribute; setting one makes the attribute multiline.</summary>
+        public MText MTextAttribute { get => AsMText(); set => FromMText(value); }
+        /// <summary>The MText is made from the attribute when asked for, so nothing is out of date.</summary>
+        public void UpdateMTextAttribute() { }
+
+        /// <summary>Takes the definition's tag, text, justification and look, placed, scaled and
+        /// turned by the block reference's transform.</summary>
+        public void SetAttributeFromBlock(AttributeDefinition def, Matrix3d blockTransform)
+        {
+            var x = Vector3d.XAxis.TransformBy(blockTransform); double k = x.Length;
+            Tag = def.Tag; TextString = def.TextString; Invisible = def.Invisible;
+            HorizontalMode = def.HorizontalMode; VerticalMode = def.VerticalMode; WidthFactor = def.WidthFactor; Oblique = def.Oblique;
+            TextStyleId = def.TextStyleId; LayerId = def.LayerId; LinetypeId = def.LinetypeId; Color = def.Color; LineWeight = def.LineWeight;
+            Position = def.Position.TransformBy(blockTransform); AlignmentPoint = def.AlignmentPoint.TransformBy(blockTransform);
+            Height = def.Height * k; Rotation = def.Rotation + Math.Atan2(x.Y, x.X);
+            IsMText = def.IsMText; MtWidth = def.MtWidth * k; MtAttach = def.MtAttach;
+        }
+
+        internal override void Io(DwgText.Rec r) { base.Io(r); Tag = r.S("tag", Tag); Invisible = r.B("invisible", Invisible); }
+    }
+
+    /// <summary>A block reference's attributes.</summary>
+    public sealed class AttributeCollection : IEnumerable
+    {
+        readonly BlockReference _owner;
+        internal AttributeCollection(BlockReference owner) { _owner = owner; }
+        public int Count => _owner.Attributes.Count();
+        public ObjectId AppendAttribute(AttributeReference attribute) => _owner.Attach(attribute);
+        public IEnumerator GetEnumerator() => _owner.Attributes.Select(a => a.ObjectId).ToList().GetEnumerator();
     }
 
     public sealed class MText : Entity
@@ -410,17 +565,29 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Width { get; set; }
         public string Contents { get; set; } = "";
         public ObjectId TextStyleId { get; set; }
+        /// <summary>Which point of the text's box Location is.</summary>
+        public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
+        public bool BackgroundFill { get; set; }
+        public bool UseBackgroundColor { get; set; }
+        public double BackgroundScaleFactor { get; set; } = 1.5;
 
-        /// <summary>Lines split at \P hang down from the top-left location, 1.5 heights apart.</summary>
+        static readonly Regex Codes = new(@"\\[\\{}~P]|\\S([^;]*);|\\[ACcFfHhQqTtWp][^;]*;|\\[LlOoKkX]|[{}]");
+        /// <summary>The contents without formatting codes; \P becomes a line break and a stack a/b.</summary>
+        public string Text => Codes.Replace(Contents, m => m.Groups[1].Success ? Regex.Replace(m.Groups[1].Value, "[#^]", "/")
+            : m.Value switch { "\\P" => "\n", "\\~" => " ", "\\\\" or "\\{" or "\\}" => m.Value.Substring(1), _ => "" });
+
+        /// <summary>Lines 1.5 heights apart, each character one height wide, placed by the attachment.</summary>
         internal override Extents3d? Box()
         {
-            var lines = Contents.Split(new[] { "\\P" }, StringSplitOptions.None);
+            var lines = Text.Split('\n');
             double w = Math.Max(Width, lines.Max(l => l.Length) * TextHeight), h = TextHeight * (1 + 1.5 * (lines.Length - 1));
-            var e = new Extents3d(new Point3d(0, -h, 0), new Point3d(w, 0, 0));
+            int a = (int)Attachment - 1;
+            var e = new Extents3d(new Point3d(-w * (a % 3) / 2, h * (a / 3) / 2 - h, 0), new Point3d(w - w * (a % 3) / 2, h * (a / 3) / 2, 0));
             e.TransformBy(Matrix3d.Displacement(Location.GetAsVector()) * Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin));
             return e;
         }
 
+        internal override void Defaults(Database db) => TextStyleId = db.Textstyle;
         internal override IEnumerable<ObjectId> Refs() => base.Refs().Append(TextStyleId);
 
         internal override void Io(DwgText.Rec r)
@@ -428,7 +595,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             base.Io(r);
             TextStyleId = r.Ref("style", DwgText.Kind.Style, TextStyleId, "Standard", v => TextStyleId = v);
             Location = r.P("at", Location); TextHeight = r.D("height", TextHeight, 2.5); Rotation = r.D("rotation", Rotation);
-            Width = r.D("width", Width); Contents = r.S("text", Contents);
+            Width = r.D("width", Width); Contents = r.S("text", Contents); Attachment = r.E("attach", Attachment, AttachmentPoint.TopLeft);
+            BackgroundFill = r.B("bgfill", BackgroundFill); UseBackgroundColor = r.B("bgcolor", UseBackgroundColor); BackgroundScaleFactor = r.D("bgscale", BackgroundScaleFactor, 1.5);
         }
     }
 
@@ -441,6 +609,28 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double PatternAngle { get; set; }
         public int NumberOfLoops => _loops.Count;
         internal override Extents3d? Box() => _loops.Sum(l => l.Count) == 0 ? null : BoxOf(_loops.SelectMany(l => l).ToArray());
+        public void SetHatchPattern(HatchPatternType type, string name) => PatternName = name;
+
+        /// <summary>A loop along the boundary curves: a straight polyline's vertices, other curves sampled.</summary>
+        public void AppendLoop(HatchLoopTypes type, ObjectIdCollection ids)
+        {
+            var pts = new List<Point3d>();
+            foreach (ObjectId id in ids)
+            {
+                var c = id.Db?.Find(id.H) as Curve ?? throw new RtException(ErrorStatus.InvalidInput, "a loop is made of curves");
+                pts.AddRange(c is Polyline pl && Enumerable.Range(0, pl.NumberOfVertices).All(i => pl.GetBulgeAt(i) == 0)
+                    ? Enumerable.Range(0, pl.NumberOfVertices).Select(pl.GetPoint3dAt)
+                    : Enumerable.Range(0, 64).Select(i => c.GetPointAtParameter(c.StartParam + (c.EndParam - c.StartParam) * i / 64)));
+            }
+            _loops.Add(pts);
+            UpgradeOpen();
+        }
+
+        /// <summary>Checks that every loop encloses an area; the pattern's lines are not worked out.</summary>
+        public void EvaluateHatch(bool all)
+        {
+            if (_loops.Count == 0 || _loops.Any(l => l.Count < 3)) throw new RtException(ErrorStatus.InvalidInput, "the hatch has no closed loop");
+        }
 
         internal override void Io(DwgText.Rec r)
         {
@@ -456,5 +646,31 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position { get; set; }
         internal override Extents3d? Box() => BoxOf(Position);
         internal override void Io(DwgText.Rec r) { base.Io(r); Position = r.P("at", Position); }
+    }
+
+    /// <summary>A picture: a rectangle from its corner along the width and height vectors,
+    /// showing the file its definition names.</summary>
+    public sealed class RasterImage : Entity
+    {
+        Point3d _at; Vector3d _u = Vector3d.XAxis, _v = Vector3d.YAxis;
+        public ObjectId ImageDefId { get; internal set; }
+        internal override Extents3d? Box() => BoxOf(_at, _at + _u, _at + _v, _at + _u + _v);
+
+        internal override void Io(DwgText.Rec r)
+        {
+            base.Io(r);
+            ImageDefId = r.Ref("def", DwgText.Kind.Image, ImageDefId, "", v => ImageDefId = v);
+            _at = r.P("at", _at); _u = r.V("u", _u, Vector3d.XAxis); _v = r.V("v", _v, Vector3d.YAxis);
+        }
+    }
+
+    /// <summary>An image file the drawing uses, kept by name in the image dictionary.</summary>
+    public sealed class RasterImageDef : DBObject
+    {
+        internal string Name = "";
+        public string SourceFileName { get; set; } = "";
+        /// <summary>ObjectId.Null when the drawing has no image dictionary.</summary>
+        public static ObjectId GetImageDictionary(Database db) => db.Images(false)?.ObjectId ?? ObjectId.Null;
+        internal override void Io(DwgText.Rec r) { Name = r.S("name", Name); SourceFileName = r.S("file", SourceFileName); }
     }
 }

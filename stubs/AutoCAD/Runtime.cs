@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.AutoCAD.Runtime
 {
-    public enum ErrorStatus { OK = 0, InvalidInput, KeyNotFound, DuplicateKey, NullObjectId, WasErased, CannotBeErasedByCaller, FileNotFound, NotApplicable, InvalidDwgVersion, FilerError }
+    public enum ErrorStatus { OK = 0, InvalidInput, KeyNotFound, DuplicateKey, NullObjectId, WasErased, CannotBeErasedByCaller, FileNotFound, NotApplicable, InvalidDwgVersion, FilerError, RegappIdNotFound }
 
     public class Exception : System.Exception
     {
@@ -58,6 +58,8 @@ namespace Autodesk.AutoCAD.Colors
     {
         public ColorMethod ColorMethod { get; }
         public short ColorIndex { get; }
+        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
+        public bool IsByColor => ColorMethod == ColorMethod.ByColor;
         readonly int _rgb;
         Color(ColorMethod m, short i, int rgb) { ColorMethod = m; ColorIndex = i; _rgb = rgb; }
 

@@ -85,7 +85,7 @@ internal static class FrameLearner
         Directory.CreateDirectory(t.Dir);
         var clean = Path.Combine(t.Dir, FrameTemplate.SafeName(name) + ".dwg");
 
-        using (var sdb = new SideDb(frameDwg, forRead: true))   // 入库的图框文件别改它，clone 一份
+        using (var sdb = new SideDb(frameDwg, readOnly: true))   // 入库的图框文件别改它，clone 一份
         {
             var db = sdb.Db;
             // The same id can be added to erase more than once (for example, outside text and a

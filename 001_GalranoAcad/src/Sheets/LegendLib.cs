@@ -34,7 +34,7 @@ internal static class LegendLib
     /// If the file cannot be read, the error goes to log and only the built-in hide rules are
     /// returned; a null log means the error is not reported.
     /// </summary>
-    public static List<(Regex Pat, string Text)> Load(Action<string>? log)
+    public static List<(Regex Pat, string Text)> Load(Action<string>? log = null)
     {
         var list = new List<(Regex Pat, string Text)>();
         try

@@ -56,7 +56,7 @@ internal static class Relayout {
 		public static List<(string, Point2d, Point2d)> ParseMoves(string s) {
 			Point2d P(string xy) { var t = xy.Split(','); return new(double.Parse(t[0], CultureInfo.InvariantCulture), double.Parse(t[1], CultureInfo.InvariantCulture)); }
 			var r = new List<(string, Point2d, Point2d)>();
-			foreach (var item in (s ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries)) {
+			foreach (var item in (s ?? "").Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries)) {
 				var p = item.Split('|'); if (p.Length == 3) r.Add((p[0].Trim(), P(p[1]), P(p[2])));
 			}
 			return r;

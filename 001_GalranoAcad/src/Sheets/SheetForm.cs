@@ -1238,4 +1238,10 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         }
         if (cb.Items.Count > 0) cb.SelectedIndex = 0;
     }
+
+    // Placeholder until the sheet-table issue brings this part: the grid's columns for the template.
+    void RebuildColumns() => throw new NotImplementedException("RebuildColumns");
+
+    // Placeholder until the sheet-table issue brings this part: one sheet per named view.
+    void ViewsNew() => throw new NotImplementedException("ViewsNew");
 }

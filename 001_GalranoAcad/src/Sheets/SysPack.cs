@@ -60,7 +60,7 @@ namespace Galrano.Acad.Sheets
         }
 
         /// <summary>当前图的布局 + 哪些要出报审表（视口 ≥ 3 个的算）。</summary>
-        public static List<SysSheet> ReadSheets(Document doc, Action<string> log)
+        public static List<SysSheet> ReadSheets(Document doc, Action<string>? log = null)
         {
             // Only title rows tied to a layout count. CurRev and NewRev both start from the same
             // 版本 value, so a sheet counts as unchanged until NewRev is edited.

@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Colors;
+using Color = Autodesk.AutoCAD.Colors.Color;
 using Autodesk.AutoCAD.ApplicationServices;
 using System;
 using System.Collections.Generic;
@@ -196,7 +197,7 @@ internal static class Zones
 
     /// <summary>统计各分区用到的图层（按分区）。模型空间对象的包围盒中心或两个角点落在
     /// 分区内就计入该分区；图块按块内用到的图层算，0 层上的对象随图块所在层走。</summary>
-    public static Dictionary<string, Dictionary<string, int>> LayersIn(Database db, List<Zone> zones, Action<string>? log)
+    public static Dictionary<string, Dictionary<string, int>> LayersIn(Database db, List<Zone> zones, Action<string>? log = null)
     {
         // One case-insensitive layer counter per zone name. Zone names must be unique, or
         // ToDictionary throws.
@@ -281,7 +282,7 @@ internal static class Zones
 
     /// <summary>按固定大小的格子把范围切成若干分区，相邻格子重叠 overlap；
     /// 只保留有对象中心落在里面的格子。行号按字母从上往下，列号按数字从左往右。</summary>
-    public static List<Zone> Grid(Database db, double x0, double y0, double x1, double y1, double tileW, double tileH, double overlap, Action<string>? log)
+    public static List<Zone> Grid(Database db, double x0, double y0, double x1, double y1, double tileW, double tileH, double overlap, Action<string>? log = null)
     {
         var zones = new List<Zone>();
         // The overlap must be smaller than the tile sizes, or the steps are zero or negative.

@@ -136,7 +136,7 @@ layer=A-ANNO-DIMS*|7|0.18||
         /// 读规则表；没有就用默认表并写出一份可编辑的文件。
         /// 读失败退回默认表，不阻断出图。
         /// </summary>
-        public static TidyOptions Load(Action<string> log)
+        public static TidyOptions Load(Action<string>? log = null)
         {
             try
             {

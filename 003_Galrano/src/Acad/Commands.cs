@@ -47,7 +47,8 @@ namespace Galrano.Acad
             {
                 case "dwg-slim": return new DwgSlim.Plugin().Execute(doc, a);
                 case "dwg-underlay": return new Underlay.Plugin().Execute(doc, a);
-                default: return "THLRUN：不认识的插件「" + name + "」（可用：dwg-slim、dwg-underlay）。";
+                case "acad-sheets": return new Sheets.Plugin().Execute(doc, a);
+                default: return "THLRUN：不认识的插件「" + name + "」（可用：acad-sheets、dwg-slim、dwg-underlay）。";
             }
         }
     }

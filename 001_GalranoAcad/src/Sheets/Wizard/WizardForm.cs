@@ -759,4 +759,7 @@ public sealed partial class WizardForm : Form
     /// </summary>
     public Action<IWin32Window>? OpenList { set { _openList = value; _list.Visible = value != null; } }
     public IReadOnlyList<SheetPlan> Plans => _plans;
+
+    // Placeholder until the wizard issue brings this part: the preview grid and its summary.
+    void BuildPreview(Panel p) => throw new NotImplementedException("BuildPreview");
 }
