@@ -78,6 +78,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Extents2d PlotWindowArea { get; internal set; }
         public bool PlotTransparency { get; set; }
 
+        internal PlotSettings() { }
+        /// <summary>Settings apart from any layout, as for a plot; model or paper makes no difference here.</summary>
+        public PlotSettings(bool modelType) { }
+
+        /// <summary>Takes the plot settings of another PlotSettings or Layout.</summary>
+        public void CopyFrom(DBObject other)
+        {
+            if (other is not PlotSettings s) throw new RtException(ErrorStatus.InvalidInput, "not plot settings: " + other.GetType().Name);
+            PlotConfigurationName = s.PlotConfigurationName; CanonicalMediaName = s.CanonicalMediaName; CurrentStyleSheet = s.CurrentStyleSheet;
+            PlotType = s.PlotType; PlotCentered = s.PlotCentered; UseStandardScale = s.UseStandardScale; StdScaleType = s.StdScaleType;
+            PlotPaperUnits = s.PlotPaperUnits; PlotRotation = s.PlotRotation; PlotWindowArea = s.PlotWindowArea; PlotTransparency = s.PlotTransparency;
+            UpgradeOpen();
+        }
+
         /// <summary>Width and height in millimetres.</summary>
         public Point2d PlotPaperSize
         {

@@ -6,6 +6,7 @@
  * settings (window = the frame, 1:1, centred). Read turns the layouts back into rows in tab order,
  * Write puts edited rows back into their attributes, Toc draws the contents sheet, and the layouts
  * a generator made carry a tag (XData on the Layout) so that a later run can find them again.
+ * PlotPdf plots the sheets, one page each in list order, into one PDF.
  */
 using System;
 using System.Collections.Generic;
@@ -15,6 +16,7 @@ using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.PlottingServices;
 
 namespace Galrano.Acad.Sheets;
 
@@ -120,8 +122,50 @@ internal static class Sheets
         return rows;
     }
 
-    // Placeholder until the PDF issue brings plotting.
-    public static string PlotPdf(Document doc, List<SheetRow> rows, string pdfPath, PlotOpts? plot, Action<string>? log) => throw new NotImplementedException("PlotPdf");
+    /// <summary>
+    /// 按列表顺序每个布局一页，打成一份 PDF（调用方不锁文档）。plot 里不为 null 的设备、
+    /// 笔型表、图幅盖过布局自己的设置。
+    /// </summary>
+    public static string PlotPdf(Document doc, List<SheetRow> rows, string pdfPath, PlotOpts? plot, Action<string>? log)
+    {
+        if (rows.Count == 0) return "没有要打印的图纸。";
+        if (PlotFactory.ProcessPlotState != ProcessPlotState.NotPlotting) return "正在打印别的图，等它打完再打 PDF。";
+        var db = doc.Database;
+        var full = System.IO.Path.GetFullPath(pdfPath);
+        using (doc.LockDocument())
+        using (var tr = db.TransactionManager.StartTransaction())
+        using (var pe = PlotFactory.CreatePublishEngine())
+        {
+            pe.BeginPlot(null, null);
+            for (int i = 0; i < rows.Count; i++)
+            {
+                var lay = (Layout)tr.GetObject(rows[i].LayoutId, OpenMode.ForRead);
+                var ps = new PlotSettings(lay.ModelType);
+                ps.CopyFrom(lay);
+                var v = PlotSettingsValidator.Current;
+                if (plot?.Device != null) v.SetPlotConfigurationName(ps, plot.Device, null);
+                if (plot?.Paper != null)
+                {
+                    var (a, b) = FrameTemplate.PaperSize(plot.Paper);
+                    bool portrait = ps.PlotPaperSize.Y > ps.PlotPaperSize.X;
+                    if (MediaFor(v, ps, portrait ? b : a, portrait ? a : b) is { } media) v.SetPlotConfigurationName(ps, ps.PlotConfigurationName, media);
+                }
+                if (plot?.Ctb != null) v.SetCurrentStyleSheet(ps, plot.Ctb);
+                var info = new PlotInfo { Layout = lay.ObjectId, OverrideSettings = ps };
+                new PlotInfoValidator { MediaMatchingPolicy = MatchingPolicy.MatchEnabled }.Validate(info);
+                if (i == 0) pe.BeginDocument(info, System.IO.Path.GetFileNameWithoutExtension(doc.Name), null, 1, true, full);
+                pe.BeginPage(new PlotPageInfo(), info, i == rows.Count - 1, null);
+                pe.BeginGenerateGraphics(null);
+                pe.EndGenerateGraphics(null);
+                pe.EndPage(null);
+                log?.Invoke($"打印 {i + 1}/{rows.Count}：{lay.LayoutName}");
+            }
+            pe.EndDocument(null);
+            pe.EndPlot(null);
+            tr.Commit();
+        }
+        return $"PDF 已生成（{rows.Count} 张）：{full}";
+    }
 
     /// <summary>带标记的布局：布局名 → 标记（生成器建的布局才有）。</summary>
     public static Dictionary<string, string> TaggedLayouts(Database db)
@@ -295,13 +339,7 @@ internal static class Sheets
             var (pw, ph) = tpl.PaperMm(paper);
             double ps = tpl.PaperScale(paper);
             v.SetPlotConfigurationName(lay, plot.Device, null);
-            v.RefreshLists(lay);
-            var media = v.GetCanonicalMediaNameList(lay).Cast<string>().FirstOrDefault(m =>
-            {
-                var n = Regex.Match(m, @"([\d.]+)_x_([\d.]+)_MM", RegexOptions.IgnoreCase);
-                return n.Success && Math.Abs(double.Parse(n.Groups[1].Value, CultureInfo.InvariantCulture) - pw) < 1
-                                 && Math.Abs(double.Parse(n.Groups[2].Value, CultureInfo.InvariantCulture) - ph) < 1;
-            });
+            var media = MediaFor(v, lay, pw, ph);
             if (media != null) v.SetPlotConfigurationName(lay, plot.Device, media);
             else log?.Invoke($"打印设备 {plot.Device} 没有 {pw:0} × {ph:0} mm 的图纸，图幅没设");
             v.SetPlotPaperUnits(lay, PlotPaperUnit.Millimeters);
@@ -313,6 +351,18 @@ internal static class Sheets
             v.SetCurrentStyleSheet(lay, plot.Ctb);
         }
         catch (Exception ex) { log?.Invoke($"「{lay.LayoutName}」打印设置失败：{ex.Message}"); }
+    }
+
+    /// <summary>设备的图纸里宽 × 高（mm）对得上的那张。</summary>
+    static string? MediaFor(PlotSettingsValidator v, PlotSettings ps, double w, double h)
+    {
+        v.RefreshLists(ps);
+        return v.GetCanonicalMediaNameList(ps).Cast<string>().FirstOrDefault(m =>
+        {
+            var n = Regex.Match(m, @"([\d.]+)_x_([\d.]+)_MM", RegexOptions.IgnoreCase);
+            return n.Success && Math.Abs(double.Parse(n.Groups[1].Value, CultureInfo.InvariantCulture) - w) < 1
+                             && Math.Abs(double.Parse(n.Groups[2].Value, CultureInfo.InvariantCulture) - h) < 1;
+        });
     }
 
     /// <summary>
