@@ -725,7 +725,7 @@ public sealed partial class WizardForm : Form
 
     /// <summary>
     /// Re-reads the controls so the saved values match the screen; booleans are stored as "1" or
-    /// "0" and fill as a whole percent. Save errors are swallowed so they never block closing or a
+    /// "0" and fill as a whole percent, rounded. Save errors are swallowed so they never block closing or a
     /// run.
     /// </summary>
     void SavePrefs()
@@ -734,7 +734,7 @@ public sealed partial class WizardForm : Form
         ReadScheme();
         S("slim", _ckSlim.Checked ? "1" : "0"); S("tidy", _ckTidy.Checked ? "1" : "0");
         S("tpl", _s.Template); S("paper", _s.Paper); S("scale", _s.ScaleMode); S("fixed", _s.FixedScale.ToString());
-        S("fill", ((int)(_s.MinFill * 100)).ToString());
+        S("fill", ((int)Math.Round(_s.MinFill * 100)).ToString());
         S("legend", _s.Legend ? "1" : "0"); S("index", _s.Index ? "1" : "0"); S("match", _s.Match ? "1" : "0");
         S("toc", _s.Toc ? "1" : "0"); S("pdf", _s.Pdf ? "1" : "0");
         S("prefix", _s.NumPrefix); S("digits", _s.NumDigits.ToString()); S("start", _s.NumStart.ToString()); S("base", _s.BaseTitle);
@@ -760,6 +760,30 @@ public sealed partial class WizardForm : Form
     public Action<IWin32Window>? OpenList { set { _openList = value; _list.Visible = value != null; } }
     public IReadOnlyList<SheetPlan> Plans => _plans;
 
-    // Placeholder until the wizard issue brings this part: the preview grid and its summary.
-    void BuildPreview(Panel p) => throw new NotImplementedException("BuildPreview");
+    /// <summary>
+    /// The preview grid: on/off, thumbnail, number, title, scale (a combo over a list of scale
+    /// texts that Replan extends), fill and note; the summary line goes under it.
+    /// </summary>
+    void BuildPreview(Panel p)
+    {
+        L(p, "预览（勾掉不要的图；图号、图名、比例可以直接改）", 0, 0, true);
+        _pg.Left = 0; _pg.Top = 30; _pg.Width = 940; _pg.Height = 470;
+        _pg.RowTemplate.Height = 64;
+        _pg.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "出图", Width = 50 });
+        _pg.Columns.Add(new DataGridViewImageColumn { HeaderText = "位置", Width = 110, ReadOnly = true, ImageLayout = DataGridViewImageCellLayout.Zoom });
+        _pg.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "图号", Width = 150 });
+        _pg.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "图名", Width = 280 });
+        _pg.Columns.Add(new DataGridViewComboBoxColumn
+        {
+            HeaderText = "比例 1:", Width = 90, FlatStyle = FlatStyle.Flat,
+            DataSource = _cbFix.Items.Cast<string>().ToList(),   // the scheme page's scales; built before this page
+        });
+        _pg.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "填充", Width = 60, ReadOnly = true });
+        _pg.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "说明", Width = 150, ReadOnly = true });
+        // A plain list does not tell the combo column when Replan adds a scale; a value it has
+        // not picked up yet is not an error.
+        _pg.DataError += (_, e) => e.ThrowException = false;
+        p.Controls.Add(_pg);
+        _sum.Left = 0; _sum.Top = 508; p.Controls.Add(_sum);
+    }
 }
