@@ -99,6 +99,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId NamedObjectsDictionaryId => new(this, 7);
         /// <summary>The layouts by name, "Model" among them.</summary>
         public ObjectId LayoutDictionaryId => new(this, 8);
+        public ObjectId ViewTableId => new(this, 9);
         public ObjectId LayerZero => Tbl<LayerTable>(LayerTableId).Lookup("0");
         public ObjectId Clayer { get => _clayer.IsErased ? LayerZero : _clayer; set => _clayer = value; }
         /// <summary>The current text style, Standard unless set.</summary>
@@ -141,7 +142,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal void EnsureTables()
         {
             if (Find(1) != null) return;
-            var tables = new DBObject[] { new BlockTable(), new LayerTable(), new LinetypeTable(), new TextStyleTable(), new DimStyleTable(), new RegAppTable(), new DBDictionary(), new DBDictionary() };
+            var tables = new DBObject[] { new BlockTable(), new LayerTable(), new LinetypeTable(), new TextStyleTable(), new DimStyleTable(), new RegAppTable(), new DBDictionary(), new DBDictionary(), new ViewTable() };
             for (int i = 0; i < tables.Length; i++) Add(tables[i], i + 1);
             Tbl<DBDictionary>(NamedObjectsDictionaryId).Put("ACAD_LAYOUT", LayoutDictionaryId);
         }
@@ -506,6 +507,25 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class RegAppTableRecord : SymbolTableRecord
     {
         internal override bool Erasable => !Name.Equals("ACAD", StringComparison.OrdinalIgnoreCase);
+    }
+
+    public sealed class ViewTable : SymbolTable { }
+
+    /// <summary>A named view: the centre and size of the window it shows (plan view).</summary>
+    public sealed class ViewTableRecord : SymbolTableRecord
+    {
+        public Point2d CenterPoint { get; set; }
+        public double Width { get; set; }
+        public double Height { get; set; }
+        public bool IsPaperspaceView { get; set; }
+
+        internal override void Io(DwgText.Rec r)
+        {
+            base.Io(r);
+            var c = r.P("center", new Point3d(CenterPoint.X, CenterPoint.Y, 0));
+            CenterPoint = new Point2d(c.X, c.Y);
+            Width = r.D("width", Width); Height = r.D("height", Height); IsPaperspaceView = r.B("paper", IsPaperspaceView);
+        }
     }
 
     public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable

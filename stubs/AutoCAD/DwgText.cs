@@ -33,7 +33,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         static readonly (string Name, Type Type)[] Types =
         {
             ("LTYPE", typeof(LinetypeTableRecord)), ("LAYER", typeof(LayerTableRecord)), ("STYLE", typeof(TextStyleTableRecord)),
-            ("DIMSTYLE", typeof(DimStyleTableRecord)), ("APPID", typeof(RegAppTableRecord)), ("BLOCK", typeof(BlockTableRecord)),
+            ("DIMSTYLE", typeof(DimStyleTableRecord)), ("APPID", typeof(RegAppTableRecord)), ("VIEW", typeof(ViewTableRecord)), ("BLOCK", typeof(BlockTableRecord)),
             ("SORTENTS", typeof(DrawOrderTable)), ("LINE", typeof(Line)), ("LWPOLYLINE", typeof(Polyline)), ("ARC", typeof(Arc)),
             ("CIRCLE", typeof(Circle)), ("ELLIPSE", typeof(Ellipse)), ("SPLINE", typeof(Spline)), ("INSERT", typeof(BlockReference)),
             ("TEXT", typeof(DBText)), ("MTEXT", typeof(MText)), ("HATCH", typeof(Hatch)), ("POINT", typeof(DBPoint)),
@@ -51,7 +51,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         static ObjectId TableOf(Database db, Type t) =>
             t == typeof(LayerTableRecord) ? db.LayerTableId : t == typeof(LinetypeTableRecord) ? db.LinetypeTableId :
             t == typeof(TextStyleTableRecord) ? db.TextStyleTableId : t == typeof(DimStyleTableRecord) ? db.DimStyleTableId :
-            t == typeof(RegAppTableRecord) ? db.RegAppTableId : db.BlockTableId;
+            t == typeof(RegAppTableRecord) ? db.RegAppTableId : t == typeof(ViewTableRecord) ? db.ViewTableId : db.BlockTableId;
 
         internal static string Num(double v) => v.ToString("R", CultureInfo.InvariantCulture);
 
@@ -274,7 +274,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 sb.Append(Line(o, full)).Append('\n');
                 if (o is BlockReference br) foreach (var a in br.AttIds.Select(i => db.Find(i.H)!).Where(keep)) sb.Append(Line(a, full)).Append('\n');
             }
-            foreach (var t in new[] { db.LinetypeTableId, db.LayerTableId, db.TextStyleTableId, db.DimStyleTableId, db.RegAppTableId, db.BlockTableId })
+            foreach (var t in new[] { db.LinetypeTableId, db.LayerTableId, db.TextStyleTableId, db.DimStyleTableId, db.RegAppTableId, db.ViewTableId, db.BlockTableId })
                 foreach (var id in db.Tbl<SymbolTable>(t).Ids)
                 {
                     var rec = db.Find(id.H)!;

@@ -1012,8 +1012,8 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         g.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "对齐", Width = 50 });
         g.Columns.Add(new System.Windows.Forms.DataGridViewCheckBoxColumn { HeaderText = "多行", Width = 50 });
         g.Columns.Add(new System.Windows.Forms.DataGridViewCheckBoxColumn { HeaderText = "全套相同", Width = 70 });
-        // Rows may be deleted to drop fields; SaveTemplate matches the remaining rows to fields by
-        // position.
+        // Rows may be deleted to drop fields; each row carries its FieldDef in Tag, so SaveTemplate
+        // keeps every remaining field's own label, layer and cell.
         _fields.AllowUserToDeleteRows = true;
         p.Controls.Add(_fields);
         p.Controls.Add(note);
@@ -1040,9 +1040,9 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         // exactly.
         for (int i = 0; i < 4; i++) _vpBox[i].Text = vp[i].ToString("0.###", CultureInfo.InvariantCulture);
         foreach (var f in _tpl.Fields)
-            _fields.Rows.Add(f.Key, f.Label.Replace("\n", " "), f.Sample.Replace("\n", " ⏎ "),
+            _fields.Rows[_fields.Rows.Add(f.Key, f.Label.Replace("\n", " "), f.Sample.Replace("\n", " ⏎ "),
                 f.X.ToString("0.###", CultureInfo.InvariantCulture), f.Y.ToString("0.###", CultureInfo.InvariantCulture),
-                f.H.ToString("0.###", CultureInfo.InvariantCulture), f.Just, f.Multi, f.Global);
+                f.H.ToString("0.###", CultureInfo.InvariantCulture), f.Just, f.Multi, f.Global)].Tag = f;
     }
 
     void Learn()
@@ -1067,7 +1067,6 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         if (_tpl == null) return;
         // Commits the cell still being edited so its text is included.
         _fields.EndEdit();
-        var byKey = _tpl.Fields.ToDictionary(f => f.Key + "|" + f.Label, f => f);
         // Parses with the invariant culture and keeps the previous value when the text is invalid.
         double P(string s, double def) => double.TryParse(s, System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : def;
         var order = new List<FieldDef>();
@@ -1075,7 +1074,7 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         {
             var row = _fields.Rows[i];
             // 标签、示例值沿用原来学到的，表格里只改字段名、坐标、字高、对齐
-            var fd = i < _tpl.Fields.Count ? _tpl.Fields[i] : new FieldDef();
+            var fd = row.Tag as FieldDef ?? new FieldDef();
             fd.Key = Convert.ToString(row.Cells[0].Value)?.Trim() ?? fd.Key;
             fd.X = P(Convert.ToString(row.Cells[3].Value) ?? "", fd.X);
             fd.Y = P(Convert.ToString(row.Cells[4].Value) ?? "", fd.Y);
@@ -1239,9 +1238,38 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         if (cb.Items.Count > 0) cb.SelectedIndex = 0;
     }
 
-    // Placeholder until the sheet-table issue brings this part: the grid's columns for the template.
-    void RebuildColumns() => throw new NotImplementedException("RebuildColumns");
+    /// <summary>
+    /// The grid's columns: checkbox, sequence, layout and scale (no Tag), then one text column per
+    /// field key with Tag = the key. The rows are cleared; FillGrid fills them again.
+    /// </summary>
+    void RebuildColumns()
+    {
+        _grid.Rows.Clear();
+        _grid.Columns.Clear();
+        _grid.Columns.Add(new System.Windows.Forms.DataGridViewCheckBoxColumn { HeaderText = "", Width = 30 });
+        _grid.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "序", Width = 40, ReadOnly = true });
+        _grid.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "布局", Width = 160, ReadOnly = true });
+        _grid.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "比例", Width = 70, ReadOnly = true });
+        foreach (var k in FieldKeys())
+            _grid.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = k, Tag = k, Width = k == "图名" ? 220 : 110 });
+    }
 
-    // Placeholder until the sheet-table issue brings this part: one sheet per named view.
-    void ViewsNew() => throw new NotImplementedException("ViewsNew");
+    /// <summary>按命名视图新建：模型空间里存的每个视图（中心 ± 宽高的一半）建一张图纸。</summary>
+    void ViewsNew()
+    {
+        if (!NeedTpl()) return;
+        var picks = new List<Sheets.NewSheet>();
+        using (var tr = _doc.Database.TransactionManager.StartOpenCloseTransaction())
+        {
+            foreach (ObjectId id in (ViewTable)tr.GetObject(_doc.Database.ViewTableId, OpenMode.ForRead))
+            {
+                var v = (ViewTableRecord)tr.GetObject(id, OpenMode.ForRead);
+                if (v.IsPaperspaceView) continue;
+                var c = v.CenterPoint;
+                picks.Add(ToNewSheet((v.Name, new Point3d(c.X - v.Width / 2, c.Y - v.Height / 2, 0), new Point3d(c.X + v.Width / 2, c.Y + v.Height / 2, 0))));
+            }
+            tr.Commit();
+        }
+        CreateSheets(picks);
+    }
 }
