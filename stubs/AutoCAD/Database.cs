@@ -61,9 +61,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>WblockCloneObjects's record of its copies; nothing reads it, so it keeps none.</summary>
     public sealed class IdMapping { }
 
-    public static class HostApplicationServices
+    public enum FindFileHint { FontFile }
+
+    public class HostApplicationServices
     {
+        public static HostApplicationServices Current { get; } = new();
         public static Database? WorkingDatabase { get; set; }
+
+        /// <summary>The full path of a support file: as given, beside the drawing, or in the
+        /// host's Fonts folder; throws when it is in none of them.</summary>
+        public string FindFile(string fileName, Database database, FindFileHint hint)
+        {
+            var dirs = new[] { "", database.Filename.Length > 0 ? Path.GetDirectoryName(database.Filename)! : "", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Fonts") };
+            return dirs.Select(d => Path.Combine(d, fileName)).FirstOrDefault(File.Exists) is { } f ? Path.GetFullPath(f)
+                : throw new RtException(ErrorStatus.FileNotFound, "找不到文件 " + fileName);
+        }
     }
 
     public static class SymbolUtilityServices
@@ -104,6 +116,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The current text style, Standard unless set.</summary>
         public ObjectId Textstyle { get => _textstyle.IsErased ? Tbl<TextStyleTable>(TextStyleTableId).Lookup("Standard") : _textstyle; set => _textstyle = value; }
         public UnitsValue Insunits { get; set; }
+        /// <summary>LTSCALE: the factor on every linetype's dash lengths.</summary>
+        public double Ltscale { get; set; } = 1;
         /// <summary>Keeps the changes made to an xref's layers when it is reloaded.</summary>
         public bool Visretain { get; set; } = true;
         /// <summary>The stand-in saves no passwords or signatures, so there are none.</summary>
@@ -299,6 +313,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ids.Items.RemoveAll(id => used.Contains(id) || Find(id.H) is not SymbolTableRecord { IsErased: false, Purgeable: true });
         }
 
+        /// <summary>The stand-in keeps no broken objects, so an audit finds nothing to fix.</summary>
+        public void Audit(bool fixErrors, bool echo) { }
+
         public void Dispose() { }
     }
 
@@ -474,7 +491,22 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class LinetypeTableRecord : SymbolTableRecord
     {
+        readonly List<double> _dashes = new();
+        /// <summary>The pattern: dashes positive, gaps negative, dots 0.</summary>
+        public int NumDashes => _dashes.Count;
+        public double DashLengthAt(int index) => _dashes[index];
+        public void SetDashLengthAt(int index, double value) => _dashes[index] = value;
+        /// <summary>One period of the pattern; the dashes' lengths added up unless set.</summary>
+        public double PatternLength { get; set; }
         internal override bool Erasable => !new[] { "ByBlock", "ByLayer", "Continuous" }.Contains(Name, StringComparer.OrdinalIgnoreCase);
+
+        internal override void Io(DwgText.Rec r)
+        {
+            base.Io(r);
+            var d = r.S("dashes", string.Join(",", _dashes.Select(DwgText.Num)));
+            if (r.Reading) { _dashes.Clear(); _dashes.AddRange(d.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(x => double.Parse(x, System.Globalization.CultureInfo.InvariantCulture))); }
+            PatternLength = r.D("length", PatternLength, _dashes.Sum(Math.Abs));
+        }
     }
 
     public sealed class TextStyleTableRecord : SymbolTableRecord

@@ -289,7 +289,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return sb.ToString();
         }
 
-        /// <summary>The DRAWING line: current layer, text style and layout, base point, units.</summary>
+        /// <summary>The DRAWING line: current layer, text style and layout, base point, units, LTSCALE.</summary>
         static string Head(Database db, Rec r)
         {
             db.Clayer = r.Ref("clayer", Kind.Layer, db.Clayer, "0", v => db.Clayer = v);
@@ -297,6 +297,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var ctab = r.S("ctab", db.CurrentLayout?.Name ?? "Model", "Model");
             db.Insbase = r.P("insbase", db.Insbase);
             db.Insunits = r.E("insunits", db.Insunits, UnitsValue.Undefined);
+            db.Ltscale = r.D("ltscale", db.Ltscale, 1);
             db.Visretain = r.B("visretain", db.Visretain, true);
             return ctab;
         }

@@ -600,6 +600,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
+    /// <summary>The dimension kinds' base; the stand-in makes none of them.</summary>
+    public abstract class Dimension : Entity { }
+
     /// <summary>A hatch over polygon loops; its bounds are those of the loops.</summary>
     public sealed class Hatch : Entity
     {

@@ -398,36 +398,12 @@ namespace Galrano.Acad.Sheets
                 {
                     var ltr = (LayerTableRecord)tr.GetObject(id, OpenMode.ForRead);
                     if (!ltr.Name.StartsWith(pre, StringComparison.OrdinalIgnoreCase)) continue;
-                    Autodesk.AutoCAD.Colors.Color c = ltr.Color;
-                    System.Drawing.Color d;
-                    if (c.IsByAci)
-                    {
-                        // Skips ACI 7, 0 (ByBlock) and everything above 249, which covers the
-                        // 250–255 greys and also 256 (ByLayer).
-                        if (c.ColorIndex == 7 || c.ColorIndex == 0 || c.ColorIndex > 249) continue;  // 白/黑、ByBlock、灰阶
-                        // Converts the index to RGB through the standard palette so it can be
-                        // measured like a true colour.
-                        d = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, c.ColorIndex).ColorValue;
-                    }
-                    else
-                    {
-                        // Any other method, e.g. ByLayer or ByBlock, carries no RGB to measure, so
-                        // the layer is left alone.
-                        if (!c.IsByColor) continue;
-                        d = c.ColorValue;
-                    }
-                    // Rec. 709 relative luminance scaled to 0–1.
-                    double lum = (0.2126 * d.R + 0.7152 * d.G + 0.0722 * d.B) / 255;     // ≥0.6 = 白纸上看不清
-                    int mx = Math.Max(d.R, Math.Max(d.G, d.B)), mn = Math.Min(d.R, Math.Min(d.G, d.B));
-                    // A channel spread under 40 counts as grey and stays unchanged even when
-                    // bright.
-                    if (lum < 0.6 || mx - mn < 40) continue;                             // 本来就深，或是灰色
-                    // Scales brightness to about 0.51 (0.6 × 0.85). Pure yellow 255,255,0 has lum
-                    // 0.928 and k ≈ 0.55, giving 140,140,0. Since lum ≥ 0.6, k ≤ 0.85, so channels
-                    // cannot overflow a byte.
-                    double k = 0.6 / lum * 0.85;
+                    // Brightness ≥ 0.6 is scaled to about 0.51 (0.6 × 0.85). Pure yellow 255,255,0
+                    // has lum 0.928 and k ≈ 0.55, giving 140,140,0.
+                    var c = Darker(ltr.Color, 0.6, 0.6 * 0.85);                          // ≥0.6 = 白纸上看不清
+                    if (c == null) continue;
                     ltr.UpgradeOpen();
-                    ltr.Color = Autodesk.AutoCAD.Colors.Color.FromRgb((byte)(d.R * k), (byte)(d.G * k), (byte)(d.B * k));
+                    ltr.Color = c;
                     n++;
                 }
                 // Set alongside the colour changes so a later reload keeps them instead of taking
@@ -436,6 +412,40 @@ namespace Galrano.Acad.Sheets
                 tr.Commit();
             }
             return n > 0 ? $"底图里 {n} 个浅色图层（黄色等）在本图里加深显示" : "底图没有白纸上看不清的浅色图层";
+        }
+
+        /// <summary>
+        /// A colour at least <paramref name="pale"/> bright, scaled to brightness
+        /// <paramref name="target"/> with its hue kept; null for a colour that stays.
+        /// </summary>
+        internal static Autodesk.AutoCAD.Colors.Color? Darker(Autodesk.AutoCAD.Colors.Color c, double pale, double target)
+        {
+            System.Drawing.Color d;
+            if (c.IsByAci)
+            {
+                // Skips ACI 7, 0 (ByBlock) and everything above 249, which covers the
+                // 250–255 greys and also 256 (ByLayer).
+                if (c.ColorIndex == 7 || c.ColorIndex == 0 || c.ColorIndex > 249) return null;  // 白/黑、ByBlock、灰阶
+                // Converts the index to RGB through the standard palette so it can be
+                // measured like a true colour.
+                d = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, c.ColorIndex).ColorValue;
+            }
+            else
+            {
+                // Any other method, e.g. ByLayer or ByBlock, carries no RGB to measure, so
+                // the colour is left alone.
+                if (!c.IsByColor) return null;
+                d = c.ColorValue;
+            }
+            // Rec. 709 relative luminance scaled to 0–1.
+            double lum = (0.2126 * d.R + 0.7152 * d.G + 0.0722 * d.B) / 255;
+            int mx = Math.Max(d.R, Math.Max(d.G, d.B)), mn = Math.Min(d.R, Math.Min(d.G, d.B));
+            // A channel spread under 40 counts as grey and stays unchanged even when
+            // bright.
+            if (lum < pale || mx - mn < 40) return null;                             // 本来就深，或是灰色
+            // With target below pale, k < 1, so channels cannot overflow a byte.
+            double k = target / lum;
+            return Autodesk.AutoCAD.Colors.Color.FromRgb((byte)(d.R * k), (byte)(d.G * k), (byte)(d.B * k));
         }
 
         // ================================================================ 图签

@@ -168,7 +168,7 @@ namespace Galrano.DwgSlim {
     /// Lazily yields every block table record that is not xref, dependent or erased, including
     /// layouts and anonymous blocks. The caller must consume it while the transaction is open.
     /// </summary>
-    static IEnumerable<BlockTableRecord> AllOwners(Database db, Transaction tr) {
+    internal static IEnumerable<BlockTableRecord> AllOwners(Database db, Transaction tr) {
       var bt=(BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
       foreach (ObjectId id in bt) { var b=(BlockTableRecord)tr.GetObject(id, OpenMode.ForRead); if(!b.IsFromExternalReference && !b.IsDependent && !b.IsErased) yield return b; }
     }
@@ -590,9 +590,10 @@ namespace Galrano.DwgSlim {
     /// Each pass gathers every record of six symbol tables, lets Purge keep only the unreferenced
     /// ones, and erases them. Erasing a block definition can free the layers, linetypes or blocks
     /// it used, so passes repeat, up to six, until one erases nothing. Records that fail to erase
-    /// are skipped.
+    /// are skipped. Returns how many records went.
     /// </summary>
-    static void PurgeAll(Database db) {
+    internal static int PurgeAll(Database db) {
+      int all=0;
       for (int pass=0; pass<6; pass++) {
         int tot=0;
         using (var tr=db.TransactionManager.StartTransaction()) {
@@ -602,8 +603,9 @@ namespace Galrano.DwgSlim {
           db.Purge(ids); foreach (ObjectId id in ids) { var o=tr.GetObject(id,OpenMode.ForWrite); try{o.Erase();tot++;}catch{} }
           tr.Commit();
         }
-        Log($"清理第 {pass+1} 遍：{tot} 项"); if (tot==0) break;
+        Log($"清理第 {pass+1} 遍：{tot} 项"); all+=tot; if (tot==0) break;
       }
+      return all;
     }
   }
 }
