@@ -373,9 +373,9 @@ namespace Galrano.Acad.Sheets
                 // legend value ends in .dwg, in any letter case.
                 log(Relayout.Legend(doc, leg, new Extents2d(bx[0], bx[1], bx[2], bx[3]), log));
             }
-            // Any legend key, even one that is not a .dwg, ends the run here unless package, bump,
-            // import or pdf also asks for a later stage.
-            if (Args.B(a, "relayout") || a.ContainsKey("legend"))
+            // A legend .dwg ends the run here, as relayout does, unless package, bump, import or pdf
+            // also asks for a later stage; legend=1 is the zone sheets' switch and goes on.
+            if (Args.B(a, "relayout") || leg?.EndsWith(".dwg", StringComparison.OrdinalIgnoreCase) == true)
             { if (!a.ContainsKey("package") && !a.ContainsKey("bump") && !a.ContainsKey("import") && !a.ContainsKey("pdf")) return "图集管理：\n" + sb.ToString().TrimEnd(); }
             if (Args.B(a, "keyplan"))
             {
