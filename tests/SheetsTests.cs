@@ -65,7 +65,7 @@ TEXT layer=TEXT at={5000 * k},{5000 * k} height={800 * k} text=B1
 
         internal static List<SheetRow> Rows(Database db, FrameTemplate tpl) => Sheets.Read(db, new List<FrameTemplate> { tpl });
 
-        static T Open<T>(Database db, ObjectId id) where T : DBObject
+        internal static T Open<T>(Database db, ObjectId id) where T : DBObject
         {
             using var tr = db.TransactionManager.StartOpenCloseTransaction();
             return (T)tr.GetObject(id, OpenMode.ForRead);

@@ -33,7 +33,7 @@ TEXT layer=TEXT at=20000,20000 height=800 text=B1
             return s + Lay("01", 0) + Lay("02", 1) + Lay("总图", 2);
         }
 
-        static List<Entity> Paper(Database db, string layout)
+        internal static List<Entity> Paper(Database db, string layout)
         {
             using var tr = db.TransactionManager.StartTransaction();
             var lay = (Layout)tr.GetObject(((DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead)).GetAt(layout), OpenMode.ForRead);

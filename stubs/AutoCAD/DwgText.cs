@@ -268,7 +268,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Head(db, head);
             if (full) head.Out.Add(("next", db.NextHandle.ToString("X")));
             sb.Append("DRAWING").Append(string.Concat(head.Out.Select(kv => " " + kv.Key + "=" + Quote(kv.Value)))).Append('\n');
-            bool keep(DBObject o) => full || !o.IsErased && !(o is SymbolTableRecord { IsDependent: true });
+            // With VISRETAIN on, an xref's layers keep their settings in the host drawing's file.
+            bool keep(DBObject o) => full || !o.IsErased && !(o is SymbolTableRecord { IsDependent: true } && !(o is LayerTableRecord && db.Visretain));
             void put(DBObject o)
             {
                 sb.Append(Line(o, full)).Append('\n');
