@@ -386,9 +386,9 @@ internal sealed class Backend : IWizardBackend
             catch (System.Exception e) { log.AppendLine($"PDF 没打出来：{e.Message}（可能 PDF 正在别的软件里打开着，关掉再点一次「生成」）"); }
         }
 
-        // Only messages about sheets that didn't fit, were split or failed are passed on to the
-        // user.
-        foreach (string l in msgs.Where(x => x.Contains("放不下") || x.Contains("拆成") || x.Contains("失败"))) log.AppendLine(l);
+        // Only messages about sheets that didn't fit, were split or failed, and a cancel, are
+        // passed on to the user.
+        foreach (string l in msgs.Where(x => x.Contains("放不下") || x.Contains("拆成") || x.Contains("失败") || x.Contains("已取消"))) log.AppendLine(l);
         return log.ToString().TrimEnd();
     }
 

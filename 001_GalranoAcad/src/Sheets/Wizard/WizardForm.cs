@@ -199,8 +199,9 @@ public sealed partial class WizardForm : Form
     internal static void FitDpi(Form f)
     {
         // At 144 DPI k = 1.5, and a 260 px column becomes 390 px; below about 1.01 nothing is
-        // changed.
-        float k = f.DeviceDpi / 96f;
+        // changed. Mono's Windows Forms has no DeviceDpi (calling it throws MissingMethodException),
+        // so it is read by name and taken as 96 where it is missing.
+        float k = (f.GetType().GetProperty("DeviceDpi")?.GetValue(f) as int? ?? 96) / 96f;
         if (k < 1.01f) return;
         // Scale resizes the controls; Walk then multiplies every grid's column widths and
         // row-template height by the same factor.
