@@ -91,14 +91,15 @@ namespace Galrano.Tests
                     g.CurrentCell = g.Rows[0].Cells[2]; Click(f, "下移"); seen.Add(Col(f, "布局"));
                     Dialogs.Find<CheckBox>(f, "写入图纸时按规则改布局名").Checked = true;
                     Click(f, "写入图纸"); seen.Add(Col(f, "布局"));
-                    Set(f, 0, "设计", "不留"); Click(f, "刷新"); seen.Add(Col(f, "设计"));
+                    Tick(f, 0, 2); Set(f, 0, "设计", "不留"); Click(f, "刷新"); seen.Add(Col(f, "设计"));
+                    seen.Add(string.Join(",", g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value)));
                     g.CurrentCell = g.Rows[2].Cells[2]; Raise(g, "OnCellDoubleClick", new DataGridViewCellEventArgs(2, 2)); seen.Add(LayoutManager.Current.CurrentLayout);
                     Set(f, 0, "设计", "王五");
                 }),
                 Shut,
                 Yes("图集管理", said),
             });
-            Assert.Equal(new[] { "Layout1,甲,乙,丙 Gray,0,0,0", "丙,乙,甲,Layout1", "乙,丙,甲,Layout1", "A-2 乙改,A-1 丙,A-10 甲,Layout1", "李四,李四,李四,", "A-10 甲" }, seen);
+            Assert.Equal(new[] { "Layout1,甲,乙,丙 Gray,0,0,0", "丙,乙,甲,Layout1", "乙,丙,甲,Layout1", "A-2 乙改,A-1 丙,A-10 甲,Layout1", "李四,李四,李四,", "True,False,True,False", "A-10 甲" }, seen);
             Assert.Equal("表格里有改动还没写入图纸，现在写入吗？", Assert.Single(said));
             var rows = SheetsTests.Rows(db, tpl);
             Assert.Equal(new[] { "A-2 乙改", "A-1 丙", "A-10 甲", "Layout1" }, rows.Select(r => r.Layout));

@@ -1240,16 +1240,19 @@ sealed partial class SheetForm : System.Windows.Forms.Form
 
     /// <summary>
     /// The grid's columns: checkbox, sequence, layout and scale (no Tag), then one text column per
-    /// field key with Tag = the key. The rows are cleared; FillGrid fills them again.
+    /// field key with Tag = the key. Only the field columns are rebuilt, so the rows keep their
+    /// ticks for FillGrid to carry over.
     /// </summary>
     void RebuildColumns()
     {
-        _grid.Rows.Clear();
-        _grid.Columns.Clear();
-        _grid.Columns.Add(new System.Windows.Forms.DataGridViewCheckBoxColumn { HeaderText = "", Width = 30 });
-        _grid.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "序", Width = 40, ReadOnly = true });
-        _grid.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "布局", Width = 160, ReadOnly = true });
-        _grid.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "比例", Width = 70, ReadOnly = true });
+        if (_grid.Columns.Count == 0)
+        {
+            _grid.Columns.Add(new System.Windows.Forms.DataGridViewCheckBoxColumn { HeaderText = "", Width = 30 });
+            _grid.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "序", Width = 40, ReadOnly = true });
+            _grid.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "布局", Width = 160, ReadOnly = true });
+            _grid.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "比例", Width = 70, ReadOnly = true });
+        }
+        foreach (var c in _grid.Columns.Cast<System.Windows.Forms.DataGridViewColumn>().Where(c => c.Tag is string).ToList()) _grid.Columns.Remove(c);
         foreach (var k in FieldKeys())
             _grid.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = k, Tag = k, Width = k == "图名" ? 220 : 110 });
     }
