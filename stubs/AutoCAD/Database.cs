@@ -248,7 +248,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>The stand-in does not nest xrefs, so attaching and overlaying differ in name only.</summary>
-        public ObjectId AttachXref(string fileName, string blockName) => OverlayXref(fileName, blockName);
 
         public ObjectId OverlayXref(string fileName, string blockName)
         {
@@ -519,13 +518,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The width factor.</summary>
         public double XScale { get; set; } = 1;
         /// <summary>The fixed height, 0 when the text gives it.</summary>
-        public double TextSize { get; set; }
         internal override bool Erasable => !Name.Equals("Standard", StringComparison.OrdinalIgnoreCase);
 
         internal override void Io(DwgText.Rec r)
         {
             base.Io(r);
-            FileName = r.S("font", FileName); BigFontFileName = r.S("bigfont", BigFontFileName); XScale = r.D("xscale", XScale, 1); TextSize = r.D("size", TextSize);
+            FileName = r.S("font", FileName); BigFontFileName = r.S("bigfont", BigFontFileName); XScale = r.D("xscale", XScale, 1);
             var f = Font;
             Font = new FontDescriptor(r.S("face", f.TypeFace ?? ""), r.B("bold", f.Bold), r.B("italic", f.Italic), r.I("charset", f.CharacterSet, 0), r.I("pitch", f.PitchAndFamily, 0));
         }
@@ -594,7 +592,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal IEnumerable<Entity> Entities => Ids.Select(i => Db!.Find(i.H)).OfType<Entity>().Where(e => !e.IsErased);
-        public bool HasAttributeDefinitions => Entities.Any(e => e is AttributeDefinition);
 
         /// <summary>The references to this block, wherever they are.</summary>
         public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity) =>

@@ -409,7 +409,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             void add(Extents3d b) { if (all is { } a) { a.AddExtents(b); all = a; } else all = b; }
             foreach (var e in Def.Entities.Where(e => e is not AttributeDefinition))
                 if (e.Box() is { } b) { b.TransformBy(BlockTransform); add(b); }
-            foreach (var a in Attributes.Where(a => !a.Invisible)) if (a.Box() is { } b) add(b);
+            foreach (var a in Attributes) if (a.Box() is { } b) add(b);
             return all;
         }
 
@@ -441,7 +441,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Oblique { get; set; }
         public string TextString { get; set; } = "";
         public ObjectId TextStyleId { get; set; }
-        public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
+        internal bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
 
         /// <summary>Where the baseline starts: Position, or worked out from AlignmentPoint.</summary>
         Point3d Start()
@@ -505,7 +505,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Tag { get; set; } = "";
         public string Prompt { get; set; } = "";
         public bool Constant { get; set; }
-        public bool Invisible { get; set; }
         public bool IsMTextAttributeDefinition { get => IsMText; set => IsMText = value; }
         /// <summary>A copy made from the definition; setting one makes the definition multiline.</summary>
         public MText MTextAttributeDefinition { get => AsMText(); set => FromMText(value); }
@@ -515,7 +514,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void Io(DwgText.Rec r)
         {
             base.Io(r);
-            Tag = r.S("tag", Tag); Prompt = r.S("prompt", Prompt); Constant = r.B("constant", Constant); Invisible = r.B("invisible", Invisible);
+            Tag = r.S("tag", Tag); Prompt = r.S("prompt", Prompt); Constant = r.B("constant", Constant);
         }
     }
 
@@ -524,7 +523,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class AttributeReference : DBText
     {
         public string Tag { get; set; } = "";
-        public bool Invisible { get; set; }
         public bool IsMTextAttribute => IsMText;
         /// <summary>A copy made from the attribute; setting one makes the attribute multiline.</summary>
         public MText MTextAttribute { get => AsMText(); set => FromMText(value); }
@@ -536,7 +534,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetAttributeFromBlock(AttributeDefinition def, Matrix3d blockTransform)
         {
             var x = Vector3d.XAxis.TransformBy(blockTransform); double k = x.Length;
-            Tag = def.Tag; TextString = def.TextString; Invisible = def.Invisible;
+            Tag = def.Tag; TextString = def.TextString;
             HorizontalMode = def.HorizontalMode; VerticalMode = def.VerticalMode; WidthFactor = def.WidthFactor; Oblique = def.Oblique;
             TextStyleId = def.TextStyleId; LayerId = def.LayerId; LinetypeId = def.LinetypeId; Color = def.Color; LineWeight = def.LineWeight;
             Position = def.Position.TransformBy(blockTransform); AlignmentPoint = def.AlignmentPoint.TransformBy(blockTransform);
@@ -544,7 +542,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             IsMText = def.IsMText; MtWidth = def.MtWidth * k; MtAttach = def.MtAttach;
         }
 
-        internal override void Io(DwgText.Rec r) { base.Io(r); Tag = r.S("tag", Tag); Invisible = r.B("invisible", Invisible); }
+        internal override void Io(DwgText.Rec r) { base.Io(r); Tag = r.S("tag", Tag); }
     }
 
     /// <summary>A block reference's attributes.</summary>

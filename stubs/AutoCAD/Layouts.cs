@@ -17,8 +17,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum PlotType { Display = 0, Extents = 1, Limits = 2, View = 3, Window = 4, Layout = 5 }
     public enum StdScaleType { ScaleToFit = 0, StdScale1To1 = 16 }
     public enum PlotPaperUnit { Inches = 0, Millimeters = 1, Pixels = 2 }
-    public enum PlotRotation { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }
-    public enum StandardScaleType { CustomScale = 1, Scale1To1 = 2 }
 
     public struct DBDictionaryEntry
     {
@@ -41,7 +39,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId GetAt(string key) { var id = Lookup(key); return id.IsNull ? throw new RtException(ErrorStatus.KeyNotFound, key) : id; }
 
         /// <summary>Adds the object, to the database too when it is new, in place of any entry of that name.</summary>
-        public ObjectId SetAt(string key, DBObject value)
+        internal ObjectId SetAt(string key, DBObject value)
         {
             if (value.Db == null) Db!.Add(value);
             if (value is RasterImageDef d) d.Name = key;
@@ -73,7 +71,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool UseStandardScale { get; internal set; } = true;
         public StdScaleType StdScaleType { get; internal set; } = StdScaleType.StdScale1To1;
         public PlotPaperUnit PlotPaperUnits { get; internal set; } = PlotPaperUnit.Millimeters;
-        public PlotRotation PlotRotation { get; internal set; }
         /// <summary>Zero-size until a window is set.</summary>
         public Extents2d PlotWindowArea { get; internal set; }
         public bool PlotTransparency { get; set; }
@@ -88,7 +85,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (other is not PlotSettings s) throw new RtException(ErrorStatus.InvalidInput, "not plot settings: " + other.GetType().Name);
             PlotConfigurationName = s.PlotConfigurationName; CanonicalMediaName = s.CanonicalMediaName; CurrentStyleSheet = s.CurrentStyleSheet;
             PlotType = s.PlotType; PlotCentered = s.PlotCentered; UseStandardScale = s.UseStandardScale; StdScaleType = s.StdScaleType;
-            PlotPaperUnits = s.PlotPaperUnits; PlotRotation = s.PlotRotation; PlotWindowArea = s.PlotWindowArea; PlotTransparency = s.PlotTransparency;
+            PlotPaperUnits = s.PlotPaperUnits; PlotWindowArea = s.PlotWindowArea; PlotTransparency = s.PlotTransparency;
             UpgradeOpen();
         }
 
@@ -108,7 +105,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             CurrentStyleSheet = r.S("styles", CurrentStyleSheet); PlotType = r.E("plottype", PlotType, PlotType.Layout);
             PlotWindowArea = r.X2("window", PlotWindowArea); PlotCentered = r.B("centered", PlotCentered);
             UseStandardScale = r.B("stdscale", UseStandardScale, true); StdScaleType = r.E("scaletype", StdScaleType, StdScaleType.StdScale1To1);
-            PlotPaperUnits = r.E("units", PlotPaperUnits, PlotPaperUnit.Millimeters); PlotRotation = r.E("rotation", PlotRotation, PlotRotation.Degrees000);
+            PlotPaperUnits = r.E("units", PlotPaperUnits, PlotPaperUnit.Millimeters);
             PlotTransparency = r.B("transparency", PlotTransparency);
         }
     }
@@ -123,14 +120,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId BlockTableRecordId { get; internal set; }
         public bool ModelType => (BlockTableRecordId.Db?.Find(BlockTableRecordId.H) as BlockTableRecord)?.Name.Equals(BlockTableRecord.ModelSpace, StringComparison.OrdinalIgnoreCase) == true;
 
-        /// <summary>The sheet in paper units, turned by the plot rotation.</summary>
+        /// <summary>The sheet in paper units.</summary>
         public Extents2d Limits
         {
             get
             {
                 var p = PlotPaperSize; double k = PlotPaperUnits == PlotPaperUnit.Inches ? 1 / 25.4 : 1;
-                bool turned = PlotRotation is PlotRotation.Degrees090 or PlotRotation.Degrees270;
-                return new Extents2d(0, 0, (turned ? p.Y : p.X) * k, (turned ? p.X : p.Y) * k);
+                return new Extents2d(0, 0, p.X * k, p.Y * k);
             }
         }
 
@@ -179,7 +175,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public bool LayoutExists(string name) => Find(name) != null;
-        public ObjectId GetLayoutId(string name) => Find(name)?.ObjectId ?? ObjectId.Null;
 
         /// <summary>A sheet at the end of the tabs, on a new paper-space block that begins with the
         /// overall viewport.</summary>
@@ -306,12 +301,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetStdScaleType(PlotSettings ps, StdScaleType type) => Set(ps, () => ps.StdScaleType = type);
         public void SetPlotCentered(PlotSettings ps, bool centered) => Set(ps, () => ps.PlotCentered = centered);
         public void SetPlotPaperUnits(PlotSettings ps, PlotPaperUnit units) => Set(ps, () => ps.PlotPaperUnits = units);
-        public void SetPlotRotation(PlotSettings ps, PlotRotation rotation) => Set(ps, () => ps.PlotRotation = rotation);
         /// <summary>The lists are fixed, so there is nothing to read again.</summary>
         public void RefreshLists(PlotSettings ps) { }
         public StringCollection GetCanonicalMediaNameList(PlotSettings ps) => List(Media);
-        /// <summary>The name shown to the user: the canonical one with spaces for underscores.</summary>
-        public string GetLocaleMediaName(PlotSettings ps, string canonical) => Known(Media, canonical).Replace('_', ' ');
         public StringCollection GetPlotDeviceList() => List(Devices);
         public StringCollection GetPlotStyleSheetList() => List(Styles);
     }
@@ -330,26 +322,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double TwistAngle { get; set; }
         /// <summary>Paper units per model unit: 1/300 shows 1:300.</summary>
         public double CustomScale { get; set; } = 1;
-        /// <summary>The model height shown; setting it changes the scale.</summary>
-        public double ViewHeight { get => Height / CustomScale; set => CustomScale = Height / value; }
-        public StandardScaleType StandardScale
-        {
-            get => CustomScale == 1 ? StandardScaleType.Scale1To1 : StandardScaleType.CustomScale;
-            set { if (value == StandardScaleType.Scale1To1) CustomScale = 1; }
-        }
         public bool Locked { get; set; }
         public bool On { get; set; }
         public ObjectId NonRectClipEntityId { get; set; }
         public bool NonRectClipOn { get; set; }
 
-        /// <summary>1 for a sheet's overall viewport, then 2, 3, ... in the block's order; -1 off a sheet.</summary>
-        public int Number => !IsErased && Db?.Find(OwnerId.H) is BlockTableRecord { IsLayout: true } b && !b.Name.Equals(BlockTableRecord.ModelSpace, StringComparison.OrdinalIgnoreCase)
-            ? b.Entities.OfType<Viewport>().ToList().IndexOf(this) + 1 : -1;
-
         public void FreezeLayersInViewport(IEnumerator layerIds) { while (layerIds.MoveNext()) if (layerIds.Current is ObjectId id && !_frozen.Contains(id)) _frozen.Add(id); }
-        public void ThawLayersInViewport(IEnumerator layerIds) { while (layerIds.MoveNext()) if (layerIds.Current is ObjectId id) _frozen.Remove(id); }
         public ObjectIdCollection GetFrozenLayers() => new(_frozen.ToArray());
-        public bool IsLayerFrozenInViewport(ObjectId layerId) => _frozen.Contains(layerId);
 
         internal override Extents3d? Box() => BoxOf(CenterPoint + new Vector3d(-Width / 2, -Height / 2, 0), CenterPoint + new Vector3d(Width / 2, Height / 2, 0));
         internal override IEnumerable<ObjectId> Refs() => base.Refs().Concat(_frozen);

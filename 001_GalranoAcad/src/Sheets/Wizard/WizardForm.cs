@@ -726,8 +726,8 @@ public sealed partial class WizardForm : Form
 
     /// <summary>
     /// Re-reads the controls so the saved values match the screen; booleans are stored as "1" or
-    /// "0" and fill as a whole percent, rounded. Save errors are swallowed so they never block closing or a
-    /// run.
+    /// "0" and fill as a rounded whole percent. Save errors are swallowed so they never block
+    /// closing or a run.
     /// </summary>
     void SavePrefs()
     {
