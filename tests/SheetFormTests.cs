@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -64,6 +65,29 @@ namespace Galrano.Tests
             string.Join(",", Grid(f).Rows.Cast<DataGridViewRow>().Select(r => r.Cells[Grid(f).Columns.Cast<DataGridViewColumn>().First(c => c.HeaderText == header).Index].Value));
         static void Set(Form f, int row, string header, string v) => Grid(f).Rows[row].Cells[Grid(f).Columns.Cast<DataGridViewColumn>().First(c => c.HeaderText == header).Index].Value = v;
         static void Tick(Form f, params int[] rows) { foreach (DataGridViewRow r in Grid(f).Rows) r.Cells[0].Value = rows.Contains(r.Index); }
+        /// <summary>Clicks the grid's cell and presses the keys on the test's display as a person
+        /// does (xdotool), while another program (xclip) holds the clipboard text; gives the
+        /// window about a second to take them, then ends that program.</summary>
+        static Func<Form, bool> Type(int col, int row, string clip, string keys, Action<Form>? first = null)
+        {
+            Process? xclip = null; int ticks = 0;
+            return f =>
+            {
+                if (f.Name != "acad-sheets") return false;
+                if (xclip == null)
+                {
+                    first?.Invoke(f);
+                    xclip = Process.Start(new ProcessStartInfo("xclip", "-quiet -selection clipboard") { UseShellExecute = false, RedirectStandardInput = true })!;
+                    xclip.StandardInput.Write(clip); xclip.StandardInput.Close();
+                    var r = Grid(f).GetCellDisplayRectangle(col, row, false);
+                    var at = Grid(f).PointToScreen(new System.Drawing.Point(r.X + r.Width / 2, r.Y + r.Height / 2));
+                    Process.Start("xdotool", $"mousemove {at.X} {at.Y} click 1 {keys}")!.WaitForExit();
+                }
+                if (++ticks < 8) return false;
+                if (!xclip.HasExited) xclip.Kill();
+                return true;
+            };
+        }
         /// <summary>Calls a protected handler of the grid the way the key or mouse does.</summary>
         static void Raise(Control c, string handler, EventArgs e) => typeof(DataGridView).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { e.GetType() }, null)!.Invoke(c, new object[] { e });
 
@@ -79,13 +103,12 @@ namespace Galrano.Tests
             var seen = new List<string>(); var said = new List<string>();
             var db = Window(t, dwg, new[]
             {
+                Type(4, 1, "A-10\r\nA-2\r\nA-1\r\n", "key ctrl+v", f => seen.Add(Col(f, "布局") + " " + string.Join(",", Grid(f).Rows.Cast<DataGridViewRow>().Select(r => r.DefaultCellStyle.ForeColor.Name)))),
+                Type(8, 3, "B", "key F2 End ctrl+v Return", f => seen.Add(Col(f, "图号") + " " + Grid(f).IsCurrentCellInEditMode + " " + Status(f))),
                 Do(f =>
                 {
                     var g = Grid(f);
-                    seen.Add(Col(f, "布局") + " " + string.Join(",", g.Rows.Cast<DataGridViewRow>().Select(r => r.DefaultCellStyle.ForeColor.Name)));
-                    Clipboard.SetText("A-10\r\nA-2\r\nA-1\r\n");
-                    g.CurrentCell = g.Rows[1].Cells[4];
-                    Raise(g, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.V));
+                    seen.Add(Col(f, "版本"));
                     Set(f, 2, "图名", "乙改");
                     Click(f, "按图号排序"); seen.Add(Col(f, "布局"));
                     g.CurrentCell = g.Rows[0].Cells[2]; Click(f, "下移"); seen.Add(Col(f, "布局"));
@@ -99,7 +122,7 @@ namespace Galrano.Tests
                 Shut,
                 Yes("图集管理", said),
             });
-            Assert.Equal(new[] { "Layout1,甲,乙,丙 Gray,0,0,0", "丙,乙,甲,Layout1", "乙,丙,甲,Layout1", "A-2 乙改,A-1 丙,A-10 甲,Layout1", "李四,李四,李四,", "True,False,True,False", "A-10 甲" }, seen);
+            Assert.Equal(new[] { "Layout1,甲,乙,丙 Gray,0,0,0", ",A-10,A-2,A-1 False 已粘贴 3 行。点「写入图纸」保存到 DWG。", ",,,B", "丙,乙,甲,Layout1", "乙,丙,甲,Layout1", "A-2 乙改,A-1 丙,A-10 甲,Layout1", "李四,李四,李四,", "True,False,True,False", "A-10 甲" }, seen);
             Assert.Equal("表格里有改动还没写入图纸，现在写入吗？", Assert.Single(said));
             var rows = SheetsTests.Rows(db, tpl);
             Assert.Equal(new[] { "A-2 乙改", "A-1 丙", "A-10 甲", "Layout1" }, rows.Select(r => r.Layout));

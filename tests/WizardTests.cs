@@ -46,9 +46,7 @@ TEXT layer=TEXT at=20000,20000 height=800 text=B1
         static string Cells(DataGridView g, int c) => string.Join(",", g.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[c].Value)));
         static bool Idle(Form f) => F<int>(f, "_page") == 4 && !F<bool>(f, "_running");
 
-        /// <summary>Mono's grid starts a tick box's edit unticked, so the preview's first tick
-        /// box, current on entering, would come back unticked (README): the test moves on to the
-        /// title and sets the boxes.</summary>
+        /// <summary>Moves to the first title, whose edit begins there, and sets the boxes.</summary>
         static void Tick(DataGridView g, params bool[] on)
         {
             g.CurrentCell = g.Rows[0].Cells[3];
@@ -123,7 +121,12 @@ TEXT layer=TEXT at=20000,20000 height=800 text=B1
                 On("wizard", f => Click(f, "下一步")),
                 Dialogs.Close("一键出图", said),
                 On("wizard", f => Click(f, "到图上框选")),
-                On("wizard", f => { Say(Cells(F<DataGridView>(f, "_zg"), 0)); Click(f, "按网格自动分块"); }),
+                On("wizard", f =>
+                {
+                    var g = F<DataGridView>(f, "_zg");
+                    g.CurrentCell = g.Rows[1].Cells[0];
+                    Say(Cells(g, 0)); Click(f, "按网格自动分块");
+                }),
                 On("wizard", f => { Say(Cells(F<DataGridView>(f, "_zg"), 0)); Click(f, "整张图一张"); }),
                 On("wizard", f => { Say(Cells(F<DataGridView>(f, "_zg"), 0)); Click(f, "读图层"); }),
                 On("wizard", f =>
@@ -142,7 +145,8 @@ TEXT layer=TEXT at=20000,20000 height=800 text=B1
                 On("wizard", f =>
                 {
                     var g = F<DataGridView>(f, "_pg");
-                    Say(Cells(g, 2) + "|" + Cells(g, 3) + "|" + Cells(g, 4) + "|" + g.Rows.Cast<DataGridViewRow>().Count(r => r.Cells[1].Value is System.Drawing.Image));
+                    g.CurrentCell = g.Rows[1].Cells[3];
+                    Say(Cells(g, 0) + "|" + Cells(g, 2) + "|" + Cells(g, 3) + "|" + Cells(g, 4) + "|" + g.Rows.Cast<DataGridViewRow>().Count(r => r.Cells[1].Value is System.Drawing.Image));
                     Say(F<Label>(f, "_sum").Text);
                     Tick(g, true, true, true);
                     var log = F<TextBox>(f, "_log");
@@ -167,7 +171,7 @@ TEXT layer=TEXT at=20000,20000 height=800 text=B1
             Assert.Equal("0 True", said[0]);
             Assert.StartsWith("还没有分区。", said[1]);
             Assert.Equal(new[] { "北区,南区", "分块A1", "总图", "北区", "例：XM-001、XM-002 …" }, said.Skip(2).Take(5));
-            Assert.Equal("XM-001,XM-002,XM-003|北区（一） 管线综合平面图,北区（二） 管线综合平面图,北区（三） 管线综合平面图|150,150,150|3", said[7]);
+            Assert.Equal("True,True,True|XM-001,XM-002,XM-003|北区（一） 管线综合平面图,北区（二） 管线综合平面图,北区（三） 管线综合平面图|150,150,150|3", said[7]);
             Assert.Equal("共 3 张，图框「A1框」A1。  「北区」主图只占可用区 8 %，拆成 3 张（每张约 21 %）", said[8]);
             Assert.Contains("瘦身完成", said[9]);
             Assert.Contains("已取消：建了 1 张", said[9]);
@@ -239,6 +243,7 @@ TEXT layer=TEXT at=20000,20000 height=800 text=B1
                     F<TabControl>(f, "_tabs").SelectedIndex = 1;
                     sw["purge"].Checked = false; F<DataGridView>(f, "_rg").Rows.Clear();
                     Click(f, "恢复默认");
+                    F<DataGridView>(f, "_rg").CurrentCell = F<DataGridView>(f, "_rg").Rows[1].Cells[1];
                     said.Add(sw["purge"].Checked + " " + Cells(F<DataGridView>(f, "_rg"), 0));
                     sw["purge"].Checked = false; F<DataGridView>(f, "_rg").Rows.Add("ROAD", "3", "0.5", "", "");
                     Click(f, "保存并关闭");
@@ -262,6 +267,7 @@ TEXT layer=TEXT at=20000,20000 height=800 text=B1
             var legend = File.ReadAllLines(Path.Combine(set, "legend.txt.导入前备份"));
             Assert.Contains("ROAD|道路", legend); Assert.Contains("TEXT|-", legend); Assert.Contains("E-POWR|强电", legend); Assert.Contains("P-PIPE-*|给水管", legend);
             Assert.Equal("X|新名", File.ReadAllText(Path.Combine(set, "legend.txt")));
+            Assert.Contains("layer=C-TOPO*|", File.ReadAllText(Path.Combine(set, "dwg-tidy.txt")));
             Assert.False(File.Exists(Path.Combine(t.Config, "evil.txt")) || File.Exists(Path.Combine(t.Config, "..", "evil.txt")));
             using (var z = ZipFile.OpenRead(out_))
                 Assert.Equal(new[] { "settings/legend.txt", "settings/dwg-tidy.txt", "sheet-frames/A1框/A1框.dwg", "sheet-frames/A1框/template.txt" },

@@ -261,7 +261,9 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         // cell, and Checked() would miss a box that was just ticked.
         _grid.CurrentCellDirtyStateChanged += (_, __) =>
         { if (_grid.CurrentCell is System.Windows.Forms.DataGridViewCheckBoxCell) _grid.CommitEdit(System.Windows.Forms.DataGridViewDataErrorContexts.Commit); };
-        _grid.KeyDown += GridPaste;
+        // Mono: the V of a Ctrl+V taken by ProcessCmdKey begins the cell's edit on its release; it is
+        // closed again, keeping the pasted value.
+        _grid.KeyUp += (_, e) => { if (e.KeyCode == System.Windows.Forms.Keys.V && _grid.IsCurrentCellInEditMode) _grid.EndEdit(); };
         // Only a double-click on column 2, the layout name, jumps to that layout.
         _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0 && e.ColumnIndex == 2) GoTo(); };
 
@@ -367,6 +369,18 @@ sealed partial class SheetForm : System.Windows.Forms.Form
     /// </summary>
     List<SheetRow> Checked() => _grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>()
         .Where(r => Equals(r.Cells[0].Value, true)).Select(r => (SheetRow)r.Tag!).ToList();
+
+    /// <summary>
+    /// Ctrl+V on the grid is pasted here, before the grid sees the key: Mono's grid begins the
+    /// cell's edit on that key press (its editor pastes the raw text) before its KeyDown runs, and
+    /// that KeyDown may lack Control. On .NET this is the same paste, a step earlier.
+    /// </summary>
+    protected override bool ProcessCmdKey(ref System.Windows.Forms.Message msg, System.Windows.Forms.Keys keyData)
+    {
+        var e = new System.Windows.Forms.KeyEventArgs(keyData);
+        if (_grid.Focused) GridPaste(_grid, e);
+        return e.Handled || base.ProcessCmdKey(ref msg, keyData);
+    }
 
     void GridPaste(object? sender, System.Windows.Forms.KeyEventArgs e)
     {

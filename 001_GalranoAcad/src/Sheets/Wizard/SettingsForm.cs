@@ -138,6 +138,7 @@ public sealed class SettingsForm : Form
     {
         _rg.Rows.Clear();
         foreach (var r in c.Rules) _rg.Rows.Add(r.Pattern, r.Color, r.Lw, r.Linetype, r.Plot);
+        _rg.RefreshEdit();   // Mono: reloads the editor begun empty as the first row was added (see WizardForm.Grid)
     }
     private static bool Get(TidyConfig c, string k) => k switch
     { "fonts" => c.Fonts, "linetypes" => c.Linetypes, "duplicates" => c.Duplicates, "darkenpale" => c.DarkenPale, "keeptext" => c.KeepText, "bylayer" => c.ByLayer, "maskmtext" => c.MaskMText, _ => c.Purge };

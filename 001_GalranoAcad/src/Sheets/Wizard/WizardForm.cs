@@ -110,7 +110,12 @@ public sealed partial class WizardForm : Form
 
     /// <summary>
     /// Shared grid factory for the zone and preview tables; EditOnEnter lets one click start
-    /// editing a name, number or title cell.
+    /// editing a name, number or title cell. Mono begins that edit as the first row is added,
+    /// before its values are set, so the editor holds an empty name (or an unticked box) that
+    /// leaving the cell would commit. After each fill RefreshEdit reloads the editor from the
+    /// cell; the preview's first cell is a tick box, which has no editor to reload (Mono's
+    /// RefreshEdit throws), so its edit is cancelled instead. On .NET no edit has begun there and
+    /// neither call changes anything.
     /// </summary>
     private static DataGridView Grid() => new()
     {
@@ -385,6 +390,7 @@ public sealed partial class WizardForm : Form
     {
         _zones = zs; _zg.Rows.Clear();
         foreach (var z in zs) _zg.Rows.Add(z.Name, z.Source, $"{(z.X1 - z.X0) / 1000d:0} × {(z.Y1 - z.Y0) / 1000d:0}");
+        _zg.RefreshEdit();   // Mono: see Grid()
         _zoneHint.Text = zs.Count > 0
             ? (fromLayer ? $"从图层「GALRANO-分区」读到 {zs.Count} 块。名称在 CAD 里改（多段线里面的文字），或直接在下面表格里改。" : $"{zs.Count} 块。")
             : "图里还没有分区。三选一：① 点「到图上框选」，一框一块、输名称（会存到 GALRANO-分区 图层，下次直接用）；② 在 CAD 里用多段线在图层 GALRANO-分区 上画出楼栋范围、里面写名称，再点「读图层」；③ 点「按网格自动分块」。";
@@ -591,6 +597,7 @@ public sealed partial class WizardForm : Form
             _pg.Rows.Add(pl.On, Thumb(_pg.Columns[1].Width - 4, _pg.RowTemplate.Height - 4, -1, _zones, pl.Poly),
                 pl.Number, pl.Title, sc, pl.Fill.ToString("P0"), note);
         }
+        _pg.CancelEdit();   // Mono: see Grid()
         // At most three backend messages are appended to the summary line.
         _sum.Text = $"共 {_plans.Count} 张，图框「{_s.Template}」{_s.Paper}。" +
             (msgs.Count > 0 ? "  " + string.Join("；", msgs.Take(3)) : "");
