@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -52,6 +53,31 @@ namespace Galrano.Tests
             f.BeginInvoke(new Action(() => { if (c is RadioButton r) r.PerformClick(); else ((Button)c).PerformClick(); }));
             return true;
         };
+
+        /// <summary>A step that clicks a cell of the grid that <paramref name="grid"/> finds in the
+        /// window (null: not this window) and presses the keys on the test's display as a person
+        /// does (xdotool), while another program (xclip) holds the clipboard text; gives the
+        /// window about a second to take them, then ends that program.</summary>
+        public static Func<Form, bool> Type(Func<Form, DataGridView?> grid, int col, int row, string clip, string keys, Action<Form>? first = null)
+        {
+            Process? xclip = null; int ticks = 0;
+            return f =>
+            {
+                if (grid(f) is not DataGridView g) return false;
+                if (xclip == null)
+                {
+                    first?.Invoke(f);
+                    xclip = Process.Start(new ProcessStartInfo("xclip", "-quiet -selection clipboard") { UseShellExecute = false, RedirectStandardInput = true })!;
+                    xclip.StandardInput.Write(clip); xclip.StandardInput.Close();
+                    var r = g.GetCellDisplayRectangle(col, row, false);
+                    var at = g.PointToScreen(new System.Drawing.Point(r.X + r.Width / 2, r.Y + r.Height / 2));
+                    Process.Start("xdotool", $"mousemove {at.X} {at.Y} click 1 {keys}")!.WaitForExit();
+                }
+                if (++ticks < 8) return false;
+                if (!xclip.HasExited) xclip.Kill();
+                return true;
+            };
+        }
 
         /// <summary>A step that closes a message box captioned so, keeping its text.</summary>
         public static Func<Form, bool> Close(string caption, List<string> said) => f =>

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -65,29 +64,8 @@ namespace Galrano.Tests
             string.Join(",", Grid(f).Rows.Cast<DataGridViewRow>().Select(r => r.Cells[Grid(f).Columns.Cast<DataGridViewColumn>().First(c => c.HeaderText == header).Index].Value));
         static void Set(Form f, int row, string header, string v) => Grid(f).Rows[row].Cells[Grid(f).Columns.Cast<DataGridViewColumn>().First(c => c.HeaderText == header).Index].Value = v;
         static void Tick(Form f, params int[] rows) { foreach (DataGridViewRow r in Grid(f).Rows) r.Cells[0].Value = rows.Contains(r.Index); }
-        /// <summary>Clicks the grid's cell and presses the keys on the test's display as a person
-        /// does (xdotool), while another program (xclip) holds the clipboard text; gives the
-        /// window about a second to take them, then ends that program.</summary>
-        static Func<Form, bool> Type(int col, int row, string clip, string keys, Action<Form>? first = null)
-        {
-            Process? xclip = null; int ticks = 0;
-            return f =>
-            {
-                if (f.Name != "acad-sheets") return false;
-                if (xclip == null)
-                {
-                    first?.Invoke(f);
-                    xclip = Process.Start(new ProcessStartInfo("xclip", "-quiet -selection clipboard") { UseShellExecute = false, RedirectStandardInput = true })!;
-                    xclip.StandardInput.Write(clip); xclip.StandardInput.Close();
-                    var r = Grid(f).GetCellDisplayRectangle(col, row, false);
-                    var at = Grid(f).PointToScreen(new System.Drawing.Point(r.X + r.Width / 2, r.Y + r.Height / 2));
-                    Process.Start("xdotool", $"mousemove {at.X} {at.Y} click 1 {keys}")!.WaitForExit();
-                }
-                if (++ticks < 8) return false;
-                if (!xclip.HasExited) xclip.Kill();
-                return true;
-            };
-        }
+        static Func<Form, bool> Type(int col, int row, string clip, string keys, Action<Form>? first = null) =>
+            Dialogs.Type(f => f.Name == "acad-sheets" ? Grid(f) : null, col, row, clip, keys, first);
         /// <summary>Calls a protected handler of the grid the way the key or mouse does.</summary>
         static void Raise(Control c, string handler, EventArgs e) => typeof(DataGridView).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { e.GetType() }, null)!.Invoke(c, new object[] { e });
 

@@ -124,6 +124,8 @@ TEXT layer=E-POWR style=RVT at=6000,6000 height=500 text=11KV
             static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
             static TextBox Box(Form f, string key) => All(f).OfType<TextBox>().Single(x => Equals(x.Tag, key));
             static DataGridView Grid(Form f) => All(f).OfType<DataGridView>().Single();
+            void Rows(Form f) => listed.AddRange(Grid(f).Rows.Cast<DataGridViewRow>().Select(r => string.Join(" ", r.Cells.Cast<DataGridViewCell>().Select(c => c.Value))));
+            void Edit(Form f) { Rows(f); listed.Add($"{Grid(f).IsCurrentCellInEditMode}"); }
             Func<Form, bool> Do(Action<Form> act, string button) => f =>
             {
                 if (f is not SysPackForm) return false;
@@ -135,15 +137,21 @@ TEXT layer=E-POWR style=RVT at=6000,6000 height=500 text=11KV
             Dialogs.Run(t, new[]
             {
                 Dialogs.Click("acad-sheets", "系统报审"),
-                Do(f => listed.AddRange(Grid(f).Rows.Cast<DataGridViewRow>().Select(r => $"{r.Cells[0].Value} {r.Cells[1].Value} {r.Cells[2].Value}")), "按报审编号编图号"),
+                // Keys as a person presses them, before any message box: Mono under a bare X server
+                // gives the grid no keys once a box has closed.
+                Dialogs.Type(f => f is SysPackForm ? Grid(f) : null, 2, 0, "P-1\t北 PLAN\tZ\tC\nP-2\t南 PLAN\tZ\tC\n", "key ctrl+v", f =>
+                {
+                    Rows(f);
+                    Box(f, "sp.subno_set").Text = "S1"; Dialogs.Find<Button>(f, "按报审编号编图号").PerformClick(); Rows(f);
+                }),
+                Dialogs.Type(f => f is SysPackForm ? Grid(f) : null, 3, 1, " PLAN", "key N ctrl+v Return", Edit),
+                Do(f => { Edit(f); Box(f, "sp.subno_set").Text = ""; }, "按报审编号编图号"),
                 Dialogs.Close("系统报审", said),
-                Do(f => { Box(f, "sp.subno_set").Text = "S1"; Box(f, "sp.sys_set").Text = t.Path_("none.dwg"); Dialogs.Find<Button>(f, "按报审编号编图号").PerformClick(); }, "只改图纸"),
+                Do(f => { Box(f, "sp.subno_set").Text = "S1"; Box(f, "sp.sys_set").Text = t.Path_("none.dwg"); }, "只改图纸"),
                 Dialogs.Close("系统报审", said),
                 Do(f =>
                 {
-                    listed.AddRange(Grid(f).Rows.Cast<DataGridViewRow>().Select(r => $"{r.Cells[2].Value}"));
                     Box(f, "sp.sys_set").Text = sys; Box(f, "pk.form").Text = form; Box(f, "sp.out_set").Text = pdf;
-                    Grid(f).Rows[1].Cells[3].Value = "南 PLAN";
                     Dialogs.Find<Button>(f, "版本全部").PerformClick();
                 }, "只改图纸"),
                 Dialogs.Close("系统报审 · 完成", said),
@@ -153,7 +161,8 @@ TEXT layer=E-POWR style=RVT at=6000,6000 height=500 text=11KV
                 Do(_ => { }, "关闭"),
                 f => { if (f.Name != "acad-sheets") return false; f.Close(); return true; },
             }, dwg, "THLRUN", "acad-sheets?ui=list");
-            Assert.Equal(new[] { "True 甲 S-01", "True 乙 S-02", "S1-1", "S1-2" }, listed);
+            Assert.Equal(new[] { "True 甲 S-01 甲 A A", "True 乙 S-02 乙 A A", "True 甲 S1-1 甲 A A", "True 乙 S1-2 乙 A A", "True 甲 P-1 北 PLAN A C", "True 乙 P-2 南 PLAN A C", "False",
+                "True 甲 P-1 北 PLAN A C", "True 乙 P-2 N PLAN A C", "False" }, listed);
             Assert.Equal("先填报审编号。", said[0]);
             Assert.StartsWith("还不能开始，先处理这些：\n\n• 系统底图 DWG 找不到：", said[1]);
             Assert.StartsWith("系统报审完成", said[2]);
@@ -161,7 +170,7 @@ TEXT layer=E-POWR style=RVT at=6000,6000 height=500 text=11KV
             Assert.StartsWith("系统报审完成", said[4]);
             using (var d = PdfReader.Open(pdf, PdfDocumentOpenMode.Import)) Assert.Equal(3, d.PageCount);
             var rows = SheetsTests.Rows(Acad.Read(dwg), tpl).Skip(1).ToList();
-            Assert.Equal(new[] { "S1-1 甲 B", "S1-2 南 PLAN B" }, rows.Select(r => $"{r.V("图号")} {r.V("图名")} {r.V("版本")}"));
+            Assert.Equal(new[] { "P-1 北 PLAN B", "P-2 N PLAN B" }, rows.Select(r => $"{r.V("图号")} {r.V("图名")} {r.V("版本")}"));
             var st = Plugin.LoadSettings();
             Assert.Equal(("S1", sys), (st["sp.subno_set"], st["sp.sys_set"]));
         }

@@ -168,7 +168,10 @@ internal sealed class SysPackForm : Form
         _g.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "当前版本", Width = 70, ReadOnly = true });
         _g.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "新版本", Width = 70 });
         _g.CurrentCellDirtyStateChanged += (__, ___) => { if (_g.CurrentCell is DataGridViewCheckBoxCell) _g.CommitEdit(DataGridViewDataErrorContexts.Commit); };
-        _g.KeyDown += Paste; y += 218;
+        // Mono: the V of a Ctrl+V taken by ProcessCmdKey begins the cell's edit on its release; it is
+        // closed again, keeping the pasted value.
+        _g.KeyUp += (__, e) => { if (e.KeyCode == Keys.V && _g.IsCurrentCellInEditMode) _g.EndEdit(); };
+        y += 218;
         _cTitles = Ui.Check(this, "写图签", 12, y + 4, true);
         _cPack = Ui.Check(this, "出报审包", 96, y + 4, true);
         var bFix = Ui.Btn(this, "只改图纸", 680, y, 100); _tt.SetToolTip(bFix, "换底图、统一比例、图例、图签写进 DWG，不出 PDF。");
@@ -205,6 +208,17 @@ internal sealed class SysPackForm : Form
     {
         foreach (DataGridViewRow r in _g.Rows)
             if (Equals(r.Cells[0].Value, true)) r.Cells[5].Value = ExcelSync.NextRev(Convert.ToString(r.Cells[4].Value));
+    }
+    /// <summary>
+    /// Ctrl+V on the grid is pasted here, before the grid sees the key: Mono's grid begins the
+    /// cell's edit on that key press (its editor pastes the raw text) before its KeyDown runs, and
+    /// that KeyDown may lack Control. On .NET this is the same paste, a step earlier.
+    /// </summary>
+    protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+    {
+        var e = new KeyEventArgs(keyData);
+        if (_g.Focused) Paste(_g, e);
+        return e.Handled || base.ProcessCmdKey(ref msg, keyData);
     }
     void Paste(object? sender, KeyEventArgs e)
     {
