@@ -19,12 +19,12 @@ namespace Galrano.Tests
         public string Path_(string name) => Path.Combine(Dir, name);
         public string Config => Path.Combine(Dir, "cfg", "Gartafen", "AutoCAD");
 
-        /// <summary>mono acad.exe args…; returns everything the host printed.</summary>
+        /// <summary>mono acad.exe args… in the run's folder; returns everything the host printed.</summary>
         public string Run(string? env, params string[] args)
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "acad.exe");
             var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\"")))
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8 };
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = Dir };
             psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Dir, "cfg");
             psi.EnvironmentVariables["HOME"] = Dir;
             psi.EnvironmentVariables["GALRANO_SLIM"] = env ?? "";

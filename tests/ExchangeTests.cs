@@ -116,8 +116,10 @@ LAYOUT name=文字 block=*Paper_Space0 tab=2
             using var t = new Acad();
             var (_, dwg) = Stamped(t);
             string pdf = t.Path_("out/set.pdf"), all = t.Path_("all.pdf");
-            var o = t.Run(null, "--console", dwg, "THLRUN", $"acad-sheets?pdf={pdf};pdfctb=monochrome.ctb", "THLRUN", $"acad-sheets?pdf={all};pdfall=1");
+            var o = t.Run(null, "--console", dwg, "THLRUN", $"acad-sheets?pdf={pdf};pdfctb=monochrome.ctb", "THLRUN", $"acad-sheets?pdf={all};pdfall=1",
+                "THLRUN", $"acad-sheets?bump=1;apply=0;pdf={t.Path_("bump.pdf")}");
             Assert.Contains("PDF 已生成（3 张）：" + pdf, o);
+            Assert.Contains("PDF 已生成（3 张）：" + t.Path_("bump.pdf"), o);
             using (var d = PdfReader.Open(pdf, PdfDocumentOpenMode.Import))
             {
                 Assert.Equal(new[] { "甲", "乙", "丙" }, d.Outlines.Select(x => x.Title));
@@ -140,15 +142,25 @@ LAYOUT name=文字 block=*Paper_Space0 tab=2
             var hist = t.File("hist.csv", "图号,版本,日期\nS-01,1,01-Jan-2026\nS-03,2,05-Jan-2026\nS-09,1,05-Jan-2026\n");
             string outPdf = t.Path_("pack.pdf");
             var o = t.Run(null, "--console", dwg, "THLRUN", $"acad-sheets?package=1;form={form};out={outPdf};ptitle=一期;subno=S;revno=1;hist={hist};layouts=甲,丙",
-                "THLRUN", $"acad-sheets?package=1;form={form}", "THLRUN", $"acad-sheets?package=1;form={t.Path_("none.pdf")};out={outPdf}");
+                "THLRUN", $"acad-sheets?package=1;form={form}", "THLRUN", $"acad-sheets?package=1;form={t.Path_("none.pdf")};out={outPdf}",
+                "THLRUN", "acad-sheets?package=1;out=bare.pdf");
             Assert.Contains("历史版本表补了 2 个早期版本日期", o);
             Assert.Contains("报审包已生成（3 页", o);
             Assert.Contains("没有指定报审 PDF 的保存位置。", o);
             Assert.Contains("找不到报审表 PDF：", o);
+            Assert.Contains("报审包已生成（3 页：目录无、报审表无、图纸 3 张）：bare.pdf", o);
+            Assert.True(File.Exists(t.Path_("bare.pdf")));
             using var d = PdfReader.Open(outPdf, PdfDocumentOpenMode.Import);
             Assert.Equal(3, d.PageCount);
             Assert.Equal(595, (int)Math.Round(d.Pages[0].Width.Point));
             Assert.Contains(d.Outlines.SelectMany(x => x.Outlines.Append(x)).Select(x => x.Title), x => x.Contains("丙"));
+        }
+
+        [Fact]
+        public void KeepFormat_KeepsTheLeadingCodesUnderlineIncludedAndPutsTheNewText()
+        {
+            Assert.Equal((@"{\H2.5;\LNew}", @"\ON\{1\}", "New"),
+                (ExcelSync.KeepFormat(@"{\H2.5;\LOld}", "New"), ExcelSync.KeepFormat(@"\OOld", "N{1}"), ExcelSync.KeepFormat("Old", "New")));
         }
 
         [Fact]

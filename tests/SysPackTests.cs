@@ -229,6 +229,7 @@ LAYOUT name=甲 block=*Paper_Space tab=1
             Assert.False(o.DoLegend);
             Assert.Equal(new[] { "这张图还没保存过", "还没选「系统底图 DWG」", "没认出图签", "「输出 PDF」没填。" },
                 Bad(Doc(new Database(true, false)), new SysOpts { SubNo = "S", Sheets = two.Take(1).ToList() }));
+            Assert.Equal("这张图还没保存过", Bad(Doc(Acad.Read(t.File("acad.dwt", Titled))), new SysOpts { SubNo = "S", OutPdf = t.Path_("o.pdf"), Sheets = two.Take(1).ToList() })[0]);
         }
     }
 }

@@ -105,6 +105,22 @@ namespace Galrano.Tests
         }
 
         [Fact]
+        public void Restore_TwoViewsOfOneFileEachKeepTheirOwnFile()
+        {
+            using var t = new Acad();
+            var host = Host(t);
+            var orig = t.File("two.dwg", "INSERT layer=A block=底图_dwg-1-平面\nINSERT layer=B block=底图_dwg-1-三维 at=5,5\n"
+                + "BLOCK name=底图_dwg-1-平面\nLINE from=0,0 to=10,0\nBLOCK name=底图_dwg-1-三维\nCIRCLE center=0,0 r=5\n");
+            Run(t, host, "THLRUN", $"dwg-underlay?mode=restore;orig={orig}");
+            var db = Acad.Read(host);
+            using (var tr = db.TransactionManager.StartTransaction())
+                Assert.Equal(new[] { t.Path_("底图/底图.dwg"), t.Path_("底图/底图_2.dwg") },
+                    new[] { "A", "B" }.Select(l => ((BlockTableRecord)tr.GetObject(Placed(db, l).BlockTableRecord, OpenMode.ForRead)).PathName));
+            Assert.Single(Acad.Model<Line>(Acad.Read(t.Path_("底图/底图.dwg"))));
+            Assert.Single(Acad.Model<Circle>(Acad.Read(t.Path_("底图/底图_2.dwg"))));
+        }
+
+        [Fact]
         public void Restore_RefusesAMissingOriginalAndOneWithoutImportedBlocks()
         {
             using var t = new Acad();

@@ -196,23 +196,30 @@ TEXT layer=TEXT at=20000,20000 height=800 text=B1
             {
                 On("wizard", f => Click(f, "下一步")),
                 On("wizard", f => Click(f, "到图上框选")),
-                On("wizard", f => Click(f, "下一步")),
+                On("wizard", f =>
+                {
+                    var g = F<DataGridView>(f, "_zg");
+                    g.CurrentCell = g.Rows[0].Cells[1]; g.Rows[0].Cells[0].Value = "乙";
+                    Click(f, "到图上框选");
+                }),
+                On("wizard", f => { said.Add(Cells(F<DataGridView>(f, "_zg"), 0)); Click(f, "下一步"); }),
                 On("wizard", f => Click(f, "下一步")),
                 Dialogs.Close("一键出图", said),
                 On("wizard", f => Click(f, "学习新图框")),
                 FileDialog(frame),
                 Dialogs.Close("学习图框", said),
                 On("wizard", f => { said.Add((string)F<ComboBox>(f, "_cbTpl").SelectedItem); Click(f, "下一步"); }),
-                On("wizard", f => { Tick(F<DataGridView>(f, "_pg"), false); Click(f, "生成"); }),
+                On("wizard", f => { Tick(F<DataGridView>(f, "_pg"), false, false); Click(f, "生成"); }),
                 Dialogs.Close("一键出图", said),
                 On("wizard", f => { Tick(F<DataGridView>(f, "_pg"), true); Click(f, "生成"); }),
                 On("wizard", f => { said.Add(F<TextBox>(f, "_log").Text); Click(f, "关闭"); }, Idle),
-            }, "THLRUN", "acad-sheets", "0,0", "1000,1000", "甲", "");
-            Assert.StartsWith("还没有图框。点「学习新图框…」", said[0]);
-            Assert.StartsWith("图框学好了：", said[1]);
-            Assert.Equal("frame", said[2]);
-            Assert.Equal("一张图都没勾选。", said[3]);
-            Assert.Contains("没有完成：这张图还没保存过。", said[4]);
+            }, "THLRUN", "acad-sheets", "0,0", "1000,1000", "甲", "", "2000,0", "3000,1000", "丙", "");
+            Assert.Equal("乙,丙", said[0]);
+            Assert.StartsWith("还没有图框。点「学习新图框…」", said[1]);
+            Assert.StartsWith("图框学好了：", said[2]);
+            Assert.Equal("frame", said[3]);
+            Assert.Equal("一张图都没勾选。", said[4]);
+            Assert.Contains("没有完成：这张图还没保存过。", said[5]);
             Assert.True(File.Exists(Path.Combine(t.Config, "sheet-frames", "frame", "template.txt")));
         }));
 
@@ -226,7 +233,7 @@ TEXT layer=TEXT at=20000,20000 height=800 text=B1
             string out_ = t.Path_("方案.thlscheme"), in_ = t.Path_("in.thlscheme");
             using (var z = ZipFile.Open(in_, ZipArchiveMode.Create))
                 foreach (var e in new[] { "settings/legend.txt", "../evil.txt", "sheet-frames/../../evil.txt" })
-                    using (var w = new StreamWriter(z.CreateEntry(e).Open())) w.Write("X|新名");
+                    using (var w = new StreamWriter(z.CreateEntry(e).Open())) w.Write("ROAD|新路");
             var said = new List<string>();
             Dialogs.Run(t, new[]
             {
@@ -254,7 +261,7 @@ TEXT layer=TEXT at=20000,20000 height=800 text=B1
                 On("青松 · 出图设置", f => { said.Add(F<Label>(f, "_status").Text); Click(f, "导入方案"); }),
                 FileDialog(in_),
                 Dialogs.Close("导入方案", said),
-                On("青松 · 出图设置", f => Click(f, "取消")),
+                On("青松 · 出图设置", f => { said.Add(File.ReadAllText(Path.Combine(set, "legend.txt"))); Click(f, "保存并关闭"); }),
                 On("wizard", f => Click(f, "关闭")),
             }, dwg, "THLRUN", "acad-sheets");
 
@@ -266,7 +273,8 @@ TEXT layer=TEXT at=20000,20000 height=800 text=B1
             Assert.StartsWith("已导入方案（1 个文件；", said[3]);
             var legend = File.ReadAllLines(Path.Combine(set, "legend.txt.导入前备份"));
             Assert.Contains("ROAD|道路", legend); Assert.Contains("TEXT|-", legend); Assert.Contains("E-POWR|强电", legend); Assert.Contains("P-PIPE-*|给水管", legend);
-            Assert.Equal("X|新名", File.ReadAllText(Path.Combine(set, "legend.txt")));
+            Assert.Equal("ROAD|新路", said[4]);
+            Assert.Contains("ROAD|新路", File.ReadAllLines(Path.Combine(set, "legend.txt")));
             Assert.Contains("layer=C-TOPO*|", File.ReadAllText(Path.Combine(set, "dwg-tidy.txt")));
             Assert.False(File.Exists(Path.Combine(t.Config, "evil.txt")) || File.Exists(Path.Combine(t.Config, "..", "evil.txt")));
             using (var z = ZipFile.OpenRead(out_))
@@ -289,6 +297,14 @@ TEXT layer=TEXT at=20000,20000 height=800 text=B1
             finally { Environment.SetEnvironmentVariable("GALRANO_SNAP_DIR", null); }
             Assert.Equal(new[] { "v3_acad_向导1.png", "v3_acad_向导2.png", "v3_acad_向导3.png", "v3_acad_向导4.png", "v3_acad_设置1.png", "v3_acad_设置2.png", "v3_acad_设置3.png" },
                 Directory.GetFiles(snap).Select(Path.GetFileName).OrderBy(x => x));
+        }));
+
+        [Fact]
+        public void Prefs_KeepAWindowsPathAndALineBreak() => Fresh(() => Body(t =>
+        {
+            Plugin.SaveSettings(new Dictionary<string, string> { ["sp.out_set"] = @"D:\new\S1.pdf", ["sp.desc"] = "a\r\nb" });
+            var p = Plugin.LoadSettings();
+            Assert.Equal((@"D:\new\S1.pdf", "a\nb"), (p["sp.out_set"], p["sp.desc"]));
         }));
 
         [Fact]

@@ -130,7 +130,8 @@ TEXT layer=TEXT at=20000,20000 height=800 text=B1
         {
             using var t = new Acad();
             var dwg = t.File("set.dwg", SheetSet());
-            var o = Run(t, dwg, "relayout=1;scale=300;ovx=10;ovy=30;minpts=30");
+            var o = Run(t, dwg, "relayout=1;scale=300;minpts=100000", "relayout=1;scale=300;ovx=10;ovy=30;minpts=30");
+            Assert.Contains("视口重排：没有一张够 100000 个点的图形", o);
             Assert.Contains("铺 2 列 × 2 行，有图形的 4 张", o);
             Assert.Contains("视口重排完成：4 张详图，统一 1:300", o);
 
@@ -178,6 +179,15 @@ TEXT layer=TEXT at=20000,20000 height=800 text=B1
             Assert.Contains("关键图：没有找到主视口。", o);
             Assert.Contains("视口重排：没找到带关键图的详图布局", o);
             Assert.Contains("图例：DWG 里没有图形。", o);
+        }
+
+        [Fact]
+        public void LayersIn_CountsABlockOnLayer0InsideAnotherOnTheInnerReferencesLayer()
+        {
+            using var t = new Acad();
+            var db = Acad.Read(t.File("n.dwg", "INSERT layer=OUTER block=outer at=100,100\nBLOCK name=outer\nINSERT layer=P-PIPE-1 block=inner\n"
+                + "INSERT block=inner at=50,0\nBLOCK name=inner\nLINE from=0,0 to=10,10\n"));
+            Assert.Equal(new[] { "OUTER", "P-PIPE-1" }, Zones.LayersIn(db, new List<Zone> { Zone.Rect("甲", 0, 0, 1000, 1000) })["甲"].Keys.OrderBy(k => k));
         }
 
         [Fact]

@@ -63,7 +63,7 @@ public class Plugin
         _ed = doc.Editor;
         // Arguments count as a headless call only when they contain a mode key; they are copied
         // into a case-insensitive dictionary so that "Mode" and "mode" are read the same.
-        var a = args != null && args.ContainsKey("mode") ? new Dictionary<string, string>(args, StringComparer.OrdinalIgnoreCase) : null;
+        var a = args != null && args.Keys.Any(k => k.Equals("mode", StringComparison.OrdinalIgnoreCase)) ? new Dictionary<string, string>(args, StringComparer.OrdinalIgnoreCase) : null;
         bool headless = a != null;
         // Without arguments the dialog is the only source of options, so a console session with no
         // arguments is refused here.
@@ -155,9 +155,14 @@ public class Plugin
             // An unsaved host has no folder, so extracted files then go under My Documents and
             // AttachXref leaves the path absolute.
             var baseDir = File.Exists(dst.Filename) ? Path.GetDirectoryName(dst.Filename)! : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            // Two blocks with one prefix (two views of one file) get label, label_2, … so each
+            // keeps its own file; references to one block share its label.
+            var taken = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
             foreach (var r in refs)
             {
                 string label = ShortName(r.Name);
+                for (int i = 2; taken.TryGetValue(label, out var b) && b != r.Btr; i++) label = ShortName(r.Name) + "_" + i;
+                taken[label] = r.Btr;
                 // Wblock gives a separate database with only this definition and the symbols it
                 // uses; it is disposed at the end of each pass.
                 using var extracted = side.Db.Wblock(r.Btr);   // 创建一个只含这张图的新图（它自己带着那张图的符号表）

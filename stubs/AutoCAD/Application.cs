@@ -15,7 +15,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public sealed class Document
     {
-        internal Document(Database db, string name) { Database = db; Name = name; }
+        internal Document(Database db, string name) { Database = db; Name = name; db.OfDocument = true; }
         public Database Database { get; }
         public Editor Editor { get; } = new();
         /// <summary>The drawing's full path, or "Drawing1.dwg" for a new one.</summary>

@@ -99,6 +99,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public string Filename { get; internal set; } = "";
+        /// <summary>A document's drawing: AutoCAD keeps its file open.</summary>
+        internal bool OfDocument;
         /// <summary>The drawing's base point: where it sits when inserted or attached.</summary>
         public Point3d Insbase { get; set; }
         public TransactionManager TransactionManager { get; }
@@ -204,10 +206,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SaveAs(string fileName, bool bakAndRename, DwgVersion version, object? security)
         {
             if (bakAndRename && File.Exists(fileName)) File.Copy(fileName, Path.ChangeExtension(fileName, ".bak"), true);
-            SaveAs(fileName, version);
+            Write(fileName);
         }
 
+        /// <summary>Refused onto the file a document holds open; the overload with bakAndRename
+        /// saves there.</summary>
         public void SaveAs(string fileName, DwgVersion version)
+        {
+            if (OfDocument && string.Equals(Path.GetFullPath(fileName), Filename, StringComparison.OrdinalIgnoreCase))
+                throw new RtException(ErrorStatus.FileSharingViolation, "文件正被打开：" + Filename);
+            Write(fileName);
+        }
+
+        void Write(string fileName)
         {
             var full = Path.GetFullPath(fileName);
             Directory.CreateDirectory(Path.GetDirectoryName(full)!);

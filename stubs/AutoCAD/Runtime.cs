@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.AutoCAD.Runtime
 {
-    public enum ErrorStatus { OK = 0, InvalidInput, KeyNotFound, DuplicateKey, NullObjectId, WasErased, CannotBeErasedByCaller, FileNotFound, NotApplicable, InvalidDwgVersion, FilerError, RegappIdNotFound }
+    public enum ErrorStatus { OK = 0, InvalidInput, KeyNotFound, DuplicateKey, NullObjectId, WasErased, CannotBeErasedByCaller, FileNotFound, NotApplicable, InvalidDwgVersion, FilerError, RegappIdNotFound, FileSharingViolation }
 
     public class Exception : System.Exception
     {

@@ -412,8 +412,9 @@ internal static class ExcelSync
         // doubled; newlines become paragraph codes.
         var plain = text.Replace("\\", "\\\\").Replace("{", "\\{").Replace("}", "\\}").Replace("\n", "\\P");
         // Only the leading run of opening braces and formatting codes is captured. Codes that
-        // appear after the first plain character are dropped.
-        var m = Regex.Match(oldContents ?? "", @"^((?:\{|\\[AaCcFfHhQqTtWwLlOoKk][^;\\{}]*;?)+)");
+        // appear after the first plain character are dropped. Underline, overline and strike
+        // (\L \O \K and their ends) take no value, so they end at their letter.
+        var m = Regex.Match(oldContents ?? "", @"^((?:\{|\\[AaCcFfHhQqTtWw][^;\\{}]*;?|\\[LlOoKk])+)");
         if (!m.Success) return plain;
         var pre = m.Groups[1].Value;
         var opens = pre.Count(c => c == '{');

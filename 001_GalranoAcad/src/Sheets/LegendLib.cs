@@ -172,9 +172,9 @@ G-*|-
             text ??= DefaultNames.FirstOrDefault(d => Wild(d.Item1).IsMatch(kv.Key)).Item2 ?? kv.Key;
             // 同名同色（如双语层）→ 合成一行；同名不同色 → 编号区分
             var color = lr.Color;
-            // A layer whose name and RGB colour match an earlier row is skipped, so the earlier,
-            // busier layer supplies the sample line.
-            if (items.Any(r => r.Text == text && SameColor((LayerTableRecord)tr.GetObject(lt[r.Layer], OpenMode.ForRead), color))) continue;
+            // A layer whose name, numbered or not, and RGB colour match an earlier row is skipped,
+            // so the earlier, busier layer supplies the sample line.
+            if (items.Any(r => (r.Text == text || r.Text.StartsWith(text + "（")) && SameColor((LayerTableRecord)tr.GetObject(lt[r.Layer], OpenMode.ForRead), color))) continue;
             // Counts the rows that already carry this name or a numbered form of it: a second 给水管
             // in another colour finds 1 and becomes 给水管（2）, and a third finds 2 and becomes
             // 给水管（3）.

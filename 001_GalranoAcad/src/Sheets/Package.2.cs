@@ -133,73 +133,76 @@ namespace Galrano.Acad.Sheets
             // A random eight-character suffix keeps concurrent runs from sharing temp files.
             var tmp = Path.Combine(Path.GetTempPath(), "galrano_pack_" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(tmp);
-
-            var sheets = ReadSheets(doc, o.Layouts, log);
-            MergeHistory(sheets, o.HistCsv, log);
-            // The check comes after the merge, but the CSV cannot add sheets, so this is the same
-            // as checking ReadSheets.
-            if (sheets.Count == 0) throw new InvalidOperationException("图里没有找到带图签的布局。");
-            log?.Invoke($"图纸 {sheets.Count} 张");
-
-            // ---- 1) 整合 PDF（复用现有出图功能）----
-            var pdfDrawings = Path.Combine(tmp, "drawings.pdf");
-            var rows = Sheets.Read(doc.Database, FrameTemplate.All());
-            // The plan keeps the sheets order, so plotted pages follow it. First throws if no row
-            // has a sheet's LayoutId.
-            var plan = sheets.Select(s => rows.First(r => r.LayoutId == s.LayoutId)).ToList();
-            var plotMsg = Sheets.PlotPdf(doc, plan, pdfDrawings, null, log);
-            log?.Invoke(plotMsg);
-
-            // ---- 2) 图纸目录 Excel（报审表是现成整张单，不再用 Excel 重画）----
-            string pdfList = null;
-            if (!string.IsNullOrWhiteSpace(o.ListTemplate))
+            // The temp folder goes in the finally, so a run that fails on the way leaves none
+            // behind; cleanup errors are swallowed.
+            try
             {
-                if (!File.Exists(o.ListTemplate))
-                    throw new InvalidOperationException("找不到目录模板：" + o.ListTemplate);
-                // The filled workbook sits beside the output PDF under its base name with the
-                // template's extension: out\pack.pdf plus a .xlsx template gives out\pack.xlsx.
-                var base_ = Path.Combine(Path.GetDirectoryName(o.OutPdf), Path.GetFileNameWithoutExtension(o.OutPdf));
-                var xlsxOut = base_ + Path.GetExtension(o.ListTemplate);
-                pdfList = Path.Combine(tmp, "list.pdf");
-                FillList(o.ListTemplate, xlsxOut, pdfList, o, sheets, log);
-                log?.Invoke("目录 Excel：" + xlsxOut);
+                var sheets = ReadSheets(doc, o.Layouts, log);
+                MergeHistory(sheets, o.HistCsv, log);
+                // The check comes after the merge, but the CSV cannot add sheets, so this is the same
+                // as checking ReadSheets.
+                if (sheets.Count == 0) throw new InvalidOperationException("图里没有找到带图签的布局。");
+                log?.Invoke($"图纸 {sheets.Count} 张");
+
+                // ---- 1) 整合 PDF（复用现有出图功能）----
+                var pdfDrawings = Path.Combine(tmp, "drawings.pdf");
+                var rows = Sheets.Read(doc.Database, FrameTemplate.All());
+                // The plan keeps the sheets order, so plotted pages follow it. First throws if no row
+                // has a sheet's LayoutId.
+                var plan = sheets.Select(s => rows.First(r => r.LayoutId == s.LayoutId)).ToList();
+                var plotMsg = Sheets.PlotPdf(doc, plan, pdfDrawings, null, log);
+                log?.Invoke(plotMsg);
+
+                // ---- 2) 图纸目录 Excel（报审表是现成整张单，不再用 Excel 重画）----
+                string pdfList = null;
+                if (!string.IsNullOrWhiteSpace(o.ListTemplate))
+                {
+                    if (!File.Exists(o.ListTemplate))
+                        throw new InvalidOperationException("找不到目录模板：" + o.ListTemplate);
+                    // The filled workbook sits beside the output PDF under its base name with the
+                    // template's extension: out\pack.pdf plus a .xlsx template gives out\pack.xlsx.
+                    var base_ = Path.Combine(Path.GetDirectoryName(o.OutPdf), Path.GetFileNameWithoutExtension(o.OutPdf));
+                    var xlsxOut = base_ + Path.GetExtension(o.ListTemplate);
+                    pdfList = Path.Combine(tmp, "list.pdf");
+                    FillList(o.ListTemplate, xlsxOut, pdfList, o, sheets, log);
+                    log?.Invoke("目录 Excel：" + xlsxOut);
+                }
+
+                // The form path is checked only after the list has been filled, so a missing form
+                // still leaves the list workbook behind.
+                if (!string.IsNullOrWhiteSpace(o.FormPdf) && !File.Exists(o.FormPdf))
+                    throw new InvalidOperationException("找不到报审表 PDF：" + o.FormPdf);
+
+                // ---- 3) 合并：目录 → 报审表 → 图纸，每段书签，图纸按图号 ----
+                var outDoc = new PdfDocument();
+                int pages = 0;
+                // Imports every page of a source and counts it. A page gets a bookmark only when mark
+                // returns non-empty text for its index.
+                void Append(string path, Func<int, string> mark)
+                {
+                    using (var src = PdfReader.Open(path, PdfDocumentOpenMode.Import))
+                        for (int i = 0; i < src.PageCount; i++)
+                        {
+                            var p = outDoc.AddPage(src.Pages[i]);
+                            pages++;
+                            var m = mark(i);
+                            if (!string.IsNullOrEmpty(m)) outDoc.Outlines.Add(m, p, true);
+                        }
+                }
+                // Builds a marker that bookmarks only a section's first page.
+                Func<int, string> first(string s) => i => i == 0 ? s : null;
+                if (pdfList != null) Append(pdfList, first("图纸目录 Drawing List"));
+                if (!string.IsNullOrWhiteSpace(o.FormPdf)) Append(o.FormPdf, first("报审表 Submission Form"));
+                // Assumes drawing page i is sheet i. Pages beyond the sheet count get no bookmark.
+                Append(pdfDrawings, i => i < sheets.Count ? (sheets[i].Number + " " + sheets[i].Title).Trim() : null);
+
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(o.OutPdf)));
+                outDoc.Save(o.OutPdf);
+
+                // "无" marks a section that was left out.
+                return $"报审包已生成（{pages} 页：目录{(pdfList != null ? "" : "无")}、报审表{(string.IsNullOrWhiteSpace(o.FormPdf) ? "无" : "")}、图纸 {sheets.Count} 张）：{o.OutPdf}";
             }
-
-            // The form path is checked only after the list has been filled, so a missing form
-            // still leaves the list workbook behind.
-            if (!string.IsNullOrWhiteSpace(o.FormPdf) && !File.Exists(o.FormPdf))
-                throw new InvalidOperationException("找不到报审表 PDF：" + o.FormPdf);
-
-            // ---- 3) 合并：目录 → 报审表 → 图纸，每段书签，图纸按图号 ----
-            var outDoc = new PdfDocument();
-            int pages = 0;
-            // Imports every page of a source and counts it. A page gets a bookmark only when mark
-            // returns non-empty text for its index.
-            void Append(string path, Func<int, string> mark)
-            {
-                using (var src = PdfReader.Open(path, PdfDocumentOpenMode.Import))
-                    for (int i = 0; i < src.PageCount; i++)
-                    {
-                        var p = outDoc.AddPage(src.Pages[i]);
-                        pages++;
-                        var m = mark(i);
-                        if (!string.IsNullOrEmpty(m)) outDoc.Outlines.Add(m, p, true);
-                    }
-            }
-            // Builds a marker that bookmarks only a section's first page.
-            Func<int, string> first(string s) => i => i == 0 ? s : null;
-            if (pdfList != null) Append(pdfList, first("图纸目录 Drawing List"));
-            if (!string.IsNullOrWhiteSpace(o.FormPdf)) Append(o.FormPdf, first("报审表 Submission Form"));
-            // Assumes drawing page i is sheet i. Pages beyond the sheet count get no bookmark.
-            Append(pdfDrawings, i => i < sheets.Count ? (sheets[i].Number + " " + sheets[i].Title).Trim() : null);
-
-            Directory.CreateDirectory(Path.GetDirectoryName(o.OutPdf));
-            outDoc.Save(o.OutPdf);
-
-            // Cleanup errors are swallowed, so temp PDFs may remain without failing the build.
-            try { Directory.Delete(tmp, true); } catch { }
-            // "无" marks a section that was left out.
-            return $"报审包已生成（{pages} 页：目录{(pdfList != null ? "" : "无")}、报审表{(string.IsNullOrWhiteSpace(o.FormPdf) ? "无" : "")}、图纸 {sheets.Count} 张）：{o.OutPdf}";
+            finally { try { Directory.Delete(tmp, true); } catch { } }
         }
 
         // ---------------- Excel：图纸目录 ----------------

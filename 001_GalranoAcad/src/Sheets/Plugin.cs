@@ -68,10 +68,11 @@ namespace Galrano.Acad.Sheets
                     {
                         // Splits at the first '=', so keys cannot contain '=' but values can.
                         // Lines with no '=', or with '=' first, are skipped, and a repeated key
-                        // keeps its last value. A literal backslash-n in a value becomes a line
-                        // break, the reverse of the escaping in SaveSettings.
+                        // keeps its last value. A backslash-n in a value becomes a line break and
+                        // a doubled backslash one backslash, the reverse of the escaping in
+                        // SaveSettings, read left to right so C:\\new stays C:\new.
                         int i = line.IndexOf('=');
-                        if (i > 0) d[line.Substring(0, i)] = line.Substring(i + 1).Replace(@"\n", "\n");
+                        if (i > 0) d[line.Substring(0, i)] = System.Text.RegularExpressions.Regex.Replace(line.Substring(i + 1), @"\\([\\n])", m => m.Groups[1].Value == "n" ? "\n" : "\\");
                     }
             }
             catch { /* 设置文件坏了照常用默认值 */ }
@@ -81,13 +82,14 @@ namespace Galrano.Acad.Sheets
         {
             try
             {
-                // Each value loses its carriage returns and has its line feeds escaped, so every
-                // entry stays on one line. A null value is written as empty. Example: "a\r\nb" is
-                // stored as a, backslash-n, b, and loads back as a line break between a and b.
+                // Each value loses its carriage returns and has its backslashes doubled and its line
+                // feeds escaped, so every entry stays on one line. A null value is written as
+                // empty. Example: "a\r\nb" is stored as a, backslash-n, b, and loads back as a line
+                // break between a and b.
                 Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile)!);
                 // utf-8 带 BOM。
                 File.WriteAllLines(SettingsFile,
-                    d.Select(kv => kv.Key + "=" + (kv.Value ?? "").Replace("\r", "").Replace("\n", "\\n")).ToList(),
+                    d.Select(kv => kv.Key + "=" + (kv.Value ?? "").Replace("\r", "").Replace("\\", "\\\\").Replace("\n", "\\n")).ToList(),
                     new UTF8Encoding(true));
             }
             catch { /* 存不下就下次重填 */ }
@@ -415,10 +417,11 @@ namespace Galrano.Acad.Sheets
                 // the trimmed comma-separated names.
                 log(Package.Build(doc, popts, log));
             }
-            // Key plan, bump and package runs stop here unless an export, import, learn, new or
-            // zones stage is also requested.
+            // Key plan, bump and package runs stop here unless an export, import, learn, new,
+            // zone-sheet or PDF stage is also requested.
             if (Args.B(a, "keyplan") || Args.B(a, "bump") || Args.B(a, "package"))
-            { if (!a.ContainsKey("export") && !a.ContainsKey("import") && !a.ContainsKey("learn") && !a.ContainsKey("new") && !a.ContainsKey("zones")) return "图集管理：\n" + sb.ToString().TrimEnd(); }
+            { if (!a.ContainsKey("export") && !a.ContainsKey("import") && !a.ContainsKey("learn") && !a.ContainsKey("new") && !a.ContainsKey("zones")
+                  && !a.ContainsKey("zonelayer") && !a.ContainsKey("grid") && !a.ContainsKey("pdf")) return "图集管理：\n" + sb.ToString().TrimEnd(); }
             // The || stops at the first TryGetValue that succeeds. TryGetValue leaves xlsx null
             // when export is absent, which is what the next null check relies on.
             if (a.TryGetValue("export", out var xlsx) || a.TryGetValue("import", out _))

@@ -438,6 +438,8 @@ internal static class Relayout {
 			}
 		var keepTiles = tiles.Where(t => t.Pts >= o.MinPts).ToList();
 		log($"1:{o.Scale} 每张看 {sw / 1000:0}×{sh / 1000:0} m，铺 {cols.N} 列 × {rows.N} 行，有图形的 {keepTiles.Count} 张（跳过 {tiles.Count - keepTiles.Count} 张空白）");
+		// With no tile kept the run stops here too, before any layout is touched.
+		if (keepTiles.Count == 0) return $"视口重排：没有一张够 {o.MinPts} 个点的图形（minpts 调小一点？）。";
 		// Numbers follow row-major order over kept tiles, so blank tiles leave no gaps.
 		for (int i = 0; i < keepTiles.Count; i++) keepTiles[i].No = i;
 		// Null when the neighbour is off the grid or blank; a row offset of −1 means the sheet

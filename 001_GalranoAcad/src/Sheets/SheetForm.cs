@@ -1093,8 +1093,8 @@ sealed partial class SheetForm : System.Windows.Forms.Form
             fd.X = P(Convert.ToString(row.Cells[3].Value) ?? "", fd.X);
             fd.Y = P(Convert.ToString(row.Cells[4].Value) ?? "", fd.Y);
             fd.H = P(Convert.ToString(row.Cells[5].Value) ?? "", fd.H);
-            // The alignment code is upper-cased, so "mc" is stored as "MC".
-            fd.Just = (Convert.ToString(row.Cells[6].Value) ?? "BL").Trim().ToUpperInvariant();
+            // The alignment code is upper-cased, so "mc" is stored as "MC"; a cleared cell gives BL.
+            fd.Just = Convert.ToString(row.Cells[6].Value).Trim() is { Length: > 0 } just ? just.ToUpperInvariant() : "BL";
             fd.Multi = Equals(row.Cells[7].Value, true);
             fd.Global = Equals(row.Cells[8].Value, true);
             // Rows whose key is empty are dropped from the template.

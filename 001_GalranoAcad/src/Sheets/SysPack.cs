@@ -219,8 +219,9 @@ namespace Galrano.Acad.Sheets
             warn = new List<string>();
             Database db = doc.Database;
 
-            // An empty Filename also fails File.Exists, so unsaved drawings are blocked.
-            if (!File.Exists(db.Filename))
+            // An empty Filename also fails File.Exists, and a new drawing's Filename is its
+            // template (.dwt), so unsaved drawings are blocked.
+            if (!File.Exists(db.Filename) || !db.Filename.EndsWith(".dwg", StringComparison.OrdinalIgnoreCase))
                 bad.Add("这张图还没保存过：先 Ctrl+S 存到一个文件夹（修订历史、输出 PDF 默认都放在它旁边）。");
 
             // An empty SysDwg is allowed only when an underlay reference already exists; Run then
@@ -450,7 +451,7 @@ namespace Galrano.Acad.Sheets
 
         // ================================================================ 图签
         // 出图日期按几种写法解析，再按 fmt 输出；看不懂就原样返回
-        static string Fmt(string date, string fmt) => DateTime.TryParseExact(date,
+        static string Fmt(string date, string fmt) => DateTime.TryParseExact(date.Trim(),
                 new[] { "dd-MMM-yyyy", "d-MMM-yyyy", "dd/MM/yyyy", "d/M/yyyy", "yyyy-MM-dd" },
                 System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)
             ? d.ToString(fmt, System.Globalization.CultureInfo.InvariantCulture) : date;

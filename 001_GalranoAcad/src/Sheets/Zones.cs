@@ -224,7 +224,7 @@ internal static class Zones
                     if (e is BlockReference br)
                     {
                         foreach (var lay in LayersOfBlock(br.BlockTableRecord, depth + 1))
-                            sets.Add(lay == "0" ? "0" : lay); // 0 层上的图块随图块放置层走
+                            sets.Add(lay == "0" ? br.Layer : lay); // 0 层上的图块随图块放置层走
                         continue;
                     }
                     sets.Add(e.Layer);

@@ -72,7 +72,7 @@ namespace Galrano.Acad.Underlay
         {
             if (doc == null) return "套图：请先打开要套底图的管综 DWG。";
             _ed = doc.Editor;
-            var a = args != null && args.ContainsKey("mode")
+            var a = args != null && args.Keys.Any(k => k.Equals("mode", StringComparison.OrdinalIgnoreCase))
                 ? new Dictionary<string, string>(args, StringComparer.OrdinalIgnoreCase)
                 : (Dictionary<string, string>?)null;
             bool viaDialog = a != null;
@@ -184,9 +184,14 @@ namespace Galrano.Acad.Underlay
                 // current drawing has never been saved.
                 string dir = File.Exists(host.Filename) ? Path.GetDirectoryName(host.Filename)!
                                                         : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+                // Two blocks with one stem (two views of one file) get stem, stem_2, … so each
+                // keeps its own file; references to one block share its name.
+                var taken = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
                 foreach (var r in refs)
                 {
                     string shortName = ShortName(r.Name);
+                    for (int i = 2; taken.TryGetValue(shortName, out var b) && b != r.Btr; i++) shortName = ShortName(r.Name) + "_" + i;
+                    taken[shortName] = r.Btr;
                     // ① 把底图另存为一个单独的图。
                     using var sink = side.Db.Wblock(r.Btr);
                     ObjectId rid;

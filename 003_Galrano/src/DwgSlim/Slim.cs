@@ -117,8 +117,10 @@ namespace Galrano.DwgSlim {
       // Runs after Commit, so the erasures from the passes are in place when Purge checks
       // references.
       PurgeAll(db);
-      // Writes to outPath in the current format; the drawing's own file is not written here.
-      db.SaveAs(outPath, DwgVersion.Current);
+      // Writes to outPath in the current format. When outPath is the drawing's own file (the
+      // wizard's copy), the overload with backup renaming saves there.
+      if (string.Equals(db.Filename, outPath, StringComparison.OrdinalIgnoreCase)) db.SaveAs(outPath, true, DwgVersion.Current, db.SecurityParameters);
+      else db.SaveAs(outPath, DwgVersion.Current);
       // Size in MB is bytes divided by 1048576, shown with one decimal.
       Log("完成："+outPath+"  "+(new FileInfo(outPath).Length/1048576.0).ToString("0.0",IC)+" MB");
     }
@@ -408,7 +410,9 @@ namespace Galrano.DwgSlim {
         Extents3d ex; try{ex=c.GeometricExtents;}catch{continue;}
         double dx=ex.MaxPoint.X-ex.MinPoint.X, dy=ex.MaxPoint.Y-ex.MinPoint.Y;
         if (Math.Sqrt(dx*dx+dy*dy)>=minsize) continue;
-        c.UpgradeOpen(); c.Erase(); n++;
+        // Opened for write through the transaction: a polyline that JoinAll made is already open
+        // for write, and UpgradeOpen on it would throw.
+        tr.GetObject(id,OpenMode.ForWrite).Erase(); n++;
       }
       Log($"去掉碎图形（外包小于 {minsize.ToString(IC)}）：{n} 个");
     }
@@ -425,7 +429,8 @@ namespace Galrano.DwgSlim {
         // Inside blocks a concentric inner loop is optional; in model space it is required below.
         var keep = WellKeep(curves, false);
         if (keep==null) continue;
-        owner.UpgradeOpen();
+        // Through the transaction, as JoinAll may already have opened this block for write.
+        tr.GetObject(owner.ObjectId,OpenMode.ForWrite);
         // Only curves are candidates for erasure, so text, hatches and references in the block
         // stay.
         for (int i=0;i<curves.Count;i++) if (!keep.Contains(i)) { ((Entity)tr.GetObject(curves[i].Id,OpenMode.ForWrite)).Erase(); nDel++; }

@@ -274,8 +274,10 @@ internal sealed class Backend : IWizardBackend
                 Galrano.Acad.Tidy.Tidy.Run(Db, Galrano.Acad.Tidy.TidyOptions.Load(), m => progress?.Invoke(0, m));
                 log.AppendLine("出图美化完成");
                 // Tidying does not save by itself, so the result is written to the target here
-                // while still locked.
-                Db.SaveAs(target, DwgVersion.Current);                 // 明确存一次
+                // while still locked; as in Generate, when the target is the database's own file
+                // the overload with backup renaming saves there.
+                if (string.Equals(Db.Filename, target, StringComparison.OrdinalIgnoreCase)) Db.SaveAs(target, true, DwgVersion.Current, Db.SecurityParameters);   // 明确存一次
+                else Db.SaveAs(target, DwgVersion.Current);
             }
         }
         // 刷新屏幕放在解锁之后

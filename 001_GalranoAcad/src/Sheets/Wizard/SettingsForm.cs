@@ -160,8 +160,18 @@ public sealed class SettingsForm : Form
         im.Click += (_, __) =>
         {
             using var dlg = new OpenFileDialog { Filter = "青松出图方案|*.thlscheme" };
-            // The grids on this form are not reloaded after an import.
-            if (dlg.ShowDialog(this) == DialogResult.OK) Try(() => { _status.Text = _b.ImportScheme(dlg.FileName); MessageBox.Show(this, _status.Text + "\n重新打开向导后生效。", "导入方案"); });
+            // After an import the legend names, the switches and the rules are read back from the
+            // imported files, so 保存并关闭 keeps them instead of writing the old values over them.
+            if (dlg.ShowDialog(this) == DialogResult.OK) Try(() =>
+            {
+                _status.Text = _b.ImportScheme(dlg.FileName);
+                var rows = _b.LegendRows().ToDictionary(r => r.Layer);
+                foreach (DataGridViewRow row in _lg.Rows)
+                    if (rows.TryGetValue(Convert.ToString(row.Cells[1].Value), out var r)) { row.Cells[3].Value = r.Name; row.Cells[4].Value = r.Show; }
+                _lg.RefreshEdit();   // a cell being edited shows its new name, so SaveAll's EndEdit keeps it
+                var d = _b.LoadTidy(); Fill(d); foreach (var kv in _sw) kv.Value.Checked = Get(d, kv.Key); _shx.Text = d.ShxFont; _big.Text = d.BigFont;
+                MessageBox.Show(this, _status.Text + "\n重新打开向导后生效。", "导入方案");
+            });
         };
         op.Click += (_, __) => Try(() => _b.Open(_b.SettingsFolder));
         p.Controls.AddRange(new Control[] { ex, im, op });

@@ -349,9 +349,9 @@ public sealed partial class WizardForm : Form
         B(p, "到图上框选…", 180, 30, 130, (_, __) => Safe(() =>
         {
             var zs = _b.PickZones(this);
-            // Picked zones are appended; an empty result, such as a cancelled pick, leaves the
-            // list unchanged.
-            if (zs.Count > 0) SetZones(_zones.Concat(zs).ToList(), false);
+            // Picked zones are appended after the names typed in the grid are read back; an empty
+            // result, such as a cancelled pick, leaves the list unchanged.
+            if (zs.Count > 0) { ReadZones(); SetZones(_zones.Concat(zs).ToList(), false); }
         }));
         // ReadScheme runs first so GridZones sees the paper and scale currently chosen on page 2.
         B(p, "按网格自动分块", 320, 30, 140, (_, __) => Safe(() => { ReadScheme(); SetZones(_b.GridZones(_s), false); }));
@@ -379,8 +379,9 @@ public sealed partial class WizardForm : Form
         p.Controls.Add(pic);
         // The preview is redrawn when the selection moves and again whenever the page becomes
         // visible.
-        _zg.SelectionChanged += (_, __) => pic.Image = Thumb(pic.Width, pic.Height, _zg.CurrentRow?.Index ?? -1, _zones);
-        p.VisibleChanged += (_, __) => { if (p.Visible) pic.Image = Thumb(pic.Width, pic.Height, _zg.CurrentRow?.Index ?? -1, _zones); };
+        // The replaced picture is disposed each time.
+        _zg.SelectionChanged += (_, __) => { pic.Image?.Dispose(); pic.Image = Thumb(pic.Width, pic.Height, _zg.CurrentRow?.Index ?? -1, _zones); };
+        p.VisibleChanged += (_, __) => { if (p.Visible) { pic.Image?.Dispose(); pic.Image = Thumb(pic.Width, pic.Height, _zg.CurrentRow?.Index ?? -1, _zones); } };
     }
     /// <summary>
     /// Replaces the zone list and rebuilds the grid. The size column divides by 1000, so a 120000 ×
@@ -642,7 +643,7 @@ public sealed partial class WizardForm : Form
     {
         // Locks navigation and turns the close button into Cancel for the length of the run.
         _running = true; _cancel = false; _close.Text = "取消"; _next.Enabled = false; _back.Enabled = false; _settings.Enabled = false;
-        _log.Clear(); _openPdf.Visible = _openDir.Visible = false;
+        _log.Clear(); _openPdf.Visible = _openDir.Visible = false; _resultPdf = _resultDwg = null;
         try
         {
             // Prepare runs only when a cleanup option is on and has not already succeeded in this
