@@ -62,12 +62,12 @@ internal static class ExcelSync
                 if (id.ObjectClass.DxfName != "INSERT") continue;
                 var br = (BlockReference)tr.GetObject(id, OpenMode.ForRead);
                 var bd = (BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead);
-                if (!bd.Name.StartsWith("THL图签_", StringComparison.OrdinalIgnoreCase)) continue;
+                if (!bd.Name.StartsWith(Sheets.TitlePrefix, StringComparison.OrdinalIgnoreCase)) continue;
 
                 // The template is chosen by comparing its safe name with the block name after the
                 // prefix. When no template matches, tpl is null and the raw attribute tags become
                 // the field keys.
-                var tpl = tpls.FirstOrDefault(x => FrameTemplate.SafeName(x.Name) == bd.Name["THL图签_".Length..]);
+                var tpl = tpls.FirstOrDefault(x => FrameTemplate.SafeName(x.Name) == bd.Name[Sheets.TitlePrefix.Length..]);
                 found = new TitleRow { Kind = "青禾图签", Locator = layout.LayoutName, Layout = layout.LayoutName, Space = space.ObjectId };
                 foreach (ObjectId aid in br.AttributeCollection)
                 {
@@ -98,7 +98,7 @@ internal static class ExcelSync
                     FrameLearner.Analyze(db, tr, space, tmp, new List<ObjectId>(), null);
                     // The layout is accepted only if it has a drawing-number or title field and at
                     // least three fields in all, so a layout with one stray label gives no row.
-                    if (tmp.Fields.Count(f => f.Key == "图号" || f.Key == "图名") > 0 && tmp.Fields.Count >= 3)
+                    if (tmp.Fields.Any(f => f.Key == "图号" || f.Key == "图名") && tmp.Fields.Count >= 3)
                     {
                         found = new TitleRow
                         {
@@ -149,7 +149,7 @@ internal static class ExcelSync
             var bd = (BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead);
             // Blocks with the title-block prefix are left to Scan's own handling. In model space
             // this means they are never turned into rows.
-            if (bd.Name.StartsWith("THL图签_", StringComparison.OrdinalIgnoreCase)) continue;
+            if (bd.Name.StartsWith(Sheets.TitlePrefix, StringComparison.OrdinalIgnoreCase)) continue;
 
             var atts = br.AttributeCollection.Cast<ObjectId>()
                 .Select(a => (AttributeReference)tr.GetObject(a, OpenMode.ForRead)).ToList();
@@ -176,7 +176,7 @@ internal static class ExcelSync
 
     // ───────────── 导出 CSV ─────────────
 
-    private static string Q(string? s)
+    private static string CsvCell(string? s)
     {
         s ??= "";
         // Carriage returns are dropped, so a multi-line value stays one record when the only break
@@ -190,24 +190,24 @@ internal static class ExcelSync
     public static string Export(List<TitleRow> rows, string path)
     {
         // 列：序号、类型、定位键、布局，然后是出现过的全部字段（并集）
-        var f0 = new[] { "图号", "图名", "比例", "张号", "版本", "日期" }; // 想让表格里靠前的列
+        var leading = new[] { "图号", "图名", "比例", "张号", "版本", "日期" }; // 想让表格里靠前的列
         var cols = new List<string>();
         // A preferred column appears only if at least one row has it. After that comes every other
         // key, in the order it is first seen across rows.
-        foreach (var f in f0) if (rows.Any(r => r.Values.ContainsKey(f))) cols.Add(f);
+        foreach (var f in leading) if (rows.Any(r => r.Values.ContainsKey(f))) cols.Add(f);
         foreach (var r in rows) foreach (var k in r.Values.Keys)
                 if (!cols.Contains(k)) cols.Add(k);
 
         var sb = new StringBuilder();
         // The first four header cells are fixed; Diff finds its locator column by the prefix of
         // the third one.
-        sb.AppendLine(string.Join(",", new[] { "序号", "类型", "定位（勿改）", "布局名" }.Concat(cols).Select(Q)));
+        sb.AppendLine(string.Join(",", new[] { "序号", "类型", "定位（勿改）", "布局名" }.Concat(cols).Select(CsvCell)));
         int n = 1;
         foreach (var r in rows)
             sb.AppendLine(string.Join(",",
                 new[] { (n++).ToString(), r.Kind, r.Locator, r.Layout }
                     .Concat(cols.Select(k => r.Values.TryGetValue(k, out var v) ? v : ""))
-                    .Select(Q)));
+                    .Select(CsvCell)));
 
         // This assumes path contains a directory part.
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -231,18 +231,18 @@ internal static class ExcelSync
         var rows = new List<List<string>>();
         var row = new List<string>();
         var cell = new StringBuilder();
-        bool q = false;
+        bool inQuotes = false;
         for (int i = 0; i < text.Length; i++)
         {
             char c = text[i];
-            if (q)
+            if (inQuotes)
             {
                 // Inside quotes, a doubled quote adds one literal quote; a single quote ends the
                 // quoted part.
-                if (c == '"') { if (i + 1 < text.Length && text[i + 1] == '"') { cell.Append('"'); i++; } else q = false; }
+                if (c == '"') { if (i + 1 < text.Length && text[i + 1] == '"') { cell.Append('"'); i++; } else inQuotes = false; }
                 else cell.Append(c);
             }
-            else if (c == '"') q = true;
+            else if (c == '"') inQuotes = true;
             else if (c == ',') { row.Add(cell.ToString()); cell.Clear(); }
             else if (c == '\n' || c == '\r')
             {
@@ -285,16 +285,16 @@ internal static class ExcelSync
         var ignore = new HashSet<string> { "序号", "类型", "布局名" };
         var changes = new List<Change>();
 
-        for (int R = 1; R < data.Count; R++)
+        for (int li = 1; li < data.Count; li++)
         {
-            var line = data[R];
+            var line = data[li];
             string Cell(int i) => (i >= 0 && i < line.Count) ? line[i] : "";
             // Rows are matched by the locator, not by the drawing number, so an edited number is
             // still found. Without a locator column, the CSV's data order is paired with the scan
             // order.
             var row = iLoc >= 0
                 ? rows.FirstOrDefault(x => x.Locator == Cell(iLoc).Trim())
-                : (R - 1 < rows.Count ? rows[R - 1] : null);
+                : (li - 1 < rows.Count ? rows[li - 1] : null);
             if (row == null) continue;
 
             for (int c = 0; c < header.Count; c++)
@@ -459,7 +459,7 @@ internal static class ExcelSync
                     {
                         var obj = tr.GetObject(id, OpenMode.ForWrite);
                         if (obj is AttributeReference ar)
-                            Sheets.SetAttPublic(db, ar, c.New); // 不动位置/字高/旋转
+                            Sheets.SetAtt(db, ar, c.New); // 不动位置/字高/旋转
                         else if (obj is DBText txt)
                         {
                             // A single-line text object cannot hold paragraph breaks, so newlines
@@ -469,7 +469,7 @@ internal static class ExcelSync
                             // after its contents change.
                             if (txt.HorizontalMode != TextHorizontalMode.TextLeft
                                 || txt.VerticalMode != TextVerticalMode.TextBase)
-                            { using var B = new WorkingDbScope(db); txt.AdjustAlignment(db); }
+                            { using var scope = new WorkingDbScope(db); txt.AdjustAlignment(db); }
                         }
                         else if (obj is MText mt)
                             mt.Contents = KeepFormat(mt.Contents, c.New); // 保留原格式段（字高/字体/对齐）
@@ -528,7 +528,7 @@ internal static class ExcelSync
                         try { space.AppendEntity(t); tr.AddNewlyCreatedDBObject(t, true); }
                         catch { t.Layer = "0"; }
                         // Alignment is recomputed only after the text is added to the database.
-                        if (fd.Just != "BL") { using var B2 = new WorkingDbScope(db); t.AdjustAlignment(db); }
+                        if (fd.Just != "BL") { using var scope = new WorkingDbScope(db); t.AdjustAlignment(db); }
                         done++;
                     }
                     else log?.Invoke($"跳过：{c}（这一格在图里找不到可写的对象）");

@@ -22,7 +22,7 @@ namespace Galrano.Acad.Sheets;
 
 internal static class Sheets
 {
-    const string TitlePrefix = "THL图签_", FramePrefix = "THL图框_", TagApp = "GALRANO", VpLayer = "GALRANO-视口";
+    internal const string TitlePrefix = "THL图签_", FramePrefix = "THL图框_", TagApp = "GALRANO", VpLayer = "GALRANO-视口";
 
     /// <summary>新建图纸的公共选项。</summary>
     public sealed class NewOpts
@@ -66,9 +66,7 @@ internal static class Sheets
     }
 
     /// <summary>改属性文字，不动位置/字高/旋转；多行属性保留原格式段。</summary>
-    public static void SetAttPublic(Database db, AttributeReference ar, string text) => SetAtt(db, ar, text);
-
-    static void SetAtt(Database db, AttributeReference ar, string text)
+    public static void SetAtt(Database db, AttributeReference ar, string text)
     {
         if (ar.IsMTextAttribute)
         {
