@@ -139,16 +139,16 @@ internal static class FrameLearner
                     Style = dt.TextStyleId
                 };
                 // 左下对齐的文字 Position 才是基点；其他对齐方式看 AlignmentPoint
-                bool ll = dt.HorizontalMode == TextHorizontalMode.TextLeft && dt.VerticalMode == TextVerticalMode.TextBase
+                bool byPosition = dt.HorizontalMode == TextHorizontalMode.TextLeft && dt.VerticalMode == TextVerticalMode.TextBase
                     || dt.HorizontalMode == TextHorizontalMode.TextAlign
                     || dt.HorizontalMode == TextHorizontalMode.TextFit;
                 // Left-baseline, Align and Fit text is placed by Position, so it is stored as
                 // "BL". Every other justification stores AlignmentPoint together with its own
                 // justification code.
-                var p = ll ? dt.Position : dt.AlignmentPoint;
+                var p = byPosition ? dt.Position : dt.AlignmentPoint;
                 tx.X = p.X;
                 tx.Y = p.Y;
-                tx.Just = ll ? "BL" : JustOf(dt.HorizontalMode, dt.VerticalMode);
+                tx.Just = byPosition ? "BL" : JustOf(dt.HorizontalMode, dt.VerticalMode);
                 // GeometricExtents can throw for some text. The fallback is a zero-size box at the
                 // insertion point, so CX and CY still resolve to that point.
                 try { tx.Ext = dt.GeometricExtents; } catch { tx.Ext = new Extents3d(p, p); }
@@ -286,7 +286,7 @@ internal static class FrameLearner
             var k = Norm(l.S);
             if (k.Length == 0 || k.Length > 16) continue;
             foreach (var d in Dict)
-                if (d.Keys.Any(p => k == p))
+                if (d.Keys.Contains(k))
                 { l.Label = d.Label; break; }
         }
 
@@ -307,12 +307,12 @@ internal static class FrameLearner
                                      && r.MaxPoint.Y > revHeader.CY + revHeader.H * 2 && Area(r) < Area(outerE) * 0.2)
                              .OrderBy(Area).FirstOrDefault();
             // 表边界：有小框就用它；没有就用列头所在的格，上沿取横跨整排列头的最近横线
-            (double, double, double, double) box2;
+            (double, double, double, double) tableBox;
             // The rect candidate is the smallest closed box that contains the header center,
             // reaches more than two header heights above it and is under 20% of the outer area.
             // Without one, the header's cell is used and its top is replaced below.
-            if (Area(rect) > 0) box2 = (rect.MinPoint.X, rect.MinPoint.Y, rect.MaxPoint.X, rect.MaxPoint.Y);
-            else box2 = CellOf(segs, revHeader.CX, revHeader.CY, t);
+            if (Area(rect) > 0) tableBox = (rect.MinPoint.X, rect.MinPoint.Y, rect.MaxPoint.X, rect.MaxPoint.Y);
+            else tableBox = CellOf(segs, revHeader.CX, revHeader.CY, t);
             if (Area(rect) <= 0)
             {
                 // The new top is the nearest horizontal line above header+2H that spans the whole
@@ -320,13 +320,13 @@ internal static class FrameLearner
                 // at the outer frame's top.
                 double x0 = row.Min(h => h.Ext.MinPoint.X), x1 = row.Max(h => h.Ext.MaxPoint.X), yT = t.Y1;
                 foreach (var s in segs) if (!s.V && s.A <= x0 && s.B >= x1 && s.C > revHeader.CY + revHeader.H * 2 && s.C < yT) yT = s.C;
-                box2 = (box2.Item1, box2.Item2, box2.Item3, yT);
+                tableBox = (tableBox.Item1, tableBox.Item2, tableBox.Item3, yT);
             }
             // 表体：列头以上、表边界以内的文字
-            var box = rest.Where(x => x.CY > revHeader.CY + revHeader.H * 0.5 && x.CX > box2.Item1 && x.CX < box2.Item3
-                                   && x.CY < box2.Item4 && !row.Contains(x)).ToList();
+            var body = rest.Where(x => x.CY > revHeader.CY + revHeader.H * 0.5 && x.CX > tableBox.Item1 && x.CX < tableBox.Item3
+                                   && x.CY < tableBox.Item4 && !row.Contains(x)).ToList();
             // 行距：表体文字按 Y 聚成行
-            var ys = Cluster(box.Select(v => v.CY), revHeader.H * 0.4);
+            var ys = Cluster(body.Select(v => v.CY), revHeader.H * 0.4);
             // The table body is text above the header center+0.5H that lies inside the table
             // bounds, with the header row excluded. Its centers are clustered into rows with
             // tolerance 0.4H, and pitch is their mean spacing: rows 110, 116, 122 give 6. With
@@ -341,7 +341,7 @@ internal static class FrameLearner
             // 140 and 3 sample rows, rows 4 and 5 fit (128 and 134 are below 137.6) and row 6
             // (140) does not, giving 5.
             double y = ys.Count > 0 ? ys[0] : revHeader.CY + pitch;
-            while (y + n * pitch < box2.Item4 - pitch * .4 && n < 8) n++;
+            while (y + n * pitch < tableBox.Item4 - pitch * .4 && n < 8) n++;
             // One global field is made per row and column, keyed 修订{row}-{column name}, so every
             // revision row gets a slot even when it is empty.
             for (int r = 0; r < n; r++)
@@ -349,21 +349,21 @@ internal static class FrameLearner
                 double cy = y + r * pitch;
                 foreach (var h in row)
                 {
-                    var tn = RevCols[Norm(h.S)];
+                    var colName = RevCols[Norm(h.S)];
                     // The value is a body text within 0.4 pitch of the row center, the closest one
                     // in X to this header whose own nearest header is this one. This stops a
                     // neighbouring column from taking a wide description.
-                    var tt = box.Where(v => Math.Abs(v.CY - cy) < pitch * 0.4)
+                    var cell = body.Where(v => Math.Abs(v.CY - cy) < pitch * 0.4)
                                 .OrderBy(v => Math.Abs(v.CX - h.CX))
                                 .FirstOrDefault(v => Nearest(row, v) == h);
-                    var f = new FieldDef { Key = $"修订{r + 1}-{tn}", Label = h.S.Trim() + $"（第{r + 1}行）", Global = true };
+                    var f = new FieldDef { Key = $"修订{r + 1}-{colName}", Label = h.S.Trim() + $"（第{r + 1}行）", Global = true };
                     // A matched value is marked used so label matching skips it, and it is erased
                     // from the clean frame.
-                    if (tt != null) { FromText(f, tt); used.Add(tt.Id); erase.Add(tt.Id); }
+                    if (cell != null) { FromText(f, cell); used.Add(cell.Id); erase.Add(cell.Id); }
                     else
                     {
                         // 这一行这一列没有值：照本列的样例文字定位，内容留空
-                        var samp = box.FirstOrDefault(v => Nearest(row, v) == h) ?? h;
+                        var samp = body.FirstOrDefault(v => Nearest(row, v) == h) ?? h;
                         // An empty cell copies its placement from any body text in the column, or
                         // from the header, shifted to the row center. With sample Y 108, CY 110
                         // and row center 122, Y becomes 120.
@@ -386,7 +386,7 @@ internal static class FrameLearner
         // scores 40 and one at (130,44) scores 28.
         foreach (var x in rest.Where(x => x.Label == null && !used.Contains(x.Id)))
         {
-            Txt? val = null; double best = double.MaxValue;
+            Txt? bestLabel = null; double best = double.MaxValue;
             foreach (var l in keep)
             {
                 var c = cellOf[l];
@@ -394,9 +394,9 @@ internal static class FrameLearner
                 if (l.CY < x.CY - l.H * .6) continue;               // 只接下面的行
                 if (l.Ext.MinPoint.X > x.CX) continue;              // 格子不能反
                 double d = Math.Abs(x.CX - l.CX) + 3 * Math.Abs(x.CY - l.CY);
-                if (d < best) { best = d; val = l; }
+                if (d < best) { best = d; bestLabel = l; }
             }
-            if (val != null) { if (!groups.TryGetValue(val, out var lst)) groups[val] = lst = new List<Txt>(); lst.Add(x); }
+            if (bestLabel != null) { if (!groups.TryGetValue(bestLabel, out var lst)) groups[bestLabel] = lst = new List<Txt>(); lst.Add(x); }
         }
         // owner maps each grouped value, and each label itself, to its label. Span caches CellOf
         // per text because the anchor search below queries it repeatedly.
@@ -427,10 +427,10 @@ internal static class FrameLearner
 
         // Labels are numbered top to bottom and then left to right, so a repeated 设计 gives keys 设计
         // and 设计2.
-        var sizeKey = new Dictionary<string, int>();
+        var labelSeen = new Dictionary<string, int>();
         foreach (var l in keep.OrderByDescending(l => l.CY).ThenBy(l => l.CX))
         {
-            sizeKey.TryGetValue(l.Label!, out int n); sizeKey[l.Label!] = ++n;
+            labelSeen.TryGetValue(l.Label!, out int n); labelSeen[l.Label!] = ++n;
             string key = n == 1 ? l.Label! : l.Label! + n;
             bool gl = Dict.First(d => d.Label == l.Label).Global;
             // Values are ordered by line (Y rounded in label heights, top first) and then by X.
@@ -511,7 +511,7 @@ internal static class FrameLearner
     /// <summary>
     /// Counts by DXF class name straight from the ids, without opening the objects.
     /// </summary>
-    static internal int TextCount(BlockTableRecord b) => b.Cast<ObjectId>().Count(i => i.ObjectClass.DxfName == "TEXT" || i.ObjectClass.DxfName == "MTEXT");
+    internal static int TextCount(BlockTableRecord b) => b.Cast<ObjectId>().Count(i => i.ObjectClass.DxfName == "TEXT" || i.ObjectClass.DxfName == "MTEXT");
 
     /// <summary>
     /// 图框里的图片：找得到源文件的复制到模板目录，引用改成只有文件名；

@@ -172,7 +172,7 @@ internal sealed class FrameTemplate
             // Any exception from Load leaves that template out of the list without notice.
             if (System.IO.File.Exists(f)) { try { list.Add(Load(f)); } catch { } }
         }
-        return list.OrderBy(t => t.Name, System.StringComparer.CurrentCulture).ToList();
+        return list.OrderBy(t => t.Name, StringComparer.CurrentCulture).ToList();
     }
 
     // ── 纸张
@@ -191,7 +191,7 @@ internal sealed class FrameTemplate
     {
         var (l, s) = PaperSize(paper ?? Paper);
         double pw = Portrait ? s : l, ph = Portrait ? l : s;
-        return System.Math.Min(pw / W, ph / H);
+        return Math.Min(pw / W, ph / H);
     }
     /// <summary>
     /// Returns the sheet size in the frame's orientation. For example, a portrait frame on A3 gives
