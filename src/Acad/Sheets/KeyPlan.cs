@@ -43,11 +43,11 @@ internal static class KeyPlan
     {
         Point2d vc = vp.ViewCenter; Point3d c = vp.CenterPoint; double cs = vp.CustomScale;
         if (vp.NonRectClipOn && !vp.NonRectClipEntityId.IsNull && tr.GetObject(vp.NonRectClipEntityId, OpenMode.ForRead) is Polyline pl)
-            return Enumerable.Range(0, pl.NumberOfVertices).Select(i => { var q = pl.GetPoint2dAt(i); return vz(q.X, q.Y); }).ToList();
+            return Enumerable.Range(0, pl.NumberOfVertices).Select(i => { var q = pl.GetPoint2dAt(i); return ToModel(q.X, q.Y); }).ToList();
         double hw = vp.Width / 2, hh = vp.Height / 2;
-        return new List<Point2d> { vz(c.X - hw, c.Y - hh), vz(c.X + hw, c.Y - hh), vz(c.X + hw, c.Y + hh), vz(c.X - hw, c.Y + hh) };
+        return new List<Point2d> { ToModel(c.X - hw, c.Y - hh), ToModel(c.X + hw, c.Y - hh), ToModel(c.X + hw, c.Y + hh), ToModel(c.X - hw, c.Y + hh) };
 
-        Point2d vz(double px, double py) => new(vc.X + (px - c.X) / cs, vc.Y + (py - c.Y) / cs);
+        Point2d ToModel(double px, double py) => new(vc.X + (px - c.X) / cs, vc.Y + (py - c.Y) / cs);
     }
 
     /// 返回一行说明
@@ -66,23 +66,23 @@ internal static class KeyPlan
                 List<Viewport> vps = btr.Cast<ObjectId>().Where(i => i.ObjectClass.DxfName == "VIEWPORT")
                     .Select(i => (Viewport)tr.GetObject(i, OpenMode.ForRead)).ToList();
                 // Sheet size comes from the plot window, or from the limits when that window is
-                // empty; frame is at least 1.
+                // empty; sheetArea is at least 1.
                 var pa = lay.PlotWindowArea;
                 double pw = pa.MaxPoint.X - pa.MinPoint.X, ph = pa.MaxPoint.Y - pa.MinPoint.Y;
                 if (pw <= 0 || ph <= 0) { var lim = lay.Limits; pw = lim.MaxPoint.X - lim.MinPoint.X; ph = lim.MaxPoint.Y - lim.MinPoint.Y; }
-                double frame = Math.Max(1, pw * ph);
+                double sheetArea = Math.Max(1, pw * ph);
                 // A layout's first viewport is the paper-space viewport itself, so it is skipped
                 // unless it is the only one; a scale-1 viewport over 90% of the sheet is also
                 // dropped.
                 var mains = vps.Where((v, i) => i > 0 || vps.Count == 1)
-                               .Where(v => !(Math.Abs(v.CustomScale - 1) < 1e-9 && v.Width * v.Height > frame * 0.9))
+                               .Where(v => !(Math.Abs(v.CustomScale - 1) < 1e-9 && v.Width * v.Height > sheetArea * 0.9))
                                .ToList();
                 if (mains.Count == 0) continue;
 
                 var L = new Lay { Id = lay.ObjectId, Name = lay.LayoutName };
                 // On an 841×594 sheet the 6% limit is about 29,973, which a 180×120 viewport
                 // (21,600) meets; a key is recorded only when the sheet has another main viewport.
-                var key = mains.Where(v => v.Width * v.Height < frame * 0.06 && v.Width > 20 && v.Height > 15)
+                var key = mains.Where(v => v.Width * v.Height < sheetArea * 0.06 && v.Width > 20 && v.Height > 15)
                                .OrderBy(v => v.Width * v.Height).FirstOrDefault();
                 if (key != null && mains.Count > 1) L.Key = key.ObjectId;
                 foreach (var v in mains.Where(v => v.ObjectId != L.Key && v.CustomScale > 0))  // 清零的不要
@@ -95,12 +95,12 @@ internal static class KeyPlan
             double minX = all.Min(p => p.X), maxX = all.Max(p => p.X), minY = all.Min(p => p.Y), maxY = all.Max(p => p.Y);
 
             // 有关键图的布局，用它们主视口的范围
-            var kvp = lays.Where(l => !l.Key.IsNull).SelectMany(l => l.Mains).SelectMany(p => p).ToList();
+            var keyedPts = lays.Where(l => !l.Key.IsNull).SelectMany(l => l.Mains).SelectMany(p => p).ToList();
             // If any sheet has a key plan, the site is narrowed to the main viewports of those
             // sheets.
-            if (kvp.Count > 0)
+            if (keyedPts.Count > 0)
             {
-                minX = kvp.Min(p => p.X); maxX = kvp.Max(p => p.X); minY = kvp.Min(p => p.Y); maxY = kvp.Max(p => p.Y);
+                minX = keyedPts.Min(p => p.X); maxX = keyedPts.Max(p => p.X); minY = keyedPts.Min(p => p.Y); maxY = keyedPts.Max(p => p.Y);
             }
             // 模型范围 = 各大视口实际显示的区域，外扩 5%
             double m = Math.Max(maxX - minX, maxY - minY) * 0.05;
@@ -127,7 +127,7 @@ internal static class KeyPlan
                     if (tr.GetObject(id, OpenMode.ForRead) is Entity ent && ent.Layer == Layer) { ent.UpgradeOpen(); ent.Erase(); }
 
                 var keyVp = (Viewport)tr.GetObject(L.Key, OpenMode.ForWrite);
-                bool was = keyVp.Locked; keyVp.Locked = false;
+                keyVp.Locked = false;
                 // A 180×120 viewport and a 2200×1200 site give min(0.0818, 0.1) ≈ 0.0818, fitting
                 // both directions.
                 double cs = Math.Min(keyVp.Width / (maxX - minX), keyVp.Height / (maxY - minY));
@@ -138,11 +138,11 @@ internal static class KeyPlan
                 var kc = keyVp.CenterPoint;
                 // Inverse of ModelPoly's mapping, valid since the view was just set to plan with
                 // no twist.
-                Point2d P(Point2d s) => new(kc.X + (s.X - siteC.X) * cs, kc.Y + (s.Y - siteC.Y) * cs);
+                Point2d ToKeyPaper(Point2d s) => new(kc.X + (s.X - siteC.X) * cs, kc.Y + (s.Y - siteC.Y) * cs);
                 foreach (var poly in L.Mains)
                 {
                     var pl = new Polyline(); pl.SetDatabaseDefaults(db);
-                    for (int i = 0; i < poly.Count; i++) pl.AddVertexAt(i, P(poly[i]), 0, 0.6, 0.6);
+                    for (int i = 0; i < poly.Count; i++) pl.AddVertexAt(i, ToKeyPaper(poly[i]), 0, 0.6, 0.6);
                     pl.Closed = true; pl.Layer = Layer; pl.ColorIndex = 256;
                     btr.AppendEntity(pl); tr.AddNewlyCreatedDBObject(pl, true);
 
@@ -152,10 +152,8 @@ internal static class KeyPlan
                     // ObjectId.
                     btr.AppendEntity(h); tr.AddNewlyCreatedDBObject(h, true);
                     // 间距按关键图视口实际大小计算
-                    double fullW = keyVp.Width, fullH = keyVp.Height;
                     // A 180×120 key viewport gives a pattern scale of 2; the floor is 0.4.
-                    double sparse = Math.Min(fullW, fullH) / 60.0;
-                    h.PatternScale = Math.Max(0.4, sparse);
+                    h.PatternScale = Math.Max(0.4, Math.Min(keyVp.Width, keyVp.Height) / 60.0);
                     h.SetHatchPattern(HatchPatternType.PreDefined, "ANSI31");
                     h.Layer = Layer; h.ColorIndex = 256;
                     h.AppendLoop(HatchLoopTypes.Outermost, new ObjectIdCollection { pl.ObjectId });

@@ -28,7 +28,7 @@ internal sealed class Zone
 
     public List<Point2d> Poly = new();   // 多边形顶点（坐标大者在右/上）
 
-    public Autodesk.AutoCAD.DatabaseServices.ObjectId Source;   // 来源图板闭合多段线（用于切割）
+    public Autodesk.AutoCAD.DatabaseServices.ObjectId Source;   // 来源图板闭合多段线（重存分区时擦掉它）
 
 
 
@@ -130,7 +130,7 @@ internal sealed class ZoneOpts
     public int Scale;                 // 0=自动
 
     public bool PerZoneScale = false; // false=同比例:全图板用统一比例(默认)
-    public bool Legend = true;        // 零件示例图
+    public bool Legend = true;        // 图层图例
     public bool Index = true;         // 图板索引平面图
     public bool MatchLabels = true;
     public double SideW = 120;        // 侧栏宽(mm)

@@ -212,11 +212,11 @@ internal static class Zones
             // levels add no layers.
             HashSet<string> LayersOfBlock(ObjectId btrId, int depth)
             {
-                if (blockLayers.TryGetValue(btrId, out var sets)) return sets;  // 图块用到的所有图层，递归展开
-                sets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                blockLayers[btrId] = sets;
+                if (blockLayers.TryGetValue(btrId, out var layers)) return layers;  // 图块用到的所有图层，递归展开
+                layers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                blockLayers[btrId] = layers;
                 var btr = (BlockTableRecord)tr.GetObject(btrId, OpenMode.ForRead);
-                if (btr.IsFromExternalReference || depth > 4) return sets;
+                if (btr.IsFromExternalReference || depth > 4) return layers;
                 foreach (ObjectId id in btr)
                 {
                     // Skips non-entities and attribute definitions.
@@ -224,12 +224,12 @@ internal static class Zones
                     if (e is BlockReference br)
                     {
                         foreach (var lay in LayersOfBlock(br.BlockTableRecord, depth + 1))
-                            sets.Add(lay == "0" ? br.Layer : lay); // 0 层上的图块随图块放置层走
+                            layers.Add(lay == "0" ? br.Layer : lay); // 0 层上的图块随图块放置层走
                         continue;
                     }
-                    sets.Add(e.Layer);
+                    layers.Add(e.Layer);
                 }
-                return sets;
+                return layers;
             }
             var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
             foreach (ObjectId id in ms)
@@ -241,7 +241,7 @@ internal static class Zones
                 // at the origin, which the next line then skips.
                 try { b = e.Bounds ?? default; } catch { continue; }
                 if (b.MinPoint == b.MaxPoint && b.MinPoint == Point3d.Origin) continue;
-                var a = new Point2d((b.MinPoint.X + b.MaxPoint.X) / 2, (b.MinPoint.Y + b.MaxPoint.Y) / 2);
+                var center = new Point2d((b.MinPoint.X + b.MaxPoint.X) / 2, (b.MinPoint.Y + b.MaxPoint.Y) / 2);
                 IEnumerable<string>? used = null;
                 foreach (var z in zones)
                 {
@@ -249,7 +249,7 @@ internal static class Zones
                     // when its box centre or one of its two corners lies inside the zone, so a
                     // long line whose centre and ends are all outside is not counted.
                     if (b.MaxPoint.X < z.X0 || b.MinPoint.X > z.X1 || b.MaxPoint.Y < z.Y0 || b.MinPoint.Y > z.Y1) continue;
-                    if (!z.Contains(a) && !z.Contains(new Point2d(b.MinPoint.X, b.MinPoint.Y))
+                    if (!z.Contains(center) && !z.Contains(new Point2d(b.MinPoint.X, b.MinPoint.Y))
                         && !z.Contains(new Point2d(b.MaxPoint.X, b.MaxPoint.Y))) continue;
                     // The layer list is built once per entity, on its first matching zone, and
                     // reused for the others.
@@ -261,13 +261,13 @@ internal static class Zones
                         else
                             used = new[] { e.Layer };
                     }
-                    var one = map[z.Name];
+                    var counts = map[z.Name];
                     foreach (var lay in used)
                     {
-                        one.TryGetValue(lay, out int v);
+                        counts.TryGetValue(lay, out int v);
                         // Each count is the number of entities touching the zone that use the
                         // layer; a block reference adds one per distinct layer it brings.
-                        one[lay] = v + 1;
+                        counts[lay] = v + 1;
                     }
                 }
                 // Counts every entity with usable bounds off the zone layer, whether or not any
@@ -366,7 +366,7 @@ internal static class Zones
 
         var plan = new List<Planned>();
         // A fixed scale always overrides per-zone scaling.
-        bool perZone = zo.PerZoneScale && !(zo.Scale > 0);
+        bool perZone = zo.PerZoneScale && zo.Scale <= 0;
         foreach (var z in zones)
         {
             if (perZone && zo.MinFill > 0)
@@ -530,7 +530,7 @@ internal static class Zones
             }
             return res;
         }
-        Func<Point2d, double> axis = vertical ? new Func<Point2d, double>(p => p.Y) : new Func<Point2d, double>(p => p.X);
+        Func<Point2d, double> axis = vertical ? p => p.Y : p => p.X;
         var above = Clip(poly, axis, lo, true);
         // The upper limit is applied only when the lower cut left a polygon.
         if (above.Count >= 3) return Clip(above, axis, hi, false);
@@ -617,7 +617,7 @@ internal static class Zones
             pl.AddVertexAt(i, new Point2d(p.X, p.Y), 0, 0, 0);
         }
         pl.Closed = true;
-        pl.Layer = "GALRANO-视口";
+        pl.Layer = Sheets.VpLayer;
         ps.AppendEntity(pl);
         tr.AddNewlyCreatedDBObject(pl, true);
         vp.NonRectClipEntityId = pl.ObjectId;
@@ -631,9 +631,9 @@ internal static class Zones
         // Missing options fall back to a default ZoneOpts.
         var zo = s.ZoneOpts ?? new ZoneOpts();
         EnsureLayer(db, tr, "GALRANO-出图辅助", 7, true);
-        EnsureLayer(db, tr, "GALRANO-接图", 1, true);
+        EnsureLayer(db, tr, Relayout.MarkLayer, 1, true);
         var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
-        ((LayerTableRecord)tr.GetObject(lt["GALRANO-接图"], OpenMode.ForWrite)).LineWeight = LineWeight.LineWeight035;
+        ((LayerTableRecord)tr.GetObject(lt[Relayout.MarkLayer], OpenMode.ForWrite)).LineWeight = LineWeight.LineWeight035;
         if (style.IsNull) style = db.Textstyle;
         double gap = 4;
         // side is read as x0, y0, x1, y1. The index takes the bottom IndexH, and the legend fills
@@ -671,7 +671,7 @@ internal static class Zones
             vp.CenterPoint = vpCenter;
             vp.Width = (mx1 - mx0) * cs;
             vp.Height = (my1 - my0) * cs;
-            vp.Layer = "GALRANO-视口";
+            vp.Layer = Sheets.VpLayer;
             ps.AppendEntity(vp);
             tr.AddNewlyCreatedDBObject(vp, true);
             vp.ViewDirection = Vector3d.ZAxis;
@@ -791,7 +791,7 @@ internal static class Zones
                     hm = TextHorizontalMode.TextCenter;
                     vm = dy > 0 ? TextVerticalMode.TextTop : TextVerticalMode.TextBottom;
                 }
-                var text = Text(db, ps, tr, "接 " + n.Name + " 图", at, 6, "GALRANO-接图", hm, vm, style);
+                var text = Text(db, ps, tr, "接 " + n.Name + " 图", at, 6, Relayout.MarkLayer, hm, vm, style);
                 var dir = sideways ? new Vector2d(dx > 0 ? 1 : -1, 0) : new Vector2d(0, dy > 0 ? 1 : -1);
                 var tip = sideways ? new Point2d(dx > 0 ? vr : vl, at.Y) : new Point2d(at.X, dy > 0 ? vt : vb);
                 // The arrow ends on the viewport edge: a 0.7-wide shaft starts 14 back, then a
@@ -803,7 +803,7 @@ internal static class Zones
                 arrow.AddVertexAt(0, tail, 0, 0.7, 0.7);
                 arrow.AddVertexAt(1, tip - dir * 4, 0, 3, 0);
                 arrow.AddVertexAt(2, tip, 0, 0, 0);
-                arrow.Layer = "GALRANO-接图";
+                arrow.Layer = Relayout.MarkLayer;
                 ps.AppendEntity(arrow);
                 tr.AddNewlyCreatedDBObject(arrow, true);
                 // at only fixes the arrow's position. The text is re-aligned here to the tip plus
