@@ -75,8 +75,8 @@ internal static class Relayout {
 	private const string Tag = "GALRANO_RELAYOUT";
 
 	// 不算详图的视口：布局里的第一个（图纸空间本身），或 1:1 且几乎铺满画幅的
-	private static bool IsOverall(Viewport v, int idx, double frame)
-		=> idx == 0 || (Math.Abs(v.CustomScale - 1) < 1e-9 && v.Width * v.Height > frame * 0.9);
+	private static bool IsOverall(Viewport v, int idx, double sheetArea)
+		=> idx == 0 || (Math.Abs(v.CustomScale - 1) < 1e-9 && v.Width * v.Height > sheetArea * 0.9);
 	// 统一比例：只改视口比例（按 Moves 挪视图中心），视口位置和排法不动
 	public static string Keep(Document doc, Opts o, Action<string> log) {
 		// A layout with a key plan gets Opts.Scale and one without gets a scale from
@@ -90,7 +90,7 @@ internal static class Relayout {
 				.Select(e => (Layout)tr.GetObject(e.Value, OpenMode.ForRead))
 				.Where(l => !l.ModelType).OrderBy(l => l.TabOrder).ToList();
 			foreach (var lo in lays) {
-				var ids = ((BlockTableRecord)tr.GetObject(lo.BlockTableRecordId, OpenMode.ForRead))
+				var vps = ((BlockTableRecord)tr.GetObject(lo.BlockTableRecordId, OpenMode.ForRead))
 					.Cast<ObjectId>().Where(i => i.ObjectClass.DxfName == "VIEWPORT")
 					.Select(i => (Viewport)tr.GetObject(i, OpenMode.ForRead)).ToList();
 				// The sheet area comes from the plot window, or from the limits when no window is
@@ -98,20 +98,20 @@ internal static class Relayout {
 				var win = lo.PlotWindowArea;
 				double vw = win.MaxPoint.X - win.MinPoint.X, vh = win.MaxPoint.Y - win.MinPoint.Y;
 				if (vw <= 0 || vh <= 0) { var lm = lo.Limits; vw = lm.MaxPoint.X - lm.MinPoint.X; vh = lm.MaxPoint.Y - lm.MinPoint.Y; }
-				double frame = Math.Max(1, vw * vh);
+				double sheetArea = Math.Max(1, vw * vh);
 				// The index passed to IsOverall is the position in this layout's viewport list, so
 				// the first viewport is always excluded; viewports with a non-positive scale are
 				// ignored too.
-				var all = ids.Where((v, i) => !IsOverall(v, i, frame) && v.CustomScale > 0).ToList();
+				var all = vps.Where((v, i) => !IsOverall(v, i, sheetArea) && v.CustomScale > 0).ToList();
 				if (all.Count == 0) continue;
 				// 关键图：面积 <6% 画幅、宽 >20、高 >15 的视口里面积最小的那个
-				var ov = all.Count > 1 ? all.Where(v => v.Width * v.Height < frame * 0.06 && v.Width > 20 && v.Height > 15)
+				var keyVp = all.Count > 1 ? all.Where(v => v.Width * v.Height < sheetArea * 0.06 && v.Width > 20 && v.Height > 15)
 					.OrderBy(v => v.Width * v.Height).FirstOrDefault() : null;
 				// With a single remaining viewport there is never a key plan, so that layout is
 				// handled as an overview.
-				var det = all.Where(v => ov == null || v.ObjectId != ov.ObjectId).ToList();
+				var det = all.Where(v => keyVp == null || v.ObjectId != keyVp.ObjectId).ToList();
 				int r;
-				if (ov == null) {
+				if (keyVp == null) {
 					// 没有关键图的是总图布局：取不小于原比例的第一个总图比例
 					double orig = 1.0 / det.Min(v => v.CustomScale);
 					// orig is the largest current denominator; the 2% slack keeps e.g. 1:1010 at
@@ -190,11 +190,9 @@ internal static class Relayout {
 			// past the column edge still belong to the legend.
 			var sel = items.Where(i => i.text ? i.e.MinPoint.X < cut : i.e.MaxPoint.X <= cut + 1e-6).ToList();
 			int n = sel.Count;
-			// ox and oy are the left and right edges of the selection, bby0 and bby1 its bottom
-			// and top.
-			double ox = sel.Min(i => i.e.MinPoint.X), oy = sel.Max(i => i.e.MaxPoint.X);
-			double bby0 = sel.Min(i => i.e.MinPoint.Y), bby1 = sel.Max(i => i.e.MaxPoint.Y);
-			double w = oy - ox, h = bby1 - bby0;
+			double left = sel.Min(i => i.e.MinPoint.X), right = sel.Max(i => i.e.MaxPoint.X);
+			double bottom = sel.Min(i => i.e.MinPoint.Y), top = sel.Max(i => i.e.MaxPoint.Y);
+			double w = right - left, h = top - bottom;
 			using (doc.LockDocument()) {
 				ObjectId bn;
 				using (var tr = db.TransactionManager.StartTransaction()) {
@@ -213,7 +211,7 @@ internal static class Relayout {
 					}
 					// The origin is the selection's top-left corner, matching the insertion at the
 					// top-left corner of box.
-					br.Origin = new Point3d(ox, bby1, 0);
+					br.Origin = new Point3d(left, top, 0);
 					bn = br.ObjectId;
 					tr.Commit();
 				}
@@ -230,17 +228,17 @@ internal static class Relayout {
 				using (var tr = db.TransactionManager.StartTransaction()) {
 					Zones.EnsureLayer(db, tr, "GALRANO-图例", 7, true);
 					foreach (var ent in Sheets.Entries((DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead))) {
-						var lo2 = (Layout)tr.GetObject(ent.Value, OpenMode.ForRead);
-						if (lo2.ModelType) continue;
-						var bl = (BlockTableRecord)tr.GetObject(lo2.BlockTableRecordId, OpenMode.ForWrite);
+						var lo = (Layout)tr.GetObject(ent.Value, OpenMode.ForRead);
+						if (lo.ModelType) continue;
+						var bl = (BlockTableRecord)tr.GetObject(lo.BlockTableRecordId, OpenMode.ForWrite);
 						// 先擦掉上一轮的图例
-						bool hadOld = bl.Cast<ObjectId>().Any(i => tr.GetObject(i, OpenMode.ForRead) is Entity e && e.Layer == "GALRANO-关键图");
+						bool hasKeyPlan = bl.Cast<ObjectId>().Any(i => tr.GetObject(i, OpenMode.ForRead) is Entity e && e.Layer == KeyPlan.Layer);
 						// The key-plan test runs before erasing; old legends go from every paper
 						// layout, and a new reference is placed only where key-plan-layer entities
 						// exist.
 						foreach (ObjectId c in bl)
 							if (tr.GetObject(c, OpenMode.ForRead) is Entity e && e.Layer == "GALRANO-图例") { e.UpgradeOpen(); e.Erase(); }
-						if (!hadOld) continue;  // 没有关键图的布局不放图例
+						if (!hasKeyPlan) continue;  // 没有关键图的布局不放图例
 						var br = new BlockReference(new Point3d(box.MinPoint.X, box.MaxPoint.Y, 0), bn) { ScaleFactors = new Scale3d(s) };
 						br.SetDatabaseDefaults(db); br.Layer = "GALRANO-图例";
 						bl.AppendEntity(br); tr.AddNewlyCreatedDBObject(br, true); done++;
@@ -270,7 +268,7 @@ internal static class Relayout {
 		// for which viewport survives.
 		string template = null, overall = null, vpLayer = "0";
 		Extents2d frame = default, key = default; bool hasKey = false;
-		var layers = new List<string>();
+		var detailLayouts = new List<string>();
 		var pts = new List<Point2d>();
 		double frameArea = 0;
 		using (doc.LockDocument())
@@ -282,27 +280,27 @@ internal static class Relayout {
 			// overview is the one at the coarsest scale.
 			double minAll = double.MaxValue;
 			foreach (var lo in lays) {
-				var ids = ((BlockTableRecord)tr.GetObject(lo.BlockTableRecordId, OpenMode.ForRead))
+				var vps = ((BlockTableRecord)tr.GetObject(lo.BlockTableRecordId, OpenMode.ForRead))
 					.Cast<ObjectId>().Where(i => i.ObjectClass.DxfName == "VIEWPORT")
 					.Select(i => (Viewport)tr.GetObject(i, OpenMode.ForRead)).ToList();
 				var win = lo.PlotWindowArea;
 				double vw = win.MaxPoint.X - win.MinPoint.X, vh = win.MaxPoint.Y - win.MinPoint.Y;
 				if (vw <= 0 || vh <= 0) { var lm = lo.Limits; vw = lm.MaxPoint.X - lm.MinPoint.X; vh = lm.MaxPoint.Y - lm.MinPoint.Y; }
-				double frame0 = Math.Max(1, vw * vh);
+				double sheetArea = Math.Max(1, vw * vh);
 				// The largest sheet area seen is reused for all later IsOverall checks.
-				frameArea = Math.Max(frameArea, frame0);
-				var all = ids.Where((v, i) => !IsOverall(v, i, frame0) && v.CustomScale > 0).ToList();
+				frameArea = Math.Max(frameArea, sheetArea);
+				var all = vps.Where((v, i) => !IsOverall(v, i, sheetArea) && v.CustomScale > 0).ToList();
 				if (all.Count == 0) continue;
-				var ov = all.Count > 1 ? all.Where(v => v.Width * v.Height < frame0 * 0.06 && v.Width > 20 && v.Height > 15)
+				var keyVp = all.Count > 1 ? all.Where(v => v.Width * v.Height < sheetArea * 0.06 && v.Width > 20 && v.Height > 15)
 					.OrderBy(v => v.Width * v.Height).FirstOrDefault() : null;
-				var det = all.Where(v => ov == null || v.ObjectId != ov.ObjectId).ToList();
-				if (ov == null) {
+				var det = all.Where(v => keyVp == null || v.ObjectId != keyVp.ObjectId).ToList();
+				if (keyVp == null) {
 					// 没有关键图的布局当总图：取比例最小的那张
 					double mn = det.Min(v => v.CustomScale);
 					if (mn < minAll) { minAll = mn; overall = lo.LayoutName; }
 					continue;
 				}
-				layers.Add(lo.LayoutName);
+				detailLayouts.Add(lo.LayoutName);
 				// 详图视口矩形的两个角换算到模型坐标
 				foreach (var v in det) {
 					// Paper corner to model: ViewCenter plus the paper offset from the viewport
@@ -320,8 +318,8 @@ internal static class Relayout {
 					// units of all template detail viewports.
 					frame = new Extents2d(det.Min(v => v.CenterPoint.X - v.Width / 2), det.Min(v => v.CenterPoint.Y - v.Height / 2),
 						det.Max(v => v.CenterPoint.X + v.Width / 2), det.Max(v => v.CenterPoint.Y + v.Height / 2));
-					key = new(ov.CenterPoint.X - ov.Width / 2, ov.CenterPoint.Y - ov.Height / 2,
-						ov.CenterPoint.X + ov.Width / 2, ov.CenterPoint.Y + ov.Height / 2);
+					key = new(keyVp.CenterPoint.X - keyVp.Width / 2, keyVp.CenterPoint.Y - keyVp.Height / 2,
+						keyVp.CenterPoint.X + keyVp.Width / 2, keyVp.CenterPoint.Y + keyVp.Height / 2);
 					hasKey = true;
 					vpLayer = det[0].Layer;
 				}
@@ -332,14 +330,14 @@ internal static class Relayout {
 		// Nothing has been changed yet when this returns.
 		if (template == null) return "视口重排：没找到带关键图的详图布局（右上角小视口），不知道画图区在哪。";
 		double tw = frame.MaxPoint.X - frame.MinPoint.X, th = frame.MaxPoint.Y - frame.MinPoint.Y;
-		log($"模板布局「{template}」：画图区 {tw:0}×{th:0} mm，关键图 {key.MaxPoint.X - key.MinPoint.X:0}×{key.MaxPoint.Y - key.MinPoint.Y:0} mm；原详图布局 {layers.Count} 张，总图布局「{overall ?? "无"}」");
+		log($"模板布局「{template}」：画图区 {tw:0}×{th:0} mm，关键图 {key.MaxPoint.X - key.MinPoint.X:0}×{key.MaxPoint.Y - key.MinPoint.Y:0} mm；原详图布局 {detailLayouts.Count} 张，总图布局「{overall ?? "无"}」");
 
 		// 原详图视口范围外扩 3%，在里面按方格统计模型空间图形的点数
 		double rx0 = pts.Min(p => p.X), rx1 = pts.Max(p => p.X);
 		double ry0 = pts.Min(p => p.Y), ry1 = pts.Max(p => p.Y);
 		// The union of old detail views is widened on every side by 3% of its larger span.
-		double mp = Math.Max(rx1 - rx0, ry1 - ry0) * 0.03;
-		rx0 -= mp; rx1 += mp; ry0 -= mp; ry1 += mp;
+		double margin = Math.Max(rx1 - rx0, ry1 - ry0) * 0.03;
+		rx0 -= margin; rx1 += margin; ry0 -= margin; ry1 += margin;
 		var grid = new Dictionary<(int, int), int>(); int total = 0;
 
 		// Cells are indexed from the widened lower-left corner; the dictionary holds only cells
@@ -384,16 +382,13 @@ internal static class Relayout {
 			}
 		}
 
-		{
-			var xf = Matrix3d.Identity;
-			using (var tr2 = db.TransactionManager.StartOpenCloseTransaction()) {
-				foreach (ObjectId id in (BlockTableRecord)tr2.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead)) {
-					if (tr2.GetObject(id, OpenMode.ForRead) is not Entity e) continue;
-					if (e.Layer is "定位" or MarkLayer or IndexLayer or "GALRANO-关键图" or "GALRANO-分区") continue;
-					CrawlPts(e, xf, 0, tr2);
-				}
-				tr2.Commit();
+		using (var tr2 = db.TransactionManager.StartOpenCloseTransaction()) {
+			foreach (ObjectId id in (BlockTableRecord)tr2.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead)) {
+				if (tr2.GetObject(id, OpenMode.ForRead) is not Entity e) continue;
+				if (e.Layer is "定位" or MarkLayer or IndexLayer or KeyPlan.Layer or Zones.Layer) continue;
+				CrawlPts(e, Matrix3d.Identity, 0, tr2);
 			}
+			tr2.Commit();
 		}
 		// Single-point cells are noise; if no cell has two or more, the run stops before touching
 		// any layout.
@@ -451,7 +446,7 @@ internal static class Relayout {
 			// 原详图布局：删掉关键图以外的详图视口（连同裁剪边界），以及接图注释和关键图层上的图形
 			using (var tr = db.TransactionManager.StartTransaction()) {
 				var lts = (DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead);
-				foreach (string ln in layers) {
+				foreach (string ln in detailLayouts) {
 					var lo = (Layout)tr.GetObject(lts.GetAt(ln), OpenMode.ForRead);
 					var ps = (BlockTableRecord)tr.GetObject(lo.BlockTableRecordId, OpenMode.ForWrite);
 					foreach (var (v, idx) in ps.Cast<ObjectId>().Where(i => i.ObjectClass.DxfName == "VIEWPORT")
@@ -470,20 +465,20 @@ internal static class Relayout {
 					}
 					foreach (ObjectId id in ps) {
 						if (tr.GetObject(id, OpenMode.ForRead) is not Entity e2) continue;
-						if (e2.Layer == MarkLayer || e2.Layer == "GALRANO-关键图") { e2.UpgradeOpen(); e2.Erase(); }
+						if (e2.Layer == MarkLayer || e2.Layer == KeyPlan.Layer) { e2.UpgradeOpen(); e2.Erase(); }
 					}
 				}
 				tr.Commit();
 			}
 			// 布局不够时按数字起新名字
-			var lays = new List<string>(layers);
+			var lays = new List<string>(detailLayouts);
 			using (var tr = db.TransactionManager.StartOpenCloseTransaction()) {
 				var names = ((DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead))
 					.Cast<DBDictionaryEntry>().Select(e => e.Key).ToList();
 				int next = 1;
 				// Names count on from the old layout count and skip taken ones: 5 old layouts and
 				// 8 tiles give 6, 7 and 8 if free.
-				string Free() { for (; ; ) { string nm = (layers.Count + next++).ToString(CultureInfo.InvariantCulture); if (!names.Contains(nm) && !lays.Contains(nm)) return nm; } }
+				string Free() { for (; ; ) { string nm = (detailLayouts.Count + next++).ToString(CultureInfo.InvariantCulture); if (!names.Contains(nm) && !lays.Contains(nm)) return nm; } }
 				while (lays.Count < keepTiles.Count) lays.Add(Free());
 				tr.Commit();
 			}
@@ -494,13 +489,13 @@ internal static class Relayout {
 				tno = Sheets.Entries((DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead)).Max(e => ((Layout)tr.GetObject(e.Value, OpenMode.ForRead)).TabOrder);
 				tr.Commit();
 			}
-			foreach (var nm in lays.Skip(layers.Count)) mgr.CloneLayout(template, nm, ++tno);
+			foreach (var nm in lays.Skip(detailLayouts.Count)) mgr.CloneLayout(template, nm, ++tno);
 			// With fewer tiles than old layouts the surplus at the end, the last old layouts in
 			// tab order, are deleted.
 			foreach (var nm in lays.Skip(keepTiles.Count).ToList()) { mgr.DeleteLayout(nm); lays.Remove(nm); }
 			// The first kept tile goes to the first old detail layout.
 			for (int i = 0; i < keepTiles.Count; i++) keepTiles[i].Layout = lays[i];
-			if (lays.Count != layers.Count) log($"布局：原 {layers.Count} 张 → 现 {lays.Count} 张");
+			if (lays.Count != detailLayouts.Count) log($"布局：原 {detailLayouts.Count} 张 → 现 {lays.Count} 张");
 			foreach (var t in keepTiles) {
 				mgr.CurrentLayout = t.Layout;
 				using var tr = db.TransactionManager.StartTransaction();
@@ -561,8 +556,8 @@ internal static class Relayout {
 			if (overall != null) {
 				mgr.CurrentLayout = overall;
 				using var tr = db.TransactionManager.StartTransaction();
-				var bt2 = (DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead);
-				var lo = (Layout)tr.GetObject(bt2.GetAt(overall), OpenMode.ForRead);
+				var lts = (DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead);
+				var lo = (Layout)tr.GetObject(lts.GetAt(overall), OpenMode.ForRead);
 				var ps = (BlockTableRecord)tr.GetObject(lo.BlockTableRecordId, OpenMode.ForWrite);
 				var ovVps = ((BlockTableRecord)tr.GetObject(lo.BlockTableRecordId, OpenMode.ForRead))
 					.Cast<ObjectId>().Where(i => i.ObjectClass.DxfName == "VIEWPORT")
