@@ -81,7 +81,7 @@ G-*|-
         return list;
     }
 
-    private static readonly (string, string)[] DefaultNames =
+    private static readonly (string Pat, string Text)[] DefaultNames =
     { // 中文显示名兜底
         ("P-PROT-*","消防管道"), ("P-SANR-*","污水管道"), ("P-STRM-*","雨水管道"),
         ("P-DOMW-*","给水管道"), ("P-PIPE*","给排水管道"), ("P-EQPM*","给排水设备"), ("P-FIXT*","卫生器具"),
@@ -102,7 +102,7 @@ G-*|-
         // DefaultNames is searched in order, so specific patterns must stay above broad ones:
         // E-POWR-CNDT-2 hits E-POWR-CNDT* and gives 电力排管 before E-* could give 电气; with no match
         // the raw layer name is returned.
-        return DefaultNames.FirstOrDefault(d => Wild(d.Item1).IsMatch(layer)).Item2 ?? layer;
+        return DefaultNames.FirstOrDefault(d => Wild(d.Pat).IsMatch(layer)).Text ?? layer;
     }
 
     /// <summary>把"设置 → 图例"表格落盘：勾选的图层 → 图层|显示名；没勾的 → -（不进图例）。
@@ -169,7 +169,7 @@ G-*|-
             if (libRow.Text == "-") continue;
             string? text = libRow.Text;
             if (text == null && !string.IsNullOrWhiteSpace(lr.Description)) text = lr.Description.Trim();
-            text ??= DefaultNames.FirstOrDefault(d => Wild(d.Item1).IsMatch(kv.Key)).Item2 ?? kv.Key;
+            text ??= DefaultNames.FirstOrDefault(d => Wild(d.Pat).IsMatch(kv.Key)).Text ?? kv.Key;
             // 同名同色（如双语层）→ 合成一行；同名不同色 → 编号区分
             var color = lr.Color;
             // A layer whose name, numbered or not, and RGB colour match an earlier row is skipped,
@@ -182,10 +182,10 @@ G-*|-
             if (dupN > 0) text += "（" + (dupN + 1) + "）";
             items.Add((kv.Key, text));
         }
-        var H = 7.5; var hdr = 11.0;                        // 行高 / 表头高（mm）
+        var rowH = 7.5; var headH = 11.0;                   // 行高 / 表头高（mm）
         // Rows that fit below the header with a 2 mm margin, never fewer than one: a box 100 mm
         // tall gives floor((100 - 11 - 2) / 7.5) = 11.
-        var rowsPer = Math.Max(1, (int)Math.Floor(((y1 - y0) - hdr - 2) / H));
+        var rowsPer = Math.Max(1, (int)Math.Floor(((y1 - y0) - headH - 2) / rowH));
         var cols = (x1 - x0) >= 160 ? 2 : 1;
         var capacity = rowsPer * cols;
 
@@ -219,7 +219,7 @@ G-*|-
             var c = i / rowsPer;
             var r = i % rowsPer;
             var ox = x0 + c * colW + 3;
-            var oy = y1 - hdr - 4 - r * H;
+            var oy = y1 - headH - 4 - r * rowH;
             // 样例线：用该图层
             var sample = new Polyline();
             sample.SetDatabaseDefaults(db);
@@ -230,7 +230,7 @@ G-*|-
             sample.Layer = items[i].Layer;
             ps.AppendEntity(sample);
             tr.AddNewlyCreatedDBObject(sample, true);
-            // 文字（自动缩到挤得下——用户意见：图例里名称被截断）
+            // 文字（自动缩到挤得下，免得图例里名称被截断）
             var t = new DBText();
             t.SetDatabaseDefaults(db);
             t.TextString = items[i].Text;

@@ -33,9 +33,9 @@ namespace Galrano.Acad.Sheets
 
             using (var tr = doc.Database.TransactionManager.StartOpenCloseTransaction())
             {
-                var lt = (DBDictionary)tr.GetObject(doc.Database.LayoutDictionaryId, OpenMode.ForRead);
+                var dict = (DBDictionary)tr.GetObject(doc.Database.LayoutDictionaryId, OpenMode.ForRead);
                 // order by tab order, not alphabetically
-                var layouts = Sheets.Entries(lt).Select(e => (Layout)tr.GetObject(e.Value, OpenMode.ForRead))
+                var layouts = Sheets.Entries(dict).Select(e => (Layout)tr.GetObject(e.Value, OpenMode.ForRead))
                               .Where(l => !l.ModelType).OrderBy(l => l.TabOrder).ToList();
                 foreach (var lo in layouts)
                 {
@@ -55,22 +55,22 @@ namespace Galrano.Acad.Sheets
 
                     // Missing keys and null values both read as "", so every later comparison
                     // works on strings.
-                    Func<string, string> g = k => r.Values.TryGetValue(k, out var v) ? (v ?? "").Replace("\n", " ").Trim() : ""; // multi-line text cell into one line
-                    var rev = g("版本"); var dt = "";
+                    Func<string, string> field = k => r.Values.TryGetValue(k, out var v) ? (v ?? "").Replace("\n", " ").Trim() : ""; // multi-line text cell into one line
+                    var rev = field("版本"); var dt = "";
                     // Revision slots 1-8 are scanned and the last slot whose version equals the
                     // current one wins. If slots 2 and 5 both say "B" and Rev is "B", Date comes
                     // from slot 5. An empty Rev leaves Date empty.
-                    for (int k = 1; k <= 8; k++) if (g($"修订{k}-版次") == rev && rev.Length > 0) dt = g($"修订{k}-日期");
-                    var hist = new PackSheet
+                    for (int k = 1; k <= 8; k++) if (field($"修订{k}-版次") == rev && rev.Length > 0) dt = field($"修订{k}-日期");
+                    var sheet = new PackSheet
                     {
                         Layout = lo.LayoutName, LayoutId = lo.ObjectId,
-                        Number = g("图号"), Title = g("图名"), Rev = g("版本"), Date = dt,
+                        Number = field("图号"), Title = field("图名"), Rev = field("版本"), Date = dt,
                     };
                     // Revs is keyed by RevNo, so "B" and "1" both land on key 1. Slots with an
                     // unreadable version or empty date are skipped, and a later slot overwrites an
                     // earlier one with the same number.
-                    for (int k = 1; k <= 8; k++) { var no = RevNo(g($"修订{k}-版次")); var d = g($"修订{k}-日期"); if (no >= 0 && d.Length > 0) hist.Revs[no] = d; }
-                    sheets.Add(hist);
+                    for (int k = 1; k <= 8; k++) { var no = RevNo(field($"修订{k}-版次")); var d = field($"修订{k}-日期"); if (no >= 0 && d.Length > 0) sheet.Revs[no] = d; }
+                    sheets.Add(sheet);
                 }
                 tr.Commit();
             }
@@ -153,7 +153,7 @@ namespace Galrano.Acad.Sheets
                 var plotMsg = Sheets.PlotPdf(doc, plan, pdfDrawings, null, log);
                 log?.Invoke(plotMsg);
 
-                // ---- 2) 图纸目录 Excel（报审表是现成整张单，不再用 Excel 重画）----
+                // ---- 2) 图纸目录 Excel（报审表是现成整张单，不用 Excel 画）----
                 string pdfList = null;
                 if (!string.IsNullOrWhiteSpace(o.ListTemplate))
                 {
@@ -161,8 +161,7 @@ namespace Galrano.Acad.Sheets
                         throw new InvalidOperationException("找不到目录模板：" + o.ListTemplate);
                     // The filled workbook sits beside the output PDF under its base name with the
                     // template's extension: out\pack.pdf plus a .xlsx template gives out\pack.xlsx.
-                    var base_ = Path.Combine(Path.GetDirectoryName(o.OutPdf), Path.GetFileNameWithoutExtension(o.OutPdf));
-                    var xlsxOut = base_ + Path.GetExtension(o.ListTemplate);
+                    var xlsxOut = Path.Combine(Path.GetDirectoryName(o.OutPdf), Path.GetFileNameWithoutExtension(o.OutPdf)) + Path.GetExtension(o.ListTemplate);
                     pdfList = Path.Combine(tmp, "list.pdf");
                     FillList(o.ListTemplate, xlsxOut, pdfList, o, sheets, log);
                     log?.Invoke("目录 Excel：" + xlsxOut);

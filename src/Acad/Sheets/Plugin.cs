@@ -112,7 +112,7 @@ namespace Galrano.Acad.Sheets
                 // The layer test is an exact string match. Entities whose Bounds is null, such as
                 // ones without geometry extents, are skipped.
                 foreach (ObjectId id in ms)
-                    if (tr.GetObject(id, OpenMode.ForRead) is Entity e && e.Layer != "GALRANO-分区"
+                    if (tr.GetObject(id, OpenMode.ForRead) is Entity e && e.Layer != Zones.Layer
                         && e.Bounds is { } b)
                     { if (!any) { ext = b; any = true; } else ext.AddExtents(b); }
                 tr.Commit();
@@ -146,7 +146,7 @@ namespace Galrano.Acad.Sheets
                 if (Ui.IsConsole)
                     return "一键出图：无界面运行时需要参数（THLRUN acad-sheets?...）。";
 
-                // v3.0：向导 → 分析/准备/出图（同一个 Backend）。
+                // 向导 → 分析/准备/出图（同一个 Backend）。
                 // 「当前列表」：窗口透传成父窗口，给模态表格用。
                 using (var w = new Wizard.WizardForm(new Wizard.Backend(doc)))
                 {
@@ -320,35 +320,35 @@ namespace Galrano.Acad.Sheets
                 };
                 opts.Sheets = SysPack.ReadSheets(doc, log);
                 // 只处理勾选的图纸。
-                var add = opts.Sheets.Where(x => x.On).ToList();
+                var picked = opts.Sheets.Where(x => x.On).ToList();
                 // names=|号分隔的图名。
                 var names = Args.S(a, "names", "").Split('|');
                 var stTpl = Args.S(a, "sheettitle", "");          // 图名模板，{name} 替换
                 var revs = Args.S(a, "revs", "");                 // 逐张新版本号，或 bump
                 // k counts only the checked sheets, so names, revs and auto-numbers line up with
                 // the checked order, not with every sheet.
-                for (int k = 0; k < add.Count; k++)
+                for (int k = 0; k < picked.Count; k++)
                 {
                     // Example: sheettitle "{name} PLAN" with names "A|B" retitles the first two
                     // checked sheets "A PLAN" and "B PLAN". Empty or missing names leave the title
                     // as it is.
                     if (stTpl.Length > 0 && k < names.Length && names[k].Length > 0)
-                        add[k].Title = stTpl.Replace("{name}", names[k]);
+                        picked[k].Title = stTpl.Replace("{name}", names[k]);
                     // 自动图号：子项号-序号。
                     if (Args.B(a, "autonum") && opts.SubNo.Length > 0)
-                        add[k].Number = $"{opts.SubNo}-{k + 1}";
+                        picked[k].Number = $"{opts.SubNo}-{k + 1}";
                     // "bump" derives each new revision from the current one. Otherwise a comma
                     // list is applied by position, and sheets beyond the list keep their NewRev.
                     if (revs == "bump")     // 升版
-                        add[k].NewRev = ExcelSync.NextRev(add[k].CurRev);
+                        picked[k].NewRev = ExcelSync.NextRev(picked[k].CurRev);
                     else if (revs.Length > 0)
                     {
                         var rv = revs.Split(',');
-                        if (k < rv.Length) add[k].NewRev = rv[k].Trim();
+                        if (k < rv.Length) picked[k].NewRev = rv[k].Trim();
                     }
                 }
-                log($"出 {add.Count} 张：" + string.Join("、",
-                    add.Select(x => $"{x.Layout}={x.Number} v{x.CurRev}→{x.NewRev}")));
+                log($"出 {picked.Count} 张：" + string.Join("、",
+                    picked.Select(x => $"{x.Layout}={x.Number} v{x.CurRev}→{x.NewRev}")));
                 log(SysPack.Run(doc, opts, log));
                 return "图集管理：\n" + sb.ToString().TrimEnd();
             }
@@ -448,10 +448,10 @@ namespace Galrano.Acad.Sheets
             // the drawing, so they run under one lock.
             using (doc.LockDocument())
             {
-                if (a.TryGetValue("learn", out var ex))
+                if (a.TryGetValue("learn", out var learnDwg))
                 {
-                    var name = Args.S(a, "tplname", Path.GetFileNameWithoutExtension(ex));
-                    tpl = FrameLearner.Learn(ex, name, log);
+                    var name = Args.S(a, "tplname", Path.GetFileNameWithoutExtension(learnDwg));
+                    tpl = FrameLearner.Learn(learnDwg, name, log);
                 }
                 var all = FrameTemplate.All();
                 // The template name comes from tpl, then from the newly learned template, then
@@ -513,12 +513,12 @@ namespace Galrano.Acad.Sheets
                     var (gl, gb, gr, gt) = Sheets.Area(tpl, ps);
                     // 可用宽度：图框宽度扣掉 124mm；高度取整个图框高度（mm，图纸尺寸）
                     double cutX = 124.0;
-                    double ovy = Args.D(a, "overlap", 20);
+                    double overlap = Args.D(a, "overlap", 20);
                     // 模型空间图形的包络（不含分区层）。
                     var e = Plugin.ModelExtents(db0);
                     zones = Zones.Grid(db0, e.MinPoint.X, e.MinPoint.Y, e.MaxPoint.X, e.MaxPoint.Y,
                                        (gr - gl - cutX) * gsc / mmpu, (gt - gb) * gsc / mmpu,
-                                       ovy * gsc / mmpu, log);
+                                       overlap * gsc / mmpu, log);
                 }
                 if (zones != null)
                 {

@@ -15,7 +15,6 @@ using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Galrano.Acad.Sheets;
 
 namespace Galrano.Acad.Sheets
 {
@@ -67,7 +66,7 @@ namespace Galrano.Acad.Sheets
             var rows = ExcelSync.Scan(doc, FrameTemplate.All(), log).Where(r => r.Layout.Length > 0).ToList();
             var list = new List<SysSheet>();
             foreach (var r in rows)
-                list.Add(new SysSheet { Layout = r.Layout, Number = km(r, "图号"), Title = km(r, "图名"), CurRev = km(r, "版本"), NewRev = km(r, "版本") });
+                list.Add(new SysSheet { Layout = r.Layout, Number = field(r, "图号"), Title = field(r, "图名"), CurRev = field(r, "版本"), NewRev = field(r, "版本") });
 
             using (var tr = doc.Database.TransactionManager.StartOpenCloseTransaction())
             {
@@ -95,7 +94,7 @@ namespace Galrano.Acad.Sheets
             return list;
 
             // Flattens line breaks to spaces and trims; a missing key gives "".
-            string km(TitleRow r, string k) => r.Values.TryGetValue(k, out var v) ? (v ?? "").Replace("\n", " ").Trim() : "";
+            string field(TitleRow r, string k) => r.Values.TryGetValue(k, out var v) ? (v ?? "").Replace("\n", " ").Trim() : "";
         }
 
         /// <summary>
@@ -121,7 +120,7 @@ namespace Galrano.Acad.Sheets
             // step reads later.
             var bad = Check(doc, o, out var warn);
             foreach (var w in warn)
-                log(@"提示：" + w);
+                log("提示：" + w);
             // Warnings were already logged above, so they show even when nothing runs.
             if (bad.Count > 0)
                 return "没开始，先处理这些：\n- " + string.Join("\n- ", bad);
@@ -178,18 +177,18 @@ namespace Galrano.Acad.Sheets
             if (o.DoScale)
                 log(Relayout.Keep(doc, new Relayout.Opts { Scale = o.Scale, Moves = Relayout.Opts.ParseMoves(o.Moves) }, log));
 
-            // 2.5 图例
+            // 3 图例
             if (o.DoLegend && o.LegendDwg.Length > 0)
                 log(Relayout.Legend(doc, o.LegendDwg, new Extents2d(969, 48, 1031, 736), log));
 
             // An explicit HistCsv overrides the default beside the drawing. The same path goes to
             // both titles and package, so they share one ledger.
             string hist = o.HistCsv.Length > 0 ? o.HistCsv : HistoryPath(db);
-            // 3 图签
+            // 4 图签
             if (o.DoTitles)
                 log(WriteTitles(doc, o, hist, log));
 
-            // 4 报审包：报审表 + 勾了「出」的图纸 + 目录 Excel
+            // 5 报审包：报审表 + 勾了「出」的图纸 + 目录 Excel
             if (o.DoPackage)
             {
                 // Only ticked sheets' layouts go into the package, in their list order.
@@ -349,10 +348,10 @@ namespace Galrano.Acad.Sheets
                 {
                     // Tidy runs on the side database with loaded default options; the result is
                     // saved as the _出图 copy beside the source.
-                    string lines = Galrano.Acad.Tidy.Tidy.Run(sdb.Db, Galrano.Acad.Tidy.TidyOptions.Load(null), null);
+                    string report = Galrano.Acad.Tidy.Tidy.Run(sdb.Db, Galrano.Acad.Tidy.TidyOptions.Load(null), null);
                     sdb.Db.SaveAs(tgt, DwgVersion.Current);
                     // Logs at most the first eight non-blank lines of the tidy report.
-                    var hit = lines.Split('\n').Where(x => x.Trim().Length > 0).Take(8);
+                    var hit = report.Split('\n').Where(x => x.Trim().Length > 0).Take(8);
                     foreach (string l in hit) log("  " + l.Trim());
                 }
                 log("  → " + Path.GetFileName(tgt));
