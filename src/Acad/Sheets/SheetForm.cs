@@ -443,13 +443,13 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         o.Plot.Ctb = _cbCtb.SelectedItem as string ?? o.Plot.Ctb;
         // Holds the first stamped row in list order, which supplies the current values of template
         // fields marked Global.
-        var last = _rows.FirstOrDefault(r => !r.TitleRef.IsNull);
+        var firstStamped = _rows.FirstOrDefault(r => !r.TitleRef.IsNull);
         // For each Global field, uses the value from that row, else the remembered "g.<key>"
         // setting, else nothing. Example: if 设计 is empty on the row but g.设计 is saved, the saved
         // value becomes the default.
         if (_tpl != null) foreach (var f in _tpl.Fields.Where(f => f.Global))
             {
-                var v = last?.V(f.Key);
+                var v = firstStamped?.V(f.Key);
                 if (string.IsNullOrEmpty(v) && _st.TryGetValue("g." + f.Key, out var g)) v = g;
                 if (!string.IsNullOrEmpty(v)) o.Defaults[f.Key] = v!;
             }
@@ -511,7 +511,7 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         var msgs = new List<string>();
         using (_doc.LockDocument())
             foreach (var pick in picks)
-                Sheets.Create(_doc, _tpl!, pick, o, m => msgs.Add(m));
+                Sheets.Create(_doc, _tpl!, pick, o, msgs.Add);
         _doc.Editor.Regen();
         Reload();
         // Only messages about a sheet not fitting, a failure or an unsaved result reach the status
@@ -527,9 +527,9 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         using var f = Ui.NewForm("分区出图（按楼栋 / 区域切图）", 620, 470);
         int y = 14;
         Ui.Label(f, "分区从哪来", 14, y); y += 26;
-        var r1 = new System.Windows.Forms.RadioButton { Text = "图层「GALRANO-分区」上的闭合多段线（名称 = 多段线里面同图层的文字）", Left = 28, Top = y, AutoSize = true, Checked = true }; f.Controls.Add(r1); y += 28;
-        var r2 = new System.Windows.Forms.RadioButton { Text = "现在到图上框选（每框一块、输名称，回车结束；可存到图层下次直接用）", Left = 28, Top = y, AutoSize = true }; f.Controls.Add(r2); y += 28;
-        var r3 = new System.Windows.Forms.RadioButton { Text = "按图幅自动网格切块（比例用下面的统一比例，搭接 20mm，空块跳过）", Left = 28, Top = y, AutoSize = true }; f.Controls.Add(r3); y += 36;
+        var rbLayer = new System.Windows.Forms.RadioButton { Text = "图层「GALRANO-分区」上的闭合多段线（名称 = 多段线里面同图层的文字）", Left = 28, Top = y, AutoSize = true, Checked = true }; f.Controls.Add(rbLayer); y += 28;
+        var rbPick = new System.Windows.Forms.RadioButton { Text = "现在到图上框选（每框一块、输名称，回车结束；可存到图层下次直接用）", Left = 28, Top = y, AutoSize = true }; f.Controls.Add(rbPick); y += 28;
+        var rbGrid = new System.Windows.Forms.RadioButton { Text = "按图幅自动网格切块（比例用下面的统一比例，搭接 20mm，空块跳过）", Left = 28, Top = y, AutoSize = true }; f.Controls.Add(rbGrid); y += 36;
         Ui.Label(f, "图名 = 分区名 +", 14, y + 3);
         var tbBase = new System.Windows.Forms.TextBox { Left = 130, Top = y, Width = 260, Text = _st.TryGetValue("zbase", out var vb) ? vb : "管线综合平面图" }; f.Controls.Add(tbBase); y += 36;
         Ui.Label(f, "比例", 14, y + 3);
@@ -541,10 +541,10 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         cbScale.Text = _st.TryGetValue("zscale", out var vs) ? vs : "统一·自动";
         f.Controls.Add(cbScale);
         Ui.Label(f, "统一·自动 = 全套同一比例（能放下最大那块）", 300, y + 3, color: System.Drawing.Color.DimGray); y += 38;
-        var ck1 = Ui.Check(f, "图例（只列本张图里实际出现的图层；文字在图例库 legend.txt 里改）", 28, y, true); y += 28;
-        var ck2 = Ui.Check(f, "分区索引图（总图缩略，当前块红框）", 28, y, true); y += 28;
-        var ck3 = Ui.Check(f, "接图标记（相邻分区在视口边写「接 XX」）", 28, y, true); y += 28;
-        var ck4 = Ui.Check(f, "框选的分区存到图层 GALRANO-分区（不打印）", 28, y, true); y += 36;
+        var ckLegend = Ui.Check(f, "图例（只列本张图里实际出现的图层；文字在图例库 legend.txt 里改）", 28, y, true); y += 28;
+        var ckIndex = Ui.Check(f, "分区索引图（总图缩略，当前块红框）", 28, y, true); y += 28;
+        var ckMatch = Ui.Check(f, "接图标记（相邻分区在视口边写「接 XX」）", 28, y, true); y += 28;
+        var ckSaveZones = Ui.Check(f, "框选的分区存到图层 GALRANO-分区（不打印）", 28, y, true); y += 36;
         // Loads the legend library before opening its file with the shell; a failure to open it is
         // ignored.
         Ui.Btn(f, "打开图例库", 14, y, 110).Click += (_, __) => { LegendLib.Load(null); try { Process.Start(new ProcessStartInfo(LegendLib.File) { UseShellExecute = true }); } catch { } };
@@ -553,7 +553,7 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         if (f.ShowDialog(this) != System.Windows.Forms.DialogResult.OK) return;
         _st["zbase"] = tbBase.Text; _st["zscale"] = cbScale.Text;
 
-        var o = new ZoneOpts { BaseTitle = tbBase.Text.Trim(), Legend = ck1.Checked, Index = ck2.Checked, MatchLabels = ck3.Checked };
+        var o = new ZoneOpts { BaseTitle = tbBase.Text.Trim(), Legend = ckLegend.Checked, Index = ckIndex.Checked, MatchLabels = ckMatch.Checked };
         // "各块各自自动" sets PerZoneScale, and "1:500" sets Scale to 500. The uniform automatic entry
         // leaves Scale at its default.
         if (cbScale.Text == "各块各自自动") o.PerZoneScale = true;
@@ -561,14 +561,14 @@ sealed partial class SheetForm : System.Windows.Forms.Form
 
         List<Zone>? zs = null;
         var msgs = new List<string>();
-        if (r1.Checked)
+        if (rbLayer.Checked)
         {
             // Zones come from closed polylines on the fixed zone layer; when none are found it
             // explains how to draw them and stops.
-            zs = Zones.FromLayer(_doc.Database, "GALRANO-分区");
+            zs = Zones.FromLayer(_doc.Database, Zones.Layer);
             if (zs.Count == 0) { System.Windows.Forms.MessageBox.Show(this, "图层「GALRANO-分区」上没有闭合多段线。\n先在模型空间用 PLINE / RECTANG 在这个图层画出各楼栋的范围，并在每个范围里写上名称（如 1号楼），或选「现在到图上框选」。", "分区出图"); return; }
         }
-        else if (r2.Checked)
+        else if (rbPick.Checked)
         {
             zs = new List<Zone>();
             var ed = _doc.Editor;
@@ -592,7 +592,7 @@ sealed partial class SheetForm : System.Windows.Forms.Form
             }
             // Picked zones are written back to the layer only when some exist and the box is
             // ticked, under a short lock.
-            if (zs.Count > 0 && ck4.Checked) { using var l = _doc.LockDocument(); Zones.Save(_doc.Database, zs); }
+            if (zs.Count > 0 && ckSaveZones.Checked) { using var l = _doc.LockDocument(); Zones.Save(_doc.Database, zs); }
         }
         else
         {
@@ -608,7 +608,7 @@ sealed partial class SheetForm : System.Windows.Forms.Form
             var area = Sheets.Area(_tpl!, _tpl!.PaperScale(_cbPaper.SelectedItem as string));
             double ow = area.Item3 - area.Item1 - o.SideW - 4, oh = area.Item4 - area.Item2;
             var e = Plugin.ModelExtents(db);
-            zs = Zones.Grid(db, e.MinPoint.X, e.MinPoint.Y, e.MaxPoint.X, e.MaxPoint.Y, ow * sc / mpu, oh * sc / mpu, 20 * sc / mpu, m => msgs.Add(m));
+            zs = Zones.Grid(db, e.MinPoint.X, e.MinPoint.Y, e.MaxPoint.X, e.MaxPoint.Y, ow * sc / mpu, oh * sc / mpu, 20 * sc / mpu, msgs.Add);
             o.Scale = sc;
         }
         if (zs == null || zs.Count == 0) { Status("没有分区。"); return; }
@@ -628,7 +628,7 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         var msgs = new List<string>();
         // Collects the title-block data of every recognised sheet; when nothing is found there is
         // nothing to export.
-        var rows = ExcelSync.Scan(_doc, _tpls, m => msgs.Add(m));
+        var rows = ExcelSync.Scan(_doc, _tpls, msgs.Add);
         if (rows.Count == 0) { System.Windows.Forms.MessageBox.Show(this, "这张图里没认出图签。", "图集管理"); return; }
         using var dlg = new System.Windows.Forms.SaveFileDialog
         { Filter = "Excel 可打开的 CSV（UTF-8）|*.csv", FileName = Path.GetFileNameWithoutExtension(_doc.Name) + "_图签.csv" };
@@ -645,14 +645,14 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         var msgs = new List<string>();
         // The drawing is scanned again just before the diff, so old values reflect the drawing as
         // it is now rather than when the form opened.
-        var rows = ExcelSync.Scan(_doc, _tpls, m => msgs.Add(m));
+        var rows = ExcelSync.Scan(_doc, _tpls, msgs.Add);
         var changes = ExcelSync.Diff(rows, dlg.FileName);
         if (changes.Count == 0) { System.Windows.Forms.MessageBox.Show(this, "表格和图里一样，没有要改的。", "图集管理"); return; }
-        using var preview = new Galrano.Acad.Sheets.Wizard.ImportPreviewForm(changes.Select(c => (c.Row.Locator, c.Field, c.Old, c.New)).ToList());
+        using var preview = new Wizard.ImportPreviewForm(changes.Select(c => (c.Row.Locator, c.Field, c.Old, c.New)).ToList());
         if (preview.ShowDialog(this) != System.Windows.Forms.DialogResult.OK) return;
         // Selected holds indexes into changes, so only the rows kept in the preview are applied.
         var sel = preview.Selected.Select(i => changes[i]).ToList();
-        var res = ExcelSync.Apply(_doc, sel, m => msgs.Add(m));
+        var res = ExcelSync.Apply(_doc, sel, msgs.Add);
         Reload();
         Status(res.Replace("\n", " "));
         // Up to ten messages beginning with 跳过 are listed under the result in the message box.
@@ -664,7 +664,7 @@ sealed partial class SheetForm : System.Windows.Forms.Form
     void BumpDlg()
     {
         var msgs = new List<string>();
-        var rows = ExcelSync.Scan(_doc, _tpls, m => msgs.Add(m));
+        var rows = ExcelSync.Scan(_doc, _tpls, msgs.Add);
         // When any grid rows are checked, the scan is narrowed to those layouts by name; with none
         // checked, every scanned row is bumped.
         var sel = new HashSet<string>(Checked().Select(r => r.Layout));
@@ -677,7 +677,7 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         Ui.Label(f, "修订说明", 16, 58); var tbDesc = new System.Windows.Forms.TextBox { Left = 120, Top = 54, Width = 380, Text = _st.TryGetValue("revdesc", out var d) ? d : "RE-ISSUED FOR APPROVAL" }; f.Controls.Add(tbDesc);
         // The date uses the saved revdatefmt setting or a day-month-year default, formatted with
         // the invariant culture so month names do not follow the system language.
-        Ui.Label(f, "日期", 16, 96); var tbDate = new System.Windows.Forms.TextBox { Left = 120, Top = 92, Width = 160, Text = DateTime.Today.ToString(_st.TryGetValue("revdatefmt", out var df) ? df : "dd-MMM-yyyy", System.Globalization.CultureInfo.InvariantCulture) }; f.Controls.Add(tbDate);
+        Ui.Label(f, "日期", 16, 96); var tbDate = new System.Windows.Forms.TextBox { Left = 120, Top = 92, Width = 160, Text = DateTime.Today.ToString(_st.TryGetValue("revdatefmt", out var df) ? df : "dd-MMM-yyyy", CultureInfo.InvariantCulture) }; f.Controls.Add(tbDate);
         Ui.Label(f, "修订人", 16, 134); var tbBy = new System.Windows.Forms.TextBox { Left = 120, Top = 130, Width = 160 }; f.Controls.Add(tbBy);
         Ui.Label(f, "留空 = 沿用修订表上一行的修订人", 290, 134, color: System.Drawing.Color.DimGray);
         Ui.Btn(f, "预览…", 300, 200, 96).DialogResult = System.Windows.Forms.DialogResult.OK;
@@ -690,9 +690,9 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         // preview-and-apply path as ImportCsv.
         var changes = ExcelSync.Bump(rows, tbNo.Text, tbDesc.Text, tbDate.Text, tbBy.Text);
         if (changes.Count == 0) { System.Windows.Forms.MessageBox.Show(this, "没有可以改的地方（图签里没认出「版本」或修订表）。", "升版"); return; }
-        using var preview = new Galrano.Acad.Sheets.Wizard.ImportPreviewForm(changes.Select(c => (c.Row.Locator, c.Field, c.Old, c.New)).ToList());
+        using var preview = new Wizard.ImportPreviewForm(changes.Select(c => (c.Row.Locator, c.Field, c.Old, c.New)).ToList());
         if (preview.ShowDialog(this) != System.Windows.Forms.DialogResult.OK) return;
-        var res = ExcelSync.Apply(_doc, preview.Selected.Select(i => changes[i]).ToList(), m => msgs.Add(m));
+        var res = ExcelSync.Apply(_doc, preview.Selected.Select(i => changes[i]).ToList(), msgs.Add);
         Reload();
         Status(res.Replace("\n", " "));
         System.Windows.Forms.MessageBox.Show(this, res, "升版");
@@ -709,7 +709,7 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         // Local row builder. It places a label and a text box at the running y, seeded from
         // _st[key] or def. The key is kept in Tag so every box is saved by one loop after OK. A
         // browse button is added only when asked for, and a narrower box leaves room for it.
-        System.Windows.Forms.TextBox Path2(string label, string key, string def, bool browse, string? filter, bool save = false)
+        System.Windows.Forms.TextBox Row(string label, string key, string def, bool browse, string? filter, bool save = false)
         {
             Ui.Label(f, label, 16, y + 3);
             var tb = new System.Windows.Forms.TextBox { Left = 130, Top = y, Width = browse ? 470 : 570, Text = _st.TryGetValue(key, out var v) ? v : def, Tag = key };
@@ -723,19 +723,19 @@ sealed partial class SheetForm : System.Windows.Forms.Form
             y += 36;
             return tb;
         }
-        var tbList = Path2("目录 Excel 模板", "pk.list", "", true, "Excel|*.xlsx;*.xls");
-        var tbForm = Path2("报审表 PDF", "pk.form", "", true, "PDF|*.pdf");
+        var tbList = Row("目录 Excel 模板", "pk.list", "", true, "Excel|*.xlsx;*.xls");
+        var tbForm = Row("报审表 PDF", "pk.form", "", true, "PDF|*.pdf");
         // Title, trade, submission number and revision are remembered per drawing name without
         // extension; the output path is remembered per name with extension.
         var tag = Path.GetFileNameWithoutExtension(_doc.Name);
-        var tbTitle = Path2("目录标题 Title", "pk.title_" + tag, "", false, null);
-        var tbTrade = Path2("专业 Trade", "pk.trade_" + tag, "", false, null);
-        var tbSubNo = Path2("报审编号", "pk.subno_" + tag, "", false, null);
-        var tbRev = Path2("报审版本", "pk.revno_" + tag, "0", false, null);
+        var tbTitle = Row("目录标题 Title", "pk.title_" + tag, "", false, null);
+        var tbTrade = Row("专业 Trade", "pk.trade_" + tag, "", false, null);
+        var tbSubNo = Row("报审编号", "pk.subno_" + tag, "", false, null);
+        var tbRev = Row("报审版本", "pk.revno_" + tag, "0", false, null);
         // The default output sits next to the drawing file, or on the Desktop when no directory
         // comes back.
         var def = Path.Combine(Path.GetDirectoryName(_doc.Database.Filename) ?? Environment.GetFolderPath(Environment.SpecialFolder.Desktop), Path.GetFileNameWithoutExtension(_doc.Name) + "_报审.pdf");
-        var tbOut = Path2("输出 PDF", "pk.out_" + Path.GetFileName(_doc.Name), def, true, "PDF|*.pdf", true);
+        var tbOut = Row("输出 PDF", "pk.out_" + Path.GetFileName(_doc.Name), def, true, "PDF|*.pdf", true);
         Ui.Label(f, sel.Count > 0 ? $"出勾选的 {sel.Count} 张图（按列表顺序）" : "出全部带图签的布局（按选项卡顺序）", 130, y + 2, color: System.Drawing.Color.DimGray);
         Ui.Btn(f, "生成", 508, 316, 96).DialogResult = System.Windows.Forms.DialogResult.OK;
         Ui.Btn(f, "取消", 612, 316, 96).DialogResult = System.Windows.Forms.DialogResult.Cancel;
@@ -774,7 +774,7 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         var msgs = new List<string>();
         using (_doc.LockDocument())
             foreach (var r in sel)
-                Sheets.AddFrameToLayout(_doc, r.LayoutId, _tpl!, Opts().Plot, _cbPaper.SelectedItem as string, m => msgs.Add(m));
+                Sheets.AddFrameToLayout(_doc, r.LayoutId, _tpl!, Opts().Plot, _cbPaper.SelectedItem as string, msgs.Add);
         Reload();
         Status($"给 {sel.Count} 个布局加了图框。图框按纸面 mm 放在原点，原有视口没动，可能需要自己挪到图框里。");
     }
@@ -833,14 +833,14 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         // Shows at most the first three results. An unparsable start becomes 0 and a step of 0
         // becomes 1, the same as when the dialog is applied. Sheet numbers always use start 1 and
         // step 1.
-        void Update()
+        void UpdatePreview()
         {
             int.TryParse(tbStart.Text, out int s0); int.TryParse(tbStep.Text, out int st);
             preview.Text = "预览：" + string.Join("，", sel.Take(3).Select((r, i) => Sheets.Number(tbRule.Text, i, sel.Count, s0, st == 0 ? 1 : st, r) + (ckSheet.Checked ? " / " + Sheets.Number(tbSheet.Text, i, sel.Count, 1, 1, r) : "")))
                 + (sel.Count > 3 ? " …" : "");
         }
-        foreach (var c in new System.Windows.Forms.Control[] { tbRule, tbStart, tbStep, tbSheet }) c.TextChanged += (_, __) => Update();
-        ckSheet.CheckedChanged += (_, __) => Update(); Update();
+        foreach (var c in new System.Windows.Forms.Control[] { tbRule, tbStart, tbStep, tbSheet }) c.TextChanged += (_, __) => UpdatePreview();
+        ckSheet.CheckedChanged += (_, __) => UpdatePreview(); UpdatePreview();
         var ok = Ui.Btn(f, "编号", 350, 288, 90); ok.DialogResult = System.Windows.Forms.DialogResult.OK; f.AcceptButton = ok;
         Ui.Btn(f, "取消", 448, 288, 90).DialogResult = System.Windows.Forms.DialogResult.Cancel;
         if (f.ShowDialog(this) != System.Windows.Forms.DialogResult.OK) return;
@@ -868,11 +868,11 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         var globals = _tpl?.Fields.Where(f => f.Global).Select(f => f.Key).ToHashSet() ?? new HashSet<string>();
         using var f = Ui.NewForm($"统一填写（{sel.Count} 张）", 560, 560);
         Ui.Label(f, "只填要改的格子；留空的字段不动。打勾的字段会记住，下次新建图纸自动带上。", 12, 10, 530, color: System.Drawing.Color.DimGray);
-        var g2 = new System.Windows.Forms.DataGridView
+        var grid = new System.Windows.Forms.DataGridView
         { Left = 12, Top = 44, Width = 536, Height = 450, AllowUserToAddRows = false, RowHeadersVisible = false, BackgroundColor = System.Drawing.Color.White };
-        g2.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "字段", Width = 150, ReadOnly = true });
-        g2.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "值", Width = 300 });
-        g2.Columns.Add(new System.Windows.Forms.DataGridViewCheckBoxColumn { HeaderText = "记住", Width = 60 });
+        grid.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "字段", Width = 150, ReadOnly = true });
+        grid.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "值", Width = 300 });
+        grid.Columns.Add(new System.Windows.Forms.DataGridViewCheckBoxColumn { HeaderText = "记住", Width = 60 });
         // Global fields are listed first and fields starting with 修订 last; ThenBy sorts only
         // within those groups.
         foreach (var k in keys.OrderBy(k => globals.Contains(k) ? 0 : 1).ThenBy(k => k.StartsWith("修订") ? 1 : 0))
@@ -880,14 +880,14 @@ sealed partial class SheetForm : System.Windows.Forms.Form
             // A field is prefilled only when every selected sheet holds the same value; otherwise
             // it starts blank.
             var cur = sel.Select(r => r.V(k)).Distinct().ToList();
-            g2.Rows.Add(k, cur.Count == 1 ? cur[0] : "", globals.Contains(k));
+            grid.Rows.Add(k, cur.Count == 1 ? cur[0] : "", globals.Contains(k));
         }
-        f.Controls.Add(g2);
+        f.Controls.Add(grid);
         var ok = Ui.Btn(f, "填入", 350, 512, 90); ok.DialogResult = System.Windows.Forms.DialogResult.OK;
         Ui.Btn(f, "取消", 448, 512, 90).DialogResult = System.Windows.Forms.DialogResult.Cancel;
         if (f.ShowDialog(this) != System.Windows.Forms.DialogResult.OK) return;
         int touched = 0;
-        foreach (System.Windows.Forms.DataGridViewRow row in g2.Rows)
+        foreach (System.Windows.Forms.DataGridViewRow row in grid.Rows)
         {
             var key = (string)row.Cells[0].Value!;
             var val = Convert.ToString(row.Cells[1].Value) ?? "";
@@ -929,7 +929,7 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         var msgs = new List<string>();
         using (_doc.LockDocument())
         {
-            Sheets.Toc(_doc, _tpl!, sheets, Opts(), "图纸目录", _st.TryGetValue("tocno", out var tn) ? tn : "", m => msgs.Add(m));
+            Sheets.Toc(_doc, _tpl!, sheets, Opts(), "图纸目录", _st.TryGetValue("tocno", out var tn) ? tn : "", msgs.Add);
         }
         Reload();
         Status(msgs.LastOrDefault() ?? "目录已生成。");
@@ -1018,14 +1018,13 @@ sealed partial class SheetForm : System.Windows.Forms.Form
             Text = "学习规则：按标签（图号/DRAWING NO、图名/TITLE、比例/SCALE、设计、校对、审核、日期……）找格子，格子里原来的示例文字 → 字段（位置、字高、对齐照抄），干净图框里删掉示例值。\n识别不准的可以直接改表格里的 X / Y / 字高 / 对齐（BL 左下、MC 正中、TL 左上…），「全套相同」打勾的字段新建图纸时自动沿用。"
         };
 
-        var g = _fields;
-        g.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "字段（属性标记）", Width = 150 });
-        g.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "图框上的标签", Width = 150, ReadOnly = true });
-        g.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "示例值", Width = 260, ReadOnly = true });
-        foreach (var h in new[] { "X", "Y", "字高" }) g.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = h, Width = 90 });
-        g.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "对齐", Width = 50 });
-        g.Columns.Add(new System.Windows.Forms.DataGridViewCheckBoxColumn { HeaderText = "多行", Width = 50 });
-        g.Columns.Add(new System.Windows.Forms.DataGridViewCheckBoxColumn { HeaderText = "全套相同", Width = 70 });
+        _fields.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "字段（属性标记）", Width = 150 });
+        _fields.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "图框上的标签", Width = 150, ReadOnly = true });
+        _fields.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "示例值", Width = 260, ReadOnly = true });
+        foreach (var h in new[] { "X", "Y", "字高" }) _fields.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = h, Width = 90 });
+        _fields.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { HeaderText = "对齐", Width = 50 });
+        _fields.Columns.Add(new System.Windows.Forms.DataGridViewCheckBoxColumn { HeaderText = "多行", Width = 50 });
+        _fields.Columns.Add(new System.Windows.Forms.DataGridViewCheckBoxColumn { HeaderText = "全套相同", Width = 70 });
         // Rows may be deleted to drop fields; each row carries its FieldDef in Tag, so SaveTemplate
         // keeps every remaining field's own label, layer and cell.
         _fields.AllowUserToDeleteRows = true;
@@ -1071,7 +1070,7 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         FrameTemplate t;
         // After learning, LoadTemplates selects the new template by name, and the grid is rebuilt
         // for its fields.
-        try { t = FrameLearner.Learn(path, name, m => msgs.Add(m)); LoadTemplates(t.Name); RebuildColumns(); FillGrid(); }
+        try { t = FrameLearner.Learn(path, name, msgs.Add); LoadTemplates(t.Name); RebuildColumns(); FillGrid(); }
         finally { Cursor = System.Windows.Forms.Cursors.Default; }
         Status("学习完成：" + string.Join("；", msgs.Take(3)));
     }
@@ -1082,7 +1081,7 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         // Commits the cell still being edited so its text is included.
         _fields.EndEdit();
         // Parses with the invariant culture and keeps the previous value when the text is invalid.
-        double P(string s, double def) => double.TryParse(s, System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : def;
+        double P(string s, double def) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : def;
         var order = new List<FieldDef>();
         for (int i = 0; i < _fields.Rows.Count; i++)
         {
@@ -1112,7 +1111,7 @@ sealed partial class SheetForm : System.Windows.Forms.Form
             using (var tr = _doc.Database.TransactionManager.StartTransaction())
             {
                 var bt = (BlockTable)tr.GetObject(_doc.Database.BlockTableId, OpenMode.ForRead);
-                if (bt.Has("THL图签_" + FrameTemplate.SafeName(_tpl.Name))) Sheets.EnsureTitleDef(_doc.Database, tr, _tpl);
+                if (bt.Has(Sheets.TitlePrefix + FrameTemplate.SafeName(_tpl.Name))) Sheets.EnsureTitleDef(_doc.Database, tr, _tpl);
                 tr.Commit();
             }
         ShowTemplate();
@@ -1125,8 +1124,7 @@ sealed partial class SheetForm : System.Windows.Forms.Form
     System.Windows.Forms.TabPage BuildOutputPage()
     {
         var p = new System.Windows.Forms.TabPage("出图设置");
-        var pan = new System.Windows.Forms.Panel { Dock = System.Windows.Forms.DockStyle.Fill, AutoScroll = true };
-        var c = pan;
+        var c = new System.Windows.Forms.Panel { Dock = System.Windows.Forms.DockStyle.Fill, AutoScroll = true };
         int y = 14;
         Ui.Label(c, "视口", 12, y).Font = new System.Drawing.Font(Font, System.Drawing.FontStyle.Bold); y += 30;
         Ui.Label(c, "比例 1:", 24, y + 3);
@@ -1139,7 +1137,7 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         Ui.Label(c, "自动 = 框选范围能放进图框可用区的最小标准比例。模型单位按图纸的 INSUNITS（mm / m）换算。",
             210, y + 3, color: System.Drawing.Color.DimGray);
         y += 34;
-        // Viewport locking defaults to on unless the saved value is "0".
+        // Viewport locking is on when nothing is saved or the saved value is "1".
         _ckLock.Left = 24; _ckLock.Top = y; _ckLock.Checked = !_st.TryGetValue("lock", out var lk) || lk == "1"; c.Controls.Add(_ckLock);
         y += 32;
         Ui.Label(c, "布局名规则", 24, y + 3);
@@ -1151,25 +1149,25 @@ sealed partial class SheetForm : System.Windows.Forms.Form
         Ui.Label(c, "新视口里冻结这些图层（如底图、辅助线）：", 24, y); y += 24;
         _lbFreeze.Left = 24; _lbFreeze.Top = y; c.Controls.Add(_lbFreeze);
         // The right-hand plot column starts level with the freeze-list label.
-        int xtop = y - 24;
-        Ui.Label(c, "打印", 430, xtop - 4).Font = new System.Drawing.Font(Font, System.Drawing.FontStyle.Bold);
-        xtop += 26;
-        Ui.Label(c, "打印机", 442, xtop + 3);
-        _cbDevice.Left = 520; _cbDevice.Top = xtop; c.Controls.Add(_cbDevice);
-        xtop += 36;
-        Ui.Label(c, "打印样式", 442, xtop + 3);
-        _cbCtb.Left = 520; _cbCtb.Top = xtop; c.Controls.Add(_cbCtb);
-        xtop += 36;
-        Ui.Label(c, "PDF 文件", 442, xtop + 3);
-        _tbPdf.Left = 520; _tbPdf.Top = xtop; _tbPdf.Width = 440; c.Controls.Add(_tbPdf);
-        Ui.Btn(c, "浏览…", 968, xtop - 2, 70).Click += (_, __) =>
+        int plotTop = y - 24;
+        Ui.Label(c, "打印", 430, plotTop - 4).Font = new System.Drawing.Font(Font, System.Drawing.FontStyle.Bold);
+        plotTop += 26;
+        Ui.Label(c, "打印机", 442, plotTop + 3);
+        _cbDevice.Left = 520; _cbDevice.Top = plotTop; c.Controls.Add(_cbDevice);
+        plotTop += 36;
+        Ui.Label(c, "打印样式", 442, plotTop + 3);
+        _cbCtb.Left = 520; _cbCtb.Top = plotTop; c.Controls.Add(_cbCtb);
+        plotTop += 36;
+        Ui.Label(c, "PDF 文件", 442, plotTop + 3);
+        _tbPdf.Left = 520; _tbPdf.Top = plotTop; _tbPdf.Width = 440; c.Controls.Add(_tbPdf);
+        Ui.Btn(c, "浏览…", 968, plotTop - 2, 70).Click += (_, __) =>
         {
             using var dlg = new System.Windows.Forms.SaveFileDialog { Filter = "PDF|*.pdf", FileName = Path.GetFileNameWithoutExtension(_doc.Name) + "_图集.pdf" };
             if (dlg.ShowDialog(this) == System.Windows.Forms.DialogResult.OK) _tbPdf.Text = dlg.FileName;
         };
-        xtop += 34;
+        plotTop += 34;
         Ui.Label(c, "留空 = 图纸同文件夹「<图名>_图集.pdf」。勾选的图纸按列表顺序合成一个 PDF；每页用各布局的图幅（图框建图时已设好：\n窗口 = 图框外框、1:1、居中）。打印机 / 样式在这里改了会覆盖布局里的设置；新建图纸也用这里的打印机和样式。",
-            442, xtop, 600, color: System.Drawing.Color.DimGray).Height = 90;
+            442, plotTop, 600, color: System.Drawing.Color.DimGray).Height = 90;
         p.Controls.Add(c);
         return p;
     }

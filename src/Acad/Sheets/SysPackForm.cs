@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
@@ -39,7 +37,7 @@ internal sealed class SysPackForm : Form
 "  • 缺文件、PDF 正被打开、日期格式不对等，开始前会列出来，不会做一半。";
 
     private string FKey => Path.GetFileNameWithoutExtension(_doc.Name);
-    private bool PB(string k, bool def) => _st.TryGetValue(k, out var v) ? v == "1" : def;
+    private bool SettingOn(string k, bool def) => _st.TryGetValue(k, out var v) ? v == "1" : def;
     string StripTidy(string p)
     {
         if (string.IsNullOrEmpty(p)) return "";
@@ -109,7 +107,7 @@ internal sealed class SysPackForm : Form
                 };
             return tb;
         }
-        string Def(string sub) => Path.Combine(Path.GetDirectoryName(doc.Database.Filename) ?? "", "报审包", (sub.Trim().Length > 0 ? sub.Trim() : FKey) + ".pdf");
+        string DefaultOutPdf(string sub) => Path.Combine(Path.GetDirectoryName(doc.Database.Filename) ?? "", "报审包", (sub.Trim().Length > 0 ? sub.Trim() : FKey) + ".pdf");
         Row(g0, "系统底图 DWG", "sp.sys_" + FKey, StripTidy(curUnder), 12, 24, 860, "DWG|*.dwg", false,
             "Revit 导出的这个系统的平面 DWG（用共享坐标导出）。\n图框里还没底图会按「定位」线自动套进去；已有底图就换成这个，位置不用重新对。");
         Row(g0, "图例 DWG", "sp.legend_" + FKey, _st.TryGetValue("sp.legend_last", out var lg) ? lg : "", 12, 58, 860, "DWG|*.dwg", false,
@@ -119,8 +117,8 @@ internal sealed class SysPackForm : Form
         _cScale = Ui.Check(g0, "统一比例（每个视口位置、大小、中心不动）", 200, 94, true);
         _cLegend = Ui.Check(g0, "放图例", 500, 94, true);
         Ui.Check(g0, "底图浅色加深（黄色字白纸上看不清）", 600, 94, true).Tag = "darken";
-        _cTidy = Ui.Check(g0, "先出图美化（推荐：修字体问号、虚线、重复线、浅色；另存「原名_出图.dwg」，原图不动）", 12, 124, PB("sp.tidy", true));
-        _cSave = Ui.Check(g0, "完成后保存图纸", 760, 124, PB("sp.save", true));
+        _cTidy = Ui.Check(g0, "先出图美化（推荐：修字体问号、虚线、重复线、浅色；另存「原名_出图.dwg」，原图不动）", 12, 124, SettingOn("sp.tidy", true));
+        _cSave = Ui.Check(g0, "完成后保存图纸", 760, 124, SettingOn("sp.save", true));
         _tt.SetToolTip(_cTidy, "Revit 导出的原图直接套会有：缺字体显示问号、虚线太密、重复叠线、黄色字白纸看不清。\n已经美化过（文件名带 _出图、且比原图新）会直接用，不重复处理。");
 
         var g1 = Grp("", 128);
@@ -136,11 +134,11 @@ internal sealed class SysPackForm : Form
         var g2 = Grp("", 98);
         Row(g2, "目录 Excel", "pk.list", "", 12, 24, 380, "Excel|*.xlsx;*.xls");
         Row(g2, "报审表 PDF", "pk.form", "", 500, 24, 380, "PDF|*.pdf");
-        var tbSubRef = _tb["sp.subno_" + FKey]; var tbOutRef = Row(g2, "输出 PDF", "sp.out_" + FKey, Def(tbSubRef.Text), 12, 58, 868, "PDF|*.pdf", true, "报审包 PDF 存到哪。默认 = 图纸旁边「报审包」文件夹，文件名 = 报审编号；目录 Excel 也存在同一处。");
+        var tbSubRef = _tb["sp.subno_" + FKey]; var tbOutRef = Row(g2, "输出 PDF", "sp.out_" + FKey, DefaultOutPdf(tbSubRef.Text), 12, 58, 868, "PDF|*.pdf", true, "报审包 PDF 存到哪。默认 = 图纸旁边「报审包」文件夹，文件名 = 报审编号；目录 Excel 也存在同一处。");
 
         // 报审编号变时，输出文件名跟着变直到用户手动改过
-        string lastDef = Def(tbSubRef.Text);
-        tbSubRef.TextChanged += (_, __) => { var d = Def(tbSubRef.Text); if (string.Equals(tbOutRef.Text, lastDef, StringComparison.OrdinalIgnoreCase) || tbOutRef.Text.Trim().Length == 0) tbOutRef.Text = d; lastDef = d; };
+        string lastDef = DefaultOutPdf(tbSubRef.Text);
+        tbSubRef.TextChanged += (_, __) => { var d = DefaultOutPdf(tbSubRef.Text); if (string.Equals(tbOutRef.Text, lastDef, StringComparison.OrdinalIgnoreCase) || tbOutRef.Text.Trim().Length == 0) tbOutRef.Text = d; lastDef = d; };
         _tt.SetToolTip(tbSubRef, "例：ABC-XX01-ELE-L0-101-SD-001。「按报审编号编图号」会编成 编号-1、编号-2 …");
         _tt.SetToolTip(_tb["pk.list"], "目录 Excel 模板（DLS 那种表，按标签找格子填）。要装 Excel。空着 = 不要目录页。");
         _tt.SetToolTip(_tb["pk.form"], "报审表（Shop Drawing 插页）PDF，原样放在目录后面。空着 = 不要。");
@@ -154,23 +152,23 @@ internal sealed class SysPackForm : Form
         Ui.Btn(this, "版本全部 +1", 694, y - 2, 100).Click += (_, __) => BumpAll();
         Ui.Btn(this, "重读图纸", 800, y - 2, 90).Click += (_, __) => Fill(SysPack.ReadSheets(_doc));
         y += 30;
-        _g = new DataGridView
+        _grid = new DataGridView
         {
             AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false,
             BackgroundColor = Color.White, BorderStyle = BorderStyle.FixedSingle,
             SelectionMode = DataGridViewSelectionMode.CellSelect, EditMode = DataGridViewEditMode.EditOnKeystroke
         };
-        _g.SetBounds(12, y, 976, 210); Controls.Add(_g);
-        _g.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "出", Width = 34 });
-        _g.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "布局", Width = 60, ReadOnly = true });
-        _g.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "图号", Width = 290 });
-        _g.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "图名", Width = 430 });
-        _g.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "当前版本", Width = 70, ReadOnly = true });
-        _g.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "新版本", Width = 70 });
-        _g.CurrentCellDirtyStateChanged += (__, ___) => { if (_g.CurrentCell is DataGridViewCheckBoxCell) _g.CommitEdit(DataGridViewDataErrorContexts.Commit); };
+        _grid.SetBounds(12, y, 976, 210); Controls.Add(_grid);
+        _grid.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "出", Width = 34 });
+        _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "布局", Width = 60, ReadOnly = true });
+        _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "图号", Width = 290 });
+        _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "图名", Width = 430 });
+        _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "当前版本", Width = 70, ReadOnly = true });
+        _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "新版本", Width = 70 });
+        _grid.CurrentCellDirtyStateChanged += (_, __) => { if (_grid.CurrentCell is DataGridViewCheckBoxCell) _grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
         // Mono: the V of a Ctrl+V taken by ProcessCmdKey begins the cell's edit on its release; it is
         // closed again, keeping the pasted value.
-        _g.KeyUp += (__, e) => { if (e.KeyCode == Keys.V && _g.IsCurrentCellInEditMode) _g.EndEdit(); };
+        _grid.KeyUp += (_, e) => { if (e.KeyCode == Keys.V && _grid.IsCurrentCellInEditMode) _grid.EndEdit(); };
         y += 218;
         _cTitles = Ui.Check(this, "写图签", 12, y + 4, true);
         _cPack = Ui.Check(this, "出报审包", 96, y + 4, true);
@@ -186,10 +184,10 @@ internal sealed class SysPackForm : Form
 
     void Fill(List<SysSheet> list)
     {
-        _g.Rows.Clear();
-        foreach (var r in list) _g.Rows.Add(new object[] { r.On, r.Layout, r.Number, r.Title, r.CurRev, r.NewRev });
+        _grid.Rows.Clear();
+        foreach (var r in list) _grid.Rows.Add(new object[] { r.On, r.Layout, r.Number, r.Title, r.CurRev, r.NewRev });
     }
-    List<SysSheet> Rows() => _g.Rows.Cast<DataGridViewRow>().Select(r => new SysSheet
+    List<SysSheet> Rows() => _grid.Rows.Cast<DataGridViewRow>().Select(r => new SysSheet
     {
         On = Equals(r.Cells[0].Value, true), Layout = Convert.ToString(r.Cells[1].Value)!,
         Number = Convert.ToString(r.Cells[2].Value) ?? "", Title = Convert.ToString(r.Cells[3].Value) ?? "",
@@ -201,12 +199,12 @@ internal sealed class SysPackForm : Form
         var sub = _tb["sp.subno_" + FKey].Text.Trim();
         if (sub.Length == 0) { MessageBox.Show(this, "先填报审编号。", "系统报审"); return; }
         int n = 0;
-        foreach (DataGridViewRow r in _g.Rows)
+        foreach (DataGridViewRow r in _grid.Rows)
             if (Equals(r.Cells[0].Value, true)) r.Cells[2].Value = $"{sub}-{++n}";
     }
     void BumpAll()
     {
-        foreach (DataGridViewRow r in _g.Rows)
+        foreach (DataGridViewRow r in _grid.Rows)
             if (Equals(r.Cells[0].Value, true)) r.Cells[5].Value = ExcelSync.NextRev(Convert.ToString(r.Cells[4].Value));
     }
     /// <summary>
@@ -217,21 +215,21 @@ internal sealed class SysPackForm : Form
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
         var e = new KeyEventArgs(keyData);
-        if (_g.Focused) Paste(_g, e);
+        if (_grid.Focused) Paste(_grid, e);
         return e.Handled || base.ProcessCmdKey(ref msg, keyData);
     }
     void Paste(object? sender, KeyEventArgs e)
     {
-        if (!e.Control || e.KeyCode != Keys.V || _g.CurrentCell == null) return;
+        if (!e.Control || e.KeyCode != Keys.V || _grid.CurrentCell == null) return;
         var lines = (Clipboard.GetText() ?? "").Replace("\r", "").TrimEnd('\n').Split('\n');
-        int row = _g.CurrentCell.RowIndex, col = _g.CurrentCell.ColumnIndex;
-        for (int i = 0; i < lines.Length && row + i < _g.Rows.Count; i++)
+        int row = _grid.CurrentCell.RowIndex, col = _grid.CurrentCell.ColumnIndex;
+        for (int i = 0; i < lines.Length && row + i < _grid.Rows.Count; i++)
         {
             var cells = lines[i].Split('\t');
-            for (int j = 0; j < cells.Length && col + j < _g.Columns.Count; j++)
+            for (int j = 0; j < cells.Length && col + j < _grid.Columns.Count; j++)
             {
-                if (_g.Columns[col + j].ReadOnly) continue;
-                _g.Rows[row + i].Cells[col + j].Value = (col + j == 0) ? (cells[j].Trim() != "" && cells[j].Trim() != "0") : cells[j];
+                if (_grid.Columns[col + j].ReadOnly) continue;
+                _grid.Rows[row + i].Cells[col + j].Value = (col + j == 0) ? (cells[j].Trim() != "" && cells[j].Trim() != "0") : cells[j];
             }
         }
         e.Handled = true;
@@ -261,7 +259,7 @@ internal sealed class SysPackForm : Form
             Tidy = _cTidy.Checked,
             Sheets = Rows()
         };
-        _g.EndEdit();
+        _grid.EndEdit();
         var probs = SysPack.Check(_doc, opt, out var warns);
         if (probs.Count > 0) { MessageBox.Show(this, "还不能开始，先处理这些：\n\n• " + string.Join("\n• ", probs), "系统报审", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
         if (warns.Count > 0 && MessageBox.Show(this, "注意：\n\n• " + string.Join("\n• ", warns) + "\n\n继续吗？", "系统报审", MessageBoxButtons.YesNo, MessageBoxIcon.Information) != DialogResult.Yes) return;
@@ -301,7 +299,7 @@ internal sealed class SysPackForm : Form
         else MessageBox.Show(this, msg, "系统报审 · 完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
-    Dictionary<string, string> _st; DataGridView _g; TextBox _log; ToolTip _tt = new ToolTip();
+    Dictionary<string, string> _st; DataGridView _grid; TextBox _log; ToolTip _tt = new ToolTip();
     Dictionary<string, TextBox> _tb = new Dictionary<string, TextBox>(); CheckBox _cScale, _cLegend, _cTitles, _cPack, _cTidy, _cSave;
     Document _doc;
 }
