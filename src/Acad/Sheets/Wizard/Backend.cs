@@ -82,15 +82,15 @@ internal sealed class Backend : IWizardBackend
         }
     }
 
-    // ② 图框
+    // ③ 图框与方案
     public Dictionary<string, string> LoadPrefs() => Plugin.LoadSettings();
     public void SavePrefs(Dictionary<string, string> p) => Plugin.SaveSettings(p);
-    public List<string> Templates() => new(System.Linq.Enumerable.Select(FrameTemplate.All(), t => t.Name));
+    public List<string> Templates() => new(FrameTemplate.All().Select(t => t.Name));
     /// <summary>
     /// Exact-name lookup; the first match wins, and an unknown name throws a UserError that points
     /// the user back to the frame step.
     /// </summary>
-    private FrameTemplate Tpl(string name) => System.Linq.Enumerable.FirstOrDefault(FrameTemplate.All(), t => t.Name == name)
+    private FrameTemplate Tpl(string name) => FrameTemplate.All().FirstOrDefault(t => t.Name == name)
         ?? throw new UserError($"找不到图框「{name}」。请在「③ 图框与方案」里重新选，或点「学习新图框…」。");
 
     public string LearnTemplate(string dwg, string name, Action<string> log)
@@ -105,24 +105,24 @@ internal sealed class Backend : IWizardBackend
     {
         // Unlike Tpl, an unknown name gives an empty string rather than an error, and the usable
         // area is measured at the template's default paper scale.
-        var t = System.Linq.Enumerable.FirstOrDefault(FrameTemplate.All(), x => x.Name == name);
+        var t = FrameTemplate.All().FirstOrDefault(x => x.Name == name);
         if (t == null) return "";
         double ps = t.PaperScale();
         var (x1, y1, x2, y2) = Sheets.Area(t, ps);
         return $"{t.Fields.Count} 个图签格子（图名、图号、比例、设计…）；视口可用区 {x2 - x1:0} × {y2 - y1:0} mm（{t.Paper}）";
     }
 
-    // ③ + ④ 分区与预览
-    private static ZoneInfo Info(Zone z, string src) => new() { Name = z.Name, Source = src, Poly = z.Poly.Select(p => new[] { p.X, p.Y }).ToList() };
+    // ② 分区 + ④ 预览
+    private static ZoneInfo ToZoneInfo(Zone z, string src) => new() { Name = z.Name, Source = src, Poly = z.Poly.Select(p => new[] { p.X, p.Y }).ToList() };
     /// <summary>
-    /// Reverses Info's point conversion; the Source label is dropped.
+    /// Reverses ToZoneInfo's point conversion; the Source label is dropped.
     /// </summary>
     private static Zone ToZone(ZoneInfo z) => new() { Name = z.Name, Poly = z.Poly.Select(p => new Point2d(p[0], p[1])).ToList() };
 
     /// <summary>
     /// Each zone read from the plugin's zone layer is labelled with the source "图层".
     /// </summary>
-    public List<ZoneInfo> ZonesFromLayer() => new(System.Linq.Enumerable.Select(Zones.FromLayer(Db, "GALRANO-分区"), z => Info(z, "图层")));
+    public List<ZoneInfo> ZonesFromLayer() => new(Zones.FromLayer(Db, Zones.Layer).Select(z => ToZoneInfo(z, "图层")));
 
     /// <summary>
     /// 逐块框选，是这张表里唯一一个"在等用户在绘图区动手"的地方；取点期间用 StartUserInteraction 让向导窗口暂时让开。
@@ -166,7 +166,7 @@ internal sealed class Backend : IWizardBackend
 
         // Nothing is written when no zones were picked, and an empty list is returned.
         if (zones.Count > 0) using (_doc.LockDocument()) Zones.Save(Db, zones);
-        return new List<ZoneInfo>(System.Linq.Enumerable.Select(zones, z => Info(z, "框选")));
+        return new List<ZoneInfo>(zones.Select(z => ToZoneInfo(z, "框选")));
     }
 
     public List<ZoneInfo> GridZones(WizardSettings s)
@@ -184,8 +184,8 @@ internal sealed class Backend : IWizardBackend
         // Paper mm become drawing units through scale divided by mm per unit, e.g. an area 800 mm
         // wide minus 124, at 1:500 and 1 mm per unit, gives cells 338,000 units wide; the last
         // argument, 20 paper mm, becomes 10,000 units.
-        return new List<ZoneInfo>(System.Linq.Enumerable.Select(
-            Zones.Grid(Db, e.MinPoint.X, e.MinPoint.Y, e.MaxPoint.X, e.MaxPoint.Y, (x2 - x1 - w) * scale / mp, (y2 - y1) * scale / mp, 20.0 * scale / mp), z => Info(z, "网格")));
+        return new List<ZoneInfo>(
+            Zones.Grid(Db, e.MinPoint.X, e.MinPoint.Y, e.MaxPoint.X, e.MaxPoint.Y, (x2 - x1 - w) * scale / mp, (y2 - y1) * scale / mp, 20.0 * scale / mp).Select(z => ToZoneInfo(z, "网格")));
     }
 
     public List<ZoneInfo> WholeDrawing()
@@ -220,7 +220,7 @@ internal sealed class Backend : IWizardBackend
         // becomes 0, and MinFill is 0 when splitting is off.
         var planned = Zones.Plan(Db, t, zones.ConvertAll(ToZone), Opts(s), s.Paper, log);
         // A null SplitOf becomes an empty string for the wizard.
-        return new List<SheetPlan>(System.Linq.Enumerable.Select(planned, p => new SheetPlan
+        return new List<SheetPlan>(planned.Select(p => new SheetPlan
         {
             Zone = p.Zone.Name, Scale = p.Scale, Fill = p.Fill, SplitOf = p.SplitOf ?? "", Poly = p.Zone.Poly.Select(q => new[] { q.X, q.Y }).ToList()
         }));
@@ -317,14 +317,14 @@ internal sealed class Backend : IWizardBackend
             void step(int i, string m) => progress?.Invoke(i + 1, i < plans.Count(q => q.On) ? $"第 {i+1} 张：{m}" : m);
 
             // "更新"模式：先删掉上次生成的（带标记的）布局再重建，用户自己加的布局一概不碰。
-            var LM = LayoutManager.Current;
+            var lm = LayoutManager.Current;
             // Switches to Model before the tagged layouts are deleted.
-            LM.CurrentLayout = "Model";
+            lm.CurrentLayout = "Model";
             // Only layouts tagged by earlier runs are removed; a layout that fails to delete is
             // kept and the run carries on.
             var stale = Sheets.TaggedLayouts(Db).Keys.ToList();
             foreach (string name in stale)
-                try { LM.DeleteLayout(name); } catch { /* 删不掉的就先留着 */ }
+                try { lm.DeleteLayout(name); } catch { /* 删不掉的就先留着 */ }
             if (stale.Count > 0) progress?.Invoke(0, $"更新：删掉上次生成的 {stale.Count} 张，重新生成");
 
             // Rebuilds the planner's records from the wizard rows, carrying over edited titles,
@@ -332,11 +332,10 @@ internal sealed class Backend : IWizardBackend
             var planned = new List<Zones.Planned>();
             foreach (SheetPlan p in plans)
             {
-                var zz = new Zone { Name = p.Zone, Poly = p.Poly.Select(q => new Point2d(q[0], q[1])).ToList() };
-                planned.Add(new Zones.Planned { Zone = zz, Scale = p.Scale, Fill = p.Fill, SplitOf = p.SplitOf, Title = p.Title, Number = p.Number, On = p.On });
+                planned.Add(new Zones.Planned { Zone = new Zone { Name = p.Zone, Poly = p.Poly.Select(q => new Point2d(q[0], q[1])).ToList() }, Scale = p.Scale, Fill = p.Fill, SplitOf = p.SplitOf, Title = p.Title, Number = p.Number, On = p.On });
             }
             var names = Zones.CreateFromPlan(_doc, t, planned, o, no,
-                msgs.Add, (i, m) => step(i, m), cancel);
+                msgs.Add, step, cancel);
             log.AppendLine($"生成 {names.Count} 张图纸");
 
             // 按当前张数把张号刷成 NN OF NN。
@@ -435,7 +434,7 @@ internal sealed class Backend : IWizardBackend
     /// Only layer, name and show flag are stored; counts and colours are worked out again on each
     /// read.
     /// </summary>
-    public void SaveLegend(List<LegendRow> rows) => LegendLib.SaveRows(System.Linq.Enumerable.Select(rows, r => (r.Layer, r.Name, r.Show)));
+    public void SaveLegend(List<LegendRow> rows) => LegendLib.SaveRows(rows.Select(r => (r.Layer, r.Name, r.Show)));
 
     // ── 出图美化规则表
     private static TidyConfig ToCfg(Galrano.Acad.Tidy.TidyOptions o) => new()
@@ -443,7 +442,7 @@ internal sealed class Backend : IWizardBackend
         Fonts = o.Fonts, Linetypes = o.Linetypes, Duplicates = o.Duplicates, DarkenPale = o.DarkenPale,
         ByLayer = o.ByLayer, MaskMText = o.MaskMText, KeepText = o.KeepText, Purge = o.Purge,
         ShxFont = o.ShxFont, BigFont = o.BigFont,
-        Rules = new List<TidyRule>(System.Linq.Enumerable.Select(o.Rules, r => new TidyRule
+        Rules = new List<TidyRule>(o.Rules.Select(r => new TidyRule
         {
             Pattern = r.Raw, Color = r.Color ?? "", Lw = r.Lw >= 0 ? r.Lw.ToString(System.Globalization.CultureInfo.InvariantCulture) : "",
             Linetype = r.Linetype ?? "", Plot = r.Plot < 0 ? "" : r.Plot.ToString()
@@ -488,7 +487,7 @@ internal sealed class Backend : IWizardBackend
     {
         // Create mode can't open an existing file, so an old zip at that path is deleted first.
         if (File.Exists(zipPath)) File.Delete(zipPath);
-        using var zip = System.IO.Compression.ZipFile.Open(zipPath, System.IO.Compression.ZipArchiveMode.Create);
+        using var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create);
         // Settings files that don't exist are left out.
         foreach (string f in SchemeFiles) { string p = Path.Combine(SettingsDir, f); if (File.Exists(p)) zip.CreateEntryFromFile(p, f.Replace('\\', '/')); }
         if (!string.IsNullOrEmpty(template))
@@ -503,7 +502,7 @@ internal sealed class Backend : IWizardBackend
     public string ImportScheme(string zipPath)
     {
         int n = 0;
-        using (var zip = System.IO.Compression.ZipFile.OpenRead(zipPath))
+        using (var zip = ZipFile.OpenRead(zipPath))
             foreach (var e in zip.Entries)
             {
                 // Skips folder entries and any name containing "..".

@@ -10,12 +10,12 @@ namespace Galrano.Acad.Sheets.Wizard;
 using System;
 using System.Collections.Generic;
 
-/// <summary>一个分区（= 一个二次开发结果目录 ResultId）。去重后的多边形，单位 mm。</summary>
+/// <summary>一个分区：名称 + 去重后的多边形，单位 mm。</summary>
 public sealed class ZoneInfo
 {
     public string Name = "";
     public List<double[]> Poly = new();          // [x,y]
-    public string Source = "";                   // 「装配脚本」「矩形区」…
+    public string Source = "";                   // 「图层」「框选」「网格」「整张图」
     /// <summary>
     /// Each bound is recomputed on every read by scanning all points, and each point must have at
     /// least two elements. With an empty Poly, X0 stays double.MaxValue and X1 stays
@@ -53,8 +53,8 @@ public sealed class WizardSettings
 {
     public string Template = "";     // empty = 自动识别
     public string Paper = "A1";
-    public bool Slim;                 // 幻灯片版：整张贴进框
-    public string ScaleMode = "each"; // each | fixed
+    public bool Slim;                 // 先瘦身（Prepare 里做）
+    public string ScaleMode = "each"; // each | uniform | fixed
     public int FixedScale = 500;
     public double MinFill = 0.70;
     public bool Split = true;

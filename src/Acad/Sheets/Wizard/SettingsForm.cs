@@ -19,7 +19,7 @@ public sealed class SettingsForm : Form
     private readonly IWizardBackend _b;
     private readonly string _tpl;
     // 美化规则表用 DataGridView：最下面一行空行就是"新增"，选中行可删
-    private readonly DataGridView _lg = G(), _rg = G();
+    private readonly DataGridView _lg = NewGrid(), _rg = NewGrid();
     public void ShowTab(int i) => _tabs.SelectedIndex = i;   // 手册能直接指到「方案」页
     /// <summary>
     /// The keys here must match those used in Get and SaveAll. A missing key in SaveAll throws, and
@@ -33,7 +33,7 @@ public sealed class SettingsForm : Form
     /// </summary>
     private readonly Label _status = new() { Left = 12, Top = 584, Width = 640, Height = 24, ForeColor = Color.DimGray };
     private readonly TabControl _tabs = new() { Left = 10, Top = 10, Width = 900, Height = 560 };
-    private static DataGridView G() => new() { AllowUserToDeleteRows = true, RowHeadersVisible = false, BackgroundColor = Color.White, BorderStyle = BorderStyle.FixedSingle, ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize, EditMode = DataGridViewEditMode.EditOnEnter };
+    private static DataGridView NewGrid() => new() { AllowUserToDeleteRows = true, RowHeadersVisible = false, BackgroundColor = Color.White, BorderStyle = BorderStyle.FixedSingle, ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize, EditMode = DataGridViewEditMode.EditOnEnter };
 
     public SettingsForm(IWizardBackend b, string currentTemplate)
     {

@@ -533,7 +533,7 @@ public sealed partial class WizardForm : Form
         string id = Path.GetFileNameWithoutExtension(d.FileName);
         var msgs = new List<string>();
         Cursor = Cursors.WaitCursor;
-        try { id = _b.LearnTemplate(d.FileName, id, m => msgs.Add(m)); }
+        try { id = _b.LearnTemplate(d.FileName, id, msgs.Add); }
         finally { Cursor = Cursors.Default; }
         FillTemplates(id);
         MessageBox.Show(this, "图框学好了：\n" + string.Join("\n", msgs.Take(6)), "学习图框");
@@ -578,7 +578,7 @@ public sealed partial class WizardForm : Form
     {
         ReadScheme();
         var msgs = new List<string>();
-        _plans = _b.Plan(_zones, _s, m => msgs.Add(m));
+        _plans = _b.Plan(_zones, _s, msgs.Add);
         for (int i = 0; i < _plans.Count; i++)
         {
             _plans[i].Number = _s.Number(i);
@@ -628,7 +628,7 @@ public sealed partial class WizardForm : Form
         _openPdf.Left = 0; _openPdf.Top = 386; _openDir.Left = 120; _openDir.Top = 386;
         _openPdf.Click += (_, __) => { if (_resultPdf != null) _b.Open(_resultPdf); };
         // Opens the PDF's folder when there is one, otherwise the DWG's folder.
-        _openDir.Click += (_, __) => { var p2 = _resultPdf ?? _resultDwg; if (p2 != null) _b.Open(Path.GetDirectoryName(p2)); };
+        _openDir.Click += (_, __) => { var file = _resultPdf ?? _resultDwg; if (file != null) _b.Open(Path.GetDirectoryName(file)); };
         p.Controls.Add(_openPdf); p.Controls.Add(_openDir);
         L(p, "生成中可以点「取消」：已经建好的图纸保留，下次再点会更新而不是重复新建。", 0, 430, false, Color.DimGray);
     }
