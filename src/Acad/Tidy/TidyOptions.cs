@@ -92,8 +92,7 @@ namespace Galrano.Acad.Tidy
 
             bool G(string k, bool d)
             {
-                string v;
-                return o.TryGetValue(k, out v) ? v == "1" : d;
+                return o.TryGetValue(k, out var v) ? v == "1" : d;
             }
         }
 
@@ -130,7 +129,7 @@ layer=A-ANNO-DIMS*|7|0.18||
         /// <summary>
         /// Gives callers the same text that Load writes to disk.
         /// </summary>
-        public static string DefaultText { get { return Default; } }
+        public static string DefaultText => Default;
 
         /// <summary>
         /// 读规则表；没有就用默认表并写出一份可编辑的文件。
@@ -184,7 +183,7 @@ layer=A-ANNO-DIMS*|7|0.18||
                 bool b() { return val == "1" || val.Equals("true", StringComparison.OrdinalIgnoreCase); }
                 // Uses invariant culture, so "6.5" parses the same under any locale; unparseable
                 // text keeps the previous value.
-                double dbl(double d) { double x; return double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out x) ? x : d; }
+                double dbl(double d) => double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out var x) ? x : d;
 
                 // Unknown keys are ignored. A repeated switch key takes its last value, while
                 // layer lines accumulate.
@@ -211,8 +210,7 @@ layer=A-ANNO-DIMS*|7|0.18||
                             var p = val.Split('|');
                             var r = new LayerRule { Raw = p[0].Trim(), Pattern = Wild(p[0].Trim()) };
                             if (p.Length > 1 && p[1].Trim().Length > 0) r.Color = p[1].Trim();
-                            double lw;
-                            if (p.Length > 2 && double.TryParse(p[2].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out lw)) r.Lw = lw;
+                            if (p.Length > 2 && double.TryParse(p[2].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var lw)) r.Lw = lw;
                             if (p.Length > 3 && p[3].Trim().Length > 0) r.Linetype = p[3].Trim();
                             if (p.Length > 4 && p[4].Trim().Length > 0) r.Plot = p[4].Trim() == "0" ? 0 : 1;
                             o.Rules.Add(r);

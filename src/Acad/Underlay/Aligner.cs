@@ -94,7 +94,7 @@ internal static class Aligner
         var ha = AngleHist(A1);
         var hb = AngleHist(B1);
 
-        // ---- ① 旋转：角度直方图循环互相关；θ 与 θ+180° 都要试 -------------
+        // ---- ② 旋转：角度直方图循环互相关；θ 与 θ+180° 都要试 -------------
         var corr = new double[AngBins];
         for (int sh = 0; sh < AngBins; sh++)
         {
@@ -107,7 +107,7 @@ internal static class Aligner
         // both are kept, giving up to six rotations.
         var thetas = TopPeaks(corr, 3, 20, k => k * Math.PI / AngBins).SelectMany(t => new[] { t, t + Math.PI }).ToList();
 
-        // ---- ② 比例：长度直方图（对数）互相关 -----------------------------
+        // ---- ③ 比例：长度直方图（对数）互相关 -----------------------------
         var scales = new List<double> { 1.0 };
         if (allowScale)
         {
@@ -135,7 +135,7 @@ internal static class Aligner
             if (!scales.Any(s => Math.Abs(s - 1.0) < LnStep)) scales.Add(1.0);
         }
 
-        // ---- ③ 平移：给定 θ、s，候选线段互相重合处票数最多 ---------------
+        // ---- ④ 平移：给定 θ、s，候选线段互相重合处票数最多 ---------------
         var cx0 = B1.Min(x => x.Mx);
         var cy0 = B1.Min(x => x.My);
         var cx1 = B1.Max(x => x.Mx);
@@ -222,7 +222,7 @@ internal static class Aligner
 
         if (best == null) return null;
 
-        // ---- ④ 精修：最近点配对 + 最小二乘 ------------------------------
+        // ---- ⑤ 精修：最近点配对 + 最小二乘 ------------------------------
         Refine(best, probe, byAng, tol, allowScale);
         // Refine rewrites Theta, Scale and the shift, so Score runs again to report the refined
         // fit.

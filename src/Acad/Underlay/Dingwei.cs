@@ -24,8 +24,9 @@ namespace Galrano.Acad.Underlay
         public sealed class Hit { public Point2d P, Q; public double Err, Dx, Dy; }
 
         /// <summary>
-        /// Returns the first entity in model-space order whose layer name contains the marker text,
-        /// ignoring case, or null if none qualifies.
+        /// Returns the two ends of the first line in model-space order whose layer name contains the
+        /// marker text, ignoring case: a Line, a Polyline's first and last vertex, or the first Line
+        /// inside a block reference; null if none qualifies.
         /// </summary>
         public static (Point2d P, Point2d Q)? FindLine(Database db)
         {

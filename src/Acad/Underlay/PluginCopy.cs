@@ -74,11 +74,11 @@ namespace Galrano.Acad.Underlay
             _ed = doc.Editor;
             var a = args != null && args.Keys.Any(k => k.Equals("mode", StringComparison.OrdinalIgnoreCase))
                 ? new Dictionary<string, string>(args, StringComparer.OrdinalIgnoreCase)
-                : (Dictionary<string, string>?)null;
-            bool viaDialog = a != null;
-            if (!viaDialog && Ui.IsConsole) return "套图：无界面运行时需要参数（mode=restore|attach;...）。";
+                : null;
+            bool headless = a != null;
+            if (!headless && Ui.IsConsole) return "套图：无界面运行时需要参数（mode=restore|attach;...）。";
 
-            if (!viaDialog)
+            if (!headless)
             {
                 a = Dialog(doc);
                 if (a == null) return "套图：已取消。";
@@ -100,7 +100,7 @@ namespace Galrano.Acad.Underlay
                 }
             }
             try { _ed.Regen(); } catch { }
-            if (!viaDialog) MessageBox.Show(res, "eldaria · 套图");
+            if (!headless) MessageBox.Show(res, "eldaria · 套图");
             return res;
         }
 
@@ -346,11 +346,11 @@ namespace Galrano.Acad.Underlay
                 var line = Dingwei.FindLine(db);
                 if (line == null)
                     return "套图：当前图的模型空间里没找到「定位」图层上的直线（报审图框里那条对位线）。可以改用两点对位。";
-                Say($"定位线：({line.Value.Item1.X:0.###}, {line.Value.Item1.Y:0.###}) → ({line.Value.Item2.X:0.###}, {line.Value.Item2.Y:0.###})");
+                Say($"定位线：({line.Value.P.X:0.###}, {line.Value.P.Y:0.###}) → ({line.Value.Q.X:0.###}, {line.Value.Q.Y:0.###})");
 
                 List<Dingwei.Hit> hits;
                 using (var sd = new SideDb(file, readOnly: false))
-                    hits = Dingwei.Find(sd.Db, line.Value.Item1, line.Value.Item2,
+                    hits = Dingwei.Find(sd.Db, line.Value.P, line.Value.Q,
                                         Args.D(a, "tol", 2.0), Say);
                 if (hits.Count == 0)
                     return "套图：要套的图里没找到和「定位」线两端对应的两个点（距离、方向都要一致）。这张图可能不是做图框时用的那套坐标，可以改用两点对位。";
@@ -361,8 +361,8 @@ namespace Galrano.Acad.Underlay
                     Say($"注意：找到 {hits.Count} 组候选，平移不一致，用误差最小的那组。");
                 // 不缩放，让底图上那两个点对上定位线的两端。
                 r = Aligner.TwoPoint(h.P.X, h.P.Y, h.Q.X, h.Q.Y,
-                                     line.Value.Item1.X, line.Value.Item1.Y,
-                                     line.Value.Item2.X, line.Value.Item2.Y, allowScale: false);
+                                     line.Value.P.X, line.Value.P.Y,
+                                     line.Value.Q.X, line.Value.Q.Y, allowScale: false);
                 how = $"按「定位」线自动对位（底图上的点 ({h.P.X:0.###}, {h.P.Y:0.###})，误差 {h.Err:0.###}）";
             }
             else if (align == "points")
@@ -376,12 +376,12 @@ namespace Galrano.Acad.Underlay
                     var v = Args.S(a, k, "").Split(',');
                     return new[] { double.Parse(v[0], Args.IC), double.Parse(v[1], Args.IC) };
                 }
-                double[] ps, pb, qh, qs;
+                double[] p1, p2, q1, q2;
                 // When p1 is present, p2, q1 and q2 are all read too, and nothing is picked in the
                 // drawing.
                 if (a!.ContainsKey("p1"))
                 {
-                    ps = P("p1"); pb = P("p2"); qh = P("q1"); qs = P("q2");
+                    p1 = P("p1"); p2 = P("p2"); q1 = P("q1"); q2 = P("q2");
                 }
                 else
                 {
@@ -403,9 +403,9 @@ namespace Galrano.Acad.Underlay
                         return "套图：已取消两点对位。";
                     }
                     // The picks alternate between background and host, so they are reordered into
-                    // a background pair (ps, pb) and a host pair (qh, qs) before the solve.
-                    ps = pts[0]; qh = pts[1]; pb = pts[2]; qs = pts[3];
-                    r = Aligner.TwoPoint(ps[0], ps[1], pb[0], pb[1], qh[0], qh[1], qs[0], qs[1], withScale);
+                    // a background pair (p1, p2) and a host pair (q1, q2) before the solve.
+                    p1 = pts[0]; q1 = pts[1]; p2 = pts[2]; q2 = pts[3];
+                    r = Aligner.TwoPoint(p1[0], p1[1], p2[0], p2[1], q1[0], q1[1], q2[0], q2[1], withScale);
                     using (var tr = db.TransactionManager.StartTransaction())
                     {
                         var brp = (BlockReference)tr.GetObject(placed, OpenMode.ForWrite);
@@ -420,7 +420,7 @@ namespace Galrano.Acad.Underlay
                     Say(msg2);
                     return msg2;
                 }
-                r = Aligner.TwoPoint(ps[0], ps[1], pb[0], pb[1], qh[0], qh[1], qs[0], qs[1], withScale);
+                r = Aligner.TwoPoint(p1[0], p1[1], p2[0], p2[1], q1[0], q1[1], q2[0], q2[1], withScale);
                 how = "两点对位";
             }
 
@@ -580,7 +580,7 @@ namespace Galrano.Acad.Underlay
             // Enables only the controls that the chosen mode uses. The original-drawing field also
             // stays on in attach mode when matching against the original (index 1), because that
             // choice reads its path.
-            void ui()
+            void refresh()
             {
                 bool r1 = rRestore.Checked;
                 foreach (Control c in new Control[] { tOrig, bOrig, rXref, rBlock })
@@ -590,9 +590,9 @@ namespace Galrano.Acad.Underlay
                 tLayers.Enabled = !r1 && cbAlign.SelectedIndex == 2;
                 cScale.Enabled = !r1 && cbAlign.SelectedIndex != 0;
             }
-            rRestore.CheckedChanged += (_, __) => ui();
-            rAttach.CheckedChanged += (_, __) => ui();
-            cbAlign.SelectedIndexChanged += (_, __) => ui();
+            rRestore.CheckedChanged += (_, __) => refresh();
+            rAttach.CheckedChanged += (_, __) => refresh();
+            cbAlign.SelectedIndexChanged += (_, __) => refresh();
             rRestore.Click += (_, __) => rAttach.Checked = false;
             rAttach.Click += (_, __) => rRestore.Checked = false;
             rXref.Click += (_, __) => rBlock.Checked = false;
@@ -600,8 +600,8 @@ namespace Galrano.Acad.Underlay
 
             // 四个单选都在同一个窗体里，互斥靠手动处理
             rRestore.AutoCheck = rAttach.AutoCheck = rXref.AutoCheck = rBlock.AutoCheck = false;
-            rRestore.Click += (_, __) => { rRestore.Checked = true; ui(); };
-            rAttach.Click += (_, __) => { rAttach.Checked = true; ui(); };
+            rRestore.Click += (_, __) => { rRestore.Checked = true; refresh(); };
+            rAttach.Click += (_, __) => { rAttach.Checked = true; refresh(); };
             rXref.Click += (_, __) => rXref.Checked = true;
             rBlock.Click += (_, __) => rBlock.Checked = true;
 
@@ -628,7 +628,7 @@ namespace Galrano.Acad.Underlay
                 }
             }
             catch { }
-            ui();
+            refresh();
 
             var ok = Ui.Btn(f, "套图", 400, 456);
             var cancel = Ui.Btn(f, "取消", 498, 456);
