@@ -75,14 +75,14 @@ public class Plugin
         using (doc.LockDocument())
         {
             // Any mode other than restore, including a missing one, falls through to Attach.
-            msg = (Args.S(a!, "mode", "") == "restore" ? Restore(doc, a!) : Attach(doc, a!));
+            msg = Args.S(a!, "mode", "") == "restore" ? Restore(doc, a!) : Attach(doc, a!);
             var sa = Args.S(a!, "saveas", "");
             if (sa.Length > 0) { doc.Database.SaveAs(sa, DwgVersion.Current); Say("已另存：" + sa); }
         }
         // Regen runs after the lock is released; a failure there does not change the result
         // message.
         try { _ed.Regen(); } catch { }
-        if (!headless) System.Windows.Forms.MessageBox.Show(msg, "eldaria · 套图");
+        if (!headless) MessageBox.Show(msg, "eldaria · 套图");
         return msg;
     }
 
@@ -93,12 +93,12 @@ public class Plugin
         using (var tr = db.TransactionManager.StartTransaction())
         {
             var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-            var blockRef = RXObject.GetClass(typeof(BlockReference));
+            var blockRefClass = RXObject.GetClass(typeof(BlockReference));
             foreach (ObjectId id in ms)
             {
                 // Only top-level block references in model space are checked, and the class test
                 // skips everything else before opening it.
-                if (!id.ObjectClass.IsDerivedFrom(blockRef)) continue;
+                if (!id.ObjectClass.IsDerivedFrom(blockRefClass)) continue;
                 var br = (BlockReference)tr.GetObject(id, OpenMode.ForRead);
                 var btr = (BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead);
                 // Layout definitions are skipped even if their names happen to match the tag.
@@ -116,7 +116,7 @@ public class Plugin
         return list;
     }
 
-    /// <summary>"xxx_dwg-705463-{3D}" → "xxx"（图层名不要那段乱码）</summary>
+    /// <summary>"xxx_dwg-705463-{3D}" → "xxx"（文件名、块名不要那段乱码）</summary>
     static string ShortName(string blockName)
     {
         // The cut is made at the start of the first match, so everything from the tag onward is
@@ -154,7 +154,7 @@ public class Plugin
 
             // An unsaved host has no folder, so extracted files then go under My Documents and
             // AttachXref leaves the path absolute.
-            var baseDir = File.Exists(dst.Filename) ? Path.GetDirectoryName(dst.Filename)! : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            var hostDir = File.Exists(dst.Filename) ? Path.GetDirectoryName(dst.Filename)! : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
             // Two blocks with one prefix (two views of one file) get label, label_2, … so each
             // keeps its own file; references to one block share its label.
             var taken = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
@@ -167,18 +167,17 @@ public class Plugin
                 // uses; it is disposed at the end of each pass.
                 using var extracted = side.Db.Wblock(r.Btr);   // 创建一个只含这张图的新图（它自己带着那张图的符号表）
                 ObjectId newId;
-                string file;
                 if (asXref)
                 {
                     // 外部参照不进本图：把新图另存到「底图」文件夹，当外部参照挂上（管综图保持原大小）
-                    var dir = Path.Combine(baseDir, "底图");
+                    var dir = Path.Combine(hostDir, "底图");
                     Directory.CreateDirectory(dir);
                     // The file is named after the label, so a later run with the same label writes
                     // over the same file.
-                    file = Path.Combine(dir, label + ".dwg");
+                    var file = Path.Combine(dir, label + ".dwg");
                     extracted.SaveAs(file, DwgVersion.Current);
                     Say($"底图另存：{file}（{new FileInfo(file).Length / 1048576.0:0.0} MB，{r.Count} 个图元）");
-                    newId = AttachXref(dst, file, label, baseDir);
+                    newId = AttachXref(dst, file, label, hostDir);
                 }
                 else
                 {
@@ -226,10 +225,10 @@ public class Plugin
             {
                 var rel = MakeRelative(hostDir, file);
                 if (rel != null)
-                    using (var tr2 = db.TransactionManager.StartTransaction())
+                    using (var tr = db.TransactionManager.StartTransaction())
                     {
-                        ((BlockTableRecord)tr2.GetObject(id, OpenMode.ForWrite)).PathName = rel;
-                        tr2.Commit();
+                        ((BlockTableRecord)tr.GetObject(id, OpenMode.ForWrite)).PathName = rel;
+                        tr.Commit();
                     }
             }
         }
@@ -311,7 +310,7 @@ public class Plugin
         bool scaling = Args.B(a, "scale", true);
         // For an unsaved host the base file's own folder is used, but AttachXref then keeps the
         // absolute path anyway.
-        string baseDir = File.Exists(db.Filename) ? Path.GetDirectoryName(db.Filename)! : Path.GetDirectoryName(file)!;
+        string hostDir = File.Exists(db.Filename) ? Path.GetDirectoryName(db.Filename)! : Path.GetDirectoryName(file)!;
         var t0 = DateTime.Now;
 
         AlignResult? aligned = null; string how = "按原坐标";
@@ -321,7 +320,7 @@ public class Plugin
         {
             Say("读取底图里的直线：" + file);
             List<Seg> src;
-            using (var sb = new SideDb(file)) src = Segments(sb.Db);
+            using (var side = new SideDb(file)) src = Segments(side.Db);
 
             List<Seg> target;
             if (align == "ref")
@@ -329,9 +328,9 @@ public class Plugin
                 string refFile = Args.S(a, "ref", "");
                 if (!File.Exists(refFile)) return "套图：找不到参照原图 " + refFile;
                 Say("读取参照原图里的底图：" + refFile);
-                using (var sb = new SideDb(refFile))
+                using (var side = new SideDb(refFile))
                 {
-                    var refs = FindCadRefs(sb.Db);
+                    var refs = FindCadRefs(side.Db);
                     string pat = Args.S(a, "refpick", "");   // 有的话优先：挑图层要对得上（底图内部有标高线之类，只按个数会挑错）
                     // Without refpick the base file's name, without extension, is compared with
                     // each block's short name.
@@ -346,7 +345,7 @@ public class Plugin
                     Say($"参照：{best.Name}（{best.Count} 个图元）");
                     // Passing the block's transform reads the definition's segments in the
                     // reference drawing's world coordinates, where the block was placed.
-                    target = Segments(sb.Db, best.Btr, best.Xf);   // 直接读底图里的图元（变换矩阵复合进去）
+                    target = Segments(side.Db, best.Btr, best.Xf);   // 直接读底图里的图元（变换矩阵复合进去）
                 }
                 how = "自动对位（参照原图里的底图）";
             }
@@ -374,7 +373,7 @@ public class Plugin
             Say($"定位线：({anchor.Value.P.X:0.###}, {anchor.Value.P.Y:0.###}) → ({anchor.Value.Q.X:0.###}, {anchor.Value.Q.Y:0.###})");
             List<Dingwei.Hit> hits;
             // Tolerance defaults to 2.0 when no "tol" is given.
-            using (var sb = new SideDb(file)) hits = Dingwei.Find(sb.Db, anchor.Value.P, anchor.Value.Q, Args.D(a, "tol", 2.0), Say);
+            using (var side = new SideDb(file)) hits = Dingwei.Find(side.Db, anchor.Value.P, anchor.Value.Q, Args.D(a, "tol", 2.0), Say);
             if (hits.Count == 0) return "套图：要套的图里没找到和「定位」线两端对应的两个点（距离、方向都要一致）。这张图可能不是做图框时用的那套坐标，可以改用两点对位。";
             // Only the first hit is used; the loop below just warns when the others disagree.
             var best = hits[0];
@@ -392,14 +391,14 @@ public class Plugin
         {
             double[] p1, p2, q1, q2;   // 底图上两点 → 管综图对应两点
             // Given arguments must hold all four keys, each as "x,y"; only p1 is checked here.
-            if (a.ContainsKey("p1")) { p1 = PtA("p1", a); p2 = PtA("p2", a); q1 = PtA("q1", a); q2 = PtA("q2", a); }
+            if (a.ContainsKey("p1")) { p1 = PointArg("p1", a); p2 = PointArg("p2", a); q1 = PointArg("q1", a); q2 = PointArg("q2", a); }
             else
             {
                 // 先把底图摆到原图上（看得见、点得准），拿到管综图这边的坐标
-                var br0 = AttachXref(db, file, Path.GetFileNameWithoutExtension(file), baseDir);
+                var pickXrefId = AttachXref(db, file, Path.GetFileNameWithoutExtension(file), hostDir);
                 // The base is first shown at its own coordinates on an unlocked layer so the user
                 // can pick points on it.
-                var btr0 = PlaceRef(db, br0, Matrix3d.Identity, "GALRANO-底图", 8, new Dictionary<string, string> { ["lock"] = "0" });
+                var pickRefId = PlaceRef(db, pickXrefId, Matrix3d.Identity, "GALRANO-底图", 8, new Dictionary<string, string> { ["lock"] = "0" });
                 // PickPoints returns the points in the order base 1, host 1, base 2, host 2, which
                 // the assignments below unpack.
                 var pts = PickPoints(doc);
@@ -407,8 +406,8 @@ public class Plugin
                 {
                     // On cancel the temporary reference is erased and the xref is detached, so the
                     // drawing is left as it was.
-                    using (var tr = db.TransactionManager.StartTransaction()) { tr.GetObject(btr0, OpenMode.ForWrite).Erase(); tr.Commit(); }
-                    try { db.DetachXref(br0); } catch { }
+                    using (var tr = db.TransactionManager.StartTransaction()) { tr.GetObject(pickRefId, OpenMode.ForWrite).Erase(); tr.Commit(); }
+                    try { db.DetachXref(pickXrefId); } catch { }
                     return "套图：已取消两点对位。";
                 }
                 p1 = pts[0]; q1 = pts[1]; p2 = pts[2]; q2 = pts[3];
@@ -417,7 +416,7 @@ public class Plugin
                 using var tr2 = db.TransactionManager.StartTransaction();
                 // The reference placed for picking is moved rather than attached again, which is
                 // why this branch returns early.
-                var br = (BlockReference)tr2.GetObject(btr0, OpenMode.ForWrite);
+                var br = (BlockReference)tr2.GetObject(pickRefId, OpenMode.ForWrite);
                 br.BlockTransform = ToMatrix(aligned);
                 var ldef = (LayerTableRecord)tr2.GetObject(br.LayerId, OpenMode.ForWrite);
                 // The layer was created unlocked for picking, so it is locked only now, unless
@@ -434,14 +433,14 @@ public class Plugin
         // With no alignment the identity keeps the base at its own coordinates.
         Matrix3d xf = aligned != null ? ToMatrix(aligned) : Matrix3d.Identity;
         // This route always attaches an xref; the block option applies only to restore.
-        var br2 = AttachXref(db, file, Path.GetFileNameWithoutExtension(file), baseDir);
-        PlaceRef(db, br2, xf, "GALRANO-底图", 8, a);
+        var xrefId = AttachXref(db, file, Path.GetFileNameWithoutExtension(file), hostDir);
+        PlaceRef(db, xrefId, xf, "GALRANO-底图", 8, a);
         var msg2 = $"套图完成（{how}，{(int)(DateTime.Now - t0).TotalSeconds} 秒）：{Path.GetFileName(file)} 作为外部参照套入，图层 GALRANO-底图" + (aligned != null ? "\n" + aligned.Describe() : "");
         Say(msg2);
         return msg2;
     }
 
-    static double[] PtA(string k, IDictionary<string, string> a)
+    static double[] PointArg(string k, IDictionary<string, string> a)
     {
         // Fewer than two comma-separated parts, or text that is not a number, throws here.
         var t = Args.S(a, k, "").Split(',');
@@ -481,7 +480,7 @@ public class Plugin
         return pts;
     }
 
-    // ===================================================================== 后台侧库 + 直线（轴网/墙线）
+    // ===================================================================== 直线（轴网/墙线）
 
     /// <summary>某张图里的直线段（轴网、墙的中心线/外廓线），世界坐标</summary>
     static List<Seg> Segments(Database db, ObjectId? blockId = null, Matrix3d? xf = null, Regex? layerPat = null)
@@ -533,8 +532,8 @@ public class Plugin
         }
         // With no block given the walk starts at model space, using the identity unless a matrix
         // is passed.
-        var bt = blockId ?? SymbolUtilityServices.GetBlockModelSpaceId(db);
-        walk((BlockTableRecord)tr.GetObject(bt, OpenMode.ForRead), xf ?? Matrix3d.Identity, 0);
+        var startId = blockId ?? SymbolUtilityServices.GetBlockModelSpaceId(db);
+        walk((BlockTableRecord)tr.GetObject(startId, OpenMode.ForRead), xf ?? Matrix3d.Identity, 0);
         tr.Commit();
         return res;
     }
@@ -545,7 +544,7 @@ public class Plugin
     {
         var f = Ui.NewForm("eldaria · 套图", 600, 500);
 
-        var rRestore = new RadioButton { Text = "① 从瘦身前的原图取回底图（按原来的位置，推荐）", Left = 14, Top = 12, AutoSize = true, Checked = true, Font = new System.Drawing.Font(f.Font, System.Drawing.FontStyle.Bold) };
+        var rRestore = new RadioButton { Text = "① 从瘦身前的原图取回底图（按原来的位置，推荐）", Left = 14, Top = 12, AutoSize = true, Checked = true, Font = new Font(f.Font, FontStyle.Bold) };
         f.Controls.Add(rRestore);
         Ui.Label(f, "原图（Revit 导出、还带着建筑底图的 DWG）：", 34, 40);
         var tOrig = new TextBox { Left = 34, Top = 60, Width = 450 }; f.Controls.Add(tOrig);
@@ -554,7 +553,7 @@ public class Plugin
         var rBlock = new RadioButton { Text = "插入为块（管综图会变大）", Left = 34, Top = 116, AutoSize = true };
         f.Controls.Add(rXref); f.Controls.Add(rBlock);
 
-        var rAttach = new RadioButton { Text = "② 套外部建筑 DWG（作为外部参照）", Left = 14, Top = 156, AutoSize = true, Font = new System.Drawing.Font(f.Font, System.Drawing.FontStyle.Bold) };
+        var rAttach = new RadioButton { Text = "② 套外部建筑 DWG（作为外部参照）", Left = 14, Top = 156, AutoSize = true, Font = new Font(f.Font, FontStyle.Bold) };
         f.Controls.Add(rAttach);
         Ui.Label(f, "建筑底图 DWG：", 34, 184);
         var tFile = new TextBox { Left = 34, Top = 204, Width = 450 }; f.Controls.Add(tFile);
@@ -575,7 +574,7 @@ public class Plugin
 
         var cLock = Ui.Check(f, "锁定底图图层（不会误选、误删）", 14, 346, true);
         var cGray = Ui.Check(f, "底图图层改成灰色（8 号色），突出管线", 14, 372, false);
-        Ui.Label(f, "只往当前图里加一个外部参照（或块）和一个图层，图里已有的东西不动；不满意可以撤销（U）。", 14, 404, 570, System.Drawing.SystemColors.GrayText);
+        Ui.Label(f, "只往当前图里加一个外部参照（或块）和一个图层，图里已有的东西不动；不满意可以撤销（U）。", 14, 404, 570, SystemColors.GrayText);
 
         void refresh()
         {
@@ -606,8 +605,8 @@ public class Plugin
 
         string? Pick(string title)
         {
-            using var dlg = new System.Windows.Forms.OpenFileDialog { Filter = "DWG 文件 (*.dwg)|*.dwg", Title = title };
-            return dlg.ShowDialog(f) == System.Windows.Forms.DialogResult.OK ? dlg.FileName : null;
+            using var dlg = new OpenFileDialog { Filter = "DWG 文件 (*.dwg)|*.dwg", Title = title };
+            return dlg.ShowDialog(f) == DialogResult.OK ? dlg.FileName : null;
         }
         bOrig.Click += (_, _) => { var p = Pick("选择瘦身前的原图"); if (p != null) tOrig.Text = p; };
         bFile.Click += (_, _) => { var p = Pick("选择建筑底图 DWG"); if (p != null) tFile.Text = p; };
@@ -629,7 +628,7 @@ public class Plugin
 
         var ok = Ui.Btn(f, "套图", 400, 456, 90);
         var cancel = Ui.Btn(f, "取消", 498, 456, 90);
-        ok.DialogResult = System.Windows.Forms.DialogResult.OK; cancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+        ok.DialogResult = DialogResult.OK; cancel.DialogResult = DialogResult.Cancel;
         f.AcceptButton = ok; f.CancelButton = cancel;
         // Later checks overwrite earlier messages, so only the last problem found is shown.
         ok.Click += (_, _) =>
@@ -639,9 +638,9 @@ public class Plugin
             if (rAttach.Checked && !File.Exists(tFile.Text.Trim())) bad = "请选择建筑底图 DWG。";
             if (rAttach.Checked && cbAlign.SelectedIndex == 1 && !File.Exists(tOrig.Text.Trim())) bad = "自动对位要参照原图：请在上面选择原图。";
             // Setting DialogResult to None keeps the form open after the OK button's own result.
-            if (bad != null) { System.Windows.Forms.MessageBox.Show(f, bad, "套图"); f.DialogResult = System.Windows.Forms.DialogResult.None; }
+            if (bad != null) { MessageBox.Show(f, bad, "套图"); f.DialogResult = DialogResult.None; }
         };
-        if (Ui.Show(f, "dwg-underlay") != System.Windows.Forms.DialogResult.OK) return null;
+        if (Ui.Show(f, "dwg-underlay") != DialogResult.OK) return null;
 
         var r = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["lock"] = cLock.Checked ? "1" : "0", ["gray"] = cGray.Checked ? "1" : "0" };
         if (rRestore.Checked) { r["mode"] = "restore"; r["orig"] = tOrig.Text.Trim(); r["as"] = rBlock.Checked ? "block" : "xref"; }
