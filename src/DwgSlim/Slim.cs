@@ -89,16 +89,16 @@ namespace Galrano.DwgSlim {
     /// </summary>
     public static void Process(Database db, IDictionary<string,string> o, string outPath, Action<string> log) {
       _sink = log;
-      try { _Process(db,o,outPath); } finally { _sink=null; }
+      try { ProcessCore(db,o,outPath); } finally { _sink=null; }
     }
-    static void _Process(Database db, IDictionary<string,string> o, string outPath) {
+    static void ProcessCore(Database db, IDictionary<string,string> o, string outPath) {
       // Defaults: join and dedupe are on, nocad and wells are off.
       bool join = On(o,"join",true), nocad = On(o,"nocad",false), dedupe = On(o,"dedupe",true), wells=On(o,"wells",false);
       // A missing or unparsable tol falls back to 0.5. A value of 0 or less later disables
       // simplification but not joining.
       double tol; string tV; if(!o.TryGetValue("tol",out tV) || !double.TryParse(tV,NumberStyles.Float,IC,out tol)) tol=0.5;
       // The default of 0 skips DropTiny entirely.
-      double minsize; string ms; if(!o.TryGetValue("minsize",out ms) || !double.TryParse(ms,NumberStyles.Float,IC,out minsize)) minsize=0;
+      double minsize; string msV; if(!o.TryGetValue("minsize",out msV) || !double.TryParse(msV,NumberStyles.Float,IC,out minsize)) minsize=0;
       Log("开始："+db.Filename);
       // All passes share this transaction, so an exception before Commit discards every edit of
       // the run and nothing is saved. Joining runs before DropTiny so short pieces are measured as
@@ -183,15 +183,15 @@ namespace Galrano.DwgSlim {
       // member of each group becomes canonical.
       var bt=(BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
       var groups = new Dictionary<string, List<(ObjectId id, ObjectId layer)>>();
-      int simple=0;
+      int fingerprinted=0;
       foreach (ObjectId id in bt) {
         var b=(BlockTableRecord)tr.GetObject(id, OpenMode.ForRead);
         // Dynamic blocks are skipped, along with layouts, anonymous, xref and dependent records.
         if (b.IsLayout || b.IsAnonymous || b.IsFromExternalReference || b.IsDependent || b.IsDynamicBlock) continue;
         ObjectId single; var sig=Signature(tr,b,out single);
-        // simple counts definitions that produced a fingerprint; definitions with unsupported
+        // fingerprinted counts definitions that produced a fingerprint; definitions with unsupported
         // content stay unmerged.
-        if (sig==null) continue; simple++;
+        if (sig==null) continue; fingerprinted++;
         string key = single.IsNull ? ("M|"+sig) : ("S|"+sig);
         List<(ObjectId id, ObjectId layer)> g; if(!groups.TryGetValue(key,out g)) groups[key]=g=new List<(ObjectId id, ObjectId layer)>(); g.Add((id,single));
       }
@@ -219,7 +219,7 @@ namespace Galrano.DwgSlim {
       // Duplicates are remap entries that differ from their canonical record. Example: 10
       // fingerprinted blocks and one group of 3 give 3 entries, 2 of them duplicates, logged as 10
       // → 8.
-      Log($"合并相同的块：{simple} 个块 → {simple-remap.Count(kv=>kv.Key!=kv.Value.canon)} 份（{remap.Count(kv=>kv.Key!=kv.Value.canon)} 个重复的并掉，改了 {nRef} 处引用）");
+      Log($"合并相同的块：{fingerprinted} 个块 → {fingerprinted-remap.Count(kv=>kv.Key!=kv.Value.canon)} 份（{remap.Count(kv=>kv.Key!=kv.Value.canon)} 个重复的并掉，改了 {nRef} 处引用）");
     }
 
     /// <summary>
@@ -273,7 +273,7 @@ namespace Galrano.DwgSlim {
     static void JoinAll(Database db, Transaction tr, double tol) {
       // Each owner is joined on its own, so lines are never chained across block definitions.
       long segs=0, polys=0;
-      foreach (var owner in ModelOwners(db, tr)) { var r=Join(tr, owner, tol); segs+=r.Item1; polys+=r.Item2; }
+      foreach (var owner in ModelOwners(db, tr)) { var r=Join(tr, owner, tol); segs+=r.segs; polys+=r.polys; }
       Log($"短直线连成多段线：{segs} 条直线 → {polys} 条多段线（容差 {tol.ToString(IC)}）");
     }
     /// <summary>
@@ -281,13 +281,13 @@ namespace Galrano.DwgSlim {
     /// 1e-9. They are grouped by every display property and by Z, so each resulting polyline can
     /// carry one property set.
     /// </summary>
-    static (int,int) Join(Transaction tr, BlockTableRecord owner, double tol) {
+    static (int segs, int polys) Join(Transaction tr, BlockTableRecord owner, double tol) {
       var groups = new Dictionary<string, List<Seg>>();
       foreach (ObjectId id in owner) {
         if (id.ObjectClass.DxfName!="LINE") continue;
         var ln=(Line)tr.GetObject(id,OpenMode.ForRead);
         if (Math.Abs(ln.StartPoint.Z-ln.EndPoint.Z)>1e-6) continue;
-        var n=ln.Normal; if (n.Z<0.999999 || ln.Thickness!=0) continue;
+        if (ln.Normal.Z<0.999999 || ln.Thickness!=0) continue;
         if (ln.StartPoint.DistanceTo(ln.EndPoint)<1e-9) continue;
         // Round-trip "R" formatting means even tiny differences in scale or Z put lines into
         // separate groups.
@@ -441,20 +441,20 @@ namespace Galrano.DwgSlim {
       var all = CurvesOf(tr, ms, l=>l.StartsWith("A-GENM", StringComparison.OrdinalIgnoreCase));
       if (all.Count > 0) {
         // Loops smaller than 300 on the longer side, or 120 on the shorter, are not found.
-        var Lr = FindLoops(all, Enumerable.Range(0,all.Count).ToList(), 300);
+        var loops = FindLoops(all, Enumerable.Range(0,all.Count).ToList(), 300);
         // A candidate wall is 800 to 6000 in size and must contain another loop concentric with
         // gaps between 50 and 400. Largest area comes first, so outer walls are handled before
         // rings inside them.
-        var cand = Lr.Where(L=>{ double w=L.MaxX-L.MinX,h=L.MaxY-L.MinY; return Math.Max(w,h)<=6000 && Math.Min(w,h)>=800; })
-                     .Where(L=>Lr.Any(I=>Concentric(I,L,50,400))).OrderByDescending(L=>(L.MaxX-L.MinX)*(L.MaxY-L.MinY)).ToList();
+        var cand = loops.Where(L=>{ double w=L.MaxX-L.MinX,h=L.MaxY-L.MinY; return Math.Max(w,h)<=6000 && Math.Min(w,h)>=800; })
+                     .Where(L=>loops.Any(I=>Concentric(I,L,50,400))).OrderByDescending(L=>(L.MaxX-L.MinX)*(L.MaxY-L.MinY)).ToList();
         var outer=new List<Loop>(); var dead=new HashSet<int>();
-        foreach (var Wl in cand) {
+        foreach (var wall in cand) {
           // A candidate lying within an already handled wall (1 unit slack) is skipped, so one
           // well is never trimmed twice.
-          if (outer.Any(D=>Inside(Wl,D))) continue; outer.Add(Wl);
+          if (outer.Any(w=>Inside(wall,w))) continue; outer.Add(wall);
           // Takes the curves whose extents fit the wall box with 1 unit slack, excluding any
           // already erased for another well.
-          var ids=Enumerable.Range(0,all.Count).Where(i=>!dead.Contains(i) && all[i].Item3.MinPoint.X>=Wl.MinX-1 && all[i].Item3.MinPoint.Y>=Wl.MinY-1 && all[i].Item3.MaxPoint.X<=Wl.MaxX+1 && all[i].Item3.MaxPoint.Y<=Wl.MaxY+1).ToList();
+          var ids=Enumerable.Range(0,all.Count).Where(i=>!dead.Contains(i) && all[i].E.MinPoint.X>=wall.MinX-1 && all[i].E.MinPoint.Y>=wall.MinY-1 && all[i].E.MaxPoint.X<=wall.MaxX+1 && all[i].E.MaxPoint.Y<=wall.MaxY+1).ToList();
           var curves=ids.Select(i=>all[i]).ToList();
           var keep=WellKeep(curves, true);
           if (keep==null) continue;
@@ -476,7 +476,7 @@ namespace Galrano.DwgSlim {
     /// true.
     /// </summary>
     static bool Concentric(Loop I, Loop O, double minG, double maxG){
-      double gl=I.MinX-O.MinX, gr=O.MaxX-I.MaxX, gt=I.MinY-O.MinY, gb=O.MaxY-I.MaxY;
+      double gl=I.MinX-O.MinX, gr=O.MaxX-I.MaxX, gb=I.MinY-O.MinY, gt=O.MaxY-I.MaxY;
       double ar=(O.MaxX-O.MinX)/Math.Max(1e-6,O.MaxY-O.MinY), ai=(I.MaxX-I.MinX)/Math.Max(1e-6,I.MaxY-I.MinY);
       return Math.Min(Math.Min(gl,gr),Math.Min(gt,gb))>minG && Math.Max(Math.Max(gl,gr),Math.Max(gt,gb))<maxG
              && Math.Abs(ai-ar)<0.1*ar && Math.Abs(gl-gr)<30 && Math.Abs(gt-gb)<30;

@@ -19,7 +19,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Galrano.DwgSlim;
-using UiFactory = Galrano.Acad.Ui;
 
 namespace Galrano.Acad.DwgSlim
 {
@@ -149,7 +148,7 @@ namespace Galrano.Acad.DwgSlim
             var cli = args != null && (args.ContainsKey("current") || args.ContainsKey("files"));
             // Without a user interface the dialog can't be shown, so a run with no usable
             // arguments stops here.
-            if (!cli && UiFactory.IsConsole)
+            if (!cli && Ui.IsConsole)
                 return "DWG 瘦身：无界面运行时需要参数（current=1 或 files=...）。";
             if (cli)
             {
@@ -196,14 +195,14 @@ namespace Galrano.Acad.DwgSlim
                         var src = db.Filename;
                         // The saved file is read only when it exists, is a .dwg and DBMOD is 0 (no
                         // unsaved changes); otherwise the in-memory database is copied.
-                        var live = File.Exists(src) && src.EndsWith(".dwg", StringComparison.OrdinalIgnoreCase) && Convert.ToInt32(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("DBMOD")) == 0;
+                        var fromFile = File.Exists(src) && src.EndsWith(".dwg", StringComparison.OrdinalIgnoreCase) && Convert.ToInt32(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("DBMOD")) == 0;
                         // An unsaved drawing has no file, so its output goes to the Documents
                         // folder under the document's name.
                         outP = OutPathFor(File.Exists(src) ? src : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), Path.GetFileNameWithoutExtension(doc.Name) + ".dwg"), opt.OutDir);
                         // Zero for a drawing with no file, which Mb prints as "?".
                         before = File.Exists(src) ? new FileInfo(src).Length : 0;
-                        say("瘦身当前图：" + Path.GetFileName(label) + (live ? "（从已保存的文件读一份副本处理）" : "（有未保存的改动：复制一份内存副本处理）"));
-                        if (live)
+                        say("瘦身当前图：" + Path.GetFileName(label) + (fromFile ? "（从已保存的文件读一份副本处理）" : "（有未保存的改动：复制一份内存副本处理）"));
+                        if (fromFile)
                         {
                             // Both branches hand Slim.Process a separate database, never
                             // doc.Database itself.
@@ -288,7 +287,7 @@ namespace Galrano.Acad.DwgSlim
         {
             // Only useCurrent is set when the dialog is cancelled; the options and file list are
             // changed only after OK.
-            var f = UiFactory.NewForm("eldaria · DWG 瘦身", 740, 600);
+            var f = Ui.NewForm("eldaria · DWG 瘦身", 740, 600);
             var tt = new ToolTip();
             var gpSrc = new GroupBox { Text = "处理哪些图", Left = 12, Top = 10, Width = 716, Height = 214 };
             f.Controls.Add(gpSrc);
@@ -299,12 +298,12 @@ namespace Galrano.Acad.DwgSlim
             gpSrc.Controls.Add(rCur); gpSrc.Controls.Add(rBatch);
             var list = new ListBox { Left = 32, Top = 80, Width = 560, Height = 120, HorizontalScrollbar = true, SelectionMode = SelectionMode.MultiExtended };
             gpSrc.Controls.Add(list);
-            var bAdd = UiFactory.Btn(gpSrc, "添加…", 604, 80, 96);
-            var bRm = UiFactory.Btn(gpSrc, "移除", 604, 116, 96);
+            var bAdd = Ui.Btn(gpSrc, "添加…", 604, 80, 96);
+            var bRm = Ui.Btn(gpSrc, "移除", 604, 116, 96);
             bAdd.Click += delegate
             {
-                // Paths already in the list are skipped, and adding any file switches to batch
-                // mode while an empty pick leaves the choice alone.
+                // Paths already in the list are skipped; once the list holds any file, batch mode is
+                // switched on, and while it is empty the choice is left alone.
                 using (var ofd = new OpenFileDialog { Filter = "DWG 文件 (*.dwg)|*.dwg", Multiselect = true, Title = "选择要瘦身的 DWG" })
                     if (ofd.ShowDialog(f) == DialogResult.OK)
                         foreach (var p in ofd.FileNames) if (!list.Items.Contains(p)) list.Items.Add(p);
@@ -316,29 +315,29 @@ namespace Galrano.Acad.DwgSlim
 
             var gp = new GroupBox { Text = "瘦身选项", Left = 12, Top = 232, Width = 716, Height = 238 };
             f.Controls.Add(gp);
-            var cNoCad = UiFactory.Check(gp, "去掉导入的 CAD 底图（Revit 导出时带进来的建筑底图块）", 14, 26, opt.NoCad, "块名形如「建筑底图-xxx_dwg-<ID>-<视图>」。需要底图时可用「套图」按原位置套回。", tt);
-            var cWell = UiFactory.Check(gp, "井只留三圈线：外壁、内壁、井盖外框（去掉浮雕字、方格、爬梯等）", 14, 56, opt.Wells, "只处理块名像井的块（井 / MANHOLE / HANDHOLE / EM1- / _96WAY…），排管不动。", tt);
-            var cJoin = UiFactory.Check(gp, "首尾相连的短直线连成多段线，抽稀容差", 14, 86, opt.Join, "Revit 把曲线炸成上万条短直线；偏差不超过容差的中间点去掉（0.5mm 肉眼不可见）。", tt);
-            var tTol = UiFactory.Num(gp, opt.Tol, 400, 88, 60);
-            UiFactory.Label(gp, "（图形单位）", 466, 88);
-            var cDedupe = UiFactory.Check(gp, "几何相同的块合并成一份（同型号的井只存一次，颜色图层保持不变）", 14, 116, opt.Dedupe, null, tt);
-            UiFactory.Label(gp, "碎图形阈值：外包对角线小于", 32, 152);
-            var tMin = UiFactory.Num(gp, opt.MinSize, 250, 152, 60);
-            UiFactory.Label(gp, "的线、圆弧去掉（0 = 不去）", 318, 152);
-            UiFactory.Label(gp, "图形单位一般是 mm。建议 = 打印 0.1mm × 出图比例，1:500 填 50。文字、块、填充、标注不动。", 32, 184, 670, SystemColors.GrayText).Height = 44;
+            var cNoCad = Ui.Check(gp, "去掉导入的 CAD 底图（Revit 导出时带进来的建筑底图块）", 14, 26, opt.NoCad, "块名形如「建筑底图-xxx_dwg-<ID>-<视图>」。需要底图时可用「套图」按原位置套回。", tt);
+            var cWell = Ui.Check(gp, "井只留三圈线：外壁、内壁、井盖外框（去掉浮雕字、方格、爬梯等）", 14, 56, opt.Wells, "只处理块名像井的块（井 / MANHOLE / HANDHOLE / EM1- / _96WAY…），排管不动。", tt);
+            var cJoin = Ui.Check(gp, "首尾相连的短直线连成多段线，抽稀容差", 14, 86, opt.Join, "Revit 把曲线炸成上万条短直线；偏差不超过容差的中间点去掉（0.5mm 肉眼不可见）。", tt);
+            var tTol = Ui.Num(gp, opt.Tol, 400, 88, 60);
+            Ui.Label(gp, "（图形单位）", 466, 88);
+            var cDedupe = Ui.Check(gp, "几何相同的块合并成一份（同型号的井只存一次，颜色图层保持不变）", 14, 116, opt.Dedupe, null, tt);
+            Ui.Label(gp, "碎图形阈值：外包对角线小于", 32, 152);
+            var tMin = Ui.Num(gp, opt.MinSize, 250, 152, 60);
+            Ui.Label(gp, "的线、圆弧去掉（0 = 不去）", 318, 152);
+            Ui.Label(gp, "图形单位一般是 mm。建议 = 打印 0.1mm × 出图比例，1:500 填 50。文字、块、填充、标注不动。", 32, 184, 670, SystemColors.GrayText).Height = 44;
 
-            UiFactory.Label(f, "输出：", 14, 486);
+            Ui.Label(f, "输出：", 14, 486);
             var tOut = new TextBox { Left = 64, Top = 483, Width = 560, Text = opt.OutDir };
             f.Controls.Add(tOut);
-            UiFactory.Btn(f, "浏览…", 632, 481, 96).Click += delegate
+            Ui.Btn(f, "浏览…", 632, 481, 96).Click += delegate
             {
                 using (var fd = new FolderBrowserDialog { Description = "输出文件夹（留空 = 和原图同一文件夹）" })
                     if (fd.ShowDialog(f) == DialogResult.OK) tOut.Text = fd.SelectedPath;
             };
-            UiFactory.Label(f, "留空 = 和原图同一文件夹；文件名加「_瘦身」。原图不改。", 64, 514, 660, SystemColors.GrayText);
+            Ui.Label(f, "留空 = 和原图同一文件夹；文件名加「_瘦身」。原图不改。", 64, 514, 660, SystemColors.GrayText);
 
-            var ok = UiFactory.Btn(f, "开始瘦身", 524, 556, 100);
-            var cancel = UiFactory.Btn(f, "取消", 632, 556, 96);
+            var ok = Ui.Btn(f, "开始瘦身", 524, 556, 100);
+            var cancel = Ui.Btn(f, "取消", 632, 556, 96);
             ok.DialogResult = DialogResult.OK; cancel.DialogResult = DialogResult.Cancel;
             f.AcceptButton = ok; f.CancelButton = cancel;
             // Setting DialogResult to None undoes the close that the OK button's own DialogResult
@@ -348,7 +347,7 @@ namespace Galrano.Acad.DwgSlim
                 if (rBatch.Checked && list.Items.Count == 0) { MessageBox.Show(f, "请先「添加…」要瘦身的 DWG。", "DWG 瘦身"); f.DialogResult = DialogResult.None; }
             };
 
-            var r = UiFactory.Show(f, "dwg-slim");
+            var r = Ui.Show(f, "dwg-slim");
             useCurrent = rCur.Checked;
             if (r != DialogResult.OK) return false;
             opt.NoCad = cNoCad.Checked;
@@ -356,8 +355,8 @@ namespace Galrano.Acad.DwgSlim
             opt.Join = cJoin.Checked;
             opt.Dedupe = cDedupe.Checked;
             // The current values are passed as fallbacks for the two number boxes.
-            opt.Tol = UiFactory.Val(tTol, opt.Tol);
-            opt.MinSize = UiFactory.Val(tMin, opt.MinSize);
+            opt.Tol = Ui.Val(tTol, opt.Tol);
+            opt.MinSize = Ui.Val(tMin, opt.MinSize);
             opt.OutDir = tOut.Text.Trim();
             // Files are passed on only in batch mode; a filled list is dropped if current was
             // chosen in the end.
